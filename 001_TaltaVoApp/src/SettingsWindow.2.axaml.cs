@@ -1,0 +1,516 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using TaltaVo.Core.Security;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using TaltaVo.Capture;
+using TaltaVo.Services;
+using TaltaVo.App.Localization;
+
+namespace TaltaVo.App;
+
+/// <summary>
+/// Settings : Général · Sécurité · Réseau · Affichage · À propos. Login, permissions, qualité, mode réseau,
+/// serveur de relais personnel, langue.
+/// </summary>
+public partial class SettingsWindow : Window
+{
+    /// <summary>Make a Compte action on the Account page.</summary>
+    private void AccCreate_Click(object? sender, RoutedEventArgs e)
+    {
+        // Each click flips between sign-in and account creation, so the two button captions below
+        // always swap together.
+        _creating = !_creating;
+        AccNameBox.IsVisible = _creating;
+        // The code box is hidden in both modes; switching mode drops any code step in progress.
+        AccCodeBox.IsVisible = false;
+        AccSignInButton.Content = L10n.T(_creating ? "CreateAccount" : "SignIn");
+        AccCreateButton.Content = L10n.T(_creating ? "HaveAccount" : "CreateAccount");
+        ShowAccountError(null);
+    }
+
+    /// <summary>Make a Forgot action on the Account page.</summary>
+    private void AccForgot_Click(object? sender, RoutedEventArgs e) => OpenUrl("https://taltavo.com/forgot");
+
+    /// <summary>Make a Dashboard action on the Account page.</summary>
+    private void AccDashboard_Click(object? sender, RoutedEventArgs e) => OpenUrl("https://taltavo.com/app");
+
+    /// <summary>Make an Upgrade action on the Account page.</summary>
+    private void AccUpgrade_Click(object? sender, RoutedEventArgs e) =>
+        OpenUrl(AccountSession.Account?.Plan is "personal" or null
+            ? "https://taltavo.com/pricing" : "https://taltavo.com/app/billing");
+
+    /// <summary>Make an Account sign out action on the Account page.</summary>
+    private async void AccSignOut_Click(object? sender, RoutedEventArgs e)
+    {
+        await TaltaVo.Services.Safe.Guard(async () =>
+        {
+            await AccountSession.SignOutAsync();
+            RefreshAccount();
+        }, "settings: sign out");
+    }
+
+    internal static void OpenUrl(string url)
+    {
+        try
+        {
+            // On Windows a URL only opens through the shell's default handler, so UseShellExecute
+            // must be true.
+            if (OperatingSystem.IsWindows())
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            else if (OperatingSystem.IsMacOS())
+                Process.Start("open", url);
+            else
+                Process.Start("xdg-open", url);
+        }
+        catch { /* no browser handler */ }
+    }
+
+    /// <summary>Make a Check updates action on the Settings page.</summary>
+    private async void CheckUpdates_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var info = await LocalRelayClient.CheckUpdateAsync();
+            // info is only dereferenced when UpdateAvailable reports true for it.
+            UpdateStatusText.Text = LocalRelayClient.UpdateAvailable(info)
+                ? L10n.T("UpdateAvailable") + " — " + info!.Version
+                : L10n.T("UpToDate");
+        }
+        catch
+        {
+            UpdateStatusText.Text = L10n.T("RelayDisconnected");
+        }
+    }
+
+    /// <summary>Apply the Start Page control state.</summary>
+    public int StartPage
+    {
+        set
+        {
+            // Zero or negative leaves the current selection, so the window opens on whatever Nav
+            // already shows.
+            if (value > 0)
+                Nav.SelectedIndex = value;
+        }
+    }
+
+    /// <summary>Make a Nav Selection Changed action on the Settings page.</summary>
+    private void Nav_SelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        // Selection can change while the page fields are still null, as during loading, so nothing
+        // is toggled then.
+        if (PageGeneral == null) return;
+        var i = Nav.SelectedIndex;
+        PageGeneral.IsVisible = i == 0;
+        PageSecurity.IsVisible = i == 1;
+        PageNetwork.IsVisible = i == 2;
+        PageDisplay.IsVisible = i == 3;
+        PageAccount.IsVisible = i == 4;
+        PageAbout.IsVisible = i == 5;
+        // Make sure the page is measured again and starts at the top.
+        Pages.InvalidateMeasure();
+        PageScroller.InvalidateMeasure();
+        // Resets the scroll so a newly shown page starts at the top, not at the previous page's
+        // offset.
+        PageScroller.Offset = default;
+    }
+
+    /// <summary>Make a Use Hw action on the Settings page.</summary>
+    private void UseHw_Click(object? sender, RoutedEventArgs e) => UseH265Box.IsEnabled = UseHwBox.IsChecked == true;
+
+    /// <summary>Make a Change Id action on the Settings page.</summary>
+    private void ChangeId_Click(object? sender, RoutedEventArgs e)
+    {
+        _identity.RegenerateId();
+        MyIdText.Text = LocalIdentity.Formatted(_identity.TaltaVoId);
+        AboutIdText.Text = MyIdText.Text;
+        ChangeIdNote.IsVisible = true;
+        _idChanged = true;
+    }
+
+    /// <summary>Make a Set Password action on the Settings page.</summary>
+    private void SetPassword_Click(object? sender, RoutedEventArgs e)
+    {
+        var pw = NewPasswordBox.Text ?? "";
+        // Passwords shorter than 8 characters are refused and the box keeps its text.
+        if (pw.Length < 8) { PasswordState.Text = "min. 8"; return; }
+        _settings.SetUnattendedPassword(pw);
+        NewPasswordBox.Text = "";
+        PasswordState.Text = L10n.T("PasswordSet");
+    }
+
+    /// <summary>Make a Clear Password action on the Settings page.</summary>
+    private void ClearPassword_Click(object? sender, RoutedEventArgs e)
+    {
+        _settings.SetUnattendedPassword(null);
+        PasswordState.Text = L10n.T("NoPassword");
+        // The two-step label depends on whether a password exists, so it is refreshed here too.
+        RefreshTwoStep();
+    }
+
+    private void RefreshTwoStep()
+    {
+        // A stored secret with no password shows the idle state: two-step is kept but has nothing
+        // to guard.
+        var on = _settings.UnattendedTotpSecret.Length > 0;
+        TwoStepState.Text = L10n.T(on
+            ? (_settings.HasUnattendedPassword ? "TwoStepOnState" : "TwoStepIdle")
+            : "TwoStepOffState");
+        TwoStepOff.IsVisible = on;
+        TwoStepSetup.Content = L10n.T(on ? "TwoStepReset" : "TwoStepSetup");
+    }
+
+    /// <summary>Make a Two Step Setup action on the Settings page.</summary>
+    private void TwoStepSetup_Click(object? sender, RoutedEventArgs e)
+    {
+        // Enrolment needs a password first; two-step is only offered on top of one.
+        if (!_settings.HasUnattendedPassword)
+        {
+            TwoStepState.Text = L10n.T("TwoStepNeedsPassword");
+            return;
+        }
+        // The new secret stays pending and is not stored until a correct code is entered in
+        // TwoStepConfirm_Click.
+        _pendingTotp = Totp.NewSecret();
+        var account = _identity.DeviceName + " (" + LocalIdentity.Formatted(_identity.TaltaVoId) + ")";
+        var uri = Totp.Uri("TaltaVo", account, _pendingTotp);
+        TwoStepQr.Data = Avalonia.Media.Geometry.Parse(QrCode.ToPathData(QrCode.Encode(uri, 'M')));
+        // Shows the secret in groups of four, the last one shorter if needed. A 10-character
+        // secret gives (10+3)/4 = 3 groups: 4, 4 and 2 characters.
+        TwoStepSecretText.Text = string.Join(" ",
+            System.Linq.Enumerable.Range(0, (_pendingTotp.Length + 3) / 4)
+                .Select(i => _pendingTotp.Substring(i * 4, Math.Min(4, _pendingTotp.Length - i * 4))));
+        TwoStepCodeBox.Text = "";
+        TwoStepEnroll.IsVisible = true;
+        TwoStepState.Text = "";
+        TwoStepCodeBox.Focus();
+    }
+
+    /// <summary>Make a Two Step Confirm action on the Settings page.</summary>
+    private void TwoStepConfirm_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_pendingTotp == null) return;
+        // Only digits are kept, so a code typed as "123 456" still verifies.
+        var code = new string((TwoStepCodeBox.Text ?? "").Where(char.IsDigit).ToArray());
+        if (!Totp.Verify(_pendingTotp, code))
+        {
+            TwoStepState.Text = L10n.T("TwoStepWrong");
+            return;
+        }
+        // The secret is stored only after a code matching it has been verified, so a failed scan
+        // never replaces a working secret.
+        _settings.UnattendedTotpSecret = _pendingTotp;
+        _pendingTotp = null;
+        TwoStepEnroll.IsVisible = false;
+        // A failed save is ignored; the new secret is still set in memory.
+        try { _settings.Save(); } catch { }
+        RefreshTwoStep();
+    }
+
+    /// <summary>Make a Two Step Off action on the Settings page.</summary>
+    private void TwoStepOff_Click(object? sender, RoutedEventArgs e)
+    {
+        // An empty secret is what RefreshTwoStep reads as two-step being off.
+        _settings.UnattendedTotpSecret = "";
+        _pendingTotp = null;
+        TwoStepEnroll.IsVisible = false;
+        try { _settings.Save(); } catch { }
+        RefreshTwoStep();
+    }
+
+    /// <summary>Remove the Trusted from this point.</summary>
+    private void RemoveTrusted_Click(object? sender, RoutedEventArgs e)
+    {
+        // The list entry shows the id with spaces; the stored sets hold it without them, hence the
+        // Replace below.
+        if (sender is Button b && b.DataContext is string id)
+        {
+            _trusted.Remove(id);
+            _settings.TrustedIds.Remove(id.Replace(" ", ""));
+            _settings.TrustedKeys.Remove(id.Replace(" ", ""));
+            NoTrustedText.IsVisible = _trusted.Count == 0;
+        }
+    }
+
+    private void RefreshFingerprint()
+    {
+        // A built-in fingerprint takes precedence over one learned from the relay, and it cannot
+        // be forgotten, so the button is hidden for it.
+        var pinned = RelayDefaults.CertFingerprint.Length > 0;
+        var fp = pinned ? RelayDefaults.CertFingerprint : _settings.RelayFingerprint;
+        RelayFpText.Text = fp.Length == 0
+            ? L10n.T("RelayCertNone")
+            : (pinned ? L10n.T("RelayCertPinned") + " " : L10n.T("RelayCertTofu") + " ")
+              + TaltaVo.Core.Protocol.RelayTls.Pretty(fp);
+        ForgetFpButton.IsVisible = !pinned && fp.Length > 0;
+    }
+
+    /// <summary>Remove the Fp from this point.</summary>
+    private void ForgetFp_Click(object? sender, RoutedEventArgs e)
+    {
+        // Only this machine's trust is cleared — the relay is never touched.
+        _settings.RelayFingerprint = "";
+        try { _settings.Save(); } catch { }
+        RefreshFingerprint();
+    }
+
+    private static string FindRelayExe()
+    {
+        var candidates = new[]
+        {
+            Path.Combine(AppContext.BaseDirectory, "TaltaVo.Relay.exe"),
+            Path.Combine(AppContext.BaseDirectory, "Relay", "TaltaVo.Relay.exe"),
+            @"C:\TaltaVo\Relay\TaltaVo.Relay.exe",
+        };
+        // The first existing path wins, in the order listed; an empty string means none was found.
+        foreach (var p in candidates) if (File.Exists(p)) return p;
+        return "";
+    }
+
+    private static ServiceStatus ServiceState()
+    {
+        // Off Windows this check always reports NotInstalled.
+        if (!OperatingSystem.IsWindows()) return ServiceStatus.NotInstalled;
+        try
+        {
+            using var p = Process.Start(new ProcessStartInfo("sc.exe", "query TaltaVoRelay")
+            { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
+            var outText = p!.StandardOutput.ReadToEnd();
+            if (outText.Contains("RUNNING")) return ServiceStatus.Running;
+            // Any pending state counts as Stopped; output with no known state, or a failed query,
+            // falls through to NotInstalled.
+            if (outText.Contains("STOPPED") || outText.Contains("PENDING")) return ServiceStatus.Stopped;
+        }
+        catch { }
+        return ServiceStatus.NotInstalled;
+    }
+
+    private void RefreshServiceState()
+    {
+        var st = ServiceState();
+        ServiceStateText.Text = L10n.T(st switch
+        {
+            ServiceStatus.Running => "ServiceRunning",
+            ServiceStatus.Stopped => "ServiceStopped",
+            _ => "ServiceMissing"
+        });
+        ServiceStateText.Foreground = new SolidColorBrush(
+            Color.Parse(st == ServiceStatus.Running ? "#2EE59D" : st == ServiceStatus.Stopped ? "#FFB224" : "#FF5F7A"));
+    }
+
+    /// <summary>Make an Install Service action on the Settings page.</summary>
+    private void InstallService_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_relayExe.Length == 0)
+        {
+            RelayLocalStatus.Text = "TaltaVo.Relay.exe not found on this machine.";
+            return;
+        }
+        var script = Path.Combine(Path.GetDirectoryName(_relayExe)!, "install-relay.ps1");
+        if (File.Exists(script))
+            RunElevated("powershell.exe", $"-NoProfile -ExecutionPolicy Bypass -File \"{script}\"");
+        else
+        {
+            // sc.exe needs the space after "binPath=" and the escaped inner quotes so a path with
+            // spaces stays one argument.
+            RunElevated("sc.exe", $"create TaltaVoRelay binPath= \"\\\"{_relayExe}\\\"\" start= auto DisplayName= \"TaltaVo Relay\"");
+            RunElevated("sc.exe", "start TaltaVoRelay");
+        }
+        RefreshServiceState();
+    }
+
+    /// <summary>Make a Start Service action on the Settings page.</summary>
+    private void StartService_Click(object? sender, RoutedEventArgs e)
+    {
+        RunElevated("sc.exe", "start TaltaVoRelay");
+        RefreshServiceState();
+    }
+
+    /// <summary>Make a Stop Service action on the Settings page.</summary>
+    private void StopService_Click(object? sender, RoutedEventArgs e)
+    {
+        RunElevated("sc.exe", "stop TaltaVoRelay");
+        RefreshServiceState();
+    }
+
+    private void RefreshSvcState()
+    {
+        if (OperatingSystem.IsMacOS())
+        {
+            var macInstalled = MacLaunchAgent.Installed;
+            SvcStatus.Text = L10n.T(macInstalled ? "MacAgentOn" : "ServiceMissing");
+            SvcDot.Fill = new SolidColorBrush(Color.Parse(macInstalled ? "#2EE59D" : "#5E7290"));
+            SvcInstall.Content = L10n.T(macInstalled ? "ServiceRepair" : "ServiceInstall");
+            SvcRemove.IsEnabled = macInstalled;
+            return;
+        }
+
+        // An empty status means not installed; off Windows and macOS it is always empty.
+        var status = OperatingSystem.IsWindows() ? TaltaVo.Services.Daemon.ServiceInstaller.Status() : "";
+        var installed = status.Length > 0;
+        var running = status == "RUNNING";
+        SvcStatus.Text = !installed ? L10n.T("ServiceMissing")
+            : running ? L10n.T("ServiceRunning") : L10n.T("ServiceStopped");
+        SvcDot.Fill = new SolidColorBrush(Color.Parse(running ? "#2EE59D" : installed ? "#FFB224" : "#5E7290"));
+        // When the service is up, ask what it is running. A service left behind by an
+        // older build is the classic reason settings saved to disk go nowhere.
+        if (running && Host != null && Version.TryParse(Host.ServiceVersion, out var sv))
+        {
+            // The service's render path, exactly as every other session reports it.
+            var path = Host.ServiceEngine.StartsWith("engine ", StringComparison.Ordinal)
+                ? Host.ServiceEngine : "";
+            SvcStatus.Text = SvcStatus.Text + " · " + sv.ToString(3)
+                + (path.Length > 0 ? " · " + path : "");
+            // An older service than the client is flagged with the client's version; the dot turns
+            // amber below for the same comparison.
+            if (Version.TryParse(Host.ClientVersion, out var cv) && sv < cv)
+                SvcStatus.Text += L10n.Lang == "fr"
+                    ? " — mise à jour requise (" + cv.ToString(3) + ")"
+                    : " — update needed (" + cv.ToString(3) + ")";
+            if (Version.TryParse(Host.ClientVersion, out cv) && sv < cv)
+                SvcDot.Fill = new SolidColorBrush(Color.Parse("#FFB224"));
+        }
+        SvcInstall.Content = installed ? L10n.T("ServiceRepair") : L10n.T("ServiceInstall");
+        SvcRemove.IsEnabled = installed;
+    }
+
+    /// <summary>Make a Service Install action on the Settings page.</summary>
+    private async void SvcInstall_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            SvcStatus.Text = L10n.T("Working");
+            SvcInstall.IsEnabled = false;
+            var r = await System.Threading.Tasks.Task.Run(() => TaltaVo.Services.Daemon.ServiceInstaller.Install());
+            SvcStatus.Text = r.Message;
+            // The first session rides the app until the service's own pipe answers, so several
+            // fast checks would end with a superseded attempt rather than with the actual result.
+            // Only a verdict counts as settled: a timeout means the relay or the service has not
+            // been reached yet.
+            for (var i = 0; i < 45; i++)
+            {
+                await System.Threading.Tasks.Task.Delay(600);
+                // A healthy service ends the wait even when the install result says it failed.
+                if (Host != null && Host.ServiceOk) break;
+                // After a successful install, any status other than empty, "timed_out" or
+                // "superseded" is taken as final.
+                if (r.Ok && Host != null && Host.ServiceStatus.Length > 0
+                    && Host.ServiceStatus != "timed_out" && Host.ServiceStatus != "superseded")
+                    break;
+            }
+            // Runs whether or not the wait ended early.
+            RefreshSvcState();
+        }
+        finally { SvcInstall.IsEnabled = true; }
+    }
+
+    /// <summary>Make a Service Remove action on the Settings page.</summary>
+    private async void SvcRemove_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            SvcStatus.Text = L10n.T("Working");
+            SvcRemove.IsEnabled = false;
+            var r = await System.Threading.Tasks.Task.Run(() => TaltaVo.Services.Daemon.ServiceInstaller.Remove());
+            SvcStatus.Text = r.Message;
+            RefreshSvcState();
+        }
+        finally { SvcRemove.IsEnabled = SvcInstall.IsEnabled = true; }
+    }
+
+    // verb "runas" → UAC prompt. Windows only.
+    private static void RunElevated(string file, string args, bool wait)
+    {
+        try
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
+            using var p = Process.Start(psi);
+            // Waits at most 120 seconds, and only when asked to.
+            if (wait) p?.WaitForExit(120000);
+        }
+        catch { }
+    }
+    private static void RunElevated(string file, string args)
+    {
+        try
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
+            using var p = Process.Start(psi);
+            // Waits at most 30 seconds so the following state refresh sees the command's effect; a
+            // declined prompt throws and is ignored.
+            p?.WaitForExit(30000);
+        }
+        catch { }
+    }
+
+    /// <summary>Make a Save action on the Settings page.</summary>
+    private void Save_Click(object? sender, RoutedEventArgs e)
+    {
+        // Identity.
+        var newName = (DeviceNameBox.Text ?? "").Trim();
+        // A blank name is ignored, and the name is only saved and flagged for restart when it
+        // actually changes.
+        if (newName.Length > 0 && newName != _identity.DeviceName)
+        {
+            _identity.DeviceName = newName;
+            _identity.Save();
+            NeedsRestart = true;
+        }
+        if (_idChanged) NeedsRestart = true;
+        // Index 0, or no selection, stores an empty language.
+        var newLang = LanguageBox.SelectedIndex switch { 1 => "en", 2 => "fr", _ => "" };
+        if (newLang != _settings.Language) { _settings.Language = newLang; NeedsRestart = true; }
+        _settings.StartWithWindows = StartWithWindows.IsChecked == true;
+        _settings.MinimizeToTray = MinimizeToTray.IsChecked == true;
+        _settings.AllowInput = AllowInput.IsChecked == true;
+        _settings.AllowClipboard = AllowClipboard.IsChecked == true;
+        _settings.ShareSound = AllowSound.IsChecked == true;
+        _settings.UseH265 = UseH265Box.IsChecked == true;
+        _settings.SmartResolution = SmartResBox.IsChecked == true;
+        _settings.GpuVideo = GpuVideoBox.IsChecked == true;
+        _settings.UseHardwareEncoder = UseHwBox.IsChecked == true;
+        _settings.PlaySound = PlaySoundBox.IsChecked == true;
+        _settings.AllowFileTransfer = AllowFiles.IsChecked == true;
+        _settings.AllowRestart = AllowRestart.IsChecked == true;
+        _settings.AllowBlockInput = AllowBlockInput.IsChecked == true;
+        _settings.AllowPrivacy = AllowPrivacy.IsChecked == true;
+        _settings.DownloadDir = (DownloadDirBox.Text ?? "").Trim();
+        _settings.RecordOutgoing = RecordOutgoing.IsChecked == true;
+        _settings.AskSessionNotes = AskSessionNotes.IsChecked == true;
+        _settings.AskBeforeControl = AskBeforeControl.IsChecked == true;
+        _settings.AllowAccountDevices = AllowAccountDevices.IsChecked == true;
+        _settings.LanListener = LanListener.IsChecked == true;
+        // A restart is only flagged when the QUIC setting changes.
+        if (QuicDirectBox.IsChecked == true != _settings.QuicDirect)
+        {
+            _settings.QuicDirect = QuicDirectBox.IsChecked == true;
+            NeedsRestart = true;
+        }
+        // Only a port from 1 to 65535 that differs from the current one is saved and flags a
+        // restart; anything else keeps the old port.
+        if (int.TryParse(LanPortBox.Text, out var port) && port > 0 && port < 65536 && port != _settings.LanPort)
+        {
+            _settings.LanPort = port;
+            NeedsRestart = true;
+        }
+        _settings.DefaultFit = ViewFit.IsChecked == true;
+        _settings.ViewScale = "auto";
+        // 0 is the default quality, 1 video, 2 lossless; video is checked first if both are set.
+        _settings.Quality = QualityVideo.IsChecked == true ? 1 : QualityLossless.IsChecked == true ? 2 : 0;
+        // A SelectedIndex of -1 (nothing selected) is stored as display 0.
+        _settings.DisplayIndex = Math.Max(0, DisplayBox.SelectedIndex);
+        _settings.Save();
+        // Applied after Save so startup registration matches what was just written.
+        StartupRegistration.Apply(_settings.StartWithWindows);
+        // Set only on this path; Cancel closes without it.
+        Saved = true;
+        Close();
+    }
+
+    /// <summary>Make a Cancel action on the Settings page.</summary>
+    private void Cancel_Click(object? sender, RoutedEventArgs e) => Close();
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace TaltaVo.Services.Audio;
+
+/// <summary>Plays the audio stream on Apple platforms through an AudioToolbox output queue.</summary>
+public sealed class AppleAudioPlayer : IAudioPlayer, IDisposable
+{
+    private const string AT = "/System/Library/Frameworks/AudioToolbox.framework/AudioToolbox";
+    private const int BufferBytes = 960 * 2 * 2;          // 20 ms of 48 kHz 16-bit stereo
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct StreamDescription
+    {
+        public double SampleRate;
+        public uint FormatId, FormatFlags, BytesPerPacket, FramesPerPacket;
+        public uint BytesPerFrame, ChannelsPerFrame, BitsPerChannel, Reserved;
+    }
+    [StructLayout(LayoutKind.Sequential)]
+    private struct QueueBuffer
+    {
+        public uint Capacity;
+        public nint Data;
+        public uint ByteSize;
+        public nint UserData;
+        public uint PacketDescriptionCapacity;
+        public nint PacketDescriptions;
+        public uint PacketDescriptionCount;
+    }
+
+    [DllImport(AT)] private static extern unsafe int AudioQueueAllocateBuffer(nint queue, uint size, nint* buffer);
+    [DllImport(AT)] private static extern int AudioQueueEnqueueBuffer(nint queue, nint buffer, uint packetDescriptions, nint descriptions);
+    [DllImport(AT)] private static extern int AudioQueueStart(nint queue, nint startTime);
+    [DllImport(AT)] private static extern int AudioQueueStop(nint queue, byte immediate);
+    [DllImport(AT)] private static extern int AudioQueueDispose(nint queue, byte immediate);
+
+    public static bool Available
+        => OperatingSystem.IsMacOS() || OperatingSystem.IsIOS() || OperatingSystem.IsMacCatalyst();
+
+    private nint _queue;
+    private GCHandle _self;
+    private PcmRing? _source;
+    private volatile bool _stopped;
+
+    private unsafe void Fill(QueueBuffer* b)
+    {
+        _source?.Read(new Span<short>((void*)b->Data, BufferBytes / 2));
+        b->ByteSize = (uint)BufferBytes;
+    }
+
+    [UnmanagedCallersOnly]
+    private static unsafe void OnBufferDone(nint user, nint queue, nint buffer)
+    {
+        try
+        {
+            if (GCHandle.FromIntPtr(user).Target is not AppleAudioPlayer me || me._stopped) return;
+            me.Fill((QueueBuffer*)buffer);
+            AudioQueueEnqueueBuffer(queue, buffer, 0, System.IntPtr.Zero);
+        }
+        catch { }
+    }
+
+    public void Dispose()
+    {
+        if (_stopped) return;
+        _stopped = true;
+        if (_queue != System.IntPtr.Zero) { AudioQueueStop(_queue, 1); AudioQueueDispose(_queue, 1); _queue = System.IntPtr.Zero; }
+        if (_self.IsAllocated) _self.Free();
+    }
+}
