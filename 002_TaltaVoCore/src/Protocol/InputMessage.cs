@@ -5,9 +5,9 @@ namespace TaltaVo.Core.Protocol;
 /// <summary>
 /// A single mouse or keyboard event or command, sent viewer→host. Fixed-size, 20 bytes on the
 /// wire, one event per message, so the host can read one and move on without keeping a parser
-/// state machine between messages.
+/// state machine between messages. Not readonly: callers set Flags on a message before sending it.
 /// </summary>
-public readonly record struct InputMessage(InputKind Kind, MouseButtonId Button, bool Pressed,
+public record struct InputMessage(InputKind Kind, MouseButtonId Button, bool Pressed,
     int X, int Y, short WheelV, short WheelH, ushort VirtualKey, ushort Unicode,
     InputFlags Flags = InputFlags.None)
 {
@@ -44,11 +44,11 @@ public readonly record struct InputMessage(InputKind Kind, MouseButtonId Button,
 
     public static InputMessage Move(int x, int y) => new(InputKind.MouseMove, MouseButtonId.None, false, x, y, 0, 0, 0, 0);
 
-    public static InputMessage MouseBtn(MouseButtonId b, bool pressed, int x, int y) => new(InputKind.MouseButton, b, pressed, x, y, 0, 0, 0, 0);
+    public static InputMessage MouseBtn(MouseButtonId b, bool down, int x, int y) => new(InputKind.MouseButton, b, down, x, y, 0, 0, 0, 0);
 
     public static InputMessage Wheel(short v, short h, int x, int y) => new(InputKind.MouseWheel, MouseButtonId.None, false, x, y, v, h, 0, 0);
 
-    public static InputMessage KeyEvent(ushort vk, bool pressed) => new(InputKind.Key, MouseButtonId.None, pressed, 0, 0, 0, 0, vk, 0);
+    public static InputMessage KeyEvent(ushort vk, bool down) => new(InputKind.Key, MouseButtonId.None, down, 0, 0, 0, 0, vk, 0);
 
     /// <summary>
     /// Only a single UTF-16 unit is carried, so characters outside the BMP take two messages, one
@@ -104,13 +104,13 @@ public enum InputKind : byte
     Command = 5,
 }
 
+/// <summary>Control commands sent from the controller to the sharing device.</summary>
 public enum InputCommand : ushort
 {
     None = 0,
     /// <summary>Viewer requests a keyframe.</summary>
-    KeyframeRequest = 1,
-    /// <summary>Viewer selected a host display.</summary>
-    SelectMonitor = 2,
+    ForceKeyframe = 1,
+    CtrlAltDel = 2,
     /// <summary>Viewer reports a host frame. X carries FrameId.</summary>
     FrameAck = 3,
     /// <summary>
@@ -119,12 +119,38 @@ public enum InputCommand : ushort
     /// WheelH is decode milliseconds; Unicode is decode queue length.
     /// </summary>
     Ping = 4,
+    /// <summary>The user asked to repaint: the host resends the whole picture.</summary>
+    Refresh = 5,
 }
 
 /// <summary>
 /// Buttons beyond left/right/middle exist as distinct ids, so the host can tell a Back-button
 /// press from a Forward-button press.
 /// </summary>
-public enum MouseButtonId : byte { None = 0, Left = 1, Right = 2, Middle = 3, XButton1 = 4, XButton2 = 5 }
+/// <remarks>Not a [Flags] enum: the values are a fixed wire format — exactly 0..5, 1 byte.</remarks>
+public enum MouseButtonId : byte { None = 0, Left = 1, Right = 2, Middle = 3, X1 = 4, X2 = 5 }
 
-[Flags] public enum InputFlags : byte { None = 0, ExtendedKey = 1 }
+/// <summary>Modifier state flags (wire: 1 byte).</summary>
+[Flags]
+public enum InputFlags : byte
+{
+    None = 0,
+    Shift = 1 << 0,
+    Ctrl = 1 << 1,
+    Alt = 1 << 2,
+    Meta = 1 << 3,
+    CapsLock = 1 << 4,
+    NumLock = 1 << 5,
+    /// <summary>
+    /// Without this bit the receiver should ignore CapsLock and NumLock.
+    /// </summary>
+    LocksValid = 1 << 6,   // CapsLock/NumLock valid
+    /// <summary>
+    /// Without this bit the receiver should ignore Shift, Ctrl, Alt and Meta.
+    /// </summary>
+    ModifiersValid = 1 << 7,        // Modifiers valid
+    /// <summary>
+    /// Mask of the four held modifiers, excluding lock and validity bits.
+    /// </summary>
+    Modifiers = Shift | Ctrl | Alt | Meta
+}

@@ -19,6 +19,7 @@ public sealed class MessageStream : IDisposable
     const uint MaxPayloadBytes = 256 * 1024 * 1024;
 
     readonly Stream _s;
+    readonly bool _ownsStream;
     // Optional receive buffer: coalesces the 5-byte headers and small control reads into
     // fewer stream reads. 64 KiB; a remainder at least that large is read directly.
     readonly byte[]? _in;
@@ -60,9 +61,10 @@ public sealed class MessageStream : IDisposable
     readonly SemaphoreSlim _sendLock = new(1, 1);
     byte[] _readBuffer = new byte[1024 * 1024];
 
-    public MessageStream(Stream stream, bool bufferedReads = false)
+    public MessageStream(Stream stream, bool bufferedReads = false, bool ownsStream = true)
     {
         _s = stream;
+        _ownsStream = ownsStream;
         if (bufferedReads) _in = new byte[64 * 1024];
     }
 
@@ -191,7 +193,7 @@ public sealed class MessageStream : IDisposable
 
     /// <summary>
     /// The pooled receive buffer is only valid while the stream lives. Disposing also disposes the
-    /// underlying stream.
+    /// underlying stream, unless it was made with ownsStream false.
     /// </summary>
-    public void Dispose() { _s.Dispose(); _sendLock.Dispose(); }
+    public void Dispose() { if (_ownsStream) _s.Dispose(); _sendLock.Dispose(); }
 }

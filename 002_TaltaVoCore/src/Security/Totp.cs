@@ -99,6 +99,22 @@ public static partial class Totp
         return $"otpauth://totp/{label}?secret={base32Secret}&issuer={Uri_(issuer)}&algorithm=SHA1&digits=6&period=30";
     }
 
+    /// <summary>
+    /// RFC 4226 HOTP for one time-step: HMAC-SHA1 over the big-endian step, dynamic truncation,
+    /// zero-padded to exactly <paramref name="digits"/> characters.
+    /// </summary>
+    public static string CodeForStep(byte[] key, long step, int digits = 6)
+    {
+        Span<byte> counter = stackalloc byte[8];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(counter, step);
+        Span<byte> mac = stackalloc byte[20];
+        HMACSHA1.HashData(key, counter, mac);
+        int offset = mac[19] & 0x0F;
+        int binary = ((mac[offset] & 0x7F) << 24) | (mac[offset + 1] << 16) | (mac[offset + 2] << 8) | mac[offset + 3];
+        long modulo = (long)Math.Pow(10, digits);
+        return (binary % modulo).ToString().PadLeft(digits, '0');
+    }
+
     private static string Uri_(string s) => System.Uri.EscapeDataString(s ?? "");
 
     /// <summary>
