@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Channels;
 using TaltaVo.Capture;
 using TaltaVo.Core;
-using TaltaVo.Core.Discovery;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Services.Audio;
 

@@ -10,7 +10,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
-using TaltaVo.Core.ReportData;
 using TaltaVo.Services;
 
 namespace TaltaVo.App.Views;
