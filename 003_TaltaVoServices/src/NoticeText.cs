@@ -251,7 +251,7 @@ public static class NoticeText
 
     // ---------- connections ----------
 
-    public static Notice Refused(ConnectRefusedException ex, string target)
+    public static Notice? Refused(ConnectRefusedException ex, string target)
     {
         // A plan-limit refusal produces exactly the same notice as PlanLimit, key "plan-limit"
         // included.

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using TaltaVo.Services.Discovery;
 
 namespace TaltaVo.Services.Daemon;
 
@@ -390,7 +389,6 @@ public static class ServiceInstaller
             if (rc != 0) return rc;
             Sc("description hlxd \"Keeps this PC reachable with TaltaVo before login, through UAC prompts and on the lock screen.\"");
             Sc("failure hlxd reset= 86400 actions= restart/3000/restart/5000/restart/10000");
-            Sc("");
             var rc2 = Sc("start hlxd");
             // Nothing runs out of the old folder any more: remove its executable, and the
             // folder itself if that leaves it empty.
