@@ -16,6 +16,9 @@ public partial class App : Application
     private AppSettings _settings = new();
     private MainWindow? _main;
 
+    /// <summary>The main window, for clipboard and storage access from views.</summary>
+    public TopLevel? TopLevel => _main;
+
     public override void Initialize()
     {
         _settings = AppSettings.Load();
@@ -159,8 +162,10 @@ public partial class App : Application
         var raw = Links.Take();
         if (raw is null)
             return;
+        // A password in the link is turned into the auth token the same way a typed one is.
         if (Links.Parse(raw) is { } link)
-            Safe.Fire(_main.OpenSessionAsync(link.Id, link.Password, null), "open link session");
+            Safe.Fire(_main.OpenSessionAsync(link.Id,
+                string.IsNullOrEmpty(link.Password) ? null : AppSettings.ViewerAuthToken(link.Password), null), "open link session");
     }
 
     // --- Tray icon and menu handlers ---

@@ -56,6 +56,15 @@ public sealed class HostController : IAsyncDisposable
         SupportCodeChanged?.Invoke();
     }
 
+    /// <summary>The service's state as Windows last reported it ("RUNNING", "STOPPED", …; empty: not installed).</summary>
+    public string ServiceStatus { get; private set; } = "";
+
+    /// <summary>True while the service answers and runs this PC's sharing.</summary>
+    public bool ServiceOk => ServiceMode && ServiceState == ServiceHealth.Ok;
+
+    /// <summary>This window's version, which the service should not be older than.</summary>
+    public string ClientVersion => typeof(HostController).Assembly.GetName().Version?.ToString() ?? "";
+
     /// <summary>What the service reports about its engine.</summary>
     public string ServiceEngine { get; private set; } = "";
 
@@ -76,6 +85,7 @@ public sealed class HostController : IAsyncDisposable
         {
             var status = await Task.Run(() =>
                 OperatingSystem.IsWindows() ? ServiceInstaller.Status() : "RUNNING");
+            ServiceStatus = status;
             ServiceState = status.Length == 0 ? ServiceHealth.NotInstalled
                 : status == "RUNNING" ? ServiceHealth.Ok
                 : status.Contains("PENDING") ? ServiceHealth.Starting
@@ -491,15 +501,16 @@ public sealed class HostController : IAsyncDisposable
 
         // The elevation state decides whether a prompt is announced, or whether installing needs the manual path.
         var elevation = Elevation.Current();
-        var standard = elevation == ElevationState.No;
-        // When a prompt cannot elevate this user, no install is attempted. The manual button is
-        // the way forward.
-        if (elevation == ElevationState.RequiresAdministrator)
+        // Already elevated: the install runs without a prompt to confirm.
+        var noPrompt = elevation == ElevationState.Elevated;
+        // A standard user cannot confirm a prompt with their own account, so no install is
+        // attempted. The manual button is the way forward.
+        if (elevation == ElevationState.StandardUser)
         {
             Post(() => Log?.Invoke("Unattended access needs an administrator once: Settings → Security → Install service (sharing works from this window meanwhile)."));
             return;
         }
-        Post(() => Log?.Invoke(standard
+        Post(() => Log?.Invoke(noPrompt
             ? "Setting up unattended access (TaltaVo service)…"
             : "Setting up unattended access (TaltaVo service) — confirm the Windows administrator prompt on this PC's screen."));
         try
@@ -656,9 +667,9 @@ public sealed class HostController : IAsyncDisposable
         // The service resolved the offer first, so answering would be for a session it no longer
         // waits on.
         if (finished != dialog) return; // resolved remotely first: nothing to answer
-        var (accept, alsoTrust, allowInput, allowClipboard) = await dialog;
+        var (accept, alsoTrust, allowInput, allowFiles) = await dialog;
         if (_daemon is not null)
-            await _daemon.AnswerAsync(m.Sid, accept, accept && alsoTrust, allowInput, allowClipboard);
+            await _daemon.AnswerAsync(m.Sid, accept, accept && alsoTrust, allowInput, allowFiles);
     }
 
     /// <summary>Team enforcement for THIS window's session.</summary>
@@ -755,12 +766,12 @@ public sealed class HostController : IAsyncDisposable
             }
         }
         if (Approve is null) return false;
-        var (accept, alsoTrust, allowInput, allowClipboard) =
+        var (accept, alsoTrust, allowInput, allowFiles) =
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => Approve(offer));
         if (accept)
         {
-            // The rights chosen in the dialog apply to this viewer.
-            _share.GrantRights(offer.FromId, allowInput, allowClipboard);
+            // The rights chosen in the dialog (control, files) apply to this viewer.
+            _share.GrantRights(offer.FromId, allowInput, allowFiles);
             Tell(offer.FromName, Lf("You accepted the request.", "Vous avez accepté la demande."));
         }
         // The key is learned only when the user accepted and asked for trust. ViewerKeyLearned in
@@ -855,7 +866,7 @@ public sealed class HostController : IAsyncDisposable
     public string? ServiceVersion { get; private set; }
 
     /// <summary>Asks the local user about a connection request. Null: requests that need asking are refused.</summary>
-    public Func<SessionOffer, Task<(bool Accept, bool AlsoTrust, bool AllowInput, bool AllowClipboard)>>? Approve;
+    public Func<SessionOffer, Task<(bool Accept, bool AlsoTrust, bool AllowInput, bool AllowFiles)>>? Approve;
     readonly Dictionary<string, TaskCompletionSource<(bool, bool)>> _daemonOffers = new();
     TaskCompletionSource<bool>? _talkBackAnswer;
 

@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             {
                 if (tab.Session is not null)
                 {
-                    await Safe.Guard(tab.Session.CloseAsync, "window close: session");
+                    await Safe.Guard(tab.Session.ShutdownAsync, "window close: session");
                 }
             }
             await Safe.Guard(async () => await Host.DisposeAsync(), "window close: sharing");
@@ -194,12 +194,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!Settings.UseRelay || state is not (RelayState.Connecting or RelayState.Down))
+        if (!Settings.UseRelay || state is not (RelayState.Connecting or RelayState.Unreachable))
         {
             _relayDownSince = null;
             return;
         }
-        if (state is RelayState.Down)
+        if (state is RelayState.Unreachable)
         {
             _relayDownSince ??= DateTime.UtcNow;
         }
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
         }
         if (tab.Session is not null)
         {
-            await tab.Session.CloseAsync();
+            await tab.Session.ShutdownAsync();
         }
         if (tab.Files is not null)
         {
@@ -509,6 +509,38 @@ public partial class MainWindow : Window
         }
         catch { }
         Home.RefreshLocations();
+    }
+
+    /// <summary>Opens a session with an ID from the Recent chips, with the password saved for it.</summary>
+    public void Connect(string id)
+    {
+        var saved = Settings.Locations.FirstOrDefault(l => l.Id == id);
+        Safe.Fire(OpenSessionAsync(id, saved?.AuthToken is { Length: > 0 } token ? token : null, saved?.Name), "connect");
+    }
+
+    /// <summary>A files-only connection to <paramref name="id"/>, for a file transfer tab.</summary>
+    public async Task<ViewerClient> ConnectFilesAsync(string id, string? auth)
+    {
+        var c = new ViewerClient(filesOnly: true);
+        c.Log += line => Avalonia.Threading.Dispatcher.UIThread.Post(() => Safe.Invoke(() => Home.AddLog(line), "files log"));
+        try
+        {
+            await c.ConnectViaRelayAsync(Settings.EffectiveRelayHost, Settings.EffectiveRelayPort, Host.Identity, id, auth, default, Settings.PinnedHostKey(id));
+        }
+        catch { await c.DisposeAsync(); throw; }
+        return c;
+    }
+
+    /// <summary>The home banner's "install": the host installs the service, or starts it when it is there.</summary>
+    public Task HostInstallServiceAsync() => Host.StartOrInstallServiceAsync();
+
+    /// <summary>The home banner's "start": the host starts the service, or repairs it when Windows refuses.</summary>
+    public Task HostStartServiceAsync() => Host.StartOrInstallServiceAsync();
+
+    /// <summary>Installs the separate-desktop driver beside a running service; a failure goes to the log.</summary>
+    public async Task HostInstallSeparateDesktopAsync()
+    {
+        if (await Task.Run(SeparateDesktop.Install) is { } why) Home.AddLog(why);
     }
 
     public void OpenFiles(string id, string? authToken, string? displayName)
@@ -707,7 +739,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Puts the question to the person at this PC and waits for an answer,
-    /// along with what they chose to allow.
+    /// along with what they chose to allow: control and files.
     /// </summary>
     private async Task<(bool, bool, bool, bool)> ApproveAsync(SessionOffer offer)
     {
@@ -776,7 +808,7 @@ public partial class MainWindow : Window
         {
             RelayState.Online => ($"relay {Host.RelayName} · {status.DevicesOnline} online", Green),
             RelayState.Connecting => ("connecting…", Amber),
-            RelayState.Down => ("relay unreachable · retrying", Red),
+            RelayState.Unreachable => ("relay unreachable · retrying", Red),
             _ => (Settings.LanListener ? "LAN only" : "sharing off", Dim),
         };
         var text = relayText;

@@ -7,4 +7,7 @@ public static class SeparateDesktop
 {
     public static bool Installed => false;
     public static bool IsSupported => false;
+
+    /// <summary>Null on success, else the reason.</summary>
+    public static string? Install() => "the separate desktop needs Windows";
 }

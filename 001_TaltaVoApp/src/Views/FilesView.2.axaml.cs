@@ -418,7 +418,7 @@ public partial class FilesView : UserControl
         var headers = ColumnHeaders(LocalHName, LocalHDate, LocalHSize, LocalSort_Click);
 
         LocalList = Named(scope, "LocalList", new ListBox());
-        FileList(LocalList, LocalList_DoubleTapped, Local_SelectionChanged, BuildLocalRow);
+        FileList(LocalList, LocalList_DoubleTapped, Local_SelectionChanged, BuildEntryRow);
 
         LocalFoot = Named(scope, "LocalFoot", new TextBlock { Margin = new Thickness(16, 4, 16, 8) });
         LocalFoot.Classes.Add("status");
@@ -426,7 +426,7 @@ public partial class FilesView : UserControl
 
         // Rows are header 0, nav 1, actions 2, column headers 3, list 4 (the only star row, so it
         // takes the spare height) and footer 5; the builders set these row numbers themselves.
-        return Pane(0, new Grid
+        return PaneBox(0, new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,*,Auto"),
             Children = { header, nav, actions, headers, LocalList, LocalFoot }
@@ -492,13 +492,13 @@ public partial class FilesView : UserControl
         var headers = ColumnHeaders(RemoteHName, RemoteHDate, RemoteHSize, RemoteSort_Click);
 
         RemoteList = Named(scope, "RemoteList", new ListBox());
-        FileList(RemoteList, RemoteList_DoubleTapped, Remote_SelectionChanged, BuildRemoteRow);
+        FileList(RemoteList, RemoteList_DoubleTapped, Remote_SelectionChanged, BuildEntryRow);
 
         RemoteFoot = Named(scope, "RemoteFoot", new TextBlock { Margin = new Thickness(16, 4, 16, 8) });
         RemoteFoot.Classes.Add("status");
         Grid.SetRow(RemoteFoot, 5);
 
-        return Pane(2, new Grid
+        return PaneBox(2, new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,*,Auto"),
             Children = { header, nav, actions, headers, RemoteList, RemoteFoot }
@@ -533,14 +533,14 @@ public partial class FilesView : UserControl
         var scroll = new ScrollViewer { Margin = new Thickness(8, 0, 8, 8), Content = Queue };
         Grid.SetRow(scroll, 2);
 
-        return Pane(4, new Grid
+        return PaneBox(4, new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,*"),
             Children = { header, QueueSummary, scroll }
         });
     }
 
-    private static Border Pane(int column, Grid content)
+    private static Border PaneBox(int column, Grid content)
     {
         var pane = new Border { Child = content };
         pane.Classes.Add("pane");
@@ -764,7 +764,7 @@ public partial class FilesView : UserControl
     /// <summary>
     /// Empty service provider for ProvideValue calls outside XAML; every lookup returns null.
     /// </summary>
-    private sealed class NoServices : IServiceProvider
+    internal sealed class NoServices : IServiceProvider
     {
         public static readonly NoServices Instance = new();
 

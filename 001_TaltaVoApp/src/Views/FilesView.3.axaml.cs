@@ -17,18 +17,9 @@ namespace TaltaVo.App.Views;
 public partial class FilesView : UserControl
 {
     /// <summary>
-    /// Shared by every list that uses it; each call to the factory builds a fresh row, so no
-    /// control is reused between items. Bindings have no source here and resolve against the row's
-    /// data context.
+    /// One file row, for both lists; each call builds a fresh row, so no control is reused between
+    /// items. Bindings have no source here and resolve against the row's data context.
     /// </summary>
-    private static readonly FuncDataTemplate<object> EntryRowTemplate = new((_, _) => BuildEntryRow());
-
-    /// <summary>
-    /// Builds exactly the same row as EntryRowTemplate, so any difference between alternate rows
-    /// has to come from styling.
-    /// </summary>
-    private static readonly FuncDataTemplate<object> AlternateEntryRowTemplate = new((_, _) => BuildEntryRow());
-
     private static Grid BuildEntryRow()
     {
         var grid = new Grid

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using TaltaVo.App.ViewModels;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Services;
 using static TaltaVo.App.Localization.L10n;
@@ -144,10 +143,10 @@ public partial class FilesView : UserControl
         // The handler is tunnelled so it runs before the ListBox's own press handling and can mark
         // the event handled to override the native selection. The anchor is passed by ref so each
         // list keeps its own anchor.
-        LocalList.AddHandler(InputElement.PointerPressedEvent, (_, e) => ListPressed(LocalList, ref _localAnchor, e), RoutingStrategies.Tunnel);
-        RemoteList.AddHandler(InputElement.PointerPressedEvent, (_, e) => ListPressed(RemoteList, ref _remoteAnchor, e), RoutingStrategies.Tunnel);
-        LocalList.KeyDown += (_, e) => ListKey(LocalList, e);
-        RemoteList.KeyDown += (_, e) => ListKey(RemoteList, e);
+        LocalList.AddHandler(InputElement.PointerPressedEvent, LocalList_PointerPressed, RoutingStrategies.Tunnel);
+        RemoteList.AddHandler(InputElement.PointerPressedEvent, RemoteList_PointerPressed, RoutingStrategies.Tunnel);
+        LocalList.KeyDown += LocalList_KeyDown;
+        RemoteList.KeyDown += RemoteList_KeyDown;
 
         _local = new Pane(this, false, LocalList, LocalCrumbs, LocalCrumbsBox, LocalPath,
             LocalSearch, LocalStatus, LocalFoot, LocalBack, LocalDelete,

@@ -4,7 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using TaltaVo.App.Dialogs;
+using Avalonia.Platform.Storage;
 using TaltaVo.Services;
 
 namespace TaltaVo.App.Views;

@@ -5,10 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using TaltaVo.App.Dialogs;
 using TaltaVo.App.Localization;
-using TaltaVo.App.Tray;
-using TaltaVo.Capture;
 using TaltaVo.Services;
 using Shape = Avalonia.Controls.Shapes.Shape;
 using ASettings = TaltaVo.Services.AppSettings;
@@ -100,9 +97,9 @@ public partial class HomeView : UserControl
         var id = _shell.Host.Identity;
         // Active viewers take precedence over relay state in both the dot and the text, so the dot
         // shows amber while sharing even when the relay is offline.
-        MeDot.Fill = viewing ? Amber : s.Relay == RelayState.Online ? Green : s.Relay == RelayState.Offline ? Red : Dim;
+        MeDot.Fill = viewing ? Amber : s.Relay == RelayState.Online ? Green : s.Relay == RelayState.Unreachable ? Red : Dim;
         MeStatus.Text = viewing ? $"{L10n.T("Sharing")} · {s.Viewers} {L10n.T(s.Viewers == 1 ? "Viewer" : "Viewers")}"
-                                : s.Relay == RelayState.Online ? L10n.T("OnlineReachable") : s.Relay == RelayState.Connecting ? L10n.T("Connecting") : s.Relay == RelayState.Offline ? L10n.T("Offline") : L10n.T("SharingOff");
+                                : s.Relay == RelayState.Online ? L10n.T("OnlineReachable") : s.Relay == RelayState.Connecting ? L10n.T("Connecting") : s.Relay == RelayState.Unreachable ? L10n.T("Offline") : L10n.T("SharingOff");
         MeSub.Text = id.DeviceName + " · " + AppVersion.Os.Replace("Microsoft ", "") + (s.ServiceMode ? " · " + L10n.T("ServiceRunningAsSystem") : "") + (S.HasUnattendedPassword ? " · " + L10n.T("UnattendedOn") : "");
         // Bps is bytes per second, multiplied by 8 and divided by 1e6 to get megabits. For
         // example, 2,500,000 B/s is shown as 20.0 Mb/s. A negative RttMs means no measurement, so
@@ -141,9 +138,9 @@ public partial class HomeView : UserControl
                 : !Services.Mac.MacPermissions.CanRecord ? (_macAskedRecord ? MacIssue.RecordRestart : MacIssue.Record)
                 : !Services.Mac.MacPermissions.CanControl ? MacIssue.Control
                 : !MacLaunchAgent.Installed ? MacIssue.NoAgent
-                : MacIssue.Nothing;
+                : MacIssue.None;
         }
-        ServiceBanner.IsVisible = _macIssue != MacIssue.Nothing;
+        ServiceBanner.IsVisible = _macIssue != MacIssue.None;
         if (!ServiceBanner.IsVisible) return;
         ServiceBannerText.Text = L10n.T(_macIssue switch
         {
@@ -215,9 +212,9 @@ public partial class HomeView : UserControl
     {
         if (OperatingSystem.IsMacOS()) { RefreshMacBanner(); return; }
         var m = _shell.Host.ServiceState;
-        // The banner stays hidden only while the service is Running. Every other health state
-        // shows it.
-        ServiceBanner.IsVisible = m != HostController.ServiceHealth.Running;
+        // The banner stays hidden only while the service is Ok. Every other health state shows
+        // it.
+        ServiceBanner.IsVisible = m != HostController.ServiceHealth.Ok;
         if (!ServiceBanner.IsVisible) return;
         ServiceBannerText.Text = L10n.T(m == HostController.ServiceHealth.NotInstalled ? "ServiceBannerMissing" : m == HostController.ServiceHealth.Starting ? "ServiceBannerStarting" : "ServiceBannerStopped");
         ServiceBannerButton.Content = L10n.T(m == HostController.ServiceHealth.NotInstalled ? "ServiceInstall" : "StartServiceBtn");
@@ -260,31 +257,51 @@ public partial class HomeView : UserControl
 
     private async void ServiceBanner_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
+        await Safe.Guard(ServiceBannerActionAsync, "service banner");
+    }
+
+    private async Task ServiceBannerActionAsync()
+    {
+        // macOS: no system service — the app does the work itself: a translocated bundle is moved
+        // to Applications and relaunched, otherwise the missing permission is asked for.
         if (OperatingSystem.IsMacOS())
         {
+            // On macOS the handler returns here, so the service-button disable/refresh below never
+            // applies there.
             var issue = _macIssue;
             MacBannerAction();
             // Record and Control open a system prompt. The first call checks again right away, and
             // the delayed second call runs the action for whatever issue then remains, which may
-            // be the next issue in the chain or Nothing.
+            // be the next issue in the chain or None.
             if (issue is MacIssue.Record or MacIssue.Control) { await Task.Delay(400); MacBannerAction(); }
             return;
         }
-        var health = _shell.Host.ServiceState;
-        if (health == HostController.ServiceHealth.NotInstalled)
-        {   // no service at all: this is the case the prompt exists for (the service is a UAC operation)
-            await _shell.HostInstallServiceAsync();
-            return;
+        ServiceBannerButton.IsEnabled = false;
+        try
+        {
+            var health = _shell.Host.ServiceState;
+            if (health == HostController.ServiceHealth.NotInstalled)
+            {   // no service at all: this is the case the prompt exists for (the service is a UAC operation)
+                await _shell.HostInstallServiceAsync();
+                return;
+            }
+            await _shell.HostStartServiceAsync();
+            // the driver got removed by the uninstall flow but the service reinstalled, or vice
+            // versa: the button is the one place these two halves get brought back together
+            await Task.Delay(1200);
+            // The wait gives the service time to come up. The separate desktop is installed only if
+            // the service is then reported Ok.
+            if (_shell.Host.ServiceState == HostController.ServiceHealth.Ok
+                && !SeparateDesktop.Installed && SeparateDesktop.IsSupported)
+                await _shell.HostInstallSeparateDesktopAsync();
         }
-        await _shell.HostStartServiceAsync();
-        // the driver got removed by the uninstall flow but the service reinstalled, or vice
-        // versa: the button is the one place these two halves get brought back together
-        await Task.Delay(1200);
-        // The wait gives the service time to come up. The separate desktop is installed only if
-        // the service is then reported Running.
-        if (_shell.Host.ServiceState == HostController.ServiceHealth.Running
-            && !SeparateDesktop.Installed && SeparateDesktop.IsSupported)
-            await _shell.HostInstallSeparateDesktopAsync();
+        finally
+        {
+            // Re-enabled and refreshed in finally so a failed start or install still leaves the
+            // banner usable and showing the current state.
+            ServiceBannerButton.IsEnabled = true;
+            RefreshServiceBanner();
+        }
     }
 
     private void IdBox_TextChanged(object? sender, TextChangedEventArgs e)
@@ -311,23 +328,7 @@ public partial class HomeView : UserControl
         ConnectHintText.Text = token.Length == 8 ? L10n.T("InviteReady") : digits.Length == 9 ? (match is { } mm ? mm.Name : _online.Contains(digits) ? L10n.T("OnlineReady") : L10n.T("PressEnter")) : L10n.T("EnterIdToConnect");
     }
 
-    private void IdBox_KeyDown(object? sender, KeyEventArgs e) { if (e.Key == Key.Enter) Connect_Click(sender, e); }
-
-    private async void Connect_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        var text = IdBox.Text ?? "";
-        // Separators and the invite code are stripped together, so 17 digits fail this check.
-        // Connecting therefore needs exactly the bare 9-digit ID.
-        var digits = new string(text.Where(char.IsDigit).ToArray());
-        if (digits.Length != 9)
-        {
-            IdBox.Classes.Add("error");
-            await Task.Delay(300);
-            IdBox.Classes.Remove("error");
-            return;
-        }
-        _shell.Connect(digits);
-    }
+    private void IdBox_KeyDown(object? sender, KeyEventArgs e) { if (e.Key == Key.Enter) ConnectButton_Click(sender, e); }
 
     private void Files_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {

@@ -17,6 +17,50 @@ namespace TaltaVo.App.Views
 {
     public partial class HomeView : global::Avalonia.Controls.UserControl
     {
+        private Ellipse MeDot = null!;
+        private Border ServiceBanner = null!, LogPanel = null!;
+        private Button ServiceBannerButton = null!, ProfileButton = null!, FilesButton = null!, ConnectButton = null!;
+        private TextBox IdBox = null!, SearchBox = null!;
+        private WrapPanel RecentPanel = null!, Tiles = null!;
+        private StackPanel GroupBar = null!;
+        private ItemsControl LogList = null!;
+        private TextBlock MeStatus = null!, IdText = null!, MeSub = null!, ServiceBannerText = null!, PermAsk = null!,
+            PermInput = null!, PermClip = null!, PermFiles = null!, ConnectHintText = null!, VersionText = null!,
+            SharingText = null!, RelayLine = null!;
+
+        /// <summary>Builds the layout in code and takes the named controls from its name scope.</summary>
+        private void InitializeComponent()
+        {
+            BuildLayout(FilesView.NoServices.Instance, this);
+            var scope = NameScope.GetNameScope(this)!;
+            T N<T>(string name) where T : class => scope.Find<T>(name)!;
+            MeDot = N<Ellipse>(nameof(MeDot));
+            ServiceBanner = N<Border>(nameof(ServiceBanner));
+            LogPanel = N<Border>(nameof(LogPanel));
+            ServiceBannerButton = N<Button>(nameof(ServiceBannerButton));
+            ProfileButton = N<Button>(nameof(ProfileButton));
+            FilesButton = N<Button>(nameof(FilesButton));
+            ConnectButton = N<Button>(nameof(ConnectButton));
+            IdBox = N<TextBox>(nameof(IdBox));
+            SearchBox = N<TextBox>(nameof(SearchBox));
+            RecentPanel = N<WrapPanel>(nameof(RecentPanel));
+            Tiles = N<WrapPanel>(nameof(Tiles));
+            GroupBar = N<StackPanel>(nameof(GroupBar));
+            LogList = N<ItemsControl>(nameof(LogList));
+            MeStatus = N<TextBlock>(nameof(MeStatus));
+            IdText = N<TextBlock>(nameof(IdText));
+            MeSub = N<TextBlock>(nameof(MeSub));
+            ServiceBannerText = N<TextBlock>(nameof(ServiceBannerText));
+            PermAsk = N<TextBlock>(nameof(PermAsk));
+            PermInput = N<TextBlock>(nameof(PermInput));
+            PermClip = N<TextBlock>(nameof(PermClip));
+            PermFiles = N<TextBlock>(nameof(PermFiles));
+            ConnectHintText = N<TextBlock>(nameof(ConnectHintText));
+            VersionText = N<TextBlock>(nameof(VersionText));
+            SharingText = N<TextBlock>(nameof(SharingText));
+            RelayLine = N<TextBlock>(nameof(RelayLine));
+        }
+
         private static void BuildLayout(IServiceProvider services, HomeView view)
         {
             var nameScope = new NameScope();
@@ -384,7 +428,7 @@ namespace TaltaVo.App.Views
             Grid.SetColumn(connectButton, 2);
             connectButton.Classes.Add("primary");
             SetLocalized(connectButton, ContentControl.ContentProperty, "ConnectArrow", services);
-            connectButton.Click += view.Connect_Click;
+            connectButton.Click += view.ConnectButton_Click;
             inputGrid.Children.Add(connectButton);
 
             var connectHint2 = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
@@ -482,7 +526,7 @@ namespace TaltaVo.App.Views
             footer.Children.Add(logPanel);
 
             var logList = Named(new ItemsControl(), "LogList", nameScope);
-            logList.ItemTemplate = CreateLogItemTemplate();
+            logList.ItemTemplate = MonoTextTemplate;
             logPanel.Child = new ScrollViewer { Content = logList };
 
             var statusBar = new Border

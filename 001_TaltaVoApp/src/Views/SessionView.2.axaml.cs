@@ -36,7 +36,7 @@ public partial class SessionView : UserControl
                 return;
             socket = UdpPunch.OpenSocket();
             var external = await UdpPunch.DiscoverAsync(socket,
-                _settings.EffectiveRelayHost, _settings.EffectiveRelayPort);
+                _settings.EffectiveRelayHost, _settings.EffectiveRelayPort, CancellationToken.None);
             // QUIC is offered only when the host asked for it, this computer allows it and the
             // platform supports it; otherwise the reply leaves Quic null and the direct path runs
             // without QUIC.
@@ -50,7 +50,7 @@ public partial class SessionView : UserControl
             // The ticket is hex text; a malformed ticket throws here and ends up in the general
             // catch, leaving the session on the relay.
             byte[] key = Convert.FromHexString(ticket);
-            var peer = await UdpPunch.PunchAsync(socket, hostCandidates, key);
+            var peer = await UdpPunch.PunchAsync(socket, hostCandidates, key, CancellationToken.None);
             if (peer == null)
             {
                 FileLog.Write($"Session {_name}: no direct path through the routers — staying on the relay");
@@ -71,7 +71,7 @@ public partial class SessionView : UserControl
             // point its lifetime belongs to DirectPath and the session that uses it.
             socket = null;
             var opened = await DirectPath.OpenAsync(udp, peer, key, quic, false,
-                msg => FileLog.Write($"Session {_name}: {msg}"));
+                msg => FileLog.Write($"Session {_name}: {msg}"), CancellationToken.None);
             if (opened == null)
             {
                 FileLog.Write($"Session {_name}: the direct path was lost while switching — staying on the relay");
@@ -128,7 +128,7 @@ public partial class SessionView : UserControl
                 await candidate.DisposeAsync();
                 return;
             }
-            await SwitchToAsync(candidate, where, kind);
+            await SwitchToDirectAsync(candidate, kind, where);
         }
         finally
         {
@@ -203,18 +203,6 @@ public partial class SessionView : UserControl
     public string RemoteSize => _decoder is { } d ? $"{d.Width}×{d.Height}" : "—";
     public bool IsRecording => _client.IsRecording;
 
-    private readonly List<int> _pending = new();
-    private readonly List<MenuItem> _displayItems = new();
-    private bool _hostClipFiles = true;
-    private readonly SemaphoreSlim _pasteGate = new(1, 1);
-    private readonly List<string> _termHistory = new();
-    private int _termHistoryPos = -1;
-    private bool _lowBwAuto = true;
-    private readonly List<TeamMember> _members = new();
-    private string _inviteCode = "";
-
-    private readonly SemaphoreSlim _switchGate = new(1, 1);
-
     public SessionView(MainWindow shell, string targetId, string? auth, string name)
         : this(shell, targetId, auth, name, null)
     {
@@ -230,7 +218,7 @@ public partial class SessionView : UserControl
         _shell = shell;
         _settings = shell.Settings;
         // Once the first frame has been drawn, the surface stops painting on the CPU.
-        VideoSurface.FirstFrameDrawn += () => { if (_yuv != null) _yuv.CpuPaint = false; };
+        VideoSurface.FirstFrameDrawn += DisableCpuPaint;
         _gpuVideo = _settings.GpuVideo;
         _targetId = targetId;
         _auth = auth; _name = name; _recordingPath = recordingPath;
@@ -250,36 +238,31 @@ public partial class SessionView : UserControl
         MenuClipboard.IsVisible = recordingPath == null;
         UpdateMenuChecks();
 
-        _statsTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background, (_, _) =>
-        Safe.Invoke(() => { RefreshStats(); ExpirePointers(); MaybeSaveThumbnail(); }, "session stats timer"));
+        _statsTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background, Tick);
         _statsTimer.Start();
-        _toolbarTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(2500), DispatcherPriority.Background, (_, _) =>
-        Safe.Invoke(() =>
-        {
-            if (!_toolbarPinned && !Toolbar.IsPointerOver && !AnyFlyoutOpen) Toolbar.IsVisible = false;
-        }, "toolbar timer"));
+        _toolbarTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(2500), DispatcherPriority.Background, HideTimer_Tick);
         _toolbarTimer.Start();
 
         // TOOLBAR VISIBILITY — pinned = buttons always on screen; otherwise they hide
         // after a moment and the handle brings them back.
         HotZone.IsVisible = false;
-        ToolbarHandle.PointerPressed += (_, e) => { ShowToolbar(); e.Handled = true; };
+        ToolbarHandle.PointerPressed += Toolbar_Pin;
         // The grip only appears while there is no toolbar to grip.
-        Toolbar.PropertyChanged += (_, e) => { if (e.Property == Visual.IsVisibleProperty) ToolbarHandle.IsVisible = !Toolbar.IsVisible; };
+        Toolbar.PropertyChanged += Toolbar_Visibility;
         ToolbarHandle.IsVisible = !Toolbar.IsVisible;
-        Toolbar.PointerEntered += (_, _) => ShowToolbar();
+        Toolbar.PointerEntered += Toolbar_Pointer;
         RemoteImage.PointerMoved += OnPointerMoved;
         RemoteImage.PointerPressed += OnPointerPressed;
         RemoteImage.PointerReleased += OnPointerReleased;
         RemoteImage.PointerWheelChanged += OnPointerWheel;
-        RemoteImage.PointerEntered += (_, _) => { _pointerInside = true; UpdateCursorVisuals(); };
-        RemoteImage.PointerExited += (_, _) => { _pointerInside = false; UpdateCursorVisuals(); HidePointerForTeam(); };
+        RemoteImage.PointerEntered += Screen_PointerEntered;
+        RemoteImage.PointerExited += Screen_PointerExited;
         RemoteImage.Focusable = true;
-        shell.ScalingChanged += (_, _) => ApplyViewMode();
+        shell.ScalingChanged += Window_Resized;
         // Releasing held keys and buttons when the window loses focus keeps a key-down without its
         // key-up from staying pressed on the remote.
-        shell.Deactivated += (_, _) => { if (!_closed) ReleaseAllInput(); };
-        RemoteImage.LostFocus += (_, _) => { if (!_closed && !KeysGoRemote) ReleaseAllInput(); };
+        shell.Deactivated += Window_Deactivated;
+        RemoteImage.LostFocus += ScreenArea_LostFocus;
         AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         AddHandler(InputElement.KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
         AddHandler(InputElement.TextInputEvent, OnTextInput, RoutingStrategies.Tunnel);
@@ -287,48 +270,19 @@ public partial class SessionView : UserControl
         // DRAG & DROP — files dropped on the screen are queued, then the transfer
         // panel opens so progress is visible without a detour through the menu.
         DragDrop.SetAllowDrop(ScreenArea, true);
-        ScreenArea.AddHandler(DragDrop.DragOverEvent, (_, e) =>
-        {
-            // Files can only be dropped on a live connection, never during playback, and the hint
-            // shows only when a copy would be accepted.
-            e.DragEffects = e.Data.Contains(DataFormats.Files) && _connected && _recordingPath == null
-                ? DragDropEffects.Copy : DragDropEffects.None;
-            DropHint.IsVisible = e.DragEffects != DragDropEffects.None;
-        }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        ScreenArea.AddHandler(DragDrop.DragLeaveEvent, (_, _) => DropHint.IsVisible = false, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        ScreenArea.AddHandler(DragDrop.DropEvent, async (_, e) =>
-        {
-            await Safe.Guard(async () =>
-            {
-                DropHint.IsVisible = false;
-                var items = e.Data.GetFiles();
-                if (items == null) return;
-                // Items with no local path, and paths that no longer exist, are dropped; if
-                // nothing is left, the drop is ignored.
-                var paths = items.Select(f => f.TryGetLocalPath()).Where(p => p != null
-                    && (System.IO.File.Exists(p) || System.IO.Directory.Exists(p))).Select(p => p!).ToList();
-                if (paths.Count == 0) return;
-                try { await Files.SendPathsAsync(paths); }
-                catch (Exception ex) { ShowBanner($"{L10n.T("FileTransfer")}: {ex.Message}", "#FF8A9A"); return; }
-                // The transfer panel opens only after the paths were queued; on failure the banner
-                // is shown instead.
-                OpenFiles();
-            }, "drop files on screen");
-        }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        ScreenArea.AddHandler(DragDrop.DragOverEvent, Screen_DragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        ScreenArea.AddHandler(DragDrop.DragLeaveEvent, Screen_DragLeave, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        ScreenArea.AddHandler(DragDrop.DropEvent, Screen_Drop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         // TEAM and TOOLS refresh as their flyouts open.
         if (TeamButton.Flyout is MenuFlyout tm) tm.Opening += TeamMenu_Opening;
         if (ToolsButton.Flyout is Flyout tlm) tlm.Opening += ToolsFlyout_Opening;
+        // The session's own file browser, over a second connection of its own.
+        Files = new FilesView();
         Files.Attach(ConnectFilesAsync, () => _name, CloseFiles);
         Files.TransferFinished += t => Safe.Invoke(() =>
         {
             AddSystemLine((t.State == TransferState.Done ? L10n.T("SendFile") : L10n.T("FileTransfer")) + $" · {t.Name} · {Human(t.Size)}");
-            UpdateBadges();
-            // A link is posted to chat only for the outgoing transfer that is still active and has
-            // no download URL yet.
-            if (t.Outgoing && Files.Active is { } sent && sent.Id == t.Id
-                && sent.DownloadUrl == null && IsLinkTransfer(sent))
-                _ = PostLinkToChatAsync(sent);
         }, "files: transfer finished");
 
         // A recording is only watched — no files, chat, terminal, team or remote input.
@@ -421,7 +375,7 @@ public partial class SessionView : UserControl
             WatchStages(_client);
             // The pin belongs to THIS host — each remote keeps its own.
             await _client.ConnectViaRelayAsync(_settings.EffectiveRelayHost, _settings.EffectiveRelayPort, _shell.Host.Identity, _targetId, _auth,
-                pinnedHostKey: PinnedHostKey());
+                expectedHostKey: PinnedHostKey());
             _connected = true;
             // The session clock starts at the first connect.
             if (_connectedAt == default) _connectedAt = DateTime.UtcNow;

@@ -268,19 +268,7 @@ public partial class SessionView : UserControl
 		if (!_moveScheduled)
 		{
 			_moveScheduled = true;
-			DispatcherTimer.RunOnce(delegate
-			{
-				Safe.Invoke(delegate
-				{
-					_moveScheduled = false;
-					_lastMoveTicks = Environment.TickCount64;
-					if (_lastX >= 0)
-					{
-						InputMessage message = InputMessage.Move(_lastX, _lastY);
-						_client.SendInput(ref message);
-					}
-				}, "mouse move");
-			}, TimeSpan.FromMilliseconds(8 - (Environment.TickCount64 - _lastMoveTicks)), DispatcherPriority.Input);
+			DispatcherTimer.RunOnce(SendMove, TimeSpan.FromMilliseconds(8 - (Environment.TickCount64 - _lastMoveTicks)), DispatcherPriority.Input);
 		}
 	}
 
@@ -547,19 +535,7 @@ public partial class SessionView : UserControl
 			{
 				// After a remote copy, the clipboard is queried 400 ms later, which gives the host
 				// time to update it.
-				DispatcherTimer.RunOnce(delegate
-				{
-					Safe.Invoke(delegate
-					{
-						if (_connected)
-						{
-							_client.SendSession(new SessionMessage
-							{
-								T = "clipQuery"
-							});
-						}
-					}, "clipboard query");
-				}, TimeSpan.FromMilliseconds(400.0));
+				DispatcherTimer.RunOnce(RefreshClipboardCopy, TimeSpan.FromMilliseconds(400.0));
 			}
 			InputMessage message = InputMessage.KeyEvent(vk, down: false);
 			_client.SendInput(ref message);
@@ -782,7 +758,7 @@ public partial class SessionView : UserControl
 			// Points are flushed every 40 ms, or at 120 values (60 points), whichever comes first.
 			if (Environment.TickCount64 - _lastDrawSend >= 40 || _pending.Count >= 120)
 			{
-				FlushDraw(single: true);
+				FlushDraw(keepLast: true);
 			}
 		}
 	}
@@ -792,7 +768,7 @@ public partial class SessionView : UserControl
 		if (_localStroke is not null)
 		{
 			AddDrawPoint(e);
-			FlushDraw(single: false);
+			FlushDraw(keepLast: false);
 			e.Pointer.Capture(null);
 			Avalonia.Controls.Shapes.Polyline done = _localStroke;
 			_localStroke = null;

@@ -157,10 +157,10 @@ public partial class SessionView : UserControl
         var cols = new UniformGrid { Columns = 4, Width = 380 };
         var none = new RoutedEventArgs();
         bool on = _connected;
-        Button Add(string icon, string text, Action act, string style, bool red = false, int badge = 0,
+        Button Add(string icon, string text, Action act, string style, int badge = 0,
                  bool enabled = true, IBrush? tint = null)
         {
-            var b = T(icon, text, act, style, red, badge, enabled, tint);
+            var b = MakeTile(icon, text, act, style, badge: badge, enabled: enabled, iconColor: tint);
             cols.Children.Add(b);
             return b;
         }
@@ -178,10 +178,10 @@ public partial class SessionView : UserControl
         // Disabled while _recordingPath is set.
         Add("IconPulse", L10n.T("TileSpeedTest"), OpenSpeedTest, "dim", enabled: on && _recordingPath == null);
         if (MenuRestart.IsEnabled) Add("IconRestart", L10n.T("TileRestart"), () => Restart_Click(this, none), "amber", enabled: on && _control);
-        if (MenuBlockInput.IsEnabled) Add("IconBlock", L10n.T("TileBlock"), () => BlockInput_Click(this, none), "dim", enabled: on && _control, tint: _blockInput ? BrushFromColor("#3FD4FF") : null);
-        if (_client.VoiceAvailable) Add("IconMic", L10n.T(_client.Talking ? "TileTalkOn" : "TileTalk"), ToggleTalk, "dim", enabled: on, tint: _client.Talking ? BrushFromColor("#2EE59D") : null);
-        if (MenuDraw.IsVisible) Add("IconPen", L10n.T("TileDraw"), StartDraw, "dim", enabled: on, tint: DrawLayer.IsVisible ? BrushFromColor("#FFB066") : null);
-        if (MenuPrivacy.IsVisible) Add("IconEyeOff", L10n.T("TilePrivacy"), () => Privacy_Click(this, none), "dim", enabled: on && _control, tint: _privacy ? BrushFromColor("#3FD4FF") : null);
+        if (MenuBlockInput.IsEnabled) Add("IconBlock", L10n.T("TileBlock"), () => BlockInput_Click(this, none), "dim", enabled: on && _control, tint: _blockInput ? Br("#3FD4FF") : null);
+        if (_client.VoiceAvailable) Add("IconMic", L10n.T(_client.Talking ? "TileTalkOn" : "TileTalk"), ToggleTalk, "dim", enabled: on, tint: _client.Talking ? Br("#2EE59D") : null);
+        if (MenuDraw.IsVisible) Add("IconPen", L10n.T("TileDraw"), StartDraw, "dim", enabled: on, tint: DrawLayer.IsVisible ? Br("#FFB066") : null);
+        if (MenuPrivacy.IsVisible) Add("IconEyeOff", L10n.T("TilePrivacy"), () => Privacy_Click(this, none), "dim", enabled: on && _control, tint: _privacy ? Br("#3FD4FF") : null);
         if (_client.Displays.Count > 1)
         {
             // Cycles to the next display and wraps to the first, so with three displays and
@@ -190,13 +190,12 @@ public partial class SessionView : UserControl
             Add("IconScreens", string.Format(L10n.T("TileScreen"), next + 1), () => _client.SwitchDisplay(next), "dim", enabled: on);
         }
         // Built outside Add so its Click can be wired separately after the grid is filled.
-        var handOver = T("IconHandOverTile", L10n.T("TileHandOver"), () => { }, "dim", enabled: on);
+        var handOver = MakeTile("IconHandOverTile", L10n.T("TileHandOver"), () => { }, "dim", enabled: on);
         cols.Children.Add(handOver);
         if (MenuSound.IsVisible)
-        { bool sd = _client.SoundOn; Add(sd ? "IconSound" : "IconMute", L10n.T(sd ? "TileSoundOn" : "TileSoundOff"), () => Sound_Click(this, none), "dim", enabled: on, tint: sd ? BrushFromColor("#3FD4FF") : null); }
-        // Unlike the Scale menu, this tile leaves _stretch as it was and stores "one" rather than
-        // "1:1".
-        Add("IconZoom", _fit ? L10n.T("TileOneToOne") : L10n.T("TileFit"), () => { _fit = !_fit; _settings.ViewScale = _fit ? "fit" : "one"; SavePrefs(); ApplyViewMode(); }, "dim", enabled: true);
+        { bool sd = _client.SoundOn; Add(sd ? "IconSound" : "IconMute", L10n.T(sd ? "TileSoundOn" : "TileSoundOff"), () => Sound_Click(this, none), "dim", enabled: on, tint: sd ? Br("#3FD4FF") : null); }
+        // Unlike the Scale menu, this tile leaves _stretch as it was.
+        Add("IconZoom", _fit ? L10n.T("TileOneToOne") : L10n.T("TileFit"), () => { _fit = !_fit; _settings.ViewScale = _fit ? "fit" : "1:1"; SavePrefs(); ApplyViewMode(); }, "dim", enabled: true);
 
         keys.Click += (_, _) => ShowKeysMenu();
         handOver.Click += (_, _) => HandOverTile();
@@ -213,7 +212,7 @@ public partial class SessionView : UserControl
         // Every key tile needs both control mode and the baton; a view-only member gets them
         // disabled.
         void Key(string name, ushort[] keys) => menu.Items.Add(Item(L10n.T(name),
-            new PathIcon { Data = FindResource("IconWindows") as Geometry },
+            new PathIcon { Data = this.FindResource("IconWindows") as Geometry },
             () => SendCombo(keys), _control && HasBaton));
 
         Key("KeyWin", new ushort[] { 0x5B });
@@ -224,12 +223,37 @@ public partial class SessionView : UserControl
         Key("KeyPrtScn", new ushort[] { 0x2C });
         menu.Items.Add(new Separator());
         var paste = new MenuItem { Header = L10n.T("TypeClipboard") };
-        paste.Icon = new Controls.Glyph { Data = FindResource("IconPaste") as Geometry };
+        paste.Icon = new Controls.Glyph { Data = this.FindResource("IconPaste") as Geometry };
         paste.IsEnabled = _control && HasBaton;
         paste.Click += TypeClipboard_Click;
         menu.Items.Add(paste);
         menu.ShowAt(ToolsButton);
     }
+
+    private static MenuItem Item(string header, Control icon, Action click, bool enabled)
+    {
+        var item = new MenuItem { Header = header, Icon = icon, IsEnabled = enabled };
+        item.Click += (_, _) => click();
+        return item;
+    }
+
+    /// <summary>The secure-attention keys as a menu: Ctrl+Alt+Del and locking the remote PC.</summary>
+    private void ShowCadMenu()
+    {
+        var menu = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
+        var ok = _control && HasBaton;
+        menu.Items.Add(Item(L10n.T("TileCad"), new Controls.Glyph { Data = this.FindResource("IconKeyboard") as Geometry },
+            () => Cad_Click(this, new RoutedEventArgs()), ok));
+        menu.Items.Add(Item(L10n.T("LockRemote"), new Controls.Glyph { Data = this.FindResource("IconLock") as Geometry },
+            () => Lock_Click(this, new RoutedEventArgs()), ok));
+        menu.ShowAt(ToolsButton);
+    }
+
+    private void OpenTransfer() => OpenFiles();
+    private void OpenChatPanel() { if (_dock != "chat") ToggleDock("chat"); }
+    private void OpenHealth() => ShowHealth(true);
+    private void OpenTerminal() { if (_dock != "term") Terminal_Click(this, new RoutedEventArgs()); }
+    private void TypeClipboard_Click(object? sender, RoutedEventArgs e) => TypeClipboard();
 
     // Hand the remote control to another member of this session, then close
     // this session's tab.

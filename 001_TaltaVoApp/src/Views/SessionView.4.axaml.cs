@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using TaltaVo.App.Localization;
 using TaltaVo.Capture;
 using TaltaVo.Capture.Windows;
@@ -301,21 +302,9 @@ public partial class SessionView : UserControl
                 },
             });
         }
-        // A slim gauge under the number — what the eye wants for "how full is it", and the row then
-        // spells it out in actual units.
-        void Gauge(string l, string v, double used01, bool bad)
-        {
-            used01 = Math.Clamp(used01, 0, 1);
-            // Warning colours apply only when bad is true. The text turns amber above 0.85, and
-            // the bar turns amber above 0.75 and red above 0.92.
-            Line(l, v, bad && used01 > 0.85 ? "#FFB224" : null);
-            var fill = used01 > 0.92 && bad ? "#FF8A9A" : used01 > 0.75 && bad ? "#FFB224" : "#19D3FF";
-            rows.Add(new Border
-            {
-                Height = 4, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(Color.Parse("#141F33")), Margin = new Thickness(0, 0, 0, -1),
-                Child = new Border { Width = Math.Max(3, 1), HorizontalAlignment = HorizontalAlignment.Left, Background = new SolidColorBrush(Color.Parse(fill)) },
-            });
-        }
+        // A slim gauge with the number — what the eye wants for "how full is it", the value
+        // spelling it out in actual units; lowIsBad when a small share is the warning.
+        void Gauge(string l, string v, double fraction, bool lowIsBad) => Bar(rows, mute, l, v, fraction, lowIsBad);
 
         Line(L10n.T("HealthOs"), h.Os);
         if (h.User.Length > 0) Line(L10n.T("HealthUser"), h.User);
@@ -337,7 +326,7 @@ public partial class SessionView : UserControl
             // Disks with no reported size are skipped, which also keeps the division below from
             // using zero.
             if (d.TotalGb <= 0) continue;
-            // The fraction passed here is the free share of the disk.
+            // The fraction passed here is the free share of the disk, so a low one is the warning.
             Gauge(L10n.T("HealthDisk") + " " + d.Name, $"{d.FreeGb:0} GB {L10n.T("Free")}", d.FreeGb / d.TotalGb, true);
         }
         if (h.BatteryPercent >= 0)
@@ -494,16 +483,7 @@ public partial class SessionView : UserControl
                 Icon = _shell.Icon, WindowStartupLocation = WindowStartupLocation.CenterScreen,
                 Content = Files,
             };
-            _filesWindow.Closing += (_, e) =>
-            {
-                // Once the session is closing, the window is allowed to close for real.
-                if (_closed) return;                            // the session is going anyway
-                // Cancelling keeps the same window and its Files content for the next open.
-                e.Cancel = true;                                 // close = put it away
-                _filesWindow.Hide();
-                FilesButton.Classes.Set("on", false);
-                RemoteImage.Focus();
-            };
+            _filesWindow.Closing += OnFilesWindowClosing;
         }
         FilesButton.Classes.Set("on", true);
         Files.Refresh();

@@ -11,8 +11,6 @@ using System;
 using System.Text.Json;
 using TaltaVo.App.Controls;
 using TaltaVo.App.Localization;
-using TaltaVo.App.Services;
-using TaltaVo.App.ViewModels;
 using TaltaVo.Services;
 using P = TaltaVo.Core.Protocol;
 
@@ -44,17 +42,9 @@ public partial class SessionView : UserControl
     /// <summary>Hides the toolbar once the mouse has left it and it isn't pinned.</summary>
     private void HideTimer_Tick(object? sender, EventArgs e) => Safe.Invoke(() =>
     {
-        // Same three conditions as HideToolbarIfIdle; an open flyout counts as in use even when
-        // the pointer has moved onto its popup.
+        // An open flyout counts as in use even when the pointer has moved onto its popup.
         if (!_toolbarPinned && !Toolbar.IsPointerOver && !AnyFlyoutOpen) Toolbar.IsVisible = false;
     }, "toolbar timer");
-
-    /// <summary>Hides the toolbar unless it is pinned, hovered or has a menu open.</summary>
-    private void HideToolbarIfIdle()
-    {
-        // Keep in step with HideTimer_Tick so both paths agree on when the toolbar may hide.
-        if (!_toolbarPinned && !Toolbar.IsPointerOver && !AnyFlyoutOpen) Toolbar.IsVisible = false;
-    }
 
     /// <summary>Pressing the handle shows the toolbar.</summary>
     private void Toolbar_Pin(object? sender, PointerPressedEventArgs e)

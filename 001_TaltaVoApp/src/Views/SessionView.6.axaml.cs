@@ -20,10 +20,5 @@ public partial class SessionView : UserControl
         }
     }
 
-    /// <summary>
-    /// Excludes the local user by comparing process ids.
-    /// </summary>
-    private bool NotMe(TeamMember x) => x.Pid != _myPid;
-
     private void OnInvite(object? _, RoutedEventArgs __) => _client!.SendSession(new SessionMessage { T = "inviteReq" });
 }

@@ -38,16 +38,16 @@ public partial class SessionView : UserControl
                 var sg = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative) };
                 sg.GradientStops.Add(new GradientStop(Color.Parse("#471E7BFF"), 0));
                 sg.GradientStops.Add(new GradientStop(Color.Parse("#143FD4FF"), 1));
-                bg = sg; border = B("#4D3FD4FF"); defaultFg = B("#7FE3FF");
+                bg = sg; border = Br("#4D3FD4FF"); defaultFg = Br("#7FE3FF");
                 break;
             case "red":
-                bg = B("#1AFF5F7A"); border = B("#4DFF5F7A"); defaultFg = B("#FF7A92");
+                bg = Br("#1AFF5F7A"); border = Br("#4DFF5F7A"); defaultFg = Br("#FF7A92");
                 break;
             case "amber":
-                bg = B("#1AFFB224"); border = B("#4DFFB224"); defaultFg = B("#FFC65A");
+                bg = Br("#1AFFB224"); border = Br("#4DFFB224"); defaultFg = Br("#FFC65A");
                 break;
             default:
-                bg = B("#1478AAFF"); border = B("#2978AAFF"); defaultFg = B("#B9C9E4");
+                bg = Br("#1478AAFF"); border = Br("#2978AAFF"); defaultFg = Br("#B9C9E4");
                 break;
         }
 
@@ -70,7 +70,7 @@ public partial class SessionView : UserControl
             iconHost.Children.Add(new Border
             {
                 MinWidth = 18, Height = 18, CornerRadius = new CornerRadius(9),
-                Background = B("#FFB224"), Padding = new Thickness(4, 0),
+                Background = Br("#FFB224"), Padding = new Thickness(4, 0),
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, -5, -5, 0),
@@ -78,7 +78,7 @@ public partial class SessionView : UserControl
                 {
                     Text = badge > 99 ? "99+" : badge.ToString(),
                     FontSize = 10, FontWeight = FontWeight.ExtraBold,
-                    Foreground = B("#03060D"),
+                    Foreground = Br("#03060D"),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
                 }
@@ -90,7 +90,7 @@ public partial class SessionView : UserControl
         stack.Children.Add(new TextBlock
         {
             Text = label, FontSize = 11, FontWeight = FontWeight.SemiBold,
-            Foreground = B("#DCE6F7"), HorizontalAlignment = HorizontalAlignment.Center,
+            Foreground = Br("#DCE6F7"), HorizontalAlignment = HorizontalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         });
 

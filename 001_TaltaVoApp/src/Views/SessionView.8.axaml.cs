@@ -55,6 +55,6 @@ public partial class SessionView : UserControl
     /// </summary>
     private async void TypeClipboard()
     {
-        await Safe.Guard(TypeClipboardAsync, "type clipboard");
+        await Safe.Guard(TypeClipboardText, "type clipboard");
     }
 }

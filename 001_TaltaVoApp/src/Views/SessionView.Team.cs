@@ -138,7 +138,7 @@ public partial class SessionView : UserControl
             items.Add(hand);
         }
         var inv = new MenuItem { Header = L10n.T("InviteColleague"), Icon = new Glyph { Data = (Avalonia.Media.Geometry)this.FindResource("IconInvite") } };
-        inv.Click += (_, _) => _client.SendSession(new SessionMessage { T = "inviteReq" });
+        inv.Click += OnInvite;
         items.Add(inv);
     }
 
@@ -268,7 +268,7 @@ public partial class SessionView : UserControl
         if (!_pointers.TryGetValue(pid, out var p))
         {
             var col = new SolidColorBrush(Color.Parse(ColorOf(pid)));
-            var arrow = new Path
+            var arrow = new Avalonia.Controls.Shapes.Path
             {
                 Data = Avalonia.Media.Geometry.Parse("M0,0 L0,17 L4.6,12.6 L7.8,19.6 L10.6,18.4 L7.4,11.6 L13.4,11.6 Z"),
                 Fill = col, Stroke = Brushes.White, StrokeThickness = 1.2,

@@ -60,7 +60,7 @@ public partial class SessionView : UserControl
     private bool _restartPending;
     private bool _connected;
     private bool _autoReconnect; // on until the user Disconnects or Restarts
-    private string _pendingHostKey = ""; // host key of the switch in progress
+    private string? _pendingHostKey; // the key a refused host presented, until the user trusts it
     private readonly SemaphoreSlim _switchGate = new(1, 1);
     private DateTime _connectedAt;
 
@@ -88,7 +88,7 @@ public partial class SessionView : UserControl
     // cached so a position-only update is a single Canvas operation.
     private Bitmap? _cursorBitmap;
     private Cursor? _remoteCursor;
-    private CursorMessage? _cursorState;
+    private CursorMessage _cursorState;
     private int _cursorHotX, _cursorHotY;
 
     // The selected quality setting.
@@ -176,12 +176,12 @@ public partial class SessionView : UserControl
     private int _myPid;
     private int _controllerPid;
     private int _askPid;         // the member asking for control, 0 = none
-    private List<TeamMember>? _members;
+    private List<TeamMember> _members = new();
     private string? _inviteCode; // live code for our own session, if any
 
     // Remote pointers shown on the local overlay, keyed by pointer id: the
     // dot, the last position in remote coordinates, and the time of its last report.
-    private readonly Dictionary<int, (Control Dot, int X, int Y, long At)> _pointers = new();
+    private readonly Dictionary<int, (Control el, int X, int Y, long Last)> _pointers = new();
     private long _lastPtrSentMs;
     private long _lastNoControlHintMs;
     private bool _ptrShown;

@@ -62,7 +62,7 @@ public partial class SessionView : UserControl
             try
             {
                 await _client.ConnectViaRelayAsync(_settings.EffectiveRelayHost, _settings.EffectiveRelayPort,
-                    _shell.Host.Identity, _targetId, _auth, pinnedHostKeyB64: PinnedHostKey());
+                    _shell.Host.Identity, _targetId, _auth, expectedHostKey: PinnedHostKey());
                 // Both flags are cleared on success so the fallback banners after the loop never
                 // show.
                 _connected = true;
@@ -168,7 +168,7 @@ public partial class SessionView : UserControl
         try
         {
             await c.ConnectViaRelayAsync(_settings.EffectiveRelayHost, _settings.EffectiveRelayPort,
-                _shell.Host.Identity, _targetId, auth, pinnedHostKeyB64: PinnedHostKey());
+                _shell.Host.Identity, _targetId, auth, expectedHostKey: PinnedHostKey());
         }
         catch { await c.DisposeAsync(); throw; }
         return c;
@@ -233,16 +233,32 @@ public partial class SessionView : UserControl
             RepositionPointers();
             // The connect screens come down only once a picture already exists; otherwise the
             // first frame does that.
-            if (_gpuShowing || _bitmap != null)
+            var hadPicture = _gpuShowing || _bitmap != null;
+            ApplyDecoder(decoder);
+            if (hadPicture)
             {
-                _firstFrame?.Close();
-                HideConnectScreens();
-                GpuCertify();
-                if (_fit) FitToWindow();
+                HideCard();
                 // The automatic low-bandwidth mode is reasserted on every connect.
                 if (_lowBwAuto) _client.SendSession(new SessionMessage { T = "lowBw", On = true });
             }
         });
+    }
+
+    /// <summary>Gives RemoteImage a bitmap of the decoder's size for Blit to paint (kept while the
+    /// size holds) and paints the current frame into it.</summary>
+    private void ApplyDecoder(FrameDecoder d)
+    {
+        if (_bitmap is null || _bitmap.PixelSize.Width != d.Width || _bitmap.PixelSize.Height != d.Height)
+        {
+            var old = _bitmap;
+            _bitmap = new WriteableBitmap(new PixelSize(d.Width, d.Height), new Vector(96, 96),
+                PixelFormat.Bgra8888, AlphaFormat.Opaque);
+            RemoteImage.Source = _bitmap;
+            old?.Dispose();
+        }
+        lock (_pendingLock) { _pendingMinY = 0; _pendingMaxY = d.Height; }
+        Blit();
+        ApplyViewMode();
     }
 
     private void OnDisconnected(string msg)
@@ -394,7 +410,7 @@ public partial class SessionView : UserControl
                 OnTeamPointer(m);
                 break;
             case "chatFrom":
-                AddChat(m.Text ?? "", mine: false, m.Name, ColorOf(m.Index ?? 0));
+                AddChat(m.Text ?? "", me: false, m.Name, ColorOf(m.Index ?? 0));
                 break;
             case "filesTicket":
                 // TrySetResult ignores a reply with no request waiting, or a second reply.

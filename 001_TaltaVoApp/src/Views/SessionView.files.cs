@@ -5,8 +5,6 @@ using System;
 using System.IO;
 using System.Linq;
 using TaltaVo.App.Localization;
-using TaltaVo.App.Services;
-using TaltaVo.App.ViewModels;
 using TaltaVo.Services;
 
 namespace TaltaVo.App.Views;
@@ -41,13 +39,4 @@ public partial class SessionView
         catch (Exception ex) { ShowBanner(L10n.T("FileTransfer") + ": " + ex.Message, "#FF8A9A"); return; }
         OpenFiles();
     }, "drop files on screen");
-
-    /// <summary>The peer's display name.</summary>
-    private string PeerName() => _name;
-
-    private void OnTransferChanged(TransferItem t) => Safe.Invoke(() =>
-    {
-        // Example line: "FileSent · report.pdf · 2 MB", with direction chosen by t.Outgoing.
-        AddSystemLine($"{(t.Outgoing ? L10n.T("FileSent") : L10n.T("FileReceived"))} · {t.Name} · {Human(t.Size)}");
-    }, "files: transfer finished");
 }

@@ -5,7 +5,6 @@ using Avalonia.Threading;
 using SkiaSharp;
 using System;
 using TaltaVo.App.Localization;
-using TaltaVo.App.ViewModels;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Services;
 
@@ -13,9 +12,6 @@ namespace TaltaVo.App.Views;
 
 public partial class SessionView
 {
-    private bool SaveLocationEnabled(SavedLocation x) => x.Id == _targetId;
-    private bool AssistEnabled(TeamMember x) => x.Pid == _controllerPid;
-
     /// <summary>Sends the last pointer position as a remote mouse move.</summary>
     private void SendMove()
     {
@@ -43,10 +39,5 @@ public partial class SessionView
             // Queries are skipped while disconnected; the reply arrives asynchronously.
             if (_connected) _client.SendSession(new SessionMessage { T = "clipQuery" });
         }, "clipboard query");
-    }
-
-    private void TypeCode()
-    {
-        CodeBox.Focus();
     }
 }

@@ -11,27 +11,6 @@ namespace TaltaVo.App.Views;
 
 public partial class SessionView
 {
-    internal static IBrush Brush(string hex) => new SolidColorBrush(Color.Parse(hex));
-    private bool IsOther(TeamMember x) => x.Pid != _myPid;
-
-    /// <summary>A label/value row for the health card.</summary>
-    private static void Row(Avalonia.Controls.Controls rows, IBrush mute, string label, string value, string? color = null)
-    {
-        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,10,*") };
-        row.Children.Add(new TextBlock { Text = label, Foreground = mute, FontSize = 11.5 });
-        var v = new TextBlock
-        {
-            Text = value,
-            FontSize = 11.5,
-            TextAlignment = Avalonia.Media.TextAlignment.Right,
-            TextTrimming = TextTrimming.CharacterEllipsis,
-            Foreground = new SolidColorBrush(Avalonia.Media.Color.Parse(color ?? "#E6EEF8")),
-        };
-        Grid.SetColumn(v, 2);
-        row.Children.Add(v);
-        rows.Add(row);
-    }
-
     /// <summary>A health bar row: value + a filling bar (green → amber → red as it gets worse).</summary>
     private static void Bar(Avalonia.Controls.Controls rows, IBrush mute, string label, string value, double fraction, bool lowIsBad = false)
     {
