@@ -69,21 +69,29 @@ public partial class SettingsWindow : Window
         catch { /* no browser handler */ }
     }
 
-    /// <summary>Make a Check updates action on the Settings page.</summary>
+    /// <summary>Make a Check updates action on the Settings page: an update found is downloaded
+    /// and installed.</summary>
     private async void CheckUpdates_Click(object? sender, RoutedEventArgs e)
     {
+        var button = sender as Button;
+        if (button is not null) button.IsEnabled = false;
+        UpdateStatusText.Text = L10n.T("CheckingUpdates");
         try
         {
-            var info = await LocalRelayClient.CheckUpdateAsync();
-            // info is only dereferenced when UpdateAvailable reports true for it.
-            UpdateStatusText.Text = LocalRelayClient.UpdateAvailable(info)
-                ? L10n.T("UpdateAvailable") + " — " + info!.Version
-                : L10n.T("UpToDate");
+            var u = await Updater.CheckAsync();
+            // A null result means the check itself failed, which is different from "no update
+            // available".
+            if (u is null) { UpdateStatusText.Text = L10n.T("UpdateCheckFailed"); return; }
+            if (!u.Available) { UpdateStatusText.Text = L10n.T("UpToDate"); return; }
+            UpdateStatusText.Text = $"{L10n.T("Downloading")} {u.Version}…";
+            var result = await Updater.DownloadAndInstallAsync(u,
+                p => Avalonia.Threading.Dispatcher.UIThread.Post(() => Safe.Invoke(() => UpdateStatusText.Text = $"{L10n.T("Downloading")} {u.Version}… {p}%", "settings: update progress")));
+            // A null result from the installer means it started. Any string is shown as the
+            // error.
+            UpdateStatusText.Text = result ?? L10n.T("UpdateStarting");
         }
-        catch
-        {
-            UpdateStatusText.Text = L10n.T("RelayDisconnected");
-        }
+        catch (Exception ex) { Safe.Report(ex, "settings: check updates"); UpdateStatusText.Text = L10n.T("UpdateCheckFailed"); }
+        finally { if (button is not null) button.IsEnabled = true; }
     }
 
     /// <summary>Apply the Start Page control state.</summary>
@@ -385,22 +393,25 @@ public partial class SettingsWindow : Window
         {
             SvcStatus.Text = L10n.T("Working");
             SvcInstall.IsEnabled = false;
-            var r = await System.Threading.Tasks.Task.Run(() => TaltaVo.Services.Daemon.ServiceInstaller.Install());
-            SvcStatus.Text = r.Message;
-            // The first session rides the app until the service's own pipe answers, so several
-            // fast checks would end with a superseded attempt rather than with the actual result.
-            // Only a verdict counts as settled: a timeout means the relay or the service has not
-            // been reached yet.
+            if (OperatingSystem.IsMacOS())
+            {
+                // No UAC: a per-user LaunchAgent runs at login without elevation.
+                var err = await System.Threading.Tasks.Task.Run(MacLaunchAgent.Install);
+                if (err is not null) SvcStatus.Text = L10n.T("MacAgentFailed") + " " + err;
+                else { _settings.StartWithWindows = true; StartWithWindows.IsChecked = true; try { _settings.Save(); } catch { } RefreshSvcState(); }
+                return;
+            }
+            // The bare file name is a fallback for when the process path cannot be determined.
+            var exe = Environment.ProcessPath ?? "TaltaVo.exe";
+            // --migrate carries the user's profile (trusted users etc.) into ProgramData, so a
+            // PIN join still passes once the service is doing the sharing.
+            await System.Threading.Tasks.Task.Run(() => RunElevated(exe, "--install --migrate \"" + HlxPaths.UserDir + "\"", wait: true));
+            // The first session rides the app until the service's own pipe answers, so the wait
+            // goes on until the service answers or Windows reports it installed.
             for (var i = 0; i < 45; i++)
             {
                 await System.Threading.Tasks.Task.Delay(600);
-                // A healthy service ends the wait even when the install result says it failed.
-                if (Host != null && Host.ServiceOk) break;
-                // After a successful install, any status other than empty, "timed_out" or
-                // "superseded" is taken as final.
-                if (r.Ok && Host != null && Host.ServiceStatus.Length > 0
-                    && Host.ServiceStatus != "timed_out" && Host.ServiceStatus != "superseded")
-                    break;
+                if (Host != null && (Host.ServiceOk || Host.ServiceStatus.Length > 0)) break;
             }
             // Runs whether or not the wait ended early.
             RefreshSvcState();
@@ -415,8 +426,19 @@ public partial class SettingsWindow : Window
         {
             SvcStatus.Text = L10n.T("Working");
             SvcRemove.IsEnabled = false;
-            var r = await System.Threading.Tasks.Task.Run(() => TaltaVo.Services.Daemon.ServiceInstaller.Remove());
-            SvcStatus.Text = r.Message;
+            if (OperatingSystem.IsMacOS())
+            {
+                await System.Threading.Tasks.Task.Run(MacLaunchAgent.Remove);
+                // Removal mirrors install: the setting goes off even if the agent removal reported
+                // nothing.
+                _settings.StartWithWindows = false; StartWithWindows.IsChecked = false; try { _settings.Save(); } catch { }
+                RefreshSvcState();
+                return;
+            }
+            var exe = Environment.ProcessPath ?? "TaltaVo.exe";
+            await System.Threading.Tasks.Task.Run(() => RunElevated(exe, "--uninstall", wait: true));
+            // Give SCM a beat to flip to deleted, then recheck.
+            await System.Threading.Tasks.Task.Delay(800);
             RefreshSvcState();
         }
         finally { SvcRemove.IsEnabled = SvcInstall.IsEnabled = true; }

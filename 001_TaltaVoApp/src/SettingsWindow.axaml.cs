@@ -161,15 +161,7 @@ public partial class SettingsWindow : Window
         AccError.IsVisible = !string.IsNullOrEmpty(text);
     }
 
-    private async void AccSignIn_Click(object? sender, RoutedEventArgs e)
-    {
-        ShowAccountError(null);
-        // Null fields are sent as empty strings; every failure, including a missing two-step code,
-        // is shown inline, since an exception escaping an async void handler is not caught by the
-        // caller.
-        try { await AccountSession.SignInAsync(AccEmailBox.Text ?? "", AccPasswordBox.Text ?? "", AccCodeBox.Text ?? ""); }
-        catch (AccountAuth.AccountTotpRequiredException) { ShowAccountError(Localization.L10n.Get("AccountTotpMissing")); }
-        catch (AccountAuth.AccountApiException ex) { ShowAccountError(ex.Message); }
-        catch (Exception ex) { ShowAccountError(ex.Message); }
-    }
+    /// <summary>Signs in, or creates the account in create mode; every outcome, a missing
+    /// two-step code included, is shown inline.</summary>
+    private async void AccSignIn_Click(object? sender, RoutedEventArgs e) => await SignInAsync();
 }

@@ -61,6 +61,31 @@ public sealed class ConstellationControl : Control
     DetachedFromVisualTree += (_, _) => _timer.Stop();
   }
 
+  /// <summary>
+  /// Draws the ring and the points, turning with time while active; near points are larger and
+  /// brighter, in amber when Warning is set, far ones blue.
+  /// </summary>
+  public override void Render(DrawingContext context)
+  {
+    double size = Math.Min(Bounds.Width, Bounds.Height);
+    if (size <= 0)
+      return;
+    var a = new Projection
+    {
+      ry = IsActive ? (DateTime.UtcNow - _start).TotalSeconds * 0.4 : 0,
+      tilt = 0.35, cx = Bounds.Width / 2, cy = Bounds.Height / 2, r = size * 0.42,
+    };
+    context.DrawEllipse(null, new Pen(new SolidColorBrush(Ring), 1), new Point(a.cx, a.cy), a.r, a.r);
+    var near = Warning ? Amber : Cyan;
+    foreach (var p in _points)
+    {
+      var (x, y, z) = Project(p, ref a);
+      // Depth runs 0 (far) to 1 (near).
+      double depth = (1 - z) / 2, dot = 0.8 + 1.6 * depth;
+      context.DrawEllipse(new SolidColorBrush(depth > 0.5 ? near : Blue, 0.25 + 0.75 * depth), null, new Point(x, y), dot, dot);
+    }
+  }
+
   [StructLayout(LayoutKind.Auto)]
   private struct Projection
   {
