@@ -589,6 +589,10 @@ public static partial class L10n
         ["RelayCertTofu"] = "remembered on first use ·",
         ["ForgetRelayCert"] = "Forget certificate",
         ["EncryptedTls"] = "Encrypted · TLS 1.3 to the relay",
+        // Window pieces
+        ["SendFile"] = "Transfer done",
+        ["Working"] = "Working…",
+        ["NoNotices"] = "No notifications",
     };
 
     /// <summary>
@@ -1157,5 +1161,9 @@ public static partial class L10n
         ["RelayCertTofu"] = "mémorisé à la première utilisation ·",
         ["ForgetRelayCert"] = "Oublier le certificat",
         ["EncryptedTls"] = "Chiffré · TLS 1.3 vers le relais",
+        // Window pieces
+        ["SendFile"] = "Transfert terminé",
+        ["Working"] = "En cours…",
+        ["NoNotices"] = "Aucune notification",
     };
 }
