@@ -36,7 +36,7 @@ public partial class FilesView
         /// <summary>Lists <paramref name="dir"/>; with push, the folder left goes on the Back history.</summary>
         public async Task LoadAsync(string dir, bool push)
         {
-            status.Text = T("Connecting");
+            status.Text = "…";
             var (ok, error, at, entries) = await owner.ListAsync(remote, dir);
             if (!ok)
             {
