@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Threading;
 using TaltaVo.App.Localization;
 using TaltaVo.Services;
 
@@ -7,6 +9,22 @@ namespace TaltaVo.App;
 // Account sign-in and the relay service's state for the settings window.
 public partial class SettingsWindow : Window
 {
+    // Probe with the SAME code that signed in, so this dot reports the server that will actually be used.
+    private async Task ProbeRelayAsync()
+    {
+        var (online, url, name, version) = await RelayClient.ProbeAsync(_settings.EffectiveRelayHost, _settings.EffectiveRelayPort);
+        // Both updates are posted so they land on the UI thread whichever thread the probe resumed
+        // on.
+        Dispatcher.UIThread.Post(() => Safe.Invoke(RefreshFingerprint, "settings: fingerprint"));
+        Dispatcher.UIThread.Post(() => Safe.Invoke(() =>
+        {
+            // The version is added only when the server reported one, which avoids a trailing
+            // separator.
+            RelayStatus.Text = online ? $"{L10n.T("OnlineById")} · {name}{(version.Length > 0 ? " · " + version : "")}" : L10n.T("Offline");
+            RelayDot.Fill = new SolidColorBrush(Color.Parse(online ? "#2EE59D" : "#FF5F7A"));
+        }, "settings: relay status"));
+    }
+
     private async Task SignInAsync()
     {
         // Both the button and the Enter key reach this method, so _busy stops a second sign-in

@@ -94,7 +94,7 @@ public partial class SettingsWindow : Window
         RefreshSvcState();
         if (showServer) RefreshServiceState();
         RefreshFingerprint();
-        Safe.Run(RefreshRelayHealthAsync, "settings: relay probe");
+        Safe.Run(ProbeRelayAsync, "settings: relay probe");
 
         ViewFit.IsChecked = settings.DefaultFit;
         ViewOriginal.IsChecked = !settings.DefaultFit;
