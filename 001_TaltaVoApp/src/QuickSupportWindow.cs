@@ -354,7 +354,7 @@ public sealed class QuickSupportWindow : Window
                     }
                 }
                 break;
-            case RelayState.Error:
+            case RelayState.Unreachable:
                 _dot.Fill = Amber;
                 _status.Text = L10n.T("QsOffline");
                 break;
