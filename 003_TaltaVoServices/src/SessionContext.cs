@@ -25,6 +25,9 @@ internal sealed class SessionContext
     public int Pid;
     public bool Browser;
     public volatile bool ConnectionLost, PingSeen, EndedByHost;
+    /// <summary>The viewer asked for the whole picture (refresh, new quality).</summary>
+    public volatile bool KeyframeWanted;
+    public LinkEstimator? Link;
     public long LastPointerMs;
     public long LastInputTicks;
     public volatile bool HalfVideo;

@@ -657,8 +657,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 break;
             case 5 when payload.Length >= 21:
             {
-                ReadOnlySpan<byte> shape = default;
-                var cursor = CursorMessage.Read(payload.Span, ref shape);
+                var cursor = CursorMessage.Read(payload.Span, out var shape);
                 CursorUpdated?.Invoke(cursor, shape.IsEmpty ? null : shape.ToArray());
                 break;
             }

@@ -1,0 +1,744 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using TaltaVo.Capture;
+using TaltaVo.Core.Protocol;
+using TaltaVo.Services.Audio;
+
+namespace TaltaVo.Services;
+
+/// <summary>What the host is doing now, for the status line and the service pipe.</summary>
+public sealed class ShareStats
+{
+    public int Viewers;
+    public int Fps;
+    public int VideoFps;
+    public int LinkKbps;
+    public int CaptureMs;
+    public int EncodeMs;
+    public int TilesLastFrame;
+    public long BytesPerSecond;
+    public int RttMs = -1;
+}
+
+/// <summary>
+/// The host: shares this computer with the viewers the relay attaches or the LAN listener takes.
+/// Each viewer gets the end-to-end TLS handshake, then hello, capabilities, displays and the
+/// picture as lossless tile frames (type 2), the cursor, answers to its pings, and the session's
+/// channels: input, clipboard, chat, files, terminal, health, sound and voice, team control.
+/// </summary>
+public sealed class ShareService : IAsyncDisposable
+{
+    readonly int _port, _fps;
+    TcpListener? _lan;
+    readonly CancellationTokenSource _cts = new();
+    readonly ConcurrentDictionary<SessionContext, byte> _sessions = new();
+    readonly ConcurrentDictionary<string, string?> _expectedKeys = new();
+    readonly ConcurrentDictionary<string, byte> _learnKeys = new();
+    readonly ConcurrentDictionary<string, (bool Input, bool Clipboard)> _rights = new();
+    // One-time codes: invites (code -> who invited), files tickets and direct-path tickets.
+    readonly ConcurrentDictionary<string, (string Inviter, DateTime Until)> _invites = new();
+    readonly ConcurrentDictionary<string, DateTime> _filesTickets = new();
+    readonly ConcurrentDictionary<string, SessionOffer> _directTickets = new();
+    string? _supportCode;
+    int _nextPid, _controllerPid;
+    VoiceSender? _sound, _talkBack;
+
+    static readonly string[] Colors = ["#2F8BFF", "#2EE59D", "#FFB224", "#FF5F7A", "#B57BFF", "#22D3EE"];
+
+    /// <param name="fps">The most frames a second sent to a viewer.</param>
+    public ShareService(int port, int fps)
+    {
+        _port = port;
+        _fps = Math.Clamp(fps, 1, 120);
+    }
+
+    public bool AllowInput { get; set; } = true;
+    public int DisplayIndex { get; set; }
+    public int Quality { get; set; }
+    public bool AllowClipboard { get; set; } = true;
+    public bool AllowFileTransfer { get; set; } = true;
+    public bool AllowSound { get; set; }
+    public bool AllowRestart { get; set; } = true;
+    public bool AllowBlockInput { get; set; } = true;
+    public bool AllowPrivacy { get; set; }
+    public bool AllowH265 { get; set; }
+    public bool AllowTerminal { get; set; } = true;
+    public bool AllowUdpDirect { get; set; }
+    public bool AllowQuicDirect { get; set; }
+    public string DownloadDir { get; set; } = "";
+    public string HostName { get; set; } = Environment.MachineName;
+    public string RelayHost { get; set; } = "";
+    public int RelayPort { get; set; }
+    /// <summary>Sessions without input for this long end; 0 keeps them.</summary>
+    public int IdleMinutes { get; set; }
+    public bool SilentReadmit { get; set; }
+
+    /// <summary>Decides on a viewer that comes in over the LAN with a password or code (the relay asks its own Approve).</summary>
+    public Func<SessionOffer, Task<bool>>? Approve { get; set; }
+
+    public ShareStats Stats { get; } = new();
+    /// <summary>The LAN port listened on (the one asked for, or the one given for 0).</summary>
+    public int LanPort => _lan is { } l ? ((IPEndPoint)l.LocalEndpoint).Port : _port;
+
+    public event Action<string>? Log;
+    public event Action<string, string>? ChatReceived;
+    public event Action<string, bool>? VoiceChanged;
+    public event Action<TransferItem>? TransferChanged;
+    public event Action<string, string>? ViewerKeyLearned;
+
+    void Say(string line) { FileLog.Write("[host] " + line); try { Log?.Invoke(line); } catch { } }
+
+    // ------------------------------------------------------------------ who gets in
+
+    /// <summary>The viewer with this ID must present this device key (none: any).</summary>
+    public void ExpectViewerKey(string id, string? key) => _expectedKeys[id] = key;
+
+    /// <summary>The key this viewer presents becomes trusted (ViewerKeyLearned).</summary>
+    public void LearnViewerKey(string id) => _learnKeys[id] = 0;
+
+    /// <summary>The rights the person at this computer gave this viewer.</summary>
+    public void GrantRights(string id, bool input, bool clipboard) => _rights[id] = (input, clipboard);
+
+    public bool TryUseInvite(string? nonce, string? proof, string myId, out string inviter)
+    {
+        inviter = "";
+        foreach (var (code, (who, until)) in _invites)
+        {
+            if (until < DateTime.UtcNow) { _invites.TryRemove(code, out _); continue; }
+            if (!Proves(code, nonce, proof, myId) || !_invites.TryRemove(code, out _)) continue;
+            inviter = "Invited by " + who;
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>A fresh 8-digit support code; the previous one stops working.</summary>
+    public string NewSupportCode() => _supportCode = Code();
+
+    public bool TryUseSupportCode(string? nonce, string? proof, string myId) =>
+        _supportCode is { } code && Proves(code, nonce, proof, myId);
+
+    /// <summary>A files ticket the host gave one of its viewers lets its second, files-only connection in, once.</summary>
+    public bool TryUseFilesTicket(string? nonce, string? proof, string myId)
+    {
+        foreach (var (ticket, until) in _filesTickets)
+            if (until >= DateTime.UtcNow && Proves(ticket, nonce, proof, myId) && _filesTickets.TryRemove(ticket, out _))
+                return true;
+        return false;
+    }
+
+    static bool Proves(string code, string? nonce, string? proof, string myId) =>
+        !string.IsNullOrEmpty(nonce) && !string.IsNullOrEmpty(proof)
+        && PasswordProof.Verify(AppSettings.ViewerAuthToken(code), nonce, myId, proof);
+
+    static string Code() => RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8");
+
+    /// <summary>Printing to the viewer goes through the Windows print port the installer sets up (RemotePrint).</summary>
+    public void EnableRemotePrint()
+    {
+        if (OperatingSystem.IsWindows()) Say("remote print: printed files go to the viewer");
+    }
+
+    public static void TuneSocket(TcpClient c)
+    {
+        c.NoDelay = true;
+        c.SendBufferSize = c.ReceiveBufferSize = 1 << 20;
+        c.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+    }
+
+    // ------------------------------------------------------------------ transports
+
+    /// <summary>Listens for viewers on the LAN port.</summary>
+    public void StartLan()
+    {
+        var l = new TcpListener(IPAddress.Any, _port);
+        l.Start();
+        _lan = l;
+        Say($"listening on the LAN, port {LanPort}");
+        Safe.Run(async () =>
+        {
+            while (!_cts.IsCancellationRequested)
+            {
+                var tcp = await l.AcceptTcpClientAsync(_cts.Token).ConfigureAwait(false);
+                TuneSocket(tcp);
+                Safe.Fire(ServeCoreAsync(tcp.GetStream(), null, "LAN " + tcp.Client.RemoteEndPoint, _cts.Token), "LAN viewer");
+            }
+        }, "LAN listener");
+    }
+
+    /// <summary>Serves a viewer the relay attached; the relay's offer was approved already.</summary>
+    public Task ServeAsync(Stream transport, SessionOffer offer, CancellationToken ct) =>
+        ServeCoreAsync(transport, offer, "relay", ct);
+
+    async Task ServeCoreAsync(Stream transport, SessionOffer? offer, string via, CancellationToken outer)
+    {
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(outer, _cts.Token);
+        var ct = cts.Token;
+        Stream secure;
+        string viewerKey;
+        bool filesOnly = false;
+        try
+        {
+            using var shake = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            shake.CancelAfter(TimeSpan.FromSeconds(30));
+            if (offer?.IsBrowser == true)
+            {
+                var first = new byte[1];
+                await transport.ReadExactlyAsync(first, shake.Token).ConfigureAwait(false);
+                (secure, _, viewerKey) = await WebSessionCrypto.HostAsync(transport, first[0], SessionCrypto.DeviceCertificate(), shake.Token).ConfigureAwait(false);
+            }
+            else
+                (secure, viewerKey, filesOnly) = await SessionCrypto.HostAsync(transport, shake.Token).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            Say($"secure handshake with a viewer ({via}) failed: {ex.Message}");
+            transport.Dispose();
+            return;
+        }
+        using var stream = new MessageStream(secure, bufferedReads: true);
+        try
+        {
+            // Over the LAN the viewer names itself with a ticket: a direct-path ticket this host
+            // handed out, or "viewerId:nonce:proof" for a password or code.
+            if (offer is null && (offer = await AdmitLanAsync(stream, viewerKey, ct).ConfigureAwait(false)) is null)
+                return;
+            if (_expectedKeys.TryRemove(offer.FromId, out var expected) && !string.IsNullOrEmpty(expected)
+                && !string.Equals(expected, viewerKey, StringComparison.OrdinalIgnoreCase))
+            {
+                Say($"{offer.FromName}: refused, its device key is not the one expected");
+                await stream.SendAsync(11, new SessionMessage { T = SessionMessage.Denied, Text = SessionMessage.DeviceKeyMismatch }.Encode(), ct).ConfigureAwait(false);
+                return;
+            }
+            if (viewerKey.Length > 0 && _learnKeys.TryRemove(offer.FromId, out _))
+                ViewerKeyLearned?.Invoke(offer.FromId, viewerKey);
+            await RunSessionAsync(stream, offer, viewerKey, filesOnly, via, cts).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or IOException or EndOfStreamException or ObjectDisposedException)
+        {
+        }
+    }
+
+    async Task<SessionOffer?> AdmitLanAsync(MessageStream stream, string viewerKey, CancellationToken ct)
+    {
+        using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        wait.CancelAfter(TimeSpan.FromSeconds(15));
+        var (type, payload) = await stream.ReceiveAsync(wait.Token).ConfigureAwait(false);
+        var ticket = type == 12 ? System.Text.Encoding.ASCII.GetString(payload.Span) : "";
+        if (_directTickets.TryRemove(ticket, out var approved)) return approved;
+        var parts = ticket.Split(':');
+        SessionOffer? offer = parts.Length == 3 ? new SessionOffer
+        {
+            SessionId = Guid.NewGuid().ToString("N"), FromId = parts[0], FromName = LocalIdentity.Formatted(parts[0]),
+            ViaRelay = "", Nonce = parts[1], Proof = parts[2], ViewerKey = viewerKey,
+        } : null;
+        bool ok = offer is not null && Approve is { } approve && await approve(offer).ConfigureAwait(false);
+        if (ok) return offer;
+        var why = offer?.DenyCode switch
+        {
+            "totp" => "This computer asks for its two-step code.",
+            "badcode" => "The two-step code is wrong.",
+            _ => "The remote PC refused the session.",
+        };
+        Say($"LAN viewer {offer?.FromName ?? "without a ticket"} refused");
+        await stream.SendAsync(11, new SessionMessage { T = SessionMessage.Denied, Text = why }.Encode(), ct).ConfigureAwait(false);
+        return null;
+    }
+
+    // ------------------------------------------------------------------ one viewer
+
+    async Task RunSessionAsync(MessageStream stream, SessionOffer offer, string viewerKey, bool filesOnly, string via,
+                               CancellationTokenSource cts)
+    {
+        var ct = cts.Token;
+        var rights = _rights.TryRemove(offer.FromId, out var r) ? r : (Input: true, Clipboard: true);
+        var ctx = new SessionContext
+        {
+            Outbox = new Outbox(), Cts = cts, DisplayIndex = DisplayIndex, Browser = offer.IsBrowser,
+            PeerName = offer.FromName, Name = offer.AccountName ?? offer.FromName,
+            ViewerId = offer.FromId, ViewerKey = viewerKey, InputOk = rights.Input,
+            Pid = Interlocked.Increment(ref _nextPid), LastInputTicks = Environment.TickCount64,
+            Link = new LinkEstimator(_fps, direct: via != "relay"),
+            QualityOverride = Quality is >= 0 and <= 2 ? Quality : -1,
+        };
+        var files = ctx.Files = new FileTransferEngine((p, _) => { ctx.Outbox.EnqueueBulk(9, p); return ValueTask.CompletedTask; },
+            DownloadDir.Length > 0 ? DownloadDir : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "TaltaVo"));
+        files.Changed += t => TransferChanged?.Invoke(t);
+        files.Log += l => Say("files: " + l);
+        _sessions[ctx] = 0;
+        var sender = SendLoopAsync(stream, ctx);
+        try
+        {
+            if (!filesOnly)
+            {
+                Say($"{ctx.Name} connected ({via})");
+                if (rights.Clipboard)
+                {
+                    ctx.Clipboard = new ClipboardSync(AllowClipboard);
+                    ctx.Clipboard.LocalChanged += text => { if (AllowClipboard) ctx.Outbox.EnqueueSmall(7, Channels.Text(text)); };
+                }
+                Interlocked.CompareExchange(ref _controllerPid, ctx.Pid, 0);
+                ctx.Pipe = HostPipeline.Create(ctx.DisplayIndex, Say);
+                SendHello(ctx);
+                SendCaps(ctx);
+                BroadcastTeam();
+                OfferDirect(ctx, offer, via);
+                _ = Task.Factory.StartNew(() => CaptureLoop(ctx, offer.MaxMinutes), ct, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            }
+            UpdateViewers();
+            await ReceiveLoopAsync(stream, ctx, filesOnly).ConfigureAwait(false);
+        }
+        finally
+        {
+            try { cts.Cancel(); } catch { }
+            ctx.Outbox.Close();
+            await sender.ConfigureAwait(false);
+            End(ctx, filesOnly);
+        }
+    }
+
+    void End(SessionContext ctx, bool filesOnly)
+    {
+        if (Interlocked.Exchange(ref ctx.CleanedUp, 1) == 1) return;
+        _sessions.TryRemove(ctx, out _);
+        lock (ctx.PipeLock)
+        {
+            if (ctx.LockOnEnd) ctx.Pipe?.Act("lock", true);
+            ctx.Pipe?.Dispose();
+            ctx.Pipe = null;
+        }
+        ctx.Files?.Dispose();
+        ctx.Clipboard?.Dispose();
+        ctx.Terminal?.Dispose();
+        ctx.VoiceIn?.Dispose();
+        if (filesOnly) { UpdateViewers(); return; }
+        Say($"{ctx.Name} disconnected");
+        if (_controllerPid == ctx.Pid)
+            Interlocked.Exchange(ref _controllerPid, Viewers().OrderBy(c => c.Pid).FirstOrDefault()?.Pid ?? 0);
+        BroadcastTeam();
+        UpdateViewers();
+        if (!Viewers().Any(c => c.AudioSink is not null)) Interlocked.Exchange(ref _sound, null)?.Dispose();
+    }
+
+    IEnumerable<SessionContext> Viewers() => _sessions.Keys.Where(c => c.Pipe is not null);
+
+    void UpdateViewers()
+    {
+        Stats.Viewers = Viewers().Count();
+        if (Stats.Viewers == 0) { Stats.Fps = 0; Stats.TilesLastFrame = 0; Stats.BytesPerSecond = 0; }
+    }
+
+    /// <summary>Small messages first, then the latest frame, then one bulk message (files), so a transfer never holds up input echo or the picture.</summary>
+    async Task SendLoopAsync(MessageStream stream, SessionContext ctx)
+    {
+        var box = ctx.Outbox;
+        var ct = ctx.Cts.Token;
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                bool sent = false;
+                while (box.TryDequeueSmall(out var t, out var p)) { await Send(t, p).ConfigureAwait(false); sent = true; }
+                if (box.TryTakeFrame(out var ft, out var fp, out _)) { await Send(ft, fp).ConfigureAwait(false); sent = true; }
+                if (box.TryDequeueBulk(out var bt, out var bp)) { await Send(bt, bp).ConfigureAwait(false); sent = true; }
+                if (!sent) await box.WaitAsync(200, ct).ConfigureAwait(false);
+            }
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or IOException or ObjectDisposedException) { }
+        finally { try { ctx.Cts.Cancel(); } catch { } }
+
+        async ValueTask Send(byte type, byte[] payload)
+        {
+            await stream.SendAsync(type, payload, ct).ConfigureAwait(false);
+            Interlocked.Add(ref _sentBytes, payload.Length + 5);
+        }
+    }
+
+    long _sentBytes;
+
+    static void Small(SessionContext ctx, SessionMessage m) => ctx.Outbox.EnqueueSmall(11, m.Encode());
+
+    void SendHello(SessionContext ctx)
+    {
+        var pipe = ctx.Pipe!;
+        var hello = new byte[HelloMessage.Size];
+        new HelloMessage((ushort)pipe.Width, (ushort)pipe.Height, 64).Write(hello);
+        ctx.Outbox.EnqueueSmall(1, hello);
+        Small(ctx, new SessionMessage { T = SessionMessage.Displays, Items = pipe.Displays, Current = ctx.DisplayIndex });
+    }
+
+    void SendCaps(SessionContext ctx) => Small(ctx, new SessionMessage
+    {
+        T = SessionMessage.Capabilities, HostName = HostName, Version = AppVersion.Short,
+        Clipboard = AllowClipboard && ctx.Clipboard is not null, Files = AllowFileTransfer && ctx.FilesOk,
+        AllowRestart = AllowRestart, AllowBlockInput = AllowBlockInput, AllowPrivacy = AllowPrivacy,
+        AllowDraw = false, AllowVoice = AudioPlatform.CanPlay, Sound = AllowSound && AudioPlatform.CanCapture,
+        Service = HlxPaths.DataDir == HlxPaths.MachineDir, Macs = WakeOnLan.LocalMacs(),
+    });
+
+    /// <summary>A relayed viewer is offered this host's LAN addresses and a one-time ticket for a direct connection.</summary>
+    void OfferDirect(SessionContext ctx, SessionOffer offer, string via)
+    {
+        if (via != "relay" || _lan is null) return;
+        var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        _directTickets[ticket] = offer;
+        Small(ctx, new SessionMessage
+        {
+            T = SessionMessage.DirectOffer, Text = ticket, Port = LanPort,
+            Addresses = LocalIdentity.LocalAddresses().Select(a => a.ToString()).ToList(),
+        });
+    }
+
+    void BroadcastTeam()
+    {
+        var viewers = Viewers().OrderBy(c => c.Pid).ToList();
+        var members = viewers.Select(c => new TeamMember { Pid = c.Pid, Name = c.Name, Color = Colors[(c.Pid - 1) % Colors.Length] }).ToList();
+        foreach (var c in viewers)
+            Small(c, new SessionMessage { T = SessionMessage.Team, Index = c.Pid, Current = _controllerPid, Members = members });
+    }
+
+    // ------------------------------------------------------------------ picture
+
+    void CaptureLoop(SessionContext ctx, int? maxMinutes)
+    {
+        var ct = ctx.Cts.Token;
+        FrameEncoder? encoder = null;
+        byte[] bgra = [];
+        var frameTime = TimeSpan.FromMilliseconds(1000.0 / _fps);
+        var clock = Stopwatch.StartNew();
+        int frames = 0, warned = 0;
+        (int X, int Y, uint Shape) lastCursor = (-1, -1, 0);
+        var ends = maxMinutes is > 0 ? DateTime.UtcNow.AddMinutes(maxMinutes.Value) : DateTime.MaxValue;
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                var started = Stopwatch.GetTimestamp();
+                IHostPipeline pipe;
+                lock (ctx.PipeLock)
+                {
+                    if (ctx.Pipe is null) return;
+                    int want = Interlocked.Exchange(ref ctx.SwitchDisplayRequest, -1);
+                    if (want >= 0 && want != ctx.DisplayIndex && want < ctx.Pipe.Displays.Count)
+                    {
+                        ctx.Pipe.Dispose();
+                        ctx.DisplayIndex = want;
+                        ctx.Pipe = HostPipeline.Create(want, Say);
+                        encoder?.Dispose();
+                        encoder = null;
+                        // A frame of the old display must not follow the new hello.
+                        ctx.Outbox.TryTakeFrame(out _, out _, out _);
+                        SendHello(ctx);
+                    }
+                    pipe = ctx.Pipe;
+                }
+                if (encoder is null)
+                {
+                    encoder = new FrameEncoder(pipe.Width, pipe.Height, 64);
+                    bgra = new byte[pipe.Width * pipe.Height * 4];
+                }
+                if (ctx.KeyframeWanted) { ctx.KeyframeWanted = false; encoder.RequestKeyframe(); }
+                // Only the latest frame waits in the outbox; a slow link skips pictures rather than queueing them.
+                if (ctx.Outbox.SlotFree && pipe.Capture(bgra))
+                {
+                    var captured = Stopwatch.GetTimestamp();
+                    var (data, count, _, _) = encoder.Encode(bgra, pipe.Width * 4);
+                    var encoded = Stopwatch.GetTimestamp();
+                    if (count > 0)
+                    {
+                        ctx.Outbox.PutFrame(2, data.ToArray(), encoder.LastFrameId);
+                        frames++;
+                        Stats.TilesLastFrame = count;
+                    }
+                    Stats.CaptureMs = (int)Stopwatch.GetElapsedTime(started, captured).TotalMilliseconds;
+                    Stats.EncodeMs = (int)Stopwatch.GetElapsedTime(captured, encoded).TotalMilliseconds;
+                }
+                var (cx, cy, shape) = pipe.Cursor;
+                if ((cx, cy, shape?.Id ?? 0) != lastCursor)
+                {
+                    bool newShape = (shape?.Id ?? 0) != lastCursor.Shape;
+                    lastCursor = (cx, cy, shape?.Id ?? 0);
+                    var pixels = newShape && shape is not null ? shape.Bgra : [];
+                    var msg = new CursorMessage(true, cx, cy, shape?.Id ?? 0, (ushort)(pixels.Length > 0 ? shape!.Width : 0),
+                        (ushort)(pixels.Length > 0 ? shape!.Height : 0), (ushort)(shape?.HotX ?? 0), (ushort)(shape?.HotY ?? 0));
+                    var buf = new byte[msg.Size];
+                    msg.Write(buf, pixels);
+                    ctx.Outbox.EnqueueSmall(5, buf);
+                }
+                if (clock.ElapsedMilliseconds >= 1000)
+                {
+                    Stats.Fps = frames;
+                    Stats.BytesPerSecond = Interlocked.Exchange(ref _sentBytes, 0);
+                    frames = 0;
+                    clock.Restart();
+                    CheckTime(ctx, ends, ref warned);
+                }
+                var rest = frameTime - Stopwatch.GetElapsedTime(started);
+                if (rest > TimeSpan.Zero) ct.WaitHandle.WaitOne(rest);
+            }
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested) { Say("capture stopped: " + ex.Message); ctx.Cts.Cancel(); }
+        finally { encoder?.Dispose(); }
+    }
+
+    /// <summary>The offer's time limit (timeLeft at five and one minute, then timeUp) and the idle limit.</summary>
+    void CheckTime(SessionContext ctx, DateTime ends, ref int warned)
+    {
+        var left = ends - DateTime.UtcNow;
+        foreach (var at in new[] { 5, 1 })
+            if (left <= TimeSpan.FromMinutes(at) && left > TimeSpan.Zero && warned != at && (warned == 0 || warned > at))
+            {
+                warned = at;
+                Small(ctx, new SessionMessage { T = SessionMessage.TimeLeft, Index = at });
+            }
+        if (left <= TimeSpan.Zero)
+        {
+            Small(ctx, new SessionMessage { T = SessionMessage.TimeUp });
+            Say($"{ctx.Name}: the session's time is up");
+            EndSoon(ctx);
+        }
+        else if (IdleMinutes > 0 && Environment.TickCount64 - Interlocked.Read(ref ctx.LastInputTicks) > IdleMinutes * 60_000L)
+        {
+            Say($"{ctx.Name}: no input for {IdleMinutes} min, session ended");
+            EndSoon(ctx);
+        }
+    }
+
+    // The last messages go out before the link closes.
+    static void EndSoon(SessionContext ctx)
+    {
+        ctx.EndedByHost = true;
+        ctx.Cts.CancelAfter(500);
+    }
+
+    // ------------------------------------------------------------------ from the viewer
+
+    async Task ReceiveLoopAsync(MessageStream stream, SessionContext ctx, bool filesOnly)
+    {
+        var ct = ctx.Cts.Token;
+        while (!ct.IsCancellationRequested)
+        {
+            var (type, payload) = await stream.ReceiveAsync(ct).ConfigureAwait(false);
+            if (filesOnly && type != 9) continue;
+            switch (type)
+            {
+                case 3 when payload.Length >= InputMessage.Size:
+                    OnInput(ctx, InputMessage.Read(payload.Span));
+                    break;
+                case 7:
+                    if (AllowClipboard) ctx.Clipboard?.ApplyRemote(Channels.Text(payload.Span));
+                    break;
+                case 8:
+                    OnChat(ctx, Channels.Text(payload.Span));
+                    break;
+                case 9:
+                    if (AllowFileTransfer && ctx.FilesOk) await ctx.Files!.HandleAsync(payload, ct).ConfigureAwait(false);
+                    else if (FileTransferEngine.Refusal(payload, "File transfer is switched off on this computer.") is { } no)
+                        ctx.Outbox.EnqueueBulk(9, no);
+                    break;
+                case 11 when SessionMessage.Decode(payload.Span) is { } m:
+                    OnSession(ctx, m);
+                    break;
+                case 14:
+                    (ctx.VoiceIn ??= AudioReceiver.TryCreate())?.Push(payload.Span);
+                    break;
+            }
+        }
+    }
+
+    void OnInput(SessionContext ctx, InputMessage m)
+    {
+        if (m.Kind == InputKind.Command)
+        {
+            switch ((InputCommand)m.VirtualKey)
+            {
+                case InputCommand.Ping:
+                    ctx.PingSeen = true;
+                    if (m.WheelV >= 0) Stats.RttMs = m.WheelV;
+                    var reply = new byte[StatsMessage.Size];
+                    new StatsMessage(unchecked((uint)m.X), (ushort)Stats.CaptureMs, (ushort)Stats.EncodeMs, (ushort)Stats.Fps,
+                        (ushort)(ctx.Outbox.SlotFree ? 0 : 1)).Write(reply);
+                    ctx.Outbox.EnqueueSmall(4, reply);
+                    ctx.Link!.Update(m.Y, m.WheelV, Stats.BytesPerSecond, ctx.Outbox.SlotFree ? 0 : 1);
+                    Stats.LinkKbps = (int)(ctx.Link.TargetBps / 1000);
+                    return;
+                case InputCommand.FrameAck:
+                    return;
+                case InputCommand.ForceKeyframe or InputCommand.Refresh:
+                    ctx.KeyframeWanted = true;
+                    return;
+                case InputCommand.CtrlAltDel when InControl(ctx):
+                    lock (ctx.PipeLock) ctx.Pipe?.Act("cad", true);
+                    return;
+            }
+            return;
+        }
+        if (!InControl(ctx)) return;
+        Interlocked.Exchange(ref ctx.LastInputTicks, Environment.TickCount64);
+        lock (ctx.PipeLock) ctx.Pipe?.Inject(m);
+    }
+
+    bool InControl(SessionContext ctx) => AllowInput && ctx.InputOk && _controllerPid == ctx.Pid;
+
+    void OnChat(SessionContext ctx, string text)
+    {
+        ChatReceived?.Invoke(ctx.Name, text);
+        foreach (var other in Viewers().Where(c => c != ctx))
+            Small(other, new SessionMessage { T = SessionMessage.ChatFrom, Text = text, Name = ctx.Name, Index = ctx.Pid });
+    }
+
+    /// <summary>Chat from the person at this computer to every viewer.</summary>
+    public void SendChat(string text)
+    {
+        foreach (var c in Viewers()) c.Outbox.EnqueueSmall(8, Channels.Text(text));
+    }
+
+    /// <summary>This computer's microphone to the viewers. True when it is now on.</summary>
+    public bool SetTalkBack(bool on)
+    {
+        if (!on)
+        {
+            Interlocked.Exchange(ref _talkBack, null)?.Dispose();
+            foreach (var c in Viewers()) Small(c, new SessionMessage { T = SessionMessage.Voice, On = false });
+            return false;
+        }
+        _talkBack ??= VoiceSender.Start(p => { foreach (var c in Viewers()) c.Outbox.EnqueueSmall(14, p); return ValueTask.CompletedTask; });
+        if (_talkBack is null) return false;
+        foreach (var c in Viewers()) Small(c, new SessionMessage { T = SessionMessage.Voice, On = true });
+        return true;
+    }
+
+    void OnSession(SessionContext ctx, SessionMessage m)
+    {
+        switch (m.T)
+        {
+            case SessionMessage.HealthQuery:
+                Safe.Run(() => Small(ctx, new SessionMessage { T = SessionMessage.Health, Text = HealthProbe.Collect().ToJson() }), "health");
+                break;
+            case SessionMessage.TerminalOpen:
+                if (!AllowTerminal)
+                {
+                    Small(ctx, new SessionMessage { T = SessionMessage.TerminalOut, Text = "The terminal is switched off on this computer.\n" });
+                    Small(ctx, new SessionMessage { T = SessionMessage.TerminalClose });
+                    break;
+                }
+                if (ctx.Terminal is not null) break;
+                var term = ctx.Terminal = new RemoteTerminal();
+                term.Output += text => Small(ctx, new SessionMessage { T = SessionMessage.TerminalOut, Text = text });
+                term.Exited += () => { Small(ctx, new SessionMessage { T = SessionMessage.TerminalClose }); ctx.Terminal = null; };
+                Say($"{ctx.Name} opened the terminal");
+                break;
+            case SessionMessage.TerminalIn:
+                ctx.Terminal?.Write(m.Text ?? "");
+                break;
+            case SessionMessage.TerminalClose:
+                ctx.Terminal?.Dispose();
+                ctx.Terminal = null;
+                break;
+            case SessionMessage.SwitchDisplay when m.Index is { } index:
+                ctx.SwitchDisplayRequest = index;
+                break;
+            case SessionMessage.Quality when m.Index is { } q:
+                ctx.QualityOverride = q;
+                ctx.KeyframeWanted = true;
+                break;
+            case SessionMessage.Codecs:
+                ctx.WantCodec = m.CodecList?.FirstOrDefault() ?? 1;
+                ctx.HalfVideo = m.HalfVideo == true;
+                break;
+            case SessionMessage.LowBandwidth:
+                ctx.LowBwAuto = m.On != false;
+                break;
+            case SessionMessage.Lock when InControl(ctx):
+                Act(ctx, "lock", true);
+                break;
+            case SessionMessage.LockOnEnd:
+                ctx.LockOnEnd = m.On == true;
+                break;
+            case SessionMessage.Restart when AllowRestart && InControl(ctx):
+                foreach (var c in Viewers()) Small(c, new SessionMessage { T = SessionMessage.Restarting });
+                Act(ctx, "restart", true);
+                break;
+            case SessionMessage.BlockInput when AllowBlockInput && InControl(ctx):
+                ctx.InputBlocked = m.On == true;
+                Act(ctx, "blockInput", ctx.InputBlocked);
+                break;
+            case SessionMessage.Privacy when AllowPrivacy && InControl(ctx):
+                ctx.PrivacyOn = m.On == true;
+                Act(ctx, "privacy", ctx.PrivacyOn);
+                foreach (var c in Viewers()) Small(c, new SessionMessage { T = SessionMessage.Privacy, On = ctx.PrivacyOn });
+                break;
+            case SessionMessage.ControlRequest:
+                var holder = Viewers().FirstOrDefault(c => c.Pid == _controllerPid);
+                if (holder is null) { _controllerPid = ctx.Pid; BroadcastTeam(); }
+                else if (holder != ctx) Small(holder, new SessionMessage { T = SessionMessage.ControlAsk, Index = ctx.Pid, Name = ctx.Name });
+                break;
+            case SessionMessage.ControlGive when m.Index is { } to && ctx.Pid == _controllerPid && Viewers().Any(c => c.Pid == to):
+                _controllerPid = to;
+                BroadcastTeam();
+                break;
+            case SessionMessage.ControlDeny when m.Index is { } asker && ctx.Pid == _controllerPid:
+                if (Viewers().FirstOrDefault(c => c.Pid == asker) is { } who)
+                    Small(who, new SessionMessage { T = SessionMessage.ControlDenied, Name = ctx.Name });
+                break;
+            case SessionMessage.Pointer:
+                foreach (var other in Viewers().Where(c => c != ctx))
+                    Small(other, new SessionMessage { T = SessionMessage.Pointer, Index = ctx.Pid, Name = ctx.Name, X = m.X, Y = m.Y, Current = ctx.DisplayIndex });
+                break;
+            case SessionMessage.InviteRequest:
+                var code = Code();
+                _invites[code] = (ctx.Name, DateTime.UtcNow.AddMinutes(15));
+                Small(ctx, new SessionMessage { T = SessionMessage.Invite, Text = code });
+                Say($"{ctx.Name} made an invite for a colleague");
+                break;
+            case SessionMessage.FilesTicket:
+                var ticket = Code();
+                _filesTickets[ticket] = DateTime.UtcNow.AddMinutes(2);
+                Small(ctx, new SessionMessage { T = SessionMessage.FilesTicket, Text = ticket });
+                break;
+            case SessionMessage.Audio:
+                OnAudio(ctx, m.On == true);
+                break;
+            case SessionMessage.Voice:
+                VoiceChanged?.Invoke(ctx.Name, m.On == true);
+                if (m.On != true) { ctx.VoiceIn?.Dispose(); ctx.VoiceIn = null; }
+                break;
+        }
+    }
+
+    void Act(SessionContext ctx, string action, bool on)
+    {
+        Say($"{ctx.Name}: {action}{(on ? "" : " off")}");
+        lock (ctx.PipeLock) ctx.Pipe?.Act(action, on);
+    }
+
+    /// <summary>The computer's sound to the viewers that asked for it, from one shared capture.</summary>
+    void OnAudio(SessionContext ctx, bool on)
+    {
+        if (!on || !AllowSound) { ctx.AudioSink = null; }
+        else
+        {
+            ctx.AudioSink = p => ctx.Outbox.EnqueueSmall(13, p);
+            _sound ??= VoiceSender.Start(p =>
+            {
+                foreach (var c in Viewers()) c.AudioSink?.Invoke(p);
+                return ValueTask.CompletedTask;
+            }, AudioPlatform.CreateCapture());
+        }
+        if (!Viewers().Any(c => c.AudioSink is not null)) Interlocked.Exchange(ref _sound, null)?.Dispose();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _cts.Cancel();
+        try { _lan?.Stop(); } catch { }
+        foreach (var c in _sessions.Keys) try { c.Cts.Cancel(); } catch { }
+        Interlocked.Exchange(ref _sound, null)?.Dispose();
+        Interlocked.Exchange(ref _talkBack, null)?.Dispose();
+        await Task.Delay(50).ConfigureAwait(false);
+        _cts.Dispose();
+    }
+}

@@ -1,0 +1,147 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using TaltaVo.Core.Protocol;
+using TaltaVo.Core.Security;
+using TaltaVo.Services;
+using TaltaVo.Services.Daemon;
+
+namespace TaltaVo.Tests;
+
+/// <summary>A ShareService on loopback with the stand-in screen, and ViewerClients against it.</summary>
+[Collection("data dir")]
+public class HostTests(DataDirFixture data)
+{
+    const string HostId = "111222333", ViewerId = "444555666";
+
+    static async Task<T> Within<T>(Task<T> t, int ms = 10000) =>
+        await t.WaitAsync(TimeSpan.FromMilliseconds(ms));
+
+    static async Task Until(Func<bool> what, int ms = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!what()) { if (DateTime.UtcNow > until) throw new TimeoutException(); await Task.Delay(20); }
+    }
+
+    /// <summary>The ticket a LAN viewer sends: its ID, a nonce and the password proof for the host's ID.</summary>
+    static string Ticket(string? password, string? code = null)
+    {
+        var auth = password is null ? "" : AppSettings.ViewerAuthToken(password);
+        if (code is not null) auth = PasswordProof.WithCode(auth, code);
+        var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
+        return $"{ViewerId}:{nonce}:{PasswordProof.Make(auth, nonce, HostId)}";
+    }
+
+    sealed class Rig : IAsyncDisposable
+    {
+        public readonly ShareService Share = new(0, 30) { HostName = "test host" };
+        public readonly AppSettings Settings = new();
+        public StandInScreen? Screen;
+
+        public Rig(string? totp = null)
+        {
+            Settings.SetUnattendedPassword("secret");
+            if (totp is not null) Settings.UnattendedTotpSecret = totp;
+            HostPipeline.PlatformFactory = (i, log) => Screen = new StandInScreen(i, log);
+            Share.Approve = offer => Task.FromResult(Settings.AcceptsUnattended(offer, HostId));
+            Share.StartLan();
+        }
+
+        public async Task<ViewerClient> ConnectAsync(string ticket)
+        {
+            var viewer = new ViewerClient(clipboardEnabled: false);
+            await viewer.ConnectDirectAsync("127.0.0.1", Share.LanPort, default, ticket);
+            return viewer;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Share.DisposeAsync();
+            HostPipeline.PlatformFactory = null;
+        }
+    }
+
+    [Fact]
+    public async Task AViewerWithThePasswordSeesTheScreenAndItsInputReachesThePipeline()
+    {
+        await using var rig = new Rig();
+        var painted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using var viewer = new ViewerClient(clipboardEnabled: false);
+        viewer.FrameUpdated += (_, _, _, _) => painted.TrySetResult();
+        await viewer.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"));
+        await Within(painted.Task.ContinueWith(_ => true));
+
+        var frame = viewer.Decoder!;
+        Assert.Equal((StandInScreen.ScreenWidth, StandInScreen.ScreenHeight), (frame.Width, frame.Height));
+        var expected = new byte[frame.Frame.Length];
+        rig.Screen!.Capture(expected);
+        // The top rows hold only the fixed gradient.
+        Assert.Equal(expected.AsSpan(0, frame.Stride * 64).ToArray(), frame.Frame.AsSpan(0, frame.Stride * 64).ToArray());
+
+        viewer.SendInput(InputMessage.Move(100, 50));
+        viewer.SendInput(InputMessage.KeyEvent(0x41, down: true));
+        await Until(() => rig.Screen.Received.Any(m => m.Kind == InputKind.Key && m.VirtualKey == 0x41));
+        Assert.Contains(InputMessage.Move(100, 50), rig.Screen.Received);
+        Assert.Equal((100, 50), (rig.Screen.Cursor.X, rig.Screen.Cursor.Y));
+        Assert.Equal(1, rig.Share.Stats.Viewers);
+    }
+
+    [Fact]
+    public async Task AWrongPasswordAndAMissingTwoStepCodeAreRefused()
+    {
+        await using (var rig = new Rig())
+        {
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(Ticket("wrong")));
+            Assert.Contains("refused", ex.Message);
+        }
+        var secret = Totp.NewSecret();
+        await using (var rig = new Rig(secret))
+        {
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(Ticket("secret")));
+            Assert.Contains("two-step code", ex.Message);
+            await using var viewer = await rig.ConnectAsync(Ticket("secret", Totp.Code(secret)));
+            Assert.True(viewer.IsConnected);
+        }
+    }
+
+    [Fact]
+    public async Task ChatGoesBothWaysAndAHealthQueryIsAnswered()
+    {
+        await using var rig = new Rig();
+        var atHost = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        rig.Share.ChatReceived += (_, text) => atHost.TrySetResult(text);
+        await using var viewer = await rig.ConnectAsync(Ticket("secret"));
+        var atViewer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var health = new TaskCompletionSource<HealthSnapshot?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.ChatReceived += t => atViewer.TrySetResult(t);
+        viewer.SessionMessageReceived += m => { if (m.T == "health") health.TrySetResult(HealthSnapshot.FromJson(m.Text)); };
+
+        viewer.SendChat("hello host");
+        Assert.Equal("hello host", await Within(atHost.Task));
+        await Until(() => rig.Share.Stats.Viewers == 1);
+        rig.Share.SendChat("hello viewer");
+        Assert.Equal("hello viewer", await Within(atViewer.Task));
+
+        viewer.SendSession(new SessionMessage { T = "healthQuery" });
+        var snap = await Within(health.Task);
+        Assert.Equal(Environment.MachineName, snap!.Machine);
+    }
+
+    [Fact]
+    public async Task DaemonClientGetsStatusFromARunningHostDaemon()
+    {
+        File.WriteAllText(HlxPaths.SettingsFile, JsonSerializer.Serialize(new { UseRelay = false, LanPort = 0 }));
+        var id = LocalIdentity.Load().TaltaVoId;
+        using var cts = new CancellationTokenSource();
+        var daemon = HostDaemon.RunAsync(["--host"], cts.Token);
+        await using var client = new DaemonClient();
+        var status = new TaskCompletionSource<DaemonMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.StatusReceived += m => status.TrySetResult(m);
+        await Until(() => File.Exists(Path.Combine(data.Dir, "host.pid")));
+        Assert.True(await client.ConnectAsync(5000));
+        var st = await Within(status.Task);
+        Assert.Equal((id, "Off"), (st.Id, st.Relay));
+        cts.Cancel();
+        Assert.Equal(0, await Within(daemon));
+        Assert.False(File.Exists(Path.Combine(data.Dir, "host.pid")));
+    }
+}
