@@ -28,6 +28,8 @@ public sealed class AppleAudioPlayer : IAudioPlayer, IDisposable
         public uint PacketDescriptionCount;
     }
 
+    [DllImport(AT)] private static extern unsafe int AudioQueueNewOutput(StreamDescription* format,
+        delegate* unmanaged<nint, nint, nint, void> callback, nint userData, nint runLoop, nint runLoopMode, uint flags, nint* queue);
     [DllImport(AT)] private static extern unsafe int AudioQueueAllocateBuffer(nint queue, uint size, nint* buffer);
     [DllImport(AT)] private static extern int AudioQueueEnqueueBuffer(nint queue, nint buffer, uint packetDescriptions, nint descriptions);
     [DllImport(AT)] private static extern int AudioQueueStart(nint queue, nint startTime);
@@ -41,6 +43,35 @@ public sealed class AppleAudioPlayer : IAudioPlayer, IDisposable
     private GCHandle _self;
     private PcmRing? _source;
     private volatile bool _stopped;
+
+    /// <summary>Opens an output queue of three buffers that pull from the ring on AudioToolbox's own thread.</summary>
+    public unsafe AppleAudioPlayer()
+    {
+        _source = new PcmRing(AudioPlatform.Rate * AudioPlatform.Channels / 5);   // 200 ms
+        _self = GCHandle.Alloc(this);
+        var format = new StreamDescription
+        {
+            SampleRate = AudioPlatform.Rate, FormatId = 0x6C70636D /* 'lpcm' */, FormatFlags = 0xC /* signed, packed */,
+            BytesPerPacket = 4, FramesPerPacket = 1, BytesPerFrame = 4, ChannelsPerFrame = 2, BitsPerChannel = 16,
+        };
+        nint queue;
+        if (AudioQueueNewOutput(&format, &OnBufferDone, GCHandle.ToIntPtr(_self), 0, 0, 0, &queue) != 0)
+        {
+            _self.Free();
+            throw new InvalidOperationException("no audio output queue");
+        }
+        _queue = queue;
+        for (int i = 0; i < 3; i++)
+        {
+            nint buffer;
+            AudioQueueAllocateBuffer(queue, BufferBytes, &buffer);
+            Fill((QueueBuffer*)buffer);
+            AudioQueueEnqueueBuffer(queue, buffer, 0, System.IntPtr.Zero);
+        }
+        AudioQueueStart(queue, 0);
+    }
+
+    public void Play(ReadOnlySpan<short> pcm) => _source?.Write(pcm);
 
     private unsafe void Fill(QueueBuffer* b)
     {
