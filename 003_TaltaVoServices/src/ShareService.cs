@@ -722,11 +722,12 @@ public sealed class ShareService : IAsyncDisposable
         else
         {
             ctx.AudioSink = p => ctx.Outbox.EnqueueSmall(13, p);
-            _sound ??= VoiceSender.Start(p =>
+            // Only the computer's own sound: without a capture device nothing is sent (null would mean the microphone).
+            _sound ??= AudioPlatform.CreateCapture() is { } capture ? VoiceSender.Start(p =>
             {
                 foreach (var c in Viewers()) c.AudioSink?.Invoke(p);
                 return ValueTask.CompletedTask;
-            }, AudioPlatform.CreateCapture());
+            }, capture) : null;
         }
         if (!Viewers().Any(c => c.AudioSink is not null)) Interlocked.Exchange(ref _sound, null)?.Dispose();
     }

@@ -58,6 +58,7 @@ public static class HostDaemon
             HostPipeline.UseHardwareEncoder = _settings.UseHardwareEncoder;
             // A console host on Linux reaches no desktop clipboard; the stand-in keeps sync working.
             if (!OperatingSystem.IsWindows()) ClipboardSync.Backend ??= new StandInClipboard();
+            Audio.LinuxAudio.Install();
             Apply();
             _share.Approve = ApproveAsync;
             _share.Log += Print;
@@ -176,7 +177,7 @@ public static class HostDaemon
 
         async Task ServeWindowAsync(NamedPipeServerStream pipe, CancellationToken ct)
         {
-            await using var _ = pipe;
+            await using var owned = pipe;
             var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
             using var reader = new StreamReader(pipe, Encoding.UTF8);
             _windows[writer] = 0;
