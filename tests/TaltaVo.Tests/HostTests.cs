@@ -104,6 +104,17 @@ public class HostTests(DataDirFixture data)
     }
 
     [Fact]
+    public async Task AHostKeyOtherThanThePinnedOneStopsTheViewer()
+    {
+        await using var rig = new Rig();
+        await using var viewer = new ViewerClient(clipboardEnabled: false);
+        var ex = await Assert.ThrowsAsync<HostKeyChangedException>(() =>
+            viewer.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"), expectedHostKey: new string('A', 64)));
+        Assert.Equal(SessionCrypto.HostFingerprint(), ex.Presented);
+        Assert.False(viewer.IsConnected);
+    }
+
+    [Fact]
     public async Task ChatGoesBothWaysAndAHealthQueryIsAnswered()
     {
         await using var rig = new Rig();
