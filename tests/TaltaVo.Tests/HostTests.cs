@@ -138,6 +138,37 @@ public class HostTests(DataDirFixture data)
     }
 
     [Fact]
+    public async Task FilesGoBothWaysOverAFilesOnlyConnectionAndAHostWithFilesOffRefuses()
+    {
+        await using var rig = new Rig();
+        var dir = Directory.CreateDirectory(Path.Combine(data.Dir, "files-" + Guid.NewGuid().ToString("N"))).FullName;
+        rig.Share.DownloadDir = Path.Combine(dir, "host");
+        var local = Path.Combine(dir, "big.bin");
+        var bytes = RandomNumberGenerator.GetBytes(300_000);
+        File.WriteAllBytes(local, bytes);
+
+        await using var viewer = new ViewerClient(downloadDir: dir, filesOnly: true);
+        await viewer.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"));
+        await viewer.Files.SendFileAsync(local, "");
+        var arrived = Path.Combine(rig.Share.DownloadDir, "big.bin");
+        await Until(() => viewer.Files.Items.All(t => t.State == TransferState.Done) && File.Exists(arrived) && new FileInfo(arrived).Length == bytes.Length);
+        Assert.Equal(bytes, File.ReadAllBytes(arrived));
+
+        var listing = await viewer.Files.ListRemoteAsync(rig.Share.DownloadDir);
+        Assert.True(listing.ok);
+        Assert.Contains(listing.entries, e => e.Name == "big.bin" && e.Size == bytes.Length);
+        var back = Path.Combine(dir, "back");
+        await viewer.Files.PullFileAsync(arrived, back);
+        await Until(() => File.Exists(Path.Combine(back, "big.bin")) && viewer.Files.Items.All(t => t.State == TransferState.Done));
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(back, "big.bin")));
+
+        rig.Share.AllowFileTransfer = false;
+        var refused = await viewer.Files.ListRemoteAsync(rig.Share.DownloadDir);
+        Assert.False(refused.ok);
+        Assert.Contains("switched off", refused.error);
+    }
+
+    [Fact]
     public async Task DaemonClientGetsStatusFromARunningHostDaemon()
     {
         File.WriteAllText(HlxPaths.SettingsFile, JsonSerializer.Serialize(new { UseRelay = false, LanPort = 0 }));
