@@ -99,7 +99,7 @@ public static class AccountSession
 	/// An empty stored server means the built-in default address; sign-out keeps the stored server,
 	/// so a custom one survives.
 	/// </summary>
-	public static string Server          => _s.Server.Length > 0 ? _s.Server : "https://linkservice.example";
+	public static string Server          { get { EnsureLoaded(); return _s.Server.Length > 0 ? _s.Server : "https://linkservice.example"; } }
 	public static bool   SignedIn        { get { EnsureLoaded(); return _s.RefreshToken.Length > 0; } }
 	public static AccountInfo? Account   { get { EnsureLoaded(); return _s.RefreshToken.Length > 0 ? _s.Account : null; } }
 	public static IReadOnlyList<AccountDevice> Devices {
@@ -327,6 +327,7 @@ public static class AccountSession
 	public static async Task SignOutAsync()
 	{
 		string old;
+		EnsureLoaded();
 		await Gate.WaitAsync().ConfigureAwait(false);
 		try
 		{

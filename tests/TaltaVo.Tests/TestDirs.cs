@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using TaltaVo.Services;
 
 namespace TaltaVo.Tests;
@@ -12,3 +15,21 @@ public sealed class DataDirFixture : IDisposable
 
 [CollectionDefinition("data dir")]
 public sealed class DataDirCollection : ICollectionFixture<DataDirFixture>;
+
+/// <summary>
+/// AccountSession reads its server once, from account.json in the user folder (kept apart for the
+/// tests by test.runsettings): it is written before any test runs, naming the port the account
+/// stand-in will take.
+/// </summary>
+public static class AccountServerPort
+{
+    public static int Port { get; private set; }
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; }
+        Directory.CreateDirectory(HlxPaths.UserDir);
+        File.WriteAllText(Path.Combine(HlxPaths.UserDir, "account.json"), $"{{\"server\":\"http://127.0.0.1:{Port}\"}}");
+    }
+}
