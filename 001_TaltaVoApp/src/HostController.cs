@@ -250,7 +250,7 @@ public sealed class HostController : IAsyncDisposable
     {
         // Every sharing option is copied from Settings at build time. ApplySettingsAsync repeats
         // most of these assignments, so a new option belongs in both places.
-        var share = new ShareService(Settings.LanPort, httpPort: 60)
+        var share = new ShareService(Settings.LanPort, fps: 60)
         {
             AllowInput = Settings.AllowInput,
             DisplayIndex = Settings.DisplayIndex,
