@@ -169,6 +169,35 @@ public class HostTests(DataDirFixture data)
     }
 
     [Fact]
+    public async Task ARecordedSessionPlaysBackItsPicture()
+    {
+        await using var rig = new Rig();
+        var path = Path.Combine(data.Dir, Guid.NewGuid().ToString("N") + ".hlxrec");
+        var frames = 0;
+        await using (var viewer = new ViewerClient(clipboardEnabled: false))
+        {
+            viewer.FrameUpdated += (_, _, _, _) => Interlocked.Increment(ref frames);
+            await viewer.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"));
+            await Until(() => frames > 0);
+            viewer.StartRecording(path);
+            viewer.SendInput(InputMessage.Move(300, 200));
+            await Until(() => rig.Screen!.Cursor.X == 300 && frames > 3);
+            await Task.Delay(300);
+            viewer.StopRecording();
+        }
+        await Until(() => new FileInfo(path).Length > 1000);
+
+        await using var player = ViewerClient.ForPlayback();
+        var shown = 0;
+        player.FrameUpdated += (_, _, _, _) => Interlocked.Increment(ref shown);
+        await player.PlayAsync(path, speed: 8, default);
+        Assert.True(shown > 0);
+        var mark = (200 * player.Decoder!.Width + 300) * 4;
+        // The pointer mark the stand-in drew is red in the replayed picture.
+        Assert.Equal((0, 0, 255), (player.Decoder.Frame[mark], player.Decoder.Frame[mark + 1], player.Decoder.Frame[mark + 2]));
+    }
+
+    [Fact]
     public async Task DaemonClientGetsStatusFromARunningHostDaemon()
     {
         File.WriteAllText(HlxPaths.SettingsFile, JsonSerializer.Serialize(new { UseRelay = false, LanPort = 0 }));
