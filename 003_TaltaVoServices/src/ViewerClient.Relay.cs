@@ -15,7 +15,16 @@ public sealed partial class ViewerClient
     {
         RaiseStage(ConnectStage.Opening);
         targetId = targetId.Replace(" ", "");
-        var control = await RelayLink.OpenAsync(relayHost, relayPort, ct).ConfigureAwait(false);
+        // The fleet is tried box by box, last good first; the last failure is the one reported.
+        var fleet = RelayDefaults.Expand(relayHost, relayPort);
+        RelayLink? control = null;
+        for (int i = 0; control is null; i++)
+        {
+            try { control = await RelayLink.OpenAsync(fleet[i].Host, fleet[i].Port, ct).ConfigureAwait(false); }
+            catch (Exception) when (i < fleet.Count - 1 && !ct.IsCancellationRequested) { continue; }
+            (relayHost, relayPort) = fleet[i];
+            RelayDefaults.NoteGood(relayHost);
+        }
         try
         {
             var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
