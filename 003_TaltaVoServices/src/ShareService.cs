@@ -314,6 +314,7 @@ public sealed class ShareService : IAsyncDisposable
         ctx.Clipboard?.Dispose();
         ctx.Terminal?.Dispose();
         ctx.VoiceIn?.Dispose();
+        ctx.Punch?.Dispose();
         if (filesOnly) { UpdateViewers(); return; }
         Say($"{ctx.Name} disconnected");
         if (_controllerPid == ctx.Pid)
@@ -379,17 +380,52 @@ public sealed class ShareService : IAsyncDisposable
         Service = HlxPaths.DataDir == HlxPaths.MachineDir, Macs = WakeOnLan.LocalMacs(),
     });
 
-    /// <summary>A relayed viewer is offered this host's LAN addresses and a one-time ticket for a direct connection.</summary>
+    /// <summary>
+    /// A relayed viewer is offered ways to move off the relay, each with a one-time ticket the
+    /// direct connection presents: this host's LAN addresses, and a punched UDP hole.
+    /// </summary>
     void OfferDirect(SessionContext ctx, SessionOffer offer, string via)
     {
-        if (via != "relay" || _lan is null) return;
-        var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        _directTickets[ticket] = offer;
+        if (via != "relay") return;
+        if (_lan is not null)
+        {
+            var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            _directTickets[ticket] = offer;
+            Small(ctx, new SessionMessage
+            {
+                T = SessionMessage.DirectOffer, Text = ticket, Port = LanPort,
+                Addresses = LocalIdentity.LocalAddresses().Select(a => a.ToString()).ToList(),
+            });
+        }
+        if (AllowUdpDirect && RelayHost.Length > 0) Safe.Fire(OfferPunchAsync(ctx, offer), "UDP punch offer");
+    }
+
+    async Task OfferPunchAsync(SessionContext ctx, SessionOffer offer)
+    {
+        var socket = UdpPunch.OpenSocket();
+        var external = await UdpPunch.DiscoverAsync(socket, RelayHost, RelayPort, ctx.Cts.Token).ConfigureAwait(false);
+        var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        _directTickets[key] = offer;
+        (ctx.Punch, ctx.PunchTicket) = (socket, key);
         Small(ctx, new SessionMessage
         {
-            T = SessionMessage.DirectOffer, Text = ticket, Port = LanPort,
-            Addresses = LocalIdentity.LocalAddresses().Select(a => a.ToString()).ToList(),
+            T = SessionMessage.PunchOffer, Text = key, Addresses = UdpPunch.Candidates(socket, external),
+            Quic = AllowQuicDirect && QuicDirect.Supported ? true : null,
         });
+    }
+
+    /// <summary>The viewer's side of the punch: once the hole is through, its direct connection is served like a LAN one.</summary>
+    async Task PunchBackAsync(SessionContext ctx, SessionMessage reply)
+    {
+        if (ctx.Punch is not { } socket || ctx.PunchTicket is not { } ticket || reply.Addresses is not { Count: > 0 } candidates) return;
+        ctx.Punch = null;
+        var key = Convert.FromHexString(ticket);
+        var peer = await UdpPunch.PunchAsync(socket, candidates, key, ctx.Cts.Token).ConfigureAwait(false);
+        var opened = peer is null ? null
+            : await DirectPath.OpenAsync(socket, peer, key, reply.Quic == true && AllowQuicDirect, host: true, Say, ctx.Cts.Token).ConfigureAwait(false);
+        if (opened is not { } path) { socket.Dispose(); Say($"{ctx.Name}: no direct path through the routers"); return; }
+        Say($"{ctx.Name}: direct path over {path.How}");
+        await ServeCoreAsync(path.Stream, null, "direct " + path.How, _cts.Token).ConfigureAwait(false);
     }
 
     void BroadcastTeam()
@@ -701,6 +737,9 @@ public sealed class ShareService : IAsyncDisposable
                 break;
             case SessionMessage.Audio:
                 OnAudio(ctx, m.On == true);
+                break;
+            case SessionMessage.PunchReply:
+                Safe.Fire(PunchBackAsync(ctx, m), "UDP punch");
                 break;
             case SessionMessage.Voice:
                 VoiceChanged?.Invoke(ctx.Name, m.On == true);
