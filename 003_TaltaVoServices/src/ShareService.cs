@@ -42,6 +42,8 @@ public sealed class ShareService : IAsyncDisposable
     readonly ConcurrentDictionary<string, (string Inviter, DateTime Until)> _invites = new();
     readonly ConcurrentDictionary<string, DateTime> _filesTickets = new();
     readonly ConcurrentDictionary<string, SessionOffer> _directTickets = new();
+    // Viewers whose link dropped, by ID: the device key they had and until when they may come back unasked.
+    readonly ConcurrentDictionary<string, (string Key, DateTime Until)> _readmit = new();
     string? _supportCode;
     int _nextPid, _controllerPid;
     VoiceSender? _sound, _talkBack;
@@ -129,6 +131,11 @@ public sealed class ShareService : IAsyncDisposable
                 return true;
         return false;
     }
+
+    /// <summary>With SilentReadmit, a viewer whose link dropped comes back within two minutes without being asked again, if it shows the same device key.</summary>
+    public bool TryReadmit(SessionOffer offer) =>
+        SilentReadmit && !string.IsNullOrEmpty(offer.ViewerKey) && _readmit.TryRemove(offer.FromId, out var r)
+        && r.Until >= DateTime.UtcNow && string.Equals(r.Key, offer.ViewerKey, StringComparison.OrdinalIgnoreCase);
 
     static bool Proves(string code, string? nonce, string? proof, string myId) =>
         !string.IsNullOrEmpty(nonce) && !string.IsNullOrEmpty(proof)
@@ -317,6 +324,8 @@ public sealed class ShareService : IAsyncDisposable
         ctx.Punch?.Dispose();
         if (filesOnly) { UpdateViewers(); return; }
         Say($"{ctx.Name} disconnected");
+        if (SilentReadmit && !ctx.EndedByHost && ctx.ViewerKey.Length > 0)
+            _readmit[ctx.ViewerId] = (ctx.ViewerKey, DateTime.UtcNow.AddMinutes(2));
         if (_controllerPid == ctx.Pid)
             Interlocked.Exchange(ref _controllerPid, Viewers().OrderBy(c => c.Pid).FirstOrDefault()?.Pid ?? 0);
         BroadcastTeam();
