@@ -18,6 +18,8 @@ internal static class Program
     public static int Main(string[] args)
     {
         HighResTimer.Enable();
+        // Linux has no sound device code of its own: the stand-in player and capture plug in.
+        TaltaVo.Services.Audio.LinuxAudio.Install();
         // The crash log is tagged with the same role that the branches below select, so the order
         // of these tests must match theirs.
         CrashLog.Install(Has(args, "--host") ? "host" :

@@ -37,7 +37,7 @@ public sealed class ShareService : IAsyncDisposable
     readonly ConcurrentDictionary<SessionContext, byte> _sessions = new();
     readonly ConcurrentDictionary<string, string?> _expectedKeys = new();
     readonly ConcurrentDictionary<string, byte> _learnKeys = new();
-    readonly ConcurrentDictionary<string, (bool Input, bool Clipboard)> _rights = new();
+    readonly ConcurrentDictionary<string, (bool Input, bool Files)> _rights = new();
     // One-time codes: invites (code -> who invited), files tickets and direct-path tickets.
     readonly ConcurrentDictionary<string, (string Inviter, DateTime Until)> _invites = new();
     readonly ConcurrentDictionary<string, DateTime> _filesTickets = new();
@@ -102,7 +102,7 @@ public sealed class ShareService : IAsyncDisposable
     public void LearnViewerKey(string id) => _learnKeys[id] = 0;
 
     /// <summary>The rights the person at this computer gave this viewer.</summary>
-    public void GrantRights(string id, bool input, bool clipboard) => _rights[id] = (input, clipboard);
+    public void GrantRights(string id, bool input, bool files) => _rights[id] = (input, files);
 
     public bool TryUseInvite(string? nonce, string? proof, string myId, out string inviter)
     {
@@ -261,12 +261,12 @@ public sealed class ShareService : IAsyncDisposable
                                CancellationTokenSource cts)
     {
         var ct = cts.Token;
-        var rights = _rights.TryRemove(offer.FromId, out var r) ? r : (Input: true, Clipboard: true);
+        var rights = _rights.TryRemove(offer.FromId, out var r) ? r : (Input: true, Files: true);
         var ctx = new SessionContext
         {
             Outbox = new Outbox(), Cts = cts, DisplayIndex = DisplayIndex, Browser = offer.IsBrowser,
             PeerName = offer.FromName, Name = offer.AccountName ?? offer.FromName,
-            ViewerId = offer.FromId, ViewerKey = viewerKey, InputOk = rights.Input,
+            ViewerId = offer.FromId, ViewerKey = viewerKey, InputOk = rights.Input, FilesOk = rights.Files,
             Pid = Interlocked.Increment(ref _nextPid), LastInputTicks = Environment.TickCount64,
             Link = new LinkEstimator(_fps, direct: via != "relay"),
             QualityOverride = Quality is >= 0 and <= 2 ? Quality : -1,
@@ -282,11 +282,8 @@ public sealed class ShareService : IAsyncDisposable
             if (!filesOnly)
             {
                 Say($"{ctx.Name} connected ({via})");
-                if (rights.Clipboard)
-                {
-                    ctx.Clipboard = new ClipboardSync(AllowClipboard);
-                    ctx.Clipboard.LocalChanged += text => { if (AllowClipboard) ctx.Outbox.EnqueueSmall(7, Channels.Text(text)); };
-                }
+                ctx.Clipboard = new ClipboardSync(AllowClipboard);
+                ctx.Clipboard.LocalChanged += text => { if (AllowClipboard) ctx.Outbox.EnqueueSmall(7, Channels.Text(text)); };
                 Interlocked.CompareExchange(ref _controllerPid, ctx.Pid, 0);
                 ctx.Pipe = HostPipeline.Create(ctx.DisplayIndex, Say);
                 SendHello(ctx);
@@ -383,7 +380,7 @@ public sealed class ShareService : IAsyncDisposable
     void SendCaps(SessionContext ctx) => Small(ctx, new SessionMessage
     {
         T = SessionMessage.Capabilities, HostName = HostName, Version = AppVersion.Short,
-        Clipboard = AllowClipboard && ctx.Clipboard is not null, Files = AllowFileTransfer && ctx.FilesOk,
+        Clipboard = AllowClipboard, Files = AllowFileTransfer && ctx.FilesOk,
         AllowRestart = AllowRestart, AllowBlockInput = AllowBlockInput, AllowPrivacy = AllowPrivacy,
         AllowDraw = false, AllowVoice = AudioPlatform.CanPlay, Sound = AllowSound && AudioPlatform.CanCapture,
         Service = HlxPaths.DataDir == HlxPaths.MachineDir, Macs = WakeOnLan.LocalMacs(),

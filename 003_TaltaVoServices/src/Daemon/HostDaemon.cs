@@ -58,7 +58,6 @@ public static class HostDaemon
             HostPipeline.UseHardwareEncoder = _settings.UseHardwareEncoder;
             // A console host on Linux reaches no desktop clipboard; the stand-in keeps sync working.
             if (!OperatingSystem.IsWindows()) ClipboardSync.Backend ??= new StandInClipboard();
-            Audio.LinuxAudio.Install();
             Apply();
             _share.Approve = ApproveAsync;
             _share.Log += Print;
