@@ -28,6 +28,7 @@ public static class AccountServerPort
     [ModuleInitializer]
     internal static void Init()
     {
+        Directory.CreateDirectory(Path.GetTempPath());
         using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; }
         Directory.CreateDirectory(HlxPaths.UserDir);
         File.WriteAllText(Path.Combine(HlxPaths.UserDir, "account.json"), $"{{\"server\":\"http://127.0.0.1:{Port}\"}}");
