@@ -266,6 +266,8 @@ public partial class SessionView : UserControl
         AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         AddHandler(InputElement.KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
         AddHandler(InputElement.TextInputEvent, OnTextInput, RoutingStrategies.Tunnel);
+        // Ahead of the box itself, which takes Enter as a new line.
+        ChatInput.AddHandler(InputElement.KeyDownEvent, ChatInput_KeyDown, RoutingStrategies.Tunnel);
 
         // DRAG & DROP — files dropped on the screen are queued, then the transfer
         // panel opens so progress is visible without a detour through the menu.

@@ -297,7 +297,7 @@ public partial class SessionView : UserControl
                     {
                         new TextBlock { Text = l, FontSize = 11, Foreground = mute },
                         new TextBlock { Text = v, FontSize = 14, FontWeight = FontWeight.SemiBold,
-                            Foreground = color is null ? null : new SolidColorBrush(Color.Parse(color)), TextWrapping = TextWrapping.Wrap },
+                            Foreground = new SolidColorBrush(Color.Parse(color ?? "#EEF3FB")), TextWrapping = TextWrapping.Wrap },
                     },
                 },
             });

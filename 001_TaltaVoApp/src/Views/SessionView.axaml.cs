@@ -156,8 +156,8 @@ public partial class SessionView : UserControl
     private Point _selStartView;
     private Point _selStartRemote;
 
-    // connection health card — shown automatically once per connection when
-    // the link hits a bad patch, refreshable from the badge and the test button
+    // connection health card — opened from the toolbar, or once by itself when the user
+    // asked for it on connect; it refreshes while open
     private bool _healthShownOnce;
     private DispatcherTimer? _healthTimer;
     private SpeedTestWindow? _speedTest;

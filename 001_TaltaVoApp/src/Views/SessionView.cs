@@ -338,6 +338,8 @@ public partial class SessionView : UserControl
                 if (!_lowBwAuto) _client.SendSession(new SessionMessage { T = "lowBw", On = false });
                 if (_quality != 0) _client.SetQuality(_quality);   // reassert a user-chosen tier after a reconnect
                 UpdateMenuChecks();
+                // "Show when I connect": the health card opens by itself, once per session.
+                if (_settings.ShowHealthOnConnect && !_healthShownOnce) { _healthShownOnce = true; ShowHealth(true); }
                 break;
             case "displays":
                 RebuildDisplayMenu();
