@@ -132,6 +132,11 @@ public partial class FilesView : UserControl
         {
             Setters = { new Setter(Visual.OpacityProperty, 0.35) }
         });
+        // The theme would fill a disabled button grey, which shows as a blank square.
+        Styles.Add(new Style(x => x.OfType<Button>().Class("ic").Class(":disabled").Template().OfType<ContentPresenter>())
+        {
+            Setters = { new Setter(ContentPresenter.BackgroundProperty, clear) }
+        });
         // The danger class only changes the hover fill, so delete buttons look like the other icon
         // buttons until pointed at.
         Styles.Add(new Style(x => x.OfType<Button>().Class("ic").Class("danger").Class(":pointerover").Template().OfType<ContentPresenter>())
@@ -378,14 +383,14 @@ public partial class FilesView : UserControl
                 LocalBack,
                 IconButton("↑", "GoUp", LocalUp_Click, 1),
                 PathBox(LocalCrumbsBox, LocalCrumbs, LocalPath, LocalCrumbs_Pressed, LocalPath_KeyDown, LocalPath_LostFocus),
-                IconButton("🔍", "Search", LocalSearch_Click, 5, 13),
+                IconButton("IconSearch", "Search", LocalSearch_Click, 5),
                 SearchBox(LocalSearch, LocalSearch_TextChanged, LocalSearch_KeyDown),
                 IconButton("⟳", "Refresh", LocalRefresh_Click, 7),
             }
         };
         Grid.SetRow(nav, 1);
 
-        LocalDelete = Named(scope, "LocalDelete", IconButton("🗑", "Delete", LocalDelete_Click, 2, 13));
+        LocalDelete = Named(scope, "LocalDelete", IconButton("IconTrash", "Delete", LocalDelete_Click, 2));
         LocalDelete.Classes.Add("danger");
 
         LocalStatus = Named(scope, "LocalStatus", new TextBlock { Margin = new Thickness(8, 0) });
@@ -453,7 +458,7 @@ public partial class FilesView : UserControl
                 RemoteBack,
                 IconButton("↑", "GoUp", RemoteUp_Click, 1),
                 PathBox(RemoteCrumbsBox, RemoteCrumbs, RemotePath, RemoteCrumbs_Pressed, RemotePath_KeyDown, RemotePath_LostFocus),
-                IconButton("🔍", "Search", RemoteSearch_Click, 5, 13),
+                IconButton("IconSearch", "Search", RemoteSearch_Click, 5),
                 SearchBox(RemoteSearch, RemoteSearch_TextChanged, RemoteSearch_KeyDown),
                 IconButton("⟳", "Refresh", RemoteRefresh_Click, 7),
             }
@@ -466,7 +471,7 @@ public partial class FilesView : UserControl
         RemoteStatus.Classes.Add("status");
         Grid.SetColumn(RemoteStatus, 1);
 
-        RemoteDelete = Named(scope, "RemoteDelete", IconButton("🗑", "Delete", RemoteDelete_Click, 4, 13));
+        RemoteDelete = Named(scope, "RemoteDelete", IconButton("IconTrash", "Delete", RemoteDelete_Click, 4));
         RemoteDelete.Classes.Add("danger");
 
         // The remote action row mirrors the local one: receive at 0 faces the local pane, status
@@ -514,7 +519,7 @@ public partial class FilesView : UserControl
         {
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             Margin = new Thickness(14, 12, 10, 4),
-            Children = { title, IconButton("🧹", "ClearDone", ClearDone_Click, 1, 13) }
+            Children = { title, IconButton("IconBroom", "ClearDone", ClearDone_Click, 1) }
         };
         Grid.SetRow(header, 0);
 
@@ -640,11 +645,17 @@ public partial class FilesView : UserControl
 
     /// <summary>
     /// A font size is applied only when given, overriding the 15 set by the ic style for glyphs
-    /// that draw larger or smaller.
+    /// that draw larger or smaller. An "Icon…" key draws that shape from the app styles instead,
+    /// for the symbols no font here has.
     /// </summary>
     private static Button IconButton(string glyph, string tipKey, EventHandler<RoutedEventArgs> click, int column, double? fontSize = null)
     {
-        var button = new Button { Content = glyph };
+        var button = new Button
+        {
+            Content = glyph.StartsWith("Icon", StringComparison.Ordinal)
+                ? new Controls.Glyph { Data = Res(glyph) as Geometry, Width = 16, Height = 16 }
+                : glyph,
+        };
         Grid.SetColumn(button, column);
         button.Classes.Add("ic");
         if (fontSize is double size)
