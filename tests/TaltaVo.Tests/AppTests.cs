@@ -5,10 +5,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using TaltaVo.App;
 using TaltaVo.App.Views;
+using TaltaVo.Relay;
 using TaltaVo.Services;
 
 [assembly: AvaloniaTestApplication(typeof(TaltaVo.Tests.AppTestBuilder))]
@@ -18,23 +21,24 @@ namespace TaltaVo.Tests;
 public static class AppTestBuilder
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // Skia drawing, so bitmaps keep the pixels painted into them.
+        AppBuilder.Configure<App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>The main window as the program opens it, on settings of its own whose relay is a
-/// port on this machine that nothing answers.</summary>
+/// port on this machine that nothing answers, or the relay stand-in.</summary>
 [Collection("data dir")]
 public class AppTests
 {
-    private static MainWindow Open()
+    private static MainWindow Open(int? relayPort = null)
     {
         HostController.Standalone = true;
         PortMapper.Enabled = false;
         var closed = new TcpListener(IPAddress.Loopback, 0);
         closed.Start();
-        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        var port = relayPort ?? ((IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
-        var window = new MainWindow(new AppSettings { RelayHost = "127.0.0.1", RelayPort = port });
+        var window = new MainWindow(new AppSettings { RelayHost = "127.0.0.1", RelayPort = port, LanListener = false, DirectUdp = false });
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
@@ -85,5 +89,102 @@ public class AppTests
         Find<Button>(home, "ConnectButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Contains("error", idBox.Classes);
         Assert.Single(tabs.Children);
+    }
+
+    private static SessionView OpenSession(MainWindow w)
+    {
+        var (home, idBox, _) = Parts(w);
+        idBox.Text = LocalIdentity.Load().TaltaVoId == "123456789" ? "987654321" : "123456789";
+        Find<Button>(home, "ConnectButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        return Find<Panel>(w, "ContentHost").Children.OfType<SessionView>().Single();
+    }
+
+    [AvaloniaFact]
+    public void Enter_in_the_chat_box_sends_the_line_rather_than_starting_a_new_one()
+    {
+        var w = Open();
+        var session = OpenSession(w);
+        Find<Button>(session, "ChatButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var input = Find<TextBox>(session, "ChatInput");
+        input.Text = "hello";
+        input.Focus();
+        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal("", input.Text);
+        Assert.Single(Find<StackPanel>(session, "ChatMessages").Children);
+    }
+
+    [AvaloniaFact]
+    public void The_team_menu_shows_the_items_it_builds_as_it_opens()
+    {
+        var w = Open();
+        var team = Find<Button>(OpenSession(w), "TeamButton");
+        team.Flyout!.ShowAt(team);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(((MenuItem)((MenuFlyout)team.Flyout).Items[0]!).Bounds.Width > 0);
+    }
+
+    [AvaloniaFact]
+    public async Task A_session_to_a_host_on_the_relay_paints_its_first_frame_into_the_remote_image()
+    {
+        var relay = new RelayServer(0);
+        relay.Start();
+        StandInScreen? screen = null;
+        HostPipeline.PlatformFactory = (i, log) => screen = new StandInScreen(i, log);
+        var hostSettings = new AppSettings();
+        hostSettings.SetUnattendedPassword("secret");
+        var hostId = LocalIdentity.Load().TaltaVoId == "123456789" ? "987654321" : "123456789";
+        var share = new ShareService(0, 30) { HostName = "test host" };
+        var host = new RelayClient(new LocalIdentity { TaltaVoId = hostId, DeviceName = "test host", DeviceId = Guid.NewGuid() }, share)
+        {
+            Approve = offer => Task.FromResult(hostSettings.AcceptsUnattended(offer, hostId)),
+        };
+        try
+        {
+            host.Start("127.0.0.1", relay.Port);
+            await Until(() => host.State == RelayState.Online);
+
+            // The window's own way in: a session tab for the ID, with the password's token.
+            var w = Open(relay.Port);
+            await w.OpenSessionAsync(hostId, AppSettings.ViewerAuthToken("secret"), null);
+            var session = Find<Panel>(w, "ContentHost").Children.OfType<SessionView>().Single();
+            var image = Find<Image>(session, "RemoteImage");
+            Assert.NotNull(screen);
+            var expected = new byte[StandInScreen.ScreenWidth * StandInScreen.ScreenHeight * 4];
+            screen.Capture(expected);
+            // The top rows hold only the stand-in's fixed gradient; the first frame may come in parts.
+            var top = expected.AsSpan(0, StandInScreen.ScreenWidth * 4 * 64).ToArray();
+            await Until(() => image.Source is WriteableBitmap && TopRows(image).SequenceEqual(top));
+            Assert.Equal(new PixelSize(StandInScreen.ScreenWidth, StandInScreen.ScreenHeight), ((Bitmap)image.Source!).PixelSize);
+            await session.ShutdownAsync();
+        }
+        finally
+        {
+            await host.DisposeAsync();
+            await share.DisposeAsync();
+            relay.Stop();
+            HostPipeline.PlatformFactory = null;
+        }
+    }
+
+    /// <summary>The first 64 rows of the bitmap the session paints, rows packed as the stand-in's.</summary>
+    private static byte[] TopRows(Image image)
+    {
+        using var fb = ((WriteableBitmap)image.Source!).Lock();
+        var rows = new byte[StandInScreen.ScreenWidth * 4 * 64];
+        for (int y = 0; y < 64; y++)
+            System.Runtime.InteropServices.Marshal.Copy(fb.Address + y * fb.RowBytes, rows, y * StandInScreen.ScreenWidth * 4, StandInScreen.ScreenWidth * 4);
+        return rows;
+    }
+
+    private static async Task Until(Func<bool> what, int ms = 15000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!what())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException();
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
     }
 }
