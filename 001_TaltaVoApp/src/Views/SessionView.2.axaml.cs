@@ -36,7 +36,7 @@ public partial class SessionView : UserControl
                 return;
             socket = UdpPunch.OpenSocket();
             var external = await UdpPunch.DiscoverAsync(socket,
-                _settings.EffectiveRelayHost, _settings.EffectiveRelayPort, CancellationToken.None);
+                _settings.EffectiveRelayHost, _settings.EffectiveRelayPort, _closing.Token);
             // QUIC is offered only when the host asked for it, this computer allows it and the
             // platform supports it; otherwise the reply leaves Quic null and the direct path runs
             // without QUIC.
@@ -50,7 +50,7 @@ public partial class SessionView : UserControl
             // The ticket is hex text; a malformed ticket throws here and ends up in the general
             // catch, leaving the session on the relay.
             byte[] key = Convert.FromHexString(ticket);
-            var peer = await UdpPunch.PunchAsync(socket, hostCandidates, key, CancellationToken.None);
+            var peer = await UdpPunch.PunchAsync(socket, hostCandidates, key, _closing.Token);
             if (peer == null)
             {
                 FileLog.Write($"Session {_name}: no direct path through the routers — staying on the relay");
@@ -71,7 +71,7 @@ public partial class SessionView : UserControl
             // point its lifetime belongs to DirectPath and the session that uses it.
             socket = null;
             var opened = await DirectPath.OpenAsync(udp, peer, key, quic, false,
-                msg => FileLog.Write($"Session {_name}: {msg}"), CancellationToken.None);
+                msg => FileLog.Write($"Session {_name}: {msg}"), _closing.Token);
             if (opened == null)
             {
                 FileLog.Write($"Session {_name}: the direct path was lost while switching — staying on the relay");
@@ -85,7 +85,7 @@ public partial class SessionView : UserControl
                 // The direct session is authenticated against the host key captured before
                 // punching, so a peer that answers the punch with a different key cannot take over
                 // the session.
-                await candidate.ConnectOverAsync(stream, "Direct", _client.HostName, ticket, expectedKey);
+                await candidate.ConnectOverAsync(stream, "Direct", _client.HostName, ticket, expectedKey, _closing.Token);
             }
             catch (Exception ex)
             {
@@ -285,12 +285,12 @@ public partial class SessionView : UserControl
             AddSystemLine((t.State == TransferState.Done ? L10n.T("SendFile") : L10n.T("FileTransfer")) + $" · {t.Name} · {Human(t.Size)}");
         }, "files: transfer finished");
 
-        // A recording is only watched — no files, chat, terminal, team or remote input.
+        // A recording is only watched — no files, chat, terminal, team, health or remote input.
         if (recordingPath != null)
         {
             FilesButton.IsVisible = ChatButton.IsVisible = TermButton.IsVisible =
                 TeamButton.IsVisible = RecButton.IsVisible = false;
-            ActionsButton.IsVisible = InputButton.IsVisible = ToolsButton.IsVisible = false;
+            ActionsButton.IsVisible = InputButton.IsVisible = ToolsButton.IsVisible = HealthButton.IsVisible = false;
             _control = false;
         }
     }

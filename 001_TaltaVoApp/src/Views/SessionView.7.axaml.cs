@@ -190,6 +190,7 @@ public partial class SessionView : UserControl
         try { _filesWindow?.Close(); } catch { }
         _filesWindow = null;
         _playCts?.Cancel();
+        _closing.Cancel();
         SaveThumbnail();
         // Releases the remote input block only if this session set it; each teardown step is
         // wrapped so one failure cannot skip the rest.

@@ -101,6 +101,9 @@ public partial class SessionView : UserControl
     // Cancels an in-flight "play recording" when the view goes away.
     private CancellationTokenSource? _playCts;
 
+    // Cancelled when the view goes away, so a direct-path attempt still under way stops with it.
+    private readonly CancellationTokenSource _closing = new();
+
     // The connecting card.
     private ConnectingCard? _card;
 
@@ -200,7 +203,7 @@ public partial class SessionView : UserControl
         Wire(attempt);
         try
         {
-            await attempt.ConnectDirectAsync(address, port, CancellationToken.None, ticket, expectedKey,
+            await attempt.ConnectDirectAsync(address, port, _closing.Token, ticket, expectedKey,
                 1500);
             return (attempt, address);
         }
