@@ -163,9 +163,11 @@ public sealed class AppSettings
     public bool RecordOutgoing { get; set; }
     public string RecordingDir { get; set; } = "";
 
+    // A videos folder not made yet still names its path; without DoNotVerify it came back "",
+    // and recordings went to a folder under the working directory.
     public string EffectiveRecordingDir =>
         !string.IsNullOrWhiteSpace(RecordingDir) ? RecordingDir
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "TaltaVo");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "TaltaVo");
 
     public bool MinimizeToTray { get; set; } = true;
     public bool ShowLog { get; set; }

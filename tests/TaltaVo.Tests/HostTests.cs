@@ -198,6 +198,11 @@ public class HostTests(DataDirFixture data)
     }
 
     [Fact]
+    public void RecordingsGoToAnAbsoluteFolderEvenWithNoVideosFolderYet() =>
+        // Not the working directory: a missing ~/Videos used to give a relative "TaltaVo".
+        Assert.True(Path.IsPathRooted(new AppSettings().EffectiveRecordingDir));
+
+    [Fact]
     public async Task DaemonClientGetsStatusFromARunningHostDaemon()
     {
         File.WriteAllText(HlxPaths.SettingsFile, JsonSerializer.Serialize(new { UseRelay = false, LanPort = 0 }));
