@@ -17,9 +17,10 @@ public sealed class DataDirFixture : IDisposable
 public sealed class DataDirCollection : ICollectionFixture<DataDirFixture>;
 
 /// <summary>
-/// AccountSession reads its server once, from account.json in the user folder (kept apart for the
-/// tests by test.runsettings): it is written before any test runs, naming the port the account
-/// stand-in will take.
+/// Before any test runs, this test process gets a user folder (HlxPaths.UserDir) and a temp folder
+/// of its own, so it never shares identity, settings or a host's "TaltaVo.Host" pipe with the user
+/// or with another test run. AccountSession reads its server once, from account.json in that user
+/// folder: it names the port the account stand-in will take.
 /// </summary>
 public static class AccountServerPort
 {
@@ -28,6 +29,10 @@ public static class AccountServerPort
     [ModuleInitializer]
     internal static void Init()
     {
+        var root = Path.Combine(Path.GetTempPath(), "taltavo-tests-" + Environment.ProcessId);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "home"));
+        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(root, "tmp"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch { } };
         Directory.CreateDirectory(Path.GetTempPath());
         using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; }
         Directory.CreateDirectory(HlxPaths.UserDir);
