@@ -70,7 +70,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>Make a Check updates action on the Settings page: an update found is downloaded
-    /// and installed.</summary>
+    /// and installed on Windows and macOS.</summary>
     private async void CheckUpdates_Click(object? sender, RoutedEventArgs e)
     {
         var button = sender as Button;
@@ -83,6 +83,8 @@ public partial class SettingsWindow : Window
             // available".
             if (u is null) { UpdateStatusText.Text = L10n.T("UpdateCheckFailed"); return; }
             if (!u.Available) { UpdateStatusText.Text = L10n.T("UpToDate"); return; }
+            // Only Windows and macOS install an update; elsewhere the offered version is only shown.
+            if (!OperatingSystem.IsWindows() && !OperatingSystem.IsMacOS()) { UpdateStatusText.Text = string.Format(L10n.T("UpdateOffered"), u.Version); return; }
             UpdateStatusText.Text = $"{L10n.T("Downloading")} {u.Version}…";
             var result = await Updater.DownloadAndInstallAsync(u,
                 p => Avalonia.Threading.Dispatcher.UIThread.Post(() => Safe.Invoke(() => UpdateStatusText.Text = $"{L10n.T("Downloading")} {u.Version}… {p}%", "settings: update progress")));

@@ -147,7 +147,7 @@ public partial class SettingsWindow : Window
         AccNameText.Text = name;
         AccEmailText.Text = acct.Email;
         AccPlanText.Text = acct.PlanLabel.Length > 0 ? acct.PlanLabel : "Personal";
-        AccTeamText.Text = acct.Team;
+        AccTeamText.Text = acct.Team.Length > 0 ? acct.Team : "—";
         AccDevicesText.Text = $"{acct.Devices} / {acct.MaxDevices}";
         AccSessionsText.Text = acct.MaxSessions.ToString();
         AccNotListed.IsVisible = !acct.Listed;
@@ -164,4 +164,12 @@ public partial class SettingsWindow : Window
     /// <summary>Signs in, or creates the account in create mode; every outcome, a missing
     /// two-step code included, is shown inline.</summary>
     private async void AccSignIn_Click(object? sender, RoutedEventArgs e) => await SignInAsync();
+
+    /// <summary>Enter in the e-mail, password or code box signs in like the button.</summary>
+    private async void AccBox_KeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
+    {
+        if (e.Key != Avalonia.Input.Key.Enter) return;
+        e.Handled = true;
+        await SignInAsync();
+    }
 }
