@@ -39,7 +39,7 @@ public sealed class ConnectingCard : Border
         cancel.Click += (_, _) => CancelRequested?.Invoke();
         var ends = new TextBlock
         {
-            Text = $"{_t("ConnThisPc")} {myId}  →  {peerName} {peerId}".Trim(), Classes = { "mono" },
+            Text = $"{_t("ConnThisPc")} {myId}  →  {peerName}{(peerId == peerName ? "" : " " + peerId)}".Trim(), Classes = { "mono" },
             FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center, Foreground = Later,
         };
         var steps = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 18, HorizontalAlignment = HorizontalAlignment.Center };

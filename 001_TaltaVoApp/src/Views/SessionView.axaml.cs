@@ -134,7 +134,7 @@ public partial class SessionView : UserControl
     private bool _timeUp;
 
     // Draw-on-screen: a hex color while drawing, null while not.
-    private string? _penColor;
+    private string _penColor = PenColors[0];   // the first swatch until one is picked
     private int _strokeId;
     private Avalonia.Controls.Shapes.Polyline? _localStroke;
 
