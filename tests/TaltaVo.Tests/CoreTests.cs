@@ -62,21 +62,20 @@ public class CoreTests
         await Assert.ThrowsAsync<EndOfStreamException>(async () => await reader.ReceiveAsync(default));
     }
 
-    [Theory]
-    [InlineData(59L, "94287082")]
-    [InlineData(1111111109L, "07081804")]
-    [InlineData(1234567890L, "89005924")]
-    [InlineData(20000000000L, "65353130")]
-    public void TotpMatchesTheRfc6238Sha1Vectors(long unix, string code)
+    [Fact]
+    public void TotpMatchesTheRfc6238Sha1VectorsAndRefusesAWrongCode()
     {
         var key = Encoding.ASCII.GetBytes("12345678901234567890");
-        Assert.Equal(code, Totp.CodeForStep(key, unix / 30, 8));
         var secret = Totp.Base32Encode(key);
-        var at = DateTimeOffset.FromUnixTimeSeconds(unix);
-        Assert.Equal(code[2..], Totp.Code(secret, at));
-        Assert.True(Totp.Verify(secret, code[2..], at: at));
-        var wrong = ((int.Parse(code[2..]) + 1) % 1000000).ToString("D6");
-        Assert.False(Totp.Verify(secret, wrong, at: at));
+        foreach (var (unix, code) in new[] { (59L, "94287082"), (1111111109L, "07081804"), (1234567890L, "89005924"), (20000000000L, "65353130") })
+        {
+            Assert.Equal(code, Totp.CodeForStep(key, unix / 30, 8));
+            var at = DateTimeOffset.FromUnixTimeSeconds(unix);
+            Assert.Equal(code[2..], Totp.Code(secret, at));
+            Assert.True(Totp.Verify(secret, code[2..], at: at));
+            var wrong = ((int.Parse(code[2..]) + 1) % 1000000).ToString("D6");
+            Assert.False(Totp.Verify(secret, wrong, at: at));
+        }
     }
 
     [Fact]
