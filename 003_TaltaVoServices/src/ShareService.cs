@@ -327,7 +327,7 @@ public sealed class ShareService : IAsyncDisposable
             Interlocked.Exchange(ref _controllerPid, Viewers().OrderBy(c => c.Pid).FirstOrDefault()?.Pid ?? 0);
         BroadcastTeam();
         UpdateViewers();
-        if (!Viewers().Any(c => c.AudioSink is not null)) Interlocked.Exchange(ref _sound, null)?.Dispose();
+        StopSoundIfUnheard();
     }
 
     IEnumerable<SessionContext> Viewers() => _sessions.Keys.Where(c => c.Pipe is not null);
@@ -774,6 +774,12 @@ public sealed class ShareService : IAsyncDisposable
                 return ValueTask.CompletedTask;
             }, capture) : null;
         }
+        StopSoundIfUnheard();
+    }
+
+    // The shared capture runs only while some viewer listens.
+    void StopSoundIfUnheard()
+    {
         if (!Viewers().Any(c => c.AudioSink is not null)) Interlocked.Exchange(ref _sound, null)?.Dispose();
     }
 

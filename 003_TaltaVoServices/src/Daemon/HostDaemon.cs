@@ -142,7 +142,8 @@ public static class HostDaemon
             return new DaemonMessage
             {
                 T = "status", Id = identity.TaltaVoId, Name = identity.DeviceName,
-                Relay = _relay?.State switch { RelayState.Online => "Online", RelayState.Connecting => "Connecting", RelayState.Unreachable => "Unreachable", _ => "Off" },
+                // The window reads the state's name: Online, Connecting, Unreachable or Off.
+                Relay = (_relay?.State ?? RelayState.Off).ToString(),
                 Devices = _relay?.DevicesOnline ?? 0, Viewers = st.Viewers, Fps = st.Fps, VideoFps = st.VideoFps,
                 LinkKbps = st.LinkKbps, Bps = st.BytesPerSecond, CaptureMs = st.CaptureMs, EncodeMs = st.EncodeMs,
                 Tiles = st.TilesLastFrame, Lan = _settings.LanListener, LanPort = _share.LanPort,
