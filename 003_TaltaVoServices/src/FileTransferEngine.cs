@@ -21,7 +21,7 @@ public sealed class FileTransferEngine(Func<byte[], CancellationToken, ValueTask
 
     readonly ConcurrentDictionary<uint, TransferItem> _live = new();            // by id, until finished
     readonly ConcurrentDictionary<uint, TaskCompletionSource<byte[]?>> _asks = new();   // listing and folder ops
-    readonly ConcurrentDictionary<uint, (string dir, TaskCompletionSource<string> offered)> _pulls = new();
+    readonly ConcurrentDictionary<uint, (string dir, string remoteDir, TaskCompletionSource<string> offered)> _pulls = new();
     readonly List<TransferItem> _items = [];
     readonly SemaphoreSlim _turn = new(1, 1);
     readonly CancellationTokenSource _cts = new();
@@ -112,7 +112,8 @@ public sealed class FileTransferEngine(Func<byte[], CancellationToken, ValueTask
     {
         var id = Interlocked.Increment(ref _next);
         var offered = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _pulls[id] = (localDir, offered);
+        var cut = remotePath.LastIndexOfAny(['\\', '/']);
+        _pulls[id] = (localDir, cut > 0 ? remotePath[..cut] : remotePath[..(cut + 1)], offered);
         await Tell(Msg(FileOp.Pull, id).Str(remotePath).End());
         var error = await offered.Task.ConfigureAwait(false);
         if (error.Length > 0) throw new IOException(error);
@@ -367,7 +368,7 @@ public sealed class FileTransferEngine(Func<byte[], CancellationToken, ValueTask
             fs.Position = have;
             var t = new TransferItem
             {
-                Id = id, Name = name, Size = size, LocalPath = path, State = TransferState.Running,
+                Id = id, Name = name, Size = size, LocalPath = path, RemoteDir = pull.remoteDir ?? "", State = TransferState.Running,
                 Transferred = have, LastRateBytes = have, Stream = fs,
                 Inbox = Channel.CreateUnbounded<InChunk>(new UnboundedChannelOptions { SingleReader = true }),
             };

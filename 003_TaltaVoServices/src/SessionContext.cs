@@ -25,6 +25,8 @@ internal sealed class SessionContext
     public int Pid;
     public bool Browser;
     public volatile bool ConnectionLost, PingSeen, EndedByHost;
+    /// <summary>A direct connection of the same viewer took this relayed one's place.</summary>
+    public volatile bool Moved;
     /// <summary>The viewer asked for the whole picture (refresh, new quality).</summary>
     public volatile bool KeyframeWanted;
     public LinkEstimator? Link;

@@ -38,10 +38,10 @@ public sealed class ShareService : IAsyncDisposable
     readonly ConcurrentDictionary<string, string?> _expectedKeys = new();
     readonly ConcurrentDictionary<string, byte> _learnKeys = new();
     readonly ConcurrentDictionary<string, (bool Input, bool Files)> _rights = new();
-    // One-time codes: invites (code -> who invited), files tickets and direct-path tickets.
-    readonly ConcurrentDictionary<string, (string Inviter, DateTime Until)> _invites = new();
+    // One-time codes: invites (code -> who invited), files tickets and direct-path tickets (with the relayed session they replace).
+    readonly ConcurrentDictionary<string, (string Inviter, int Pid, DateTime Until)> _invites = new();
     readonly ConcurrentDictionary<string, DateTime> _filesTickets = new();
-    readonly ConcurrentDictionary<string, SessionOffer> _directTickets = new();
+    readonly ConcurrentDictionary<string, (SessionOffer Offer, SessionContext From)> _directTickets = new();
     // Viewers whose link dropped, by ID: the device key they had and until when they may come back unasked.
     readonly ConcurrentDictionary<string, (string Key, DateTime Until)> _readmit = new();
     string? _supportCode;
@@ -107,7 +107,7 @@ public sealed class ShareService : IAsyncDisposable
     public bool TryUseInvite(string? nonce, string? proof, string myId, out string inviter)
     {
         inviter = "";
-        foreach (var (code, (who, until)) in _invites)
+        foreach (var (code, (who, _, until)) in _invites)
         {
             if (until < DateTime.UtcNow) { _invites.TryRemove(code, out _); continue; }
             if (!Proves(code, nonce, proof, myId) || !_invites.TryRemove(code, out _)) continue;
@@ -187,6 +187,7 @@ public sealed class ShareService : IAsyncDisposable
         Stream secure;
         string viewerKey;
         bool filesOnly = false;
+        SessionContext? moving = null;
         try
         {
             using var shake = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -211,8 +212,11 @@ public sealed class ShareService : IAsyncDisposable
         {
             // Over the LAN the viewer names itself with a ticket: a direct-path ticket this host
             // handed out, or "viewerId:nonce:proof" for a password or code.
-            if (offer is null && (offer = await AdmitLanAsync(stream, viewerKey, ct).ConfigureAwait(false)) is null)
-                return;
+            if (offer is null)
+            {
+                (offer, moving) = await AdmitLanAsync(stream, viewerKey, ct).ConfigureAwait(false);
+                if (offer is null) return;
+            }
             if (_expectedKeys.TryRemove(offer.FromId, out var expected) && !string.IsNullOrEmpty(expected)
                 && !string.Equals(expected, viewerKey, StringComparison.OrdinalIgnoreCase))
             {
@@ -222,14 +226,14 @@ public sealed class ShareService : IAsyncDisposable
             }
             if (viewerKey.Length > 0 && _learnKeys.TryRemove(offer.FromId, out _))
                 ViewerKeyLearned?.Invoke(offer.FromId, viewerKey);
-            await RunSessionAsync(stream, offer, viewerKey, filesOnly, via, cts).ConfigureAwait(false);
+            await RunSessionAsync(stream, offer, viewerKey, filesOnly, via, cts, moving).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is OperationCanceledException or IOException or EndOfStreamException or ObjectDisposedException)
         {
         }
     }
 
-    async Task<SessionOffer?> AdmitLanAsync(MessageStream stream, string viewerKey, CancellationToken ct)
+    async Task<(SessionOffer?, SessionContext?)> AdmitLanAsync(MessageStream stream, string viewerKey, CancellationToken ct)
     {
         using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
         wait.CancelAfter(TimeSpan.FromSeconds(15));
@@ -243,7 +247,7 @@ public sealed class ShareService : IAsyncDisposable
             ViaRelay = "", Nonce = parts[1], Proof = parts[2], ViewerKey = viewerKey,
         } : null;
         bool ok = offer is not null && Approve is { } approve && await approve(offer).ConfigureAwait(false);
-        if (ok) return offer;
+        if (ok) return (offer, null);
         var why = offer?.DenyCode switch
         {
             "totp" => "This computer asks for its two-step code.",
@@ -252,22 +256,25 @@ public sealed class ShareService : IAsyncDisposable
         };
         Say($"LAN viewer {offer?.FromName ?? "without a ticket"} refused");
         await stream.SendAsync(11, new SessionMessage { T = SessionMessage.Denied, Text = why }.Encode(), ct).ConfigureAwait(false);
-        return null;
+        return (null, null);
     }
 
     // ------------------------------------------------------------------ one viewer
 
     async Task RunSessionAsync(MessageStream stream, SessionOffer offer, string viewerKey, bool filesOnly, string via,
-                               CancellationTokenSource cts)
+                               CancellationTokenSource cts, SessionContext? moving)
     {
         var ct = cts.Token;
-        var rights = _rights.TryRemove(offer.FromId, out var r) ? r : (Input: true, Files: true);
+        // A direct connection that replaces a relayed one keeps that viewer's place: its id, rights and start.
+        var rights = moving is not null ? (Input: moving.InputOk, Files: moving.FilesOk)
+            : _rights.TryRemove(offer.FromId, out var r) ? r : (Input: true, Files: true);
         var ctx = new SessionContext
         {
             Outbox = new Outbox(), Cts = cts, DisplayIndex = DisplayIndex, Browser = offer.IsBrowser,
             PeerName = offer.FromName, Name = offer.AccountName ?? offer.FromName,
             ViewerId = offer.FromId, ViewerKey = viewerKey, InputOk = rights.Input, FilesOk = rights.Files,
-            Pid = Interlocked.Increment(ref _nextPid), LastInputTicks = Environment.TickCount64,
+            Pid = moving?.Pid ?? Interlocked.Increment(ref _nextPid), LastInputTicks = Environment.TickCount64,
+            Joined = moving?.Joined ?? DateTime.UtcNow,
             Link = new LinkEstimator(_fps, direct: via != "relay"),
             QualityOverride = Quality is >= 0 and <= 2 ? Quality : -1,
         };
@@ -281,11 +288,12 @@ public sealed class ShareService : IAsyncDisposable
         {
             if (!filesOnly)
             {
-                Say($"{ctx.Name} connected ({via})");
+                Say(moving is null ? $"{ctx.Name} connected ({via})" : $"{ctx.Name} moved to {via}");
                 ctx.Clipboard = new ClipboardSync(AllowClipboard);
                 ctx.Clipboard.LocalChanged += text => { if (AllowClipboard) ctx.Outbox.EnqueueSmall(7, Channels.Text(text)); };
                 Interlocked.CompareExchange(ref _controllerPid, ctx.Pid, 0);
                 ctx.Pipe = HostPipeline.Create(ctx.DisplayIndex, Say);
+                if (moving is not null) moving.Moved = true;
                 SendHello(ctx);
                 SendCaps(ctx);
                 BroadcastTeam();
@@ -319,8 +327,10 @@ public sealed class ShareService : IAsyncDisposable
         ctx.Terminal?.Dispose();
         ctx.VoiceIn?.Dispose();
         ctx.Punch?.Dispose();
-        if (filesOnly) { UpdateViewers(); return; }
+        if (filesOnly || ctx.Moved) { UpdateViewers(); return; }
         Say($"{ctx.Name} disconnected");
+        foreach (var (code, invite) in _invites)
+            if (invite.Pid == ctx.Pid) _invites.TryRemove(code, out _);
         if (SilentReadmit && !ctx.EndedByHost && ctx.ViewerKey.Length > 0)
             _readmit[ctx.ViewerId] = (ctx.ViewerKey, DateTime.UtcNow.AddMinutes(2));
         if (_controllerPid == ctx.Pid)
@@ -330,7 +340,7 @@ public sealed class ShareService : IAsyncDisposable
         StopSoundIfUnheard();
     }
 
-    IEnumerable<SessionContext> Viewers() => _sessions.Keys.Where(c => c.Pipe is not null);
+    IEnumerable<SessionContext> Viewers() => _sessions.Keys.Where(c => c.Pipe is not null && !c.Moved);
 
     void UpdateViewers()
     {
@@ -396,7 +406,7 @@ public sealed class ShareService : IAsyncDisposable
         if (_lan is not null)
         {
             var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            _directTickets[ticket] = offer;
+            _directTickets[ticket] = (offer, ctx);
             Small(ctx, new SessionMessage
             {
                 T = SessionMessage.DirectOffer, Text = ticket, Port = LanPort,
@@ -411,7 +421,7 @@ public sealed class ShareService : IAsyncDisposable
         var socket = UdpPunch.OpenSocket();
         var external = await UdpPunch.DiscoverAsync(socket, RelayHost, RelayPort, ctx.Cts.Token).ConfigureAwait(false);
         var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        _directTickets[key] = offer;
+        _directTickets[key] = (offer, ctx);
         (ctx.Punch, ctx.PunchTicket) = (socket, key);
         Small(ctx, new SessionMessage
         {
@@ -453,7 +463,7 @@ public sealed class ShareService : IAsyncDisposable
         var clock = Stopwatch.StartNew();
         int frames = 0, warned = 0;
         (int X, int Y, uint Shape) lastCursor = (-1, -1, 0);
-        var ends = maxMinutes is > 0 ? DateTime.UtcNow.AddMinutes(maxMinutes.Value) : DateTime.MaxValue;
+        var ends = maxMinutes is > 0 ? ctx.Joined.AddMinutes(maxMinutes.Value) : DateTime.MaxValue;
         try
         {
             while (!ct.IsCancellationRequested)
@@ -564,7 +574,8 @@ public sealed class ShareService : IAsyncDisposable
         while (!ct.IsCancellationRequested)
         {
             var (type, payload) = await stream.ReceiveAsync(ct).ConfigureAwait(false);
-            if (filesOnly && type != 9) continue;
+            // A files-only connection carries files and chat.
+            if (filesOnly && type is not (8 or 9)) continue;
             switch (type)
             {
                 case 3 when payload.Length >= InputMessage.Size:
@@ -635,7 +646,7 @@ public sealed class ShareService : IAsyncDisposable
     /// <summary>Chat from the person at this computer to every viewer.</summary>
     public void SendChat(string text)
     {
-        foreach (var c in Viewers()) c.Outbox.EnqueueSmall(8, Channels.Text(text));
+        foreach (var c in _sessions.Keys.Where(c => !c.Moved)) c.Outbox.EnqueueSmall(8, Channels.Text(text));
     }
 
     /// <summary>This computer's microphone to the viewers. True when it is now on.</summary>
@@ -732,7 +743,7 @@ public sealed class ShareService : IAsyncDisposable
                 break;
             case SessionMessage.InviteRequest:
                 var code = Code();
-                _invites[code] = (ctx.Name, DateTime.UtcNow.AddMinutes(15));
+                _invites[code] = (ctx.Name, ctx.Pid, DateTime.UtcNow.AddMinutes(30));
                 Small(ctx, new SessionMessage { T = SessionMessage.Invite, Text = code });
                 Say($"{ctx.Name} made an invite for a colleague");
                 break;

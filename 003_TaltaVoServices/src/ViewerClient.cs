@@ -86,7 +86,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
     public List<DisplayItem> Displays { get; private set; } = new();
 
     public bool DirectFirstEnabled { get; set; } = true;
-    public string RelaySessionId { get; private set; } = "";
+    public string RelaySessionId { get; set; } = "";
     public string HostKey { get; private set; } = "";
     public string Encryption { get; private set; } = "";
 

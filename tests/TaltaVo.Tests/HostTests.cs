@@ -161,6 +161,8 @@ public class HostTests(DataDirFixture data)
         await viewer.Files.PullFileAsync(arrived, back);
         await Until(() => File.Exists(Path.Combine(back, "big.bin")) && viewer.Files.Items.All(t => t.State == TransferState.Done));
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(back, "big.bin")));
+        // The pulled file's card names the remote folder it came from.
+        Assert.Equal(rig.Share.DownloadDir, viewer.Files.Items.Last().RemoteDir);
 
         rig.Share.AllowFileTransfer = false;
         var refused = await viewer.Files.ListRemoteAsync(rig.Share.DownloadDir);
@@ -219,5 +221,50 @@ public class HostTests(DataDirFixture data)
         cts.Cancel();
         Assert.Equal(0, await Within(daemon));
         Assert.False(File.Exists(Path.Combine(data.Dir, "host.pid")));
+    }
+
+    [Fact]
+    public async Task ChatGoesBothWaysOverAFilesOnlyConnectionWithoutAScreenPlace()
+    {
+        await using var rig = new Rig();
+        var atHost = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        rig.Share.ChatReceived += (_, text) => atHost.TrySetResult(text);
+        // As the chat-by-ID window opens it.
+        await using var viewer = new ViewerClient(false, null, false, true);
+        var atViewer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.ChatReceived += t => atViewer.TrySetResult(t);
+        await viewer.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"));
+
+        viewer.SendChat("hello host");
+        Assert.Equal("hello host", await Within(atHost.Task));
+        rig.Share.SendChat("hello window");
+        Assert.Equal("hello window", await Within(atViewer.Task));
+        Assert.Equal(0, rig.Share.Stats.Viewers);
+    }
+
+    [Fact]
+    public async Task AnInviteLetsOneColleagueInOnceAndEndsWithItsMakersSession()
+    {
+        await using var rig = new Rig();
+        // As HostDaemon approves: an invite, else the unattended password.
+        rig.Share.Approve = offer => Task.FromResult(rig.Share.TryUseInvite(offer.Nonce, offer.Proof, HostId, out _)
+                                                     || rig.Settings.AcceptsUnattended(offer, HostId));
+        var maker = await rig.ConnectAsync(Ticket("secret"));
+        async Task<string> InviteAsync()
+        {
+            var code = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            maker.SessionMessageReceived += m => { if (m.T == SessionMessage.Invite) code.TrySetResult(m.Text!); };
+            maker.SendSession(new SessionMessage { T = SessionMessage.InviteRequest });
+            return await Within(code.Task);
+        }
+
+        var first = await InviteAsync();
+        await using (var colleague = await rig.ConnectAsync(Ticket(first))) Assert.True(colleague.IsConnected);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(Ticket(first)));
+
+        var second = await InviteAsync();
+        await maker.DisposeAsync();
+        await Until(() => rig.Share.Stats.Viewers == 0);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(Ticket(second)));
     }
 }

@@ -143,4 +143,46 @@ public sealed class RelayTests : IDisposable
                 () => ViewAsync(viewer, "123456789", PasswordProof.WithCode(token, bad.ToString("D6"))))).Wrong);
         }
     }
+
+    [Fact]
+    public async Task ARelayedViewerThatMovesToTheLanKeepsItsPlace()
+    {
+        var settings = new AppSettings();
+        settings.SetUnattendedPassword("right");
+        await using var share = new ShareService(0, 30);
+        share.StartLan();
+        share.Approve = offer => Task.FromResult(settings.AcceptsUnattended(offer, "123456789"));
+        await using var host = await OnlineHostAsync(Device("123456789"), share);
+        host.Approve = share.Approve;
+        var token = AppSettings.ViewerAuthToken("right");
+        static Task<SessionMessage> Next(ViewerClient v, string type)
+        {
+            var got = new TaskCompletionSource<SessionMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+            v.SessionMessageReceived += m => { if (m.T == type) got.TrySetResult(m); };
+            return got.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        }
+
+        await using var colleague = new ViewerClient(clipboardEnabled: false);
+        var rosters = new System.Collections.Concurrent.ConcurrentQueue<List<int>>();
+        colleague.SessionMessageReceived += m => { if (m.T == SessionMessage.Team) rosters.Enqueue(m.Members!.Select(x => x.Pid).ToList()); };
+        var colleagueTeam = Next(colleague, SessionMessage.Team);
+        await ViewAsync(colleague, "123456789", token);
+        var mine = (await colleagueTeam).Index!.Value;
+
+        var relayed = new ViewerClient(clipboardEnabled: false);
+        var (relayedTeam, offer) = (Next(relayed, SessionMessage.Team), Next(relayed, SessionMessage.DirectOffer));
+        await ViewAsync(relayed, "123456789", token);
+        var pid = (await relayedTeam).Index!.Value;
+        var ticket = await offer;
+        await using var direct = new ViewerClient(clipboardEnabled: false);
+        var directTeam = Next(direct, SessionMessage.Team);
+        await direct.ConnectDirectAsync("127.0.0.1", ticket.Port!.Value, default, ticket.Text);
+        Assert.Equal(pid, (await directTeam).Index);
+        await relayed.DisposeAsync();
+        await Task.Delay(500);
+
+        // The colleague never sees the viewer twice, under another id, or gone.
+        Assert.All(rosters.Skip(1), r => Assert.Equal(new[] { mine, pid }, r.Order()));
+        Assert.Equal(2, share.Stats.Viewers);
+    }
 }

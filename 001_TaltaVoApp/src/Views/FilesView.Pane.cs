@@ -128,15 +128,16 @@ public partial class FilesView
         private void RenderCrumbs()
         {
             crumbs.Children.Clear();
-            var parts = Dir.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries);
-            var root = Dir.StartsWith('/') ? "/" : "";
+            var parts = Dir.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries);
+            if (Dir.StartsWith('/')) parts = ["/", .. parts];
             var sep = Dir.Contains('\\') ? "\\" : "/";
-            var at = root;
+            var at = "";
             for (int i = 0; i < parts.Length; i++)
             {
-                at = i == 0 ? root + parts[0] + (parts[0].EndsWith(':') ? sep : "") : Join(at, parts[i]);
+                at = i == 0 ? parts[0] + (parts[0].EndsWith(':') ? sep : "") : Join(at, parts[i]);
                 var target = at;
-                var b = new Button { Content = parts[i], Classes = { "crumb" } };
+                // A TextBlock, so an underscore in a name is shown rather than taken as an access key.
+                var b = new Button { Content = new TextBlock { Text = parts[i] }, Classes = { "crumb" } };
                 b.Click += (_, _) => Safe.Fire(LoadAsync(target, push: true), "files: crumb");
                 if (i > 0) crumbs.Children.Add(new TextBlock { Text = "›", Classes = { "crumbsep" } });
                 crumbs.Children.Add(b);

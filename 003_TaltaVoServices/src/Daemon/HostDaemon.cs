@@ -61,7 +61,11 @@ public static class HostDaemon
             Apply();
             _share.Approve = ApproveAsync;
             _share.Log += Print;
-            _share.ChatReceived += (who, text) => Broadcast(new DaemonMessage { T = "chat", FromName = who, Line = text });
+            _share.ChatReceived += (who, text) =>
+            {
+                Console.WriteLine($"{DateTime.Now:HH:mm:ss} chat from {who}: {text}");
+                Broadcast(new DaemonMessage { T = "chat", FromName = who, Line = text });
+            };
             _share.VoiceChanged += (who, on) => Broadcast(new DaemonMessage { T = "voice", FromName = who, On = on });
             _share.ViewerKeyLearned += (id, key) => { _settings.Trust(id, key); Save(); };
             Print($"TaltaVo host {AppVersion.Informational} · ID {LocalIdentity.Formatted(identity.TaltaVoId)} · {identity.DeviceName}");
