@@ -74,11 +74,11 @@ public static class SessionCrypto
     public static List<string> KeysOf(string? list) =>
         (list ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
-    /// <summary>True when <paramref name="actual"/> is one of the expected keys, or none is expected.</summary>
+    /// <summary>True when <paramref name="actual"/> is one of the expected keys; false when none is expected.</summary>
     public static bool KeyMatches(string expected, string actual)
     {
         var keys = KeysOf(expected);
-        return keys.Count == 0 || keys.Any(k => string.Equals(k, actual, StringComparison.OrdinalIgnoreCase));
+        return keys.Any(k => string.Equals(k, actual, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Twelve digits both people can read out to compare a key: "1234 5678 9012".</summary>

@@ -220,4 +220,21 @@ public class HostTests(DataDirFixture data)
         Assert.Equal(0, await Within(daemon));
         Assert.False(File.Exists(Path.Combine(data.Dir, "host.pid")));
     }
+
+    [Fact]
+    public async Task AFirstSessionPinsTheHostKeyAndTheNextConnectsWithThePin()
+    {
+        await using var rig = new Rig();
+        var settings = new AppSettings();
+        await using (var first = await rig.ConnectAsync(Ticket("secret")))
+        {
+            // As the session remembers it: a key that matches no pin is stored, and with no pin yet none matches.
+            Assert.False(SessionCrypto.KeyMatches(settings.PinnedHostKey(HostId), first.HostKey));
+            settings.TrustHostKey(HostId, first.HostKey);
+        }
+        Assert.Equal(SessionCrypto.HostFingerprint(), settings.PinnedHostKey(HostId));
+        await using var again = new ViewerClient(clipboardEnabled: false);
+        await again.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"), expectedHostKey: settings.PinnedHostKey(HostId));
+        Assert.True(again.IsConnected);
+    }
 }
