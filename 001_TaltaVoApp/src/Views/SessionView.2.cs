@@ -610,7 +610,7 @@ public partial class SessionView : UserControl
 		}
 		try
 		{
-			string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "TaltaVo");
+			string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify), "TaltaVo");
 			Directory.CreateDirectory(dir);
 			string file = Path.Combine(dir, $"TaltaVo {_name} {DateTime.Now:yyyy-MM-dd HH.mm.ss}.png");
 			await Task.Run(delegate
