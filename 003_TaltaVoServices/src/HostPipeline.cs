@@ -29,6 +29,15 @@ public interface IHostPipeline : IDisposable
 
     /// <summary>Pointer position and shape (null while the shape is unknown).</summary>
     (int X, int Y, CursorShape? Shape) Cursor { get; }
+
+    /// <summary>True when this pipeline shows a viewer's strokes on the screen (the hello's AllowDraw).</summary>
+    bool CanDraw { get; }
+
+    /// <summary>Shows part of a stroke until ClearDrawing: points as x,y pairs, a "#RRGGBB" colour, a width in pixels.</summary>
+    void Draw(int stroke, string color, int width, List<int> points);
+
+    /// <summary>Takes every stroke off the screen.</summary>
+    void ClearDrawing();
 }
 
 /// <summary>Makes the pipeline for a display.</summary>

@@ -382,7 +382,7 @@ public sealed class ShareService : IAsyncDisposable
         T = SessionMessage.Capabilities, HostName = HostName, Version = AppVersion.Short,
         Clipboard = AllowClipboard, Files = AllowFileTransfer && ctx.FilesOk,
         AllowRestart = AllowRestart, AllowBlockInput = AllowBlockInput, AllowPrivacy = AllowPrivacy,
-        AllowDraw = false, AllowVoice = AudioPlatform.CanPlay, Sound = AllowSound && AudioPlatform.CanCapture,
+        AllowDraw = ctx.Pipe?.CanDraw == true, AllowVoice = AudioPlatform.CanPlay, Sound = AllowSound && AudioPlatform.CanCapture,
         Service = HlxPaths.DataDir == HlxPaths.MachineDir, Macs = WakeOnLan.LocalMacs(),
     });
 
@@ -729,6 +729,12 @@ public sealed class ShareService : IAsyncDisposable
             case SessionMessage.Pointer:
                 foreach (var other in Viewers().Where(c => c != ctx))
                     Small(other, new SessionMessage { T = SessionMessage.Pointer, Index = ctx.Pid, Name = ctx.Name, X = m.X, Y = m.Y, Current = ctx.DisplayIndex });
+                break;
+            case SessionMessage.Draw when m.Points is { Count: >= 4 } points:
+                lock (ctx.PipeLock) ctx.Pipe?.Draw(m.Index ?? 0, m.Text ?? "", m.Current ?? 4, points);
+                break;
+            case SessionMessage.DrawClear:
+                lock (ctx.PipeLock) ctx.Pipe?.ClearDrawing();
                 break;
             case SessionMessage.InviteRequest:
                 var code = Code();

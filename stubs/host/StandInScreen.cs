@@ -1,7 +1,10 @@
 // Stand-in for the operating system's screen, input devices and machine actions, used by the
 // host wherever no platform pipeline is set (Linux here; the Windows capture is not on these
 // machines). A screen of fixed size that draws its own picture, changing over time, with a mark
-// where the last pointer input put it; it records every input and action it is given.
+// where the last pointer input put it and the strokes viewers drew on it; it records every input
+// and action it is given and logs all but pointer moves.
+using System.Buffers.Binary;
+using System.Globalization;
 using TaltaVo.Capture;
 using TaltaVo.Core.Protocol;
 
@@ -13,6 +16,8 @@ public class StandInScreen : IHostPipeline
     readonly Action<string> _log;
     readonly int _index;
     int _x = ScreenWidth / 2, _y = ScreenHeight / 2;
+    // The drawn strokes, one 0xAARRGGBB a pixel (0: none); made at the first stroke.
+    uint[]? _ink;
 
     /// <summary>Everything injected, oldest first.</summary>
     public List<InputMessage> Received { get; } = new();
@@ -55,6 +60,10 @@ public class StandInScreen : IHostPipeline
                 bgra[p + 3] = 255;
             }
         }
+        lock (Received)
+            if (_ink is { } ink)
+                for (int i = 0; i < ink.Length; i++)
+                    if (ink[i] != 0) BinaryPrimitives.WriteUInt32LittleEndian(bgra.AsSpan(i * 4), ink[i]);
         return true;
     }
 
@@ -66,6 +75,47 @@ public class StandInScreen : IHostPipeline
             if (input.Kind is InputKind.MouseMove or InputKind.MouseButton or InputKind.MouseWheel)
                 (_x, _y) = (Math.Clamp(input.X, 0, ScreenWidth - 1), Math.Clamp(input.Y, 0, ScreenHeight - 1));
         }
+        if (input.Kind != InputKind.MouseMove)
+            _log("stand-in screen: " + input.Kind switch
+            {
+                InputKind.Key => $"key 0x{input.VirtualKey:X2} {(input.Pressed ? "down" : "up")}",
+                InputKind.Text => $"text '{(char)input.Unicode}'",
+                InputKind.MouseButton => $"button {input.Button} {(input.Pressed ? "down" : "up")}",
+                InputKind.MouseWheel => $"wheel {input.WheelV},{input.WheelH}",
+                _ => input.Kind.ToString(),
+            });
+    }
+
+    public bool CanDraw => true;
+
+    /// <summary>Paints each segment of the stroke into the picture, a square brush of the width at every step.</summary>
+    public void Draw(int stroke, string color, int width, List<int> points)
+    {
+        uint argb = 0xFF000000 | (uint.TryParse(color.TrimStart('#'), NumberStyles.HexNumber, null, out var rgb) ? rgb & 0xFFFFFF : 0xFF0000);
+        int r = Math.Clamp(width, 1, 32) / 2;
+        lock (Received)
+        {
+            var ink = _ink ??= new uint[ScreenWidth * ScreenHeight];
+            for (int i = 0; i + 3 < points.Count; i += 2)
+            {
+                int x0 = At(i), y0 = At(i + 1), dx = At(i + 2) - x0, dy = At(i + 3) - y0;
+                int steps = Math.Max(Math.Max(Math.Abs(dx), Math.Abs(dy)), 1);
+                for (int s = 0; s <= steps; s++)
+                {
+                    int cx = x0 + dx * s / steps, cy = y0 + dy * s / steps;
+                    for (int y = Math.Max(cy - r, 0); y <= Math.Min(cy + r, ScreenHeight - 1); y++)
+                        for (int x = Math.Max(cx - r, 0); x <= Math.Min(cx + r, ScreenWidth - 1); x++)
+                            ink[y * ScreenWidth + x] = argb;
+                }
+            }
+        }
+        // Points off the screen are drawn at its edge.
+        int At(int k) => Math.Clamp(points[k], 0, k % 2 == 0 ? ScreenWidth - 1 : ScreenHeight - 1);
+    }
+
+    public void ClearDrawing()
+    {
+        lock (Received) _ink = null;
     }
 
     public void Act(string action, bool on)

@@ -237,4 +237,20 @@ public class HostTests(DataDirFixture data)
         await again.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"), expectedHostKey: settings.PinnedHostKey(HostId));
         Assert.True(again.IsConnected);
     }
+
+    [Fact]
+    public async Task AStrokeShowsInTheHostsPictureUntilCleared()
+    {
+        await using var rig = new Rig();
+        await using var viewer = await rig.ConnectAsync(Ticket("secret"));
+        await Until(() => viewer.Capabilities is not null && viewer.Decoder is not null);
+        Assert.True(viewer.Capabilities!.AllowDraw);
+        var at = (100 * StandInScreen.ScreenWidth + 150) * 4;
+        bool Green() => viewer.Decoder!.Frame[at..(at + 3)] is [0, 255, 0];
+
+        viewer.Draw(1, "#00FF00", 4, [100, 100, 200, 100]);
+        await Until(Green);
+        viewer.ClearDrawing();
+        await Until(() => !Green());
+    }
 }
