@@ -267,4 +267,37 @@ public class HostTests(DataDirFixture data)
         await Until(() => rig.Share.Stats.Viewers == 0);
         await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(Ticket(second)));
     }
+
+    [Fact]
+    public async Task AFirstSessionPinsTheHostKeyAndTheNextConnectsWithThePin()
+    {
+        await using var rig = new Rig();
+        var settings = new AppSettings();
+        await using (var first = await rig.ConnectAsync(Ticket("secret")))
+        {
+            // As the session remembers it: a key that matches no pin is stored, and with no pin yet none matches.
+            Assert.False(SessionCrypto.KeyMatches(settings.PinnedHostKey(HostId), first.HostKey));
+            settings.TrustHostKey(HostId, first.HostKey);
+        }
+        Assert.Equal(SessionCrypto.HostFingerprint(), settings.PinnedHostKey(HostId));
+        await using var again = new ViewerClient(clipboardEnabled: false);
+        await again.ConnectDirectAsync("127.0.0.1", rig.Share.LanPort, default, Ticket("secret"), expectedHostKey: settings.PinnedHostKey(HostId));
+        Assert.True(again.IsConnected);
+    }
+
+    [Fact]
+    public async Task AStrokeShowsInTheHostsPictureUntilCleared()
+    {
+        await using var rig = new Rig();
+        await using var viewer = await rig.ConnectAsync(Ticket("secret"));
+        await Until(() => viewer.Capabilities is not null && viewer.Decoder is not null);
+        Assert.True(viewer.Capabilities!.AllowDraw);
+        var at = (100 * StandInScreen.ScreenWidth + 150) * 4;
+        bool Green() => viewer.Decoder!.Frame[at..(at + 3)] is [0, 255, 0];
+
+        viewer.Draw(1, "#00FF00", 4, [100, 100, 200, 100]);
+        await Until(Green);
+        viewer.ClearDrawing();
+        await Until(() => !Green());
+    }
 }
