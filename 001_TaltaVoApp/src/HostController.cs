@@ -313,15 +313,17 @@ public sealed class HostController : IAsyncDisposable
             HostPipeline.PlatformFactory = (index, log) => new MacPipeline(index, log);
             // The capture/send loops must not be timer-coalesced by App Nap.
             MacAppNap.Disable();
-            // The permissions are checked up front and reported in the log.
-            foreach (var line in MacPermissions.Ensure()) Log?.Invoke(line);
+            // The permissions are checked up front and reported in the log. Like every line
+            // before the first await, they are posted, so the window that subscribes after
+            // construction still gets them.
+            foreach (var line in MacPermissions.Ensure()) Post(() => Log?.Invoke(line));
             StartServices();
             return;
         }
         if (!OperatingSystem.IsWindows())
         {
-            Log?.Invoke("This computer can connect to and control your PCs. Being controlled from "
-                        + "another computer is not available on this platform yet.");
+            Post(() => Log?.Invoke("This computer can connect to and control your PCs. Being controlled from "
+                        + "another computer is not available on this platform yet."));
             return;
         }
         // Standalone: this window alone carries sharing.
@@ -390,7 +392,7 @@ public sealed class HostController : IAsyncDisposable
         if (Settings.LanListener)
         {
             // A failed LAN listener is only logged, so relay signaling still starts.
-            try { _share.StartLan(); } catch (Exception e) { Log?.Invoke("LAN listener failed: " + e.Message); }
+            try { _share.StartLan(); } catch (Exception e) { Post(() => Log?.Invoke("LAN listener failed: " + e.Message)); }
         }
         if (Settings.UseRelay)
         {
@@ -398,7 +400,7 @@ public sealed class HostController : IAsyncDisposable
         }
         else
         {
-            Log?.Invoke("Network disabled: only direct IP connections work.");
+            Post(() => Log?.Invoke("Network disabled: only direct IP connections work."));
         }
     }
 

@@ -51,6 +51,7 @@ public sealed class QuickSupportWindow : Window
     private string _brand = "TaltaVo";
     private bool _reportStarted;
     private bool _notified;
+    private string? _note;
 
     public QuickSupportWindow(AppSettings settings)
     {
@@ -75,6 +76,9 @@ public sealed class QuickSupportWindow : Window
             Approve = ApproveAsync,
         };
         _host.ChatReceived += OnChat;
+        // While the relay is off, the host's last line (e.g. sharing not available on this
+        // platform) shows in place of "Getting ready…".
+        _host.Log += line => _note = line;
         // Only the start of talking is announced; a false value is ignored so the chat does not
         // pop up when the viewer stops.
         _host.VoiceChanged += (who, on) => Safe.Invoke(() =>
@@ -357,6 +361,10 @@ public sealed class QuickSupportWindow : Window
             case RelayState.Unreachable:
                 _dot.Fill = Amber;
                 _status.Text = L10n.T("QsOffline");
+                break;
+            case RelayState.Off when _note is not null:
+                _dot.Fill = Amber;
+                _status.Text = _note;
                 break;
             default:
                 _dot.Fill = Amber;

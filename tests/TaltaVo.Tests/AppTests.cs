@@ -246,4 +246,12 @@ public class AppTests
         Assert.Equal(secret, AppSettings.Load().UnattendedTotpSecret);
         Assert.False(Find<Control>(w, "TwoStepEnroll").IsVisible);
     }
+
+    [AvaloniaFact]
+    public void The_home_log_says_at_start_that_being_controlled_is_not_available_here()
+    {
+        var w = Open();
+        var log = Find<ItemsControl>(Parts(w).Home, "LogList").Items.Cast<string>();
+        Assert.Contains(log, l => l.Contains("Being controlled from another computer is not available on this platform yet."));
+    }
 }
