@@ -1,6 +1,10 @@
 using System.Collections.Concurrent;
 using System.IO.Pipes;
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
+using TaltaVo.Services.Mac;
 
 namespace TaltaVo.Services.Daemon;
 
@@ -56,6 +60,14 @@ public static class HostDaemon
         {
             RelayDefaults.ConfigureTls(_settings);
             HostPipeline.UseHardwareEncoder = _settings.UseHardwareEncoder;
+            // On macOS, as the window's host does: the Mac's own screen pipeline, no App Nap
+            // coalescing of the capture loop, and the permissions reported in the log.
+            if (OperatingSystem.IsMacOS())
+            {
+                HostPipeline.PlatformFactory = (index, log) => new MacPipeline(index, log);
+                MacAppNap.Disable();
+                foreach (var line in MacPermissions.Ensure()) Print(line);
+            }
             // A console host on Linux reaches no desktop clipboard; the stand-in keeps sync working.
             if (!OperatingSystem.IsWindows()) ClipboardSync.Backend ??= new StandInClipboard();
             Apply();
@@ -64,6 +76,14 @@ public static class HostDaemon
             _share.ChatReceived += (who, text) => Broadcast(new DaemonMessage { T = "chat", FromName = who, Line = text });
             _share.VoiceChanged += (who, on) => Broadcast(new DaemonMessage { T = "voice", FromName = who, On = on });
             _share.ViewerKeyLearned += (id, key) => { _settings.Trust(id, key); Save(); };
+            // The window leaves publishing the device key to the service while it answers: the
+            // service's host enrolls with a saved deployment token and applies the team policy.
+            if (OperatingSystem.IsWindows())
+            {
+                TeamDevice.Log += Print;
+                TeamDevice.PolicyChanged += _ => Apply();
+                TeamDevice.Start(() => identity, AccountSession.DeviceInfo, CancellationToken.None);
+            }
             Print($"TaltaVo host {AppVersion.Informational} · ID {LocalIdentity.Formatted(identity.TaltaVoId)} · {identity.DeviceName}");
             if (_settings.LanListener)
             {
@@ -167,12 +187,28 @@ public static class HostDaemon
             using var status = new Timer(_ => Broadcast(Status()), null, 0, 2000);
             while (!ct.IsCancellationRequested)
             {
-                var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                // On Windows the window runs as another user than this process: the pipe lets
+                // authenticated users read and write, as DaemonClient opens it.
+                var pipe = OperatingSystem.IsWindows()
+                    ? NamedPipeServerStreamAcl.Create(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, PipeAccess())
+                    : new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try { await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false); }
                 catch { await pipe.DisposeAsync().ConfigureAwait(false); throw; }
                 Safe.Fire(ServeWindowAsync(pipe, ct), "host pipe client");
             }
+        }
+
+        /// <summary>Read/write for authenticated users; full control for this process's own account.</summary>
+        [SupportedOSPlatform("windows")]
+        static PipeSecurity PipeAccess()
+        {
+            var security = new PipeSecurity();
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+                PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
+            return security;
         }
 
         async Task ServeWindowAsync(NamedPipeServerStream pipe, CancellationToken ct)
@@ -183,7 +219,7 @@ public static class HostDaemon
             _windows[writer] = 0;
             try
             {
-                await Write(writer, new DaemonMessage { T = "hello", Version = AppVersion.Short, Engine = "stand-in screen" }.Serialize()).ConfigureAwait(false);
+                await Write(writer, new DaemonMessage { T = "hello", Version = AppVersion.Short, Engine = OperatingSystem.IsMacOS() ? "macOS screen pipeline" : "stand-in screen" }.Serialize()).ConfigureAwait(false);
                 await Write(writer, Status().Serialize()).ConfigureAwait(false);
                 while (!ct.IsCancellationRequested && await reader.ReadLineAsync(ct).ConfigureAwait(false) is { } line)
                 {
