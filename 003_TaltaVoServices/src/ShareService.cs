@@ -4,8 +4,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using TaltaVo.Capture;
+using TaltaVo.Capture.Windows;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Services.Audio;
+using TaltaVo.Services.Daemon;
 
 namespace TaltaVo.Services;
 
@@ -47,6 +49,7 @@ public sealed class ShareService : IAsyncDisposable
     string? _supportCode;
     int _nextPid, _controllerPid;
     VoiceSender? _sound, _talkBack;
+    FileSystemWatcher? _print;
 
     static readonly string[] Colors = ["#2F8BFF", "#2EE59D", "#FFB224", "#FF5F7A", "#B57BFF", "#22D3EE"];
 
@@ -143,10 +146,36 @@ public sealed class ShareService : IAsyncDisposable
 
     static string Code() => RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8");
 
-    /// <summary>Printing to the viewer goes through the Windows print port the installer sets up (RemotePrint).</summary>
+    /// <summary>
+    /// Printing to the viewer goes through the Windows print port the installer sets up (RemotePrint):
+    /// each file it writes to its output folder goes to the viewer in control, announced with printReady.
+    /// </summary>
     public void EnableRemotePrint()
     {
-        if (OperatingSystem.IsWindows()) Say("remote print: printed files go to the viewer");
+        if (!OperatingSystem.IsWindows()) return;
+        try
+        {
+            Directory.CreateDirectory(RemotePrint.OutputDir);
+            _print = new FileSystemWatcher(RemotePrint.OutputDir) { EnableRaisingEvents = true };
+            _print.Created += (_, e) => Safe.Fire(SendPrintedAsync(e.FullPath), "remote print");
+            Say("remote print: printed files go to the viewer");
+        }
+        catch (Exception e) { Say("remote print unavailable: " + e.Message); }
+    }
+
+    async Task SendPrintedAsync(string file)
+    {
+        if (Viewers().FirstOrDefault(c => c.Pid == _controllerPid) is not { } ctx || !AllowFileTransfer || !ctx.FilesOk) return;
+        // The printer is done with the file once it can be opened alone (up to a minute).
+        for (var i = 0; i < 200; i++)
+        {
+            try { using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None)) break; }
+            catch (IOException) { await Task.Delay(300).ConfigureAwait(false); }
+        }
+        var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+        var names = await ctx.Files!.SendClipboardAsync([file], id, ctx.Cts.Token, (_, _) => { }).ConfigureAwait(false);
+        if (names.Count > 0) Small(ctx, new SessionMessage { T = SessionMessage.PrintReady, Text = id, Names = names });
+        try { File.Delete(file); } catch { }
     }
 
     public static void TuneSocket(TcpClient c)
@@ -741,6 +770,15 @@ public sealed class ShareService : IAsyncDisposable
                 _filesTickets[ticket] = DateTime.UtcNow.AddMinutes(2);
                 Small(ctx, new SessionMessage { T = SessionMessage.FilesTicket, Text = ticket });
                 break;
+            case SessionMessage.ClipPaste when OperatingSystem.IsWindows() && AllowClipboard && m.Text is { Length: > 0 } && m.Names is { Count: > 0 }:
+                // The viewer's files, uploaded into %HLXCLIP%\id, go on this computer's clipboard.
+                var clipDir = FileTransferEngine.ResolveDir("%HLXCLIP%\\" + Path.GetFileName(m.Text));
+                var pasted = m.Names.Select(n => Path.Combine(clipDir, Path.GetFileName(n))).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
+                if (pasted.Count > 0 && Win32Clipboard.SetFiles(pasted)) Say($"{ctx.Name} put {pasted.Count} file(s) on the clipboard");
+                break;
+            case SessionMessage.ClipQuery when OperatingSystem.IsWindows() && AllowClipboard:
+                Safe.Fire(AnswerClipQueryAsync(ctx), "clipboard query");
+                break;
             case SessionMessage.Audio:
                 OnAudio(ctx, m.On == true);
                 break;
@@ -752,6 +790,19 @@ public sealed class ShareService : IAsyncDisposable
                 if (m.On != true) { ctx.VoiceIn?.Dispose(); ctx.VoiceIn = null; }
                 break;
         }
+    }
+
+    /// <summary>This computer's clipboard to the viewer that asked: its files into the viewer's clip folder (clipReady), else its text.</summary>
+    async Task AnswerClipQueryAsync(SessionContext ctx)
+    {
+        if (Win32Clipboard.HasFiles)
+        {
+            if (!AllowFileTransfer || !ctx.FilesOk) return;
+            var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+            var names = await ctx.Files!.SendClipboardAsync(Win32Clipboard.GetFiles(), id, ctx.Cts.Token, (_, _) => { }).ConfigureAwait(false);
+            if (names.Count > 0) Small(ctx, new SessionMessage { T = SessionMessage.ClipReady, Text = id, Names = names });
+        }
+        else if (Win32Clipboard.GetText() is { Length: > 0 } text) ctx.Outbox.EnqueueSmall(7, Channels.Text(text));
     }
 
     void Act(SessionContext ctx, string action, bool on)
@@ -790,6 +841,7 @@ public sealed class ShareService : IAsyncDisposable
         foreach (var c in _sessions.Keys) try { c.Cts.Cancel(); } catch { }
         Interlocked.Exchange(ref _sound, null)?.Dispose();
         Interlocked.Exchange(ref _talkBack, null)?.Dispose();
+        _print?.Dispose();
         await Task.Delay(50).ConfigureAwait(false);
         _cts.Dispose();
     }

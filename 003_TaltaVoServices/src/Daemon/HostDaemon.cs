@@ -72,6 +72,7 @@ public static class HostDaemon
             if (!OperatingSystem.IsWindows()) ClipboardSync.Backend ??= new StandInClipboard();
             Apply();
             _share.Approve = ApproveAsync;
+            _share.EnableRemotePrint();
             _share.Log += Print;
             _share.ChatReceived += (who, text) => Broadcast(new DaemonMessage { T = "chat", FromName = who, Line = text });
             _share.VoiceChanged += (who, on) => Broadcast(new DaemonMessage { T = "voice", FromName = who, On = on });
