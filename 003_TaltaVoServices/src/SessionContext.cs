@@ -46,7 +46,8 @@ internal sealed class SessionContext
     public string ViewerId = "", ViewerKey = "";
     public DateTime Joined = DateTime.UtcNow;
     public bool InputOk = true, FilesOk = true;
-    public int WantCodec = 1;
+    /// <summary>The codec the viewer asked for (1 H.264, 2 H.265); 0 until it asks: lossless.</summary>
+    public int WantCodec;
     public readonly long StartedTicks = Environment.TickCount64;
     public volatile bool LowBwAuto = true;
 }

@@ -8,6 +8,7 @@ using TaltaVo.Capture.Windows;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Services.Audio;
 using TaltaVo.Services.Daemon;
+using TaltaVo.Services.Mac;
 
 namespace TaltaVo.Services;
 
@@ -481,6 +482,15 @@ public sealed class ShareService : IAsyncDisposable
         var frameTime = TimeSpan.FromMilliseconds(1000.0 / _fps);
         var clock = Stopwatch.StartNew();
         int frames = 0, warned = 0;
+        // The Apple hardware encoder's video while it serves this viewer; blurred: the tiles last
+        // sent as video; lowBw: the low-bandwidth mode the viewer was told of.
+        IDisposable? video = null;
+        bool[]? blurred = null;
+        bool noVideo = false, lowBw = false;
+        int videoFrames = 0;
+        uint videoId = 0;
+        long movedAt = 0;
+        var dirty = new List<int>();
         (int X, int Y, uint Shape) lastCursor = (-1, -1, 0);
         var ends = maxMinutes is > 0 ? DateTime.UtcNow.AddMinutes(maxMinutes.Value) : DateTime.MaxValue;
         try
@@ -500,6 +510,9 @@ public sealed class ShareService : IAsyncDisposable
                         ctx.Pipe = HostPipeline.Create(want, Say);
                         encoder?.Dispose();
                         encoder = null;
+                        video?.Dispose();
+                        video = null;
+                        blurred = null;
                         // A frame of the old display must not follow the new hello.
                         ctx.Outbox.TryTakeFrame(out _, out _, out _);
                         SendHello(ctx);
@@ -516,7 +529,57 @@ public sealed class ShareService : IAsyncDisposable
                 if (ctx.Outbox.SlotFree && pipe.Capture(bgra))
                 {
                     var captured = Stopwatch.GetTimestamp();
-                    var (data, count, _, _) = encoder.Encode(bgra, pipe.Width * 4);
+                    var lossless = true;
+                    ReadOnlyMemory<byte> data = default;
+                    var count = 0;
+                    // A viewer that asked for a codec gets video while the picture moves, except
+                    // on the Exact tier; a null from Create keeps lossless.
+                    if ((OperatingSystem.IsMacOS() || OperatingSystem.IsIOS()) && HostPipeline.UseHardwareEncoder
+                        && ctx.WantCodec > 0 && ctx.QualityOverride != 2 && !noVideo)
+                    {
+                        var codec = (byte)(ctx.WantCodec == 2 && AllowH265 ? 2 : 1);
+                        if (video is AppleVideoEncoder { } was && was.Codec != codec) { video.Dispose(); video = null; }
+                        if (video is null)
+                        {
+                            ctx.Link!.SetResolution(pipe.Width, pipe.Height);
+                            noVideo = (video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec)) is null;
+                            encoder.RequestKeyframe();
+                        }
+                        if (video is AppleVideoEncoder v)
+                        {
+                            lossless = false;
+                            blurred ??= new bool[encoder.Grid.TileCount];
+                            var key = encoder.Diff(bgra, pipe.Width * 4, dirty);
+                            if (dirty.Count > 0)
+                            {
+                                movedAt = Environment.TickCount64;
+                                foreach (var t in dirty) blurred[t] = true;
+                                if (v.Encode(bgra, key, ctx.Link!.VideoKbps, out var keyframe) is { } au)
+                                {
+                                    // Header, the changed tiles' mask (bit i = tile i) and the access
+                                    // unit, as ViewerClient.HandleVideo reads them.
+                                    var maskBytes = (encoder.Grid.TileCount + 7) / 8;
+                                    var payload = new byte[VideoHeader.Size + maskBytes + au.Length];
+                                    new VideoHeader(++videoId, keyframe, codec, (ushort)maskBytes).Write(payload);
+                                    foreach (var t in dirty) payload[VideoHeader.Size + (t >> 3)] |= (byte)(1 << (t & 7));
+                                    au.CopyTo(payload, payload.Length - au.Length);
+                                    ctx.Outbox.PutFrame(6, payload, videoId);
+                                    frames++;
+                                    videoFrames++;
+                                    Stats.TilesLastFrame = dirty.Count;
+                                }
+                            }
+                            // Still for half a second: Balanced and low-bandwidth mode sharpen the
+                            // tiles video left soft, losslessly.
+                            else if ((ctx.QualityOverride != 1 || lowBw) && Environment.TickCount64 - movedAt > 500 && Array.IndexOf(blurred, true) >= 0)
+                            {
+                                var soft = Enumerable.Range(0, blurred.Length).Where(i => blurred[i]).ToList();
+                                Array.Clear(blurred);
+                                (data, count, _, _) = encoder.EncodeTiles(bgra, pipe.Width * 4, soft, false, _ => true);
+                            }
+                        }
+                    }
+                    if (lossless) (data, count, _, _) = encoder.Encode(bgra, pipe.Width * 4);
                     var encoded = Stopwatch.GetTimestamp();
                     if (count > 0)
                     {
@@ -542,17 +605,23 @@ public sealed class ShareService : IAsyncDisposable
                 if (clock.ElapsedMilliseconds >= 1000)
                 {
                     Stats.Fps = frames;
+                    Stats.VideoFps = videoFrames;
                     Stats.BytesPerSecond = Interlocked.Exchange(ref _sentBytes, 0);
-                    frames = 0;
+                    frames = videoFrames = 0;
                     clock.Restart();
+                    // Low-bandwidth mode, when the viewer allows it: on below twice the link's floor,
+                    // off again above four times it; the viewer is told each change.
+                    var slow = video is not null && ctx.LowBwAuto && ctx.Link!.TargetBps < (lowBw ? 4 : 2) * LinkEstimator.MinBps;
+                    if (slow != lowBw && (slow || ctx.LowBwAuto)) Small(ctx, new SessionMessage { T = SessionMessage.LowBandwidth, On = slow });
+                    lowBw = slow;
                     CheckTime(ctx, ends, ref warned);
                 }
-                var rest = frameTime - Stopwatch.GetElapsedTime(started);
+                var rest = (lowBw && _fps > 15 ? TimeSpan.FromMilliseconds(1000.0 / 15) : frameTime) - Stopwatch.GetElapsedTime(started);
                 if (rest > TimeSpan.Zero) ct.WaitHandle.WaitOne(rest);
             }
         }
         catch (Exception ex) when (!ct.IsCancellationRequested) { Say("capture stopped: " + ex.Message); ctx.Cts.Cancel(); }
-        finally { encoder?.Dispose(); }
+        finally { encoder?.Dispose(); video?.Dispose(); }
     }
 
     /// <summary>The offer's time limit (timeLeft at five and one minute, then timeUp) and the idle limit.</summary>
