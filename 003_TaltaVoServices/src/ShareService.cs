@@ -29,8 +29,9 @@ public sealed class ShareStats
 /// <summary>
 /// The host: shares this computer with the viewers the relay attaches or the LAN listener takes.
 /// Each viewer gets the end-to-end TLS handshake, then hello, capabilities, displays and the
-/// picture as lossless tile frames (type 2), the cursor, answers to its pings, and the session's
-/// channels: input, clipboard, chat, files, terminal, health, sound and voice, team control.
+/// picture as lossless tile frames (type 2) or, from the Apple encoder, video (type 6), the cursor,
+/// answers to its pings, and the session's channels: input, clipboard, chat, files, terminal,
+/// health, sound and voice, team control, remote print.
 /// </summary>
 public sealed class ShareService : IAsyncDisposable
 {
