@@ -4,8 +4,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using TaltaVo.Capture;
+using TaltaVo.Capture.Windows;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Services.Audio;
+using TaltaVo.Services.Daemon;
+using TaltaVo.Services.Mac;
 
 namespace TaltaVo.Services;
 
@@ -26,8 +29,9 @@ public sealed class ShareStats
 /// <summary>
 /// The host: shares this computer with the viewers the relay attaches or the LAN listener takes.
 /// Each viewer gets the end-to-end TLS handshake, then hello, capabilities, displays and the
-/// picture as lossless tile frames (type 2), the cursor, answers to its pings, and the session's
-/// channels: input, clipboard, chat, files, terminal, health, sound and voice, team control.
+/// picture as lossless tile frames (type 2) or, from the Apple encoder, video (type 6), the cursor,
+/// answers to its pings, and the session's channels: input, clipboard, chat, files, terminal,
+/// health, sound and voice, team control, remote print.
 /// </summary>
 public sealed class ShareService : IAsyncDisposable
 {
@@ -47,6 +51,7 @@ public sealed class ShareService : IAsyncDisposable
     string? _supportCode;
     int _nextPid, _controllerPid;
     VoiceSender? _sound, _talkBack;
+    FileSystemWatcher? _print;
 
     static readonly string[] Colors = ["#2F8BFF", "#2EE59D", "#FFB224", "#FF5F7A", "#B57BFF", "#22D3EE"];
 
@@ -143,10 +148,36 @@ public sealed class ShareService : IAsyncDisposable
 
     static string Code() => RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8");
 
-    /// <summary>Printing to the viewer goes through the Windows print port the installer sets up (RemotePrint).</summary>
+    /// <summary>
+    /// Printing to the viewer goes through the Windows print port the installer sets up (RemotePrint):
+    /// each file it writes to its output folder goes to the viewer in control, announced with printReady.
+    /// </summary>
     public void EnableRemotePrint()
     {
-        if (OperatingSystem.IsWindows()) Say("remote print: printed files go to the viewer");
+        if (!OperatingSystem.IsWindows()) return;
+        try
+        {
+            Directory.CreateDirectory(RemotePrint.OutputDir);
+            _print = new FileSystemWatcher(RemotePrint.OutputDir) { EnableRaisingEvents = true };
+            _print.Created += (_, e) => Safe.Fire(SendPrintedAsync(e.FullPath), "remote print");
+            Say("remote print: printed files go to the viewer");
+        }
+        catch (Exception e) { Say("remote print unavailable: " + e.Message); }
+    }
+
+    async Task SendPrintedAsync(string file)
+    {
+        if (Viewers().FirstOrDefault(c => c.Pid == _controllerPid) is not { } ctx || !AllowFileTransfer || !ctx.FilesOk) return;
+        // The printer is done with the file once it can be opened alone (up to a minute).
+        for (var i = 0; i < 200; i++)
+        {
+            try { using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None)) break; }
+            catch (IOException) { await Task.Delay(300).ConfigureAwait(false); }
+        }
+        var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+        var names = await ctx.Files!.SendClipboardAsync([file], id, ctx.Cts.Token, (_, _) => { }).ConfigureAwait(false);
+        if (names.Count > 0) Small(ctx, new SessionMessage { T = SessionMessage.PrintReady, Text = id, Names = names });
+        try { File.Delete(file); } catch { }
     }
 
     public static void TuneSocket(TcpClient c)
@@ -462,6 +493,15 @@ public sealed class ShareService : IAsyncDisposable
         var frameTime = TimeSpan.FromMilliseconds(1000.0 / _fps);
         var clock = Stopwatch.StartNew();
         int frames = 0, warned = 0;
+        // The Apple hardware encoder's video while it serves this viewer; blurred: the tiles last
+        // sent as video; lowBw: the low-bandwidth mode the viewer was told of.
+        IDisposable? video = null;
+        bool[]? blurred = null;
+        bool noVideo = false, lowBw = false;
+        int videoFrames = 0;
+        uint videoId = 0;
+        long movedAt = 0;
+        var dirty = new List<int>();
         (int X, int Y, uint Shape) lastCursor = (-1, -1, 0);
         var ends = maxMinutes is > 0 ? ctx.Joined.AddMinutes(maxMinutes.Value) : DateTime.MaxValue;
         try
@@ -481,6 +521,9 @@ public sealed class ShareService : IAsyncDisposable
                         ctx.Pipe = HostPipeline.Create(want, Say);
                         encoder?.Dispose();
                         encoder = null;
+                        video?.Dispose();
+                        video = null;
+                        blurred = null;
                         // A frame of the old display must not follow the new hello.
                         ctx.Outbox.TryTakeFrame(out _, out _, out _);
                         SendHello(ctx);
@@ -497,7 +540,57 @@ public sealed class ShareService : IAsyncDisposable
                 if (ctx.Outbox.SlotFree && pipe.Capture(bgra))
                 {
                     var captured = Stopwatch.GetTimestamp();
-                    var (data, count, _, _) = encoder.Encode(bgra, pipe.Width * 4);
+                    var lossless = true;
+                    ReadOnlyMemory<byte> data = default;
+                    var count = 0;
+                    // A viewer that asked for a codec gets video while the picture moves, except
+                    // on the Exact tier; a null from Create keeps lossless.
+                    if ((OperatingSystem.IsMacOS() || OperatingSystem.IsIOS()) && HostPipeline.UseHardwareEncoder
+                        && ctx.WantCodec > 0 && ctx.QualityOverride != 2 && !noVideo)
+                    {
+                        var codec = (byte)(ctx.WantCodec == 2 && AllowH265 ? 2 : 1);
+                        if (video is AppleVideoEncoder { } was && was.Codec != codec) { video.Dispose(); video = null; }
+                        if (video is null)
+                        {
+                            ctx.Link!.SetResolution(pipe.Width, pipe.Height);
+                            noVideo = (video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec)) is null;
+                            encoder.RequestKeyframe();
+                        }
+                        if (video is AppleVideoEncoder v)
+                        {
+                            lossless = false;
+                            blurred ??= new bool[encoder.Grid.TileCount];
+                            var key = encoder.Diff(bgra, pipe.Width * 4, dirty);
+                            if (dirty.Count > 0)
+                            {
+                                movedAt = Environment.TickCount64;
+                                foreach (var t in dirty) blurred[t] = true;
+                                if (v.Encode(bgra, key, ctx.Link!.VideoKbps, out var keyframe) is { } au)
+                                {
+                                    // Header, the changed tiles' mask (bit i = tile i) and the access
+                                    // unit, as ViewerClient.HandleVideo reads them.
+                                    var maskBytes = (encoder.Grid.TileCount + 7) / 8;
+                                    var payload = new byte[VideoHeader.Size + maskBytes + au.Length];
+                                    new VideoHeader(++videoId, keyframe, codec, (ushort)maskBytes).Write(payload);
+                                    foreach (var t in dirty) payload[VideoHeader.Size + (t >> 3)] |= (byte)(1 << (t & 7));
+                                    au.CopyTo(payload, payload.Length - au.Length);
+                                    ctx.Outbox.PutFrame(6, payload, videoId);
+                                    frames++;
+                                    videoFrames++;
+                                    Stats.TilesLastFrame = dirty.Count;
+                                }
+                            }
+                            // Still for half a second: Balanced and low-bandwidth mode sharpen the
+                            // tiles video left soft, losslessly.
+                            else if ((ctx.QualityOverride != 1 || lowBw) && Environment.TickCount64 - movedAt > 500 && Array.IndexOf(blurred, true) >= 0)
+                            {
+                                var soft = Enumerable.Range(0, blurred.Length).Where(i => blurred[i]).ToList();
+                                Array.Clear(blurred);
+                                (data, count, _, _) = encoder.EncodeTiles(bgra, pipe.Width * 4, soft, false, _ => true);
+                            }
+                        }
+                    }
+                    if (lossless) (data, count, _, _) = encoder.Encode(bgra, pipe.Width * 4);
                     var encoded = Stopwatch.GetTimestamp();
                     if (count > 0)
                     {
@@ -523,17 +616,23 @@ public sealed class ShareService : IAsyncDisposable
                 if (clock.ElapsedMilliseconds >= 1000)
                 {
                     Stats.Fps = frames;
+                    Stats.VideoFps = videoFrames;
                     Stats.BytesPerSecond = Interlocked.Exchange(ref _sentBytes, 0);
-                    frames = 0;
+                    frames = videoFrames = 0;
                     clock.Restart();
+                    // Low-bandwidth mode, when the viewer allows it: on below twice the link's floor,
+                    // off again above four times it; the viewer is told each change.
+                    var slow = video is not null && ctx.LowBwAuto && ctx.Link!.TargetBps < (lowBw ? 4 : 2) * LinkEstimator.MinBps;
+                    if (slow != lowBw && (slow || ctx.LowBwAuto)) Small(ctx, new SessionMessage { T = SessionMessage.LowBandwidth, On = slow });
+                    lowBw = slow;
                     CheckTime(ctx, ends, ref warned);
                 }
-                var rest = frameTime - Stopwatch.GetElapsedTime(started);
+                var rest = (lowBw && _fps > 15 ? TimeSpan.FromMilliseconds(1000.0 / 15) : frameTime) - Stopwatch.GetElapsedTime(started);
                 if (rest > TimeSpan.Zero) ct.WaitHandle.WaitOne(rest);
             }
         }
         catch (Exception ex) when (!ct.IsCancellationRequested) { Say("capture stopped: " + ex.Message); ctx.Cts.Cancel(); }
-        finally { encoder?.Dispose(); }
+        finally { encoder?.Dispose(); video?.Dispose(); }
     }
 
     /// <summary>The offer's time limit (timeLeft at five and one minute, then timeUp) and the idle limit.</summary>
@@ -758,6 +857,15 @@ public sealed class ShareService : IAsyncDisposable
                 _filesTickets[ticket] = DateTime.UtcNow.AddMinutes(2);
                 Small(ctx, new SessionMessage { T = SessionMessage.FilesTicket, Text = ticket });
                 break;
+            case SessionMessage.ClipPaste when OperatingSystem.IsWindows() && AllowClipboard && m.Text is { Length: > 0 } && m.Names is { Count: > 0 }:
+                // The viewer's files, uploaded into %HLXCLIP%\id, go on this computer's clipboard.
+                var clipDir = FileTransferEngine.ResolveDir("%HLXCLIP%\\" + Path.GetFileName(m.Text));
+                var pasted = m.Names.Select(n => Path.Combine(clipDir, Path.GetFileName(n))).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
+                if (pasted.Count > 0 && Win32Clipboard.SetFiles(pasted)) Say($"{ctx.Name} put {pasted.Count} file(s) on the clipboard");
+                break;
+            case SessionMessage.ClipQuery when OperatingSystem.IsWindows() && AllowClipboard:
+                Safe.Fire(AnswerClipQueryAsync(ctx), "clipboard query");
+                break;
             case SessionMessage.Audio:
                 OnAudio(ctx, m.On == true);
                 break;
@@ -769,6 +877,19 @@ public sealed class ShareService : IAsyncDisposable
                 if (m.On != true) { ctx.VoiceIn?.Dispose(); ctx.VoiceIn = null; }
                 break;
         }
+    }
+
+    /// <summary>This computer's clipboard to the viewer that asked: its files into the viewer's clip folder (clipReady), else its text.</summary>
+    async Task AnswerClipQueryAsync(SessionContext ctx)
+    {
+        if (Win32Clipboard.HasFiles)
+        {
+            if (!AllowFileTransfer || !ctx.FilesOk) return;
+            var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+            var names = await ctx.Files!.SendClipboardAsync(Win32Clipboard.GetFiles(), id, ctx.Cts.Token, (_, _) => { }).ConfigureAwait(false);
+            if (names.Count > 0) Small(ctx, new SessionMessage { T = SessionMessage.ClipReady, Text = id, Names = names });
+        }
+        else if (Win32Clipboard.GetText() is { Length: > 0 } text) ctx.Outbox.EnqueueSmall(7, Channels.Text(text));
     }
 
     void Act(SessionContext ctx, string action, bool on)
@@ -807,6 +928,7 @@ public sealed class ShareService : IAsyncDisposable
         foreach (var c in _sessions.Keys) try { c.Cts.Cancel(); } catch { }
         Interlocked.Exchange(ref _sound, null)?.Dispose();
         Interlocked.Exchange(ref _talkBack, null)?.Dispose();
+        _print?.Dispose();
         await Task.Delay(50).ConfigureAwait(false);
         _cts.Dispose();
     }
