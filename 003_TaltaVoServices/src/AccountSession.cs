@@ -566,15 +566,17 @@ public static class AccountSession
 	public static AccountDevice? Device(string taltaVoId) =>
 		Devices.FirstOrDefault(d => d.Id == taltaVoId);
 
-	/// <summary>Wake a device through the relay with the account as the credential.</summary>
+	/// <summary>Wake a device through the relay with the account as the credential, at the MACs given
+	/// (a saved location's) and those the account knows for it.</summary>
 	public static async Task<bool> WakeViaRelayAsync(string relayHost, int relayPort, string targetId,
-	CancellationToken ct = default)
+	IEnumerable<string> macs, CancellationToken ct = default)
 	{
 		var token = await AccessTokenAsync(ct).ConfigureAwait(false);
 		if (token is null) return false;
 		var id = _identity?.Invoke() ?? LocalIdentity.Load();
 		// The access token is the credential for the wake; without one no wake is sent.
-		return await RelayClient.WakeAsync(relayHost, relayPort, id, targetId, token, ct).ConfigureAwait(false);
+		var known = macs.Union(Device(targetId)?.Macs ?? [], StringComparer.OrdinalIgnoreCase);
+		return await RelayClient.WakeAsync(relayHost, relayPort, id, targetId, known, token, ct).ConfigureAwait(false);
 	}
 }
 

@@ -76,6 +76,8 @@ public sealed class ShareService : IAsyncDisposable
     public int RelayPort { get; set; }
     /// <summary>Sessions without input for this long end; 0 keeps them.</summary>
     public int IdleMinutes { get; set; }
+    /// <summary>Time a limited session counts as spent when it starts: lets a test reach the limit in seconds.</summary>
+    public TimeSpan LimitSpent { get; set; }
     public bool SilentReadmit { get; set; }
 
     /// <summary>Decides on a viewer that comes in over the LAN with a password or code (the relay asks its own Approve).</summary>
@@ -453,7 +455,7 @@ public sealed class ShareService : IAsyncDisposable
         var clock = Stopwatch.StartNew();
         int frames = 0, warned = 0;
         (int X, int Y, uint Shape) lastCursor = (-1, -1, 0);
-        var ends = maxMinutes is > 0 ? DateTime.UtcNow.AddMinutes(maxMinutes.Value) : DateTime.MaxValue;
+        var ends = maxMinutes is > 0 ? DateTime.UtcNow.AddMinutes(maxMinutes.Value) - LimitSpent : DateTime.MaxValue;
         try
         {
             while (!ct.IsCancellationRequested)

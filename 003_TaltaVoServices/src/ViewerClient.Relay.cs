@@ -34,6 +34,7 @@ public sealed partial class ViewerClient
                 Target = targetId, Nonce = nonce,
                 Proof = string.IsNullOrEmpty(auth) ? null : PasswordProof.Make(auth, nonce, targetId),
                 Key = SessionCrypto.Fingerprint(SessionCrypto.DeviceCertificate()),
+                Account = await AccountSession.AccessTokenAsync(ct).ConfigureAwait(false),
             }, ct).ConfigureAwait(false);
             // The host's answer can wait on its user, so it has no budget of its own.
             var r = await control.ReceiveAsync(ct).ConfigureAwait(false);

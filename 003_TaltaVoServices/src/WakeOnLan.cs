@@ -10,6 +10,9 @@ namespace TaltaVo.Services;
 /// radio while the wired port is still listening.</summary>
 public static class WakeOnLan
 {
+	/// <summary>Where the packets go instead of the broadcast addresses' ports 9 and 7: a test's listener on this machine.</summary>
+	public static IPEndPoint? Target { get; set; }
+
 	/// <summary>
 	/// Returns up to four MACs as "00:1A:2B:3C:4D:5E", wired first; if enumeration fails, whatever
 	/// was already collected is returned.
@@ -72,10 +75,9 @@ public static class WakeOnLan
 		int sent = 0;
 		using var udp = new UdpClient { EnableBroadcast = true };
 		foreach (var p in packets)
-		foreach (var t in targets.Distinct())
-		foreach (var port in new[] { 9, 7 })
+		foreach (var to in Target is { } only ? [only] : targets.Distinct().SelectMany(t => new[] { 9, 7 }.Select(port => new IPEndPoint(t, port))))
 		{
-			try { await udp.SendAsync(p, p.Length, new IPEndPoint(t, port)).ConfigureAwait(false); sent++; }
+			try { await udp.SendAsync(p, p.Length, to).ConfigureAwait(false); sent++; }
 			catch { }
 		}
 		return sent;

@@ -1,7 +1,9 @@
 // Stands in for the maker's account server: the sign-in, device, session-note, team and update
 // endpoints that AccountSession, TeamDevice and Updater call. Everything lives in accounts.json in
 // the data dir (edit it to give a user two-step — "totpSecret" — or a team); updates come from
-// updates.json there, keyed by platform.
+// updates.json there, keyed by platform. Every user is on the free plan: only a test's own call to
+// SetPlan puts one on another.
+using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -19,7 +21,14 @@ public sealed class AccountServer(string dataDir)
     /// <summary>A device counts as online while it was seen within this long.</summary>
     static readonly TimeSpan OnlineFor = TimeSpan.FromMinutes(10);
     readonly object _gate = new();
+    readonly ConcurrentDictionary<string, string> _plans = new(StringComparer.OrdinalIgnoreCase);
     WebApplication? _app;
+
+    /// <summary>Signs the access tokens when given (the relay stand-in checks them with the same); else a secret of its own.</summary>
+    public string? Secret { get; init; }
+
+    /// <summary>Puts the user with <paramref name="email"/> on <paramref name="plan"/> while this server runs: a test's own call.</summary>
+    public void SetPlan(string email, string plan) => _plans[email.Trim()] = plan;
 
     string StateFile => Path.Combine(dataDir, "accounts.json");
 
@@ -150,7 +159,8 @@ public sealed class AccountServer(string dataDir)
         lock (_gate)
         {
             var s = File.Exists(StateFile) ? JsonSerializer.Deserialize<State>(File.ReadAllText(StateFile), Json) ?? new() : new();
-            if (s.Secret.Length == 0) s.Secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+            if (Secret is { Length: > 0 }) s.Secret = Secret;
+            else if (s.Secret.Length == 0) s.Secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
             var result = f(s);
             File.WriteAllText(StateFile, JsonSerializer.Serialize(s, Json));
             return result;
@@ -164,7 +174,7 @@ public sealed class AccountServer(string dataDir)
     static string Hash(string password, byte[] salt) =>
         Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32));
 
-    static IResult SignedIn(State s, User user, DeviceInfo? info)
+    IResult SignedIn(State s, User user, DeviceInfo? info)
     {
         var refresh = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         s.Sessions[refresh] = user.Id;
@@ -185,7 +195,7 @@ public sealed class AccountServer(string dataDir)
     }
 
     /// <summary>The access token: the claims signed with this server's secret; "key" is the device fingerprint the client sent.</summary>
-    static string Token(State s, User user, DeviceInfo? info)
+    string Token(State s, User user, DeviceInfo? info)
     {
         var a = Account(s, user, info);
         return AccountToken.Sign(new AccountClaims
@@ -196,10 +206,10 @@ public sealed class AccountServer(string dataDir)
         }, AccountToken.KeyFrom(s.Secret));
     }
 
-    static AccountReply Account(State s, User user, DeviceInfo? info)
+    AccountReply Account(State s, User user, DeviceInfo? info)
     {
         var team = s.Teams.FirstOrDefault(t => t.Id == user.TeamId);
-        var plan = team is null ? user.Plan : Plans.Team;
+        var plan = _plans.GetValueOrDefault(user.Email, Plans.Personal);
         var seats = Math.Max(1, team?.Seats ?? 1);
         var mine = s.Devices.Where(d => d.UserId == user.Id).ToList();
         var max = Plans.MaxDevices(plan, seats);
@@ -252,7 +262,6 @@ public sealed class AccountServer(string dataDir)
         public string Name { get; set; } = "";
         public string Salt { get; set; } = "";
         public string Hash { get; set; } = "";
-        public string Plan { get; set; } = Plans.Personal;
         public string Role { get; set; } = "owner";
         /// <summary>Base32 TOTP secret; set means two-step is on.</summary>
         public string TotpSecret { get; set; } = "";

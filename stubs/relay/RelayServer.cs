@@ -1,7 +1,8 @@
 // Stands in for the TaltaVo rendezvous relay, the maker's own service, which cannot be had: a
 // small working relay for one machine, speaking the protocol of RelayClient and the viewer's relay
 // connect (TaltaVo.Core RelayProtocol over TLS, the UDP echo on the same port). It keeps no
-// accounts, plans or limits.
+// accounts or plans: it vouches for a viewer on the host's account when given the account
+// stand-in's signing secret, and holds every viewer to the free plan.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
@@ -23,6 +24,8 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
     {
         public readonly MessageStream Messages = messages;
         public string Id = "", DeviceId = "";
+        /// <summary>The account token a host registered with, if signed in.</summary>
+        public string? Account;
 
         /// <summary>A peer that has gone away just misses the message.</summary>
         public async Task SendAsync(ControlMessage m)
@@ -36,7 +39,9 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
 
     readonly X509Certificate2 _cert = certificate ?? MakeCertificate();
     readonly ConcurrentDictionary<string, Peer> _hosts = new();
-    readonly ConcurrentDictionary<string, (Peer Viewer, Peer Host)> _pending = new();
+    readonly ConcurrentDictionary<string, (Peer Viewer, Peer Host, string From)> _pending = new();
+    /// <summary>The viewer control links of accepted sessions: the viewer's ID and the host's.</summary>
+    readonly ConcurrentDictionary<Peer, (string Viewer, string Target)> _held = new();
     readonly ConcurrentDictionary<string, byte> _accepted = new();
     readonly ConcurrentDictionary<string, Waiting> _waiting = new();
     readonly ConcurrentDictionary<TcpClient, byte> _open = new();
@@ -46,6 +51,8 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
 
     public string Name { get; init; } = Dns.GetHostName();
     public Action<string>? Log { get; init; }
+    /// <summary>The account stand-in's signing secret; without it no account token verifies.</summary>
+    public string? AccountSecret { get; init; }
     /// <summary>The port asked for, or after Start the one bound (0 picks a free one).</summary>
     public int Port { get; private set; } = port;
     public string Fingerprint => RelayTls.Fingerprint(_cert);
@@ -126,6 +133,7 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
         finally
         {
             if (me is { Id.Length: > 0 } && _hosts.TryRemove(new(me.Id, me))) Log?.Invoke($"{me.Id} gone");
+            if (me is not null) _held.TryRemove(me, out _);
             foreach (var (sid, p) in _pending)
                 if (p.Host == me && _pending.TryRemove(sid, out _)) await p.Viewer.SendAsync(Result(sid, "offline"));
             _open.TryRemove(tcp, out _);
@@ -135,6 +143,11 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
 
     static ControlMessage Result(string sessionId, string code) =>
         new() { T = RelayProtocol.Result, SessionId = sessionId, Ok = false, Code = code };
+
+    AccountClaims? Claims(string? token) => token is null ? null : AccountToken.Verify(token, AccountToken.KeyFrom(AccountSecret));
+
+    static bool SameAccount(AccountClaims? a, AccountClaims? b) =>
+        a is not null && b is not null && (a.UserId == b.UserId || a.TeamId != Guid.Empty && a.TeamId == b.TeamId);
 
     Task HandleAsync(ControlMessage m, Peer me)
     {
@@ -146,7 +159,7 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
                 // An ID held by another device gets a fresh one; the same device coming back keeps its own.
                 while (id.Length != 9 || _hosts.TryGetValue(id, out var holder) && holder.DeviceId != (m.DeviceId ?? ""))
                     id = (RandomNumberGenerator.GetInt32(1, 10) * 100_000_000 + RandomNumberGenerator.GetInt32(100_000_000)).ToString();
-                (me.Id, me.DeviceId) = (id, m.DeviceId ?? "");
+                (me.Id, me.DeviceId, me.Account) = (id, m.DeviceId ?? "", m.Account);
                 _hosts[id] = me;
                 Log?.Invoke($"{id} registered ({m.Name})");
                 return me.SendAsync(new() { T = RelayProtocol.Registered, Ok = true, Id = id, Online = _hosts.Count, RelayName = Name });
@@ -157,19 +170,34 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
                 return me.SendAsync(new() { T = RelayProtocol.Presence, OnlineIds = (m.Ids ?? []).Where(_hosts.ContainsKey).ToList() });
             case RelayProtocol.Wake:
             {
-                var found = _hosts.TryGetValue(m.Target ?? "", out var target);
-                if (found) _ = target!.SendAsync(new() { T = RelayProtocol.Wake, From = m.Id, Macs = m.Macs });
-                return me.SendAsync(new() { T = RelayProtocol.Wake, Ok = found });
+                // The target is off: the other online hosts of the asker's account send the magic packet.
+                var asker = Claims(m.Auth);
+                var senders = _hosts.Values.Where(h => h.Id != m.Target && SameAccount(asker, Claims(h.Account))).ToList();
+                foreach (var h in senders) _ = h.SendAsync(new() { T = RelayProtocol.Wake, From = m.Id, Macs = m.Macs });
+                Log?.Invoke($"{m.Id} wakes {m.Target} through {senders.Count} host(s)");
+                return me.SendAsync(new() { T = RelayProtocol.Wake, Ok = senders.Count > 0 });
             }
             case RelayProtocol.Connect:
             {
                 var sid = Guid.NewGuid().ToString("N");
                 Log?.Invoke($"{m.Id} asks for {m.Target}");
                 if (!_hosts.TryGetValue(m.Target ?? "", out var host)) return me.SendAsync(Result(sid, "offline"));
-                _pending[sid] = (me, host);
+                // Every viewer is on the free plan: so many sessions at once, each of so many minutes.
+                var held = _held.Values.Where(h => h.Viewer == m.Id).Select(h => h.Target).ToList();
+                if (held.Count >= Plans.FreeSessions)
+                    return me.SendAsync(new()
+                    {
+                        T = RelayProtocol.Result, SessionId = sid, Ok = false, Code = "limit", Reason = "The free plan's sessions are all in use.",
+                        Plan = Plans.Label(Plans.Personal), Max = Plans.FreeSessions, Paid = false, Holders = held,
+                    });
+                var viewer = Claims(m.Account);
+                var trusted = SameAccount(viewer, Claims(host.Account));
+                _pending[sid] = (me, host, m.Id ?? "");
                 return host.SendAsync(new()
                 {
                     T = RelayProtocol.Offer, SessionId = sid, From = m.Id, Name = m.Name, Nonce = m.Nonce, Proof = m.Proof, Key = m.Key,
+                    Trusted = trusted ? true : null, AccountName = trusted && viewer!.Name.Length > 0 ? viewer.Name : null,
+                    MaxMinutes = Plans.FreeSessionMinutes,
                 });
             }
             case RelayProtocol.Answer:
@@ -180,6 +208,7 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
                 Log?.Invoke($"{me.Id} {(m.Accept == true ? "accepts" : "refuses")} session {sid}");
                 if (m.Accept != true) return p.Viewer.SendAsync(Result(sid, m.Code ?? "denied"));
                 _accepted[sid] = 0;
+                _held[p.Viewer] = (p.From, me.Id);
                 return p.Viewer.SendAsync(new() { T = RelayProtocol.Result, SessionId = sid, Ok = true, Df = m.Df });
             }
         }

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using TaltaVo.AccountStub;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Core.Security;
 using TaltaVo.Relay;
@@ -10,7 +12,8 @@ namespace TaltaVo.Tests;
 [Collection("data dir")]
 public sealed class RelayTests : IDisposable
 {
-    readonly RelayServer _relay = new(0);
+    const string Secret = "the account stand-in's secret for these tests";
+    readonly RelayServer _relay = new(0) { AccountSecret = Secret };
 
     public RelayTests(DataDirFixture _) => _relay.Start();
 
@@ -36,8 +39,6 @@ public sealed class RelayTests : IDisposable
 
         var online = await RelayClient.PresenceAsync("127.0.0.1", _relay.Port, ["123456789", "987654321"]);
         Assert.Equal(["123456789"], online);
-        Assert.True(await RelayClient.WakeAsync("127.0.0.1", _relay.Port, Device("555555555"), "123 456 789", "token", default));
-        Assert.False(await RelayClient.WakeAsync("127.0.0.1", _relay.Port, Device("555555555"), "987654321", "token", default));
     }
 
     [Fact]
@@ -142,5 +143,100 @@ public sealed class RelayTests : IDisposable
             Assert.True((await Assert.ThrowsAsync<TwoStepRequiredException>(
                 () => ViewAsync(viewer, "123456789", PasswordProof.WithCode(token, bad.ToString("D6"))))).Wrong);
         }
+    }
+
+    /// <summary>Runs <paramref name="body"/> with the account stand-in (signing with the relay's secret) and Ann signed in.</summary>
+    static async Task AsAnnAsync(Func<Task> body)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "taltavo-acct-" + Guid.NewGuid().ToString("N"));
+        var accounts = new AccountServer(dir) { Secret = Secret };
+        accounts.Start(AccountServerPort.Port);
+        try
+        {
+            Assert.True((await AccountSession.RegisterAsync("Ann", "ann@example.test", "ann's password")).Ok);
+            await body();
+        }
+        finally
+        {
+            await AccountSession.SignOutAsync();
+            accounts.Stop();
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+
+    static Task SignInAsBobAsync() => AccountSession.RegisterAsync("Bob", "bob@example.test", "bob's password");
+
+    [Fact]
+    public Task AViewerOnTheHostsAccountIsLetInWithoutAPasswordAndOneOnAnotherIsNot() => AsAnnAsync(async () =>
+    {
+        var settings = new AppSettings();
+        var share = new ShareService(0, 0);
+        string? vouched = null;
+        // As HostDaemon: the same account first, with the viewer's key expected.
+        await using var host = await OnlineHostAsync(Device("123456789"), share);
+        host.Approve = offer =>
+        {
+            if (!AccountTrust.Accepts(offer, settings)) return Task.FromResult(false);
+            vouched = offer.AccountName;
+            share.ExpectViewerKey(offer.FromId, offer.ViewerKey);
+            return Task.FromResult(true);
+        };
+
+        await using (var viewer = new ViewerClient(clipboardEnabled: false))
+        {
+            await ViewAsync(viewer, "123456789", null);
+            Assert.True(viewer.IsConnected);
+            Assert.Equal("Ann", vouched);
+        }
+        await SignInAsBobAsync();
+        await using var stranger = new ViewerClient(clipboardEnabled: false);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ViewAsync(stranger, "123456789", null));
+    });
+
+    [Fact]
+    public Task AWakeForAnOfflineDeviceGoesOutThroughAnotherOnlineHostOfTheAccountOnly() => AsAnnAsync(async () =>
+    {
+        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        WakeOnLan.Target = (IPEndPoint)listener.Client.LocalEndPoint!;
+        try
+        {
+            await using var other = await OnlineHostAsync(Device("123456789"), new ShareService(0, 0));
+            Assert.True(await AccountSession.WakeViaRelayAsync("127.0.0.1", _relay.Port, "987654321", ["02-00-5E-10-00-01"]));
+            var packet = (await listener.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10))).Buffer;
+            Assert.Equal((102, "02005E100001"), (packet.Length, Convert.ToHexString(packet, 96, 6)));
+
+            await SignInAsBobAsync();
+            Assert.False(await AccountSession.WakeViaRelayAsync("127.0.0.1", _relay.Port, "987654321", ["02-00-5E-10-00-01"]));
+        }
+        finally { WakeOnLan.Target = null; }
+    });
+
+    [Fact]
+    public async Task RelayedSessionsHoldToTheFreePlanTheirTimeRunsOutAndAThirdIsRefused()
+    {
+        var settings = new AppSettings();
+        settings.SetUnattendedPassword("right");
+        // The relay's limit, all but two seconds of it spent.
+        var share = new ShareService(0, 0) { LimitSpent = TimeSpan.FromMinutes(Plans.FreeSessionMinutes - 1) + TimeSpan.FromSeconds(58) };
+        var id = Device("123456789");
+        await using var host = await OnlineHostAsync(id, share);
+        host.Approve = offer => Task.FromResult(settings.AcceptsUnattended(offer, id.TaltaVoId));
+        var token = AppSettings.ViewerAuthToken("right");
+
+        await using var first = new ViewerClient(clipboardEnabled: false);
+        await using var second = new ViewerClient(clipboardEnabled: false);
+        var said = new List<string>();
+        var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        first.SessionMessageReceived += m => { if (m.T is SessionMessage.TimeLeft or SessionMessage.TimeUp) lock (said) said.Add(m.T + m.Index); };
+        first.Disconnected += why => ended.TrySetResult(why);
+        await ViewAsync(first, "123456789", token);
+        await ViewAsync(second, "123456789", token);
+        await using var third = new ViewerClient(clipboardEnabled: false);
+        var refused = await Assert.ThrowsAsync<ConnectRefusedException>(() => ViewAsync(third, "123456789", token));
+        Assert.True(refused.IsPlanLimit);
+        Assert.Equal((Plans.FreeSessions, false, 2), (refused.Max, refused.Paid, refused.Holders.Count));
+
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        lock (said) Assert.Equal([SessionMessage.TimeLeft + 5, SessionMessage.TimeLeft + 1, SessionMessage.TimeUp], said);
     }
 }

@@ -191,7 +191,7 @@ public partial class HomeView : UserControl
         bool remote = IsAccountDevice(l.Id);
         // Only account devices are tried through the relay; for others remote stays false and the
         // message depends only on the local send.
-        if (remote) remote = await AccountSession.WakeViaRelayAsync(S.EffectiveRelayHost, S.EffectiveRelayPort, l.Id);
+        if (remote) remote = await AccountSession.WakeViaRelayAsync(S.EffectiveRelayHost, S.EffectiveRelayPort, l.Id, l.Macs);
         // A relay success reports the remote message even when no local packet was sent; "failed"
         // appears only when both routes gave nothing.
         AddLog(remote ? string.Format(L10n.T("WakeSentRemote"), name) : (sent > 0 ? string.Format(L10n.T("WakeSent"), name) : L10n.T("WakeFailed")));
