@@ -75,9 +75,10 @@ public static class WakeOnLan
 		int sent = 0;
 		using var udp = new UdpClient { EnableBroadcast = true };
 		foreach (var p in packets)
-		foreach (var to in Target is { } only ? [only] : targets.Distinct().SelectMany(t => new[] { 9, 7 }.Select(port => new IPEndPoint(t, port))))
+		foreach (var t in Target is { } only ? [only.Address] : targets.Distinct())
+		foreach (var port in Target is { } at ? [at.Port] : new[] { 9, 7 })
 		{
-			try { await udp.SendAsync(p, p.Length, to).ConfigureAwait(false); sent++; }
+			try { await udp.SendAsync(p, p.Length, new IPEndPoint(t, port)).ConfigureAwait(false); sent++; }
 			catch { }
 		}
 		return sent;
