@@ -176,10 +176,16 @@ public sealed class ShareService : IAsyncDisposable
             try { using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None)) break; }
             catch (IOException) { await Task.Delay(300).ConfigureAwait(false); }
         }
-        var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
-        var names = await ctx.Files!.SendClipboardAsync([file], id, ctx.Cts.Token, (_, _) => { }).ConfigureAwait(false);
-        if (names.Count > 0) Small(ctx, new SessionMessage { T = SessionMessage.PrintReady, Text = id, Names = names });
+        await SendToClipAsync(ctx, [file], SessionMessage.PrintReady).ConfigureAwait(false);
         try { File.Delete(file); } catch { }
+    }
+
+    /// <summary>Files into the viewer's clip folder under a fresh id, announced with <paramref name="type"/> (clipReady, printReady).</summary>
+    async Task SendToClipAsync(SessionContext ctx, IEnumerable<string> files, string type)
+    {
+        var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+        var names = await ctx.Files!.SendClipboardAsync(files, id, ctx.Cts.Token, (_, _) => { }).ConfigureAwait(false);
+        if (names.Count > 0) Small(ctx, new SessionMessage { T = type, Text = id, Names = names });
     }
 
     public static void TuneSocket(TcpClient c)
@@ -886,10 +892,7 @@ public sealed class ShareService : IAsyncDisposable
     {
         if (Win32Clipboard.HasFiles)
         {
-            if (!AllowFileTransfer || !ctx.FilesOk) return;
-            var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
-            var names = await ctx.Files!.SendClipboardAsync(Win32Clipboard.GetFiles(), id, ctx.Cts.Token, (_, _) => { }).ConfigureAwait(false);
-            if (names.Count > 0) Small(ctx, new SessionMessage { T = SessionMessage.ClipReady, Text = id, Names = names });
+            if (AllowFileTransfer && ctx.FilesOk) await SendToClipAsync(ctx, Win32Clipboard.GetFiles(), SessionMessage.ClipReady).ConfigureAwait(false);
         }
         else if (Win32Clipboard.GetText() is { Length: > 0 } text) ctx.Outbox.EnqueueSmall(7, Channels.Text(text));
     }
