@@ -27,6 +27,8 @@ internal sealed class SessionContext
     public volatile bool ConnectionLost, PingSeen, EndedByHost;
     /// <summary>A direct connection of the same viewer took this relayed one's place.</summary>
     public volatile bool Moved;
+    /// <summary>1 once one of this relayed session's direct tickets was used; its other one is no longer good.</summary>
+    public int DirectTaken;
     /// <summary>The viewer asked for the whole picture (refresh, new quality).</summary>
     public volatile bool KeyframeWanted;
     public LinkEstimator? Link;

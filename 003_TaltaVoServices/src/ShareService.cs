@@ -278,7 +278,8 @@ public sealed class ShareService : IAsyncDisposable
         wait.CancelAfter(TimeSpan.FromSeconds(15));
         var (type, payload) = await stream.ReceiveAsync(wait.Token).ConfigureAwait(false);
         var ticket = type == 12 ? System.Text.Encoding.ASCII.GetString(payload.Span) : "";
-        if (_directTickets.TryRemove(ticket, out var approved)) return approved;
+        // A relayed session's place is taken once: the first of its direct tickets used ends the other.
+        if (_directTickets.TryRemove(ticket, out var approved) && Interlocked.Exchange(ref approved.From.DirectTaken, 1) == 0) return approved;
         var parts = ticket.Split(':');
         SessionOffer? offer = parts.Length == 3 ? new SessionOffer
         {

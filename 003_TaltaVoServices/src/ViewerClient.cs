@@ -86,7 +86,18 @@ public sealed partial class ViewerClient : IAsyncDisposable
     public List<DisplayItem> Displays { get; private set; } = new();
 
     public bool DirectFirstEnabled { get; set; } = true;
-    public string RelaySessionId { get; set; } = "";
+    public string RelaySessionId { get; private set; } = "";
+
+    /// <summary>
+    /// A direct connection that replaces <paramref name="relayed"/> takes over its relay session:
+    /// the id, and the relay control link that holds the session's place at the relay until this
+    /// client ends.
+    /// </summary>
+    public void TakeRelaySession(ViewerClient relayed)
+    {
+        RelaySessionId = relayed.RelaySessionId;
+        _relayKeep = Interlocked.Exchange(ref relayed._relayKeep, null);
+    }
     public string HostKey { get; private set; } = "";
     public string Encryption { get; private set; } = "";
 

@@ -202,12 +202,14 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
             }
             case RelayProtocol.Answer:
             {
-                // Only the host the offer went to answers it, once.
+                // Only the host the offer went to answers it, once. An accept is marked before the
+                // session leaves pending, so the host's attach that waits on it never sees neither.
                 var sid = m.SessionId ?? "";
-                if (!_pending.TryGetValue(sid, out var p) || p.Host != me || !_pending.TryRemove(sid, out _)) break;
+                if (!_pending.TryGetValue(sid, out var p) || p.Host != me) break;
+                if (m.Accept == true) _accepted[sid] = 0;
+                _pending.TryRemove(sid, out _);
                 Log?.Invoke($"{me.Id} {(m.Accept == true ? "accepts" : "refuses")} session {sid}");
                 if (m.Accept != true) return p.Viewer.SendAsync(Result(sid, m.Code ?? "denied"));
-                _accepted[sid] = 0;
                 _held[p.Viewer] = (p.From, me.Id);
                 return p.Viewer.SendAsync(new() { T = RelayProtocol.Result, SessionId = sid, Ok = true, Df = m.Df });
             }
@@ -219,6 +221,9 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
     async Task PipeAsync(ControlMessage m, Peer me, Stream stream)
     {
         var sid = m.SessionId ?? "";
+        // The host attaches right after its answer, on another connection: a session still
+        // pending its answer gets a few seconds for it.
+        for (var i = 0; i < 250 && !_accepted.ContainsKey(sid) && _pending.ContainsKey(sid); i++) await Task.Delay(20, _cts.Token);
         if (!_accepted.ContainsKey(sid))
         {
             await me.SendAsync(new() { T = RelayProtocol.Attached, Ok = false, Reason = "no such session" });

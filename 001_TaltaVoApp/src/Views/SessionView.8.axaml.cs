@@ -27,7 +27,7 @@ public partial class SessionView : UserControl
         // The client is swapped before the old one is stopped and disposed.
         var previous = _client;
         _client = candidate;
-        candidate.RelaySessionId = previous.RelaySessionId;
+        candidate.TakeRelaySession(previous);
         var dec = candidate.Decoder;
         if (dec != null)
         {
