@@ -506,7 +506,7 @@ public sealed class ShareService : IAsyncDisposable
         // sent as video; lowBw: the low-bandwidth mode the viewer was told of.
         IDisposable? video = null;
         bool[]? blurred = null;
-        bool noVideo = false, lowBw = false;
+        bool noVideo = false, noH265 = false, lowBw = false;
         int videoFrames = 0;
         uint videoId = 0;
         long movedAt = 0;
@@ -553,16 +553,23 @@ public sealed class ShareService : IAsyncDisposable
                     ReadOnlyMemory<byte> data = default;
                     var count = 0;
                     // A viewer that asked for a codec gets video while the picture moves, except
-                    // on the Exact tier; a null from Create keeps lossless.
+                    // on the Exact tier; a null from Create (H.264 too) keeps lossless.
                     if ((OperatingSystem.IsMacOS() || OperatingSystem.IsIOS()) && HostPipeline.UseHardwareEncoder
                         && ctx.WantCodec > 0 && ctx.QualityOverride != 2 && !noVideo)
                     {
-                        var codec = (byte)(ctx.WantCodec == 2 && AllowH265 ? 2 : 1);
+                        var codec = (byte)(ctx.WantCodec == 2 && AllowH265 && !noH265 ? 2 : 1);
                         if (video is AppleVideoEncoder { } was && was.Codec != codec) { video.Dispose(); video = null; }
                         if (video is null)
                         {
                             ctx.Link!.SetResolution(pipe.Width, pipe.Height);
-                            noVideo = (video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec)) is null;
+                            video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec);
+                            // H.265 that can't open is tried as H.264 before video is given up.
+                            if (video is null && codec == 2)
+                            {
+                                noH265 = true;
+                                video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec = 1);
+                            }
+                            noVideo = video is null;
                             encoder.RequestKeyframe();
                         }
                         if (video is AppleVideoEncoder v)

@@ -1,9 +1,7 @@
 // Stands in for the maker's account server: the sign-in, device, session-note, team and update
 // endpoints that AccountSession, TeamDevice and Updater call. Everything lives in accounts.json in
 // the data dir (edit it to give a user two-step — "totpSecret" — or a team); updates come from
-// updates.json there, keyed by platform. Every user is on the free plan: only a test's own call to
-// SetPlan puts one on another.
-using System.Collections.Concurrent;
+// updates.json there, keyed by platform. Every user is on the free plan.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -21,14 +19,10 @@ public sealed class AccountServer(string dataDir)
     /// <summary>A device counts as online while it was seen within this long.</summary>
     static readonly TimeSpan OnlineFor = TimeSpan.FromMinutes(10);
     readonly object _gate = new();
-    readonly ConcurrentDictionary<string, string> _plans = new(StringComparer.OrdinalIgnoreCase);
     WebApplication? _app;
 
     /// <summary>Signs the access tokens when given (the relay stand-in checks them with the same); else a secret of its own.</summary>
     public string? Secret { get; init; }
-
-    /// <summary>Puts the user with <paramref name="email"/> on <paramref name="plan"/> while this server runs: a test's own call.</summary>
-    public void SetPlan(string email, string plan) => _plans[email.Trim()] = plan;
 
     string StateFile => Path.Combine(dataDir, "accounts.json");
 
@@ -209,13 +203,13 @@ public sealed class AccountServer(string dataDir)
     AccountReply Account(State s, User user, DeviceInfo? info)
     {
         var team = s.Teams.FirstOrDefault(t => t.Id == user.TeamId);
-        var plan = _plans.GetValueOrDefault(user.Email, Plans.Personal);
+        var plan = Plans.Personal;
         var seats = Math.Max(1, team?.Seats ?? 1);
         var mine = s.Devices.Where(d => d.UserId == user.Id).ToList();
         var max = Plans.MaxDevices(plan, seats);
         // The first MaxDevices devices seen are listed; a later one is over the limit.
         var at = mine.FindIndex(d => d.DeviceId == info?.DeviceId);
-        return new AccountReply(user.TeamId, user.Email, user.Name, team?.Name ?? "", plan, team?.Name ?? Plans.Label(plan), user.Role,
+        return new AccountReply(user.TeamId, user.Email, user.Name, team?.Name ?? "", plan, Plans.Label(plan), user.Role,
             max, Plans.MaxSessions(plan, seats), mine.Count, user.TotpSecret.Length > 0, at < max, "active", team?.Policy);
     }
 

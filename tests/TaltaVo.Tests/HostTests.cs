@@ -23,12 +23,12 @@ public class HostTests(DataDirFixture data)
     }
 
     /// <summary>The ticket a LAN viewer sends: its ID, a nonce and the password proof for the host's ID.</summary>
-    static string Ticket(string? password, string? code = null)
+    static string Ticket(string? password, string? code = null, string hostId = HostId)
     {
         var auth = password is null ? "" : AppSettings.ViewerAuthToken(password);
         if (code is not null) auth = PasswordProof.WithCode(auth, code);
         var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
-        return $"{ViewerId}:{nonce}:{PasswordProof.Make(auth, nonce, HostId)}";
+        return $"{ViewerId}:{nonce}:{PasswordProof.Make(auth, nonce, hostId)}";
     }
 
     sealed class Rig : IAsyncDisposable
@@ -245,11 +245,27 @@ public class HostTests(DataDirFixture data)
     [Fact]
     public async Task AnInviteLetsOneColleagueInOnceAndEndsWithItsMakersSession()
     {
-        await using var rig = new Rig();
-        // As HostDaemon approves: an invite, else the unattended password.
-        rig.Share.Approve = offer => Task.FromResult(rig.Share.TryUseInvite(offer.Nonce, offer.Proof, HostId, out _)
-                                                     || rig.Settings.AcceptsUnattended(offer, HostId));
-        var maker = await rig.ConnectAsync(Ticket("secret"));
+        // `--host` as HostDaemon runs it, on the LAN only, with the unattended password; its window says no to what it is asked.
+        var settings = new AppSettings { UseRelay = false, LanPort = 0 };
+        settings.SetUnattendedPassword("secret");
+        settings.Save();
+        var id = LocalIdentity.Load().TaltaVoId;
+        using var cts = new CancellationTokenSource();
+        var daemon = HostDaemon.RunAsync(["--host"], cts.Token);
+        await using var window = new DaemonClient();
+        DaemonMessage? status = null;
+        window.StatusReceived += m => status = m;
+        window.OfferReceived += m => _ = window.AnswerAsync(m.Sid!, false, false);
+        await Until(() => File.Exists(Path.Combine(data.Dir, "host.pid")));
+        Assert.True(await window.ConnectAsync(5000));
+        await Until(() => status is not null);
+        async Task<ViewerClient> ConnectAsync(string password)
+        {
+            var viewer = new ViewerClient(clipboardEnabled: false);
+            await viewer.ConnectDirectAsync("127.0.0.1", status!.LanPort, default, Ticket(password, null, id));
+            return viewer;
+        }
+        var maker = await ConnectAsync("secret");
         async Task<string> InviteAsync()
         {
             var code = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -259,13 +275,17 @@ public class HostTests(DataDirFixture data)
         }
 
         var first = await InviteAsync();
-        await using (var colleague = await rig.ConnectAsync(Ticket(first))) Assert.True(colleague.IsConnected);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(Ticket(first)));
+        await using (var colleague = await ConnectAsync(first)) Assert.True(colleague.IsConnected);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(first));
 
+        // The window's status counts the maker alone, then nobody once its session has ended.
         var second = await InviteAsync();
+        await Until(() => status?.Viewers == 1);
         await maker.DisposeAsync();
-        await Until(() => rig.Share.Stats.Viewers == 0);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(Ticket(second)));
+        await Until(() => status?.Viewers == 0);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(second));
+        cts.Cancel();
+        await daemon;
     }
 
     [Fact]

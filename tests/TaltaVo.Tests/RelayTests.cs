@@ -1,10 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using TaltaVo.AccountStub;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Core.Security;
 using TaltaVo.Relay;
 using TaltaVo.Services;
+using TaltaVo.Services.Daemon;
 
 namespace TaltaVo.Tests;
 
@@ -13,7 +15,10 @@ namespace TaltaVo.Tests;
 public sealed class RelayTests : IDisposable
 {
     const string Secret = "the account stand-in's secret for these tests";
-    readonly RelayServer _relay = new(0) { AccountSecret = Secret };
+    // One certificate, as one relay keeps: a host that stored its fingerprint trusts every test's relay.
+    static readonly X509Certificate2 Certificate = RelayServer.MakeCertificate();
+    readonly RelayServer _relay = new(0, Certificate) { AccountSecret = Secret };
+    readonly LocalIdentity _hostDevice = Device("123456789");
 
     public RelayTests(DataDirFixture _) => _relay.Start();
 
@@ -90,10 +95,10 @@ public sealed class RelayTests : IDisposable
         Assert.Equal(RelayState.Unreachable, host.State);
     }
 
-    /// <summary>A host that lets in the unattended password of <paramref name="settings"/>, as HostController does.</summary>
+    /// <summary>A host (the same device each time) that lets in the unattended password of <paramref name="settings"/>, as HostController does.</summary>
     async Task<RelayClient> PasswordHostAsync(AppSettings settings)
     {
-        var id = Device("123456789");
+        var id = _hostDevice;
         var host = await OnlineHostAsync(id, new ShareService(0, 0));
         host.Approve = offer => Task.FromResult(settings.AcceptsUnattended(offer, id.TaltaVoId));
         return host;
@@ -101,6 +106,13 @@ public sealed class RelayTests : IDisposable
 
     Task ViewAsync(ViewerClient viewer, string targetId, string? auth) =>
         viewer.ConnectViaRelayAsync("127.0.0.1", _relay.Port, Device("555555555"), targetId, auth);
+
+    static Task<SessionMessage> Next(ViewerClient v, string type)
+    {
+        var got = new TaskCompletionSource<SessionMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        v.SessionMessageReceived += m => { if (m.T == type) got.TrySetResult(m); };
+        return got.Task.WaitAsync(TimeSpan.FromSeconds(15));
+    }
 
     [Fact]
     public async Task AViewerWithThePasswordGetsTheHostsScreenThroughTheRelay()
@@ -150,18 +162,12 @@ public sealed class RelayTests : IDisposable
     {
         var settings = new AppSettings();
         settings.SetUnattendedPassword("right");
-        await using var share = new ShareService(0, 30);
+        await using var share = new ShareService(0, 30) { AllowUdpDirect = true };
         share.StartLan();
         share.Approve = offer => Task.FromResult(settings.AcceptsUnattended(offer, "123456789"));
         await using var host = await OnlineHostAsync(Device("123456789"), share);
         host.Approve = share.Approve;
         var token = AppSettings.ViewerAuthToken("right");
-        static Task<SessionMessage> Next(ViewerClient v, string type)
-        {
-            var got = new TaskCompletionSource<SessionMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-            v.SessionMessageReceived += m => { if (m.T == type) got.TrySetResult(m); };
-            return got.Task.WaitAsync(TimeSpan.FromSeconds(15));
-        }
 
         await using var colleague = new ViewerClient(clipboardEnabled: false);
         var rosters = new System.Collections.Concurrent.ConcurrentQueue<List<int>>();
@@ -171,7 +177,7 @@ public sealed class RelayTests : IDisposable
         var mine = (await colleagueTeam).Index!.Value;
 
         var relayed = new ViewerClient(clipboardEnabled: false);
-        var (relayedTeam, offer) = (Next(relayed, SessionMessage.Team), Next(relayed, SessionMessage.DirectOffer));
+        var (relayedTeam, offer, punch) = (Next(relayed, SessionMessage.Team), Next(relayed, SessionMessage.DirectOffer), Next(relayed, SessionMessage.PunchOffer));
         await ViewAsync(relayed, "123456789", token);
         var pid = (await relayedTeam).Index!.Value;
         var ticket = await offer;
@@ -179,6 +185,10 @@ public sealed class RelayTests : IDisposable
         var directTeam = Next(direct, SessionMessage.Team);
         await direct.ConnectDirectAsync("127.0.0.1", ticket.Port!.Value, default, ticket.Text);
         Assert.Equal(pid, (await directTeam).Index);
+        // The UDP route's ticket named the same place: it is no longer good.
+        var udpTicket = (await punch).Text;
+        await using (var late = new ViewerClient(clipboardEnabled: false))
+            await Assert.ThrowsAsync<InvalidOperationException>(() => late.ConnectDirectAsync("127.0.0.1", ticket.Port!.Value, default, udpTicket));
         await relayed.DisposeAsync();
         await Task.Delay(500);
 
@@ -208,32 +218,37 @@ public sealed class RelayTests : IDisposable
 
     static Task SignInAsBobAsync() => AccountSession.RegisterAsync("Bob", "bob@example.test", "bob's password");
 
-    [Fact]
-    public Task AViewerOnTheHostsAccountIsLetInWithoutAPasswordAndOneOnAnotherIsNot() => AsAnnAsync(async () =>
+    /// <summary>Runs <paramref name="body"/> against `--host` as HostDaemon runs it, on this relay only; the body gets its ID.</summary>
+    async Task DaemonHostAsync(Func<string, Task> body)
     {
-        var settings = new AppSettings();
-        var share = new ShareService(0, 0);
-        string? vouched = null;
-        // As HostDaemon: the same account first, with the viewer's key expected.
-        await using var host = await OnlineHostAsync(Device("123456789"), share);
-        host.Approve = offer =>
+        new AppSettings { RelayHost = "127.0.0.1", RelayPort = _relay.Port, LanListener = false }.Save();
+        var id = LocalIdentity.Load().TaltaVoId;
+        using var cts = new CancellationTokenSource();
+        var daemon = HostDaemon.RunAsync(["--host"], cts.Token);
+        try
         {
-            if (!AccountTrust.Accepts(offer, settings)) return Task.FromResult(false);
-            vouched = offer.AccountName;
-            share.ExpectViewerKey(offer.FromId, offer.ViewerKey);
-            return Task.FromResult(true);
-        };
+            for (int i = 0; i < 200 && !(await RelayClient.PresenceAsync("127.0.0.1", _relay.Port, [id])).Contains(id); i++) await Task.Delay(50);
+            await body(id);
+        }
+        finally
+        {
+            cts.Cancel();
+            await daemon;
+        }
+    }
 
+    [Fact]
+    public Task AViewerOnTheHostsAccountIsLetInWithoutAPasswordAndOneOnAnotherIsNot() => AsAnnAsync(() => DaemonHostAsync(async id =>
+    {
         await using (var viewer = new ViewerClient(clipboardEnabled: false))
         {
-            await ViewAsync(viewer, "123456789", null);
+            await ViewAsync(viewer, id, null);
             Assert.True(viewer.IsConnected);
-            Assert.Equal("Ann", vouched);
         }
         await SignInAsBobAsync();
         await using var stranger = new ViewerClient(clipboardEnabled: false);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => ViewAsync(stranger, "123456789", null));
-    });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ViewAsync(stranger, id, null));
+    }));
 
     [Fact]
     public Task AWakeForAnOfflineDeviceGoesOutThroughAnotherOnlineHostOfTheAccountOnly() => AsAnnAsync(async () =>
@@ -258,12 +273,23 @@ public sealed class RelayTests : IDisposable
     {
         var settings = new AppSettings();
         settings.SetUnattendedPassword("right");
-        // The relay's limit, all but two seconds of it spent.
-        var share = new ShareService(0, 0) { LimitSpent = TimeSpan.FromMinutes(Plans.FreeSessionMinutes - 1) + TimeSpan.FromSeconds(58) };
-        var id = Device("123456789");
-        await using var host = await OnlineHostAsync(id, share);
-        host.Approve = offer => Task.FromResult(settings.AcceptsUnattended(offer, id.TaltaVoId));
+        // The relay's limit, all but fifteen seconds of it spent: time for both sessions to move and
+        // for each warning to be seen on a slow machine.
+        await using var share = new ShareService(0, 0) { LimitSpent = TimeSpan.FromMinutes(Plans.FreeSessionMinutes) - TimeSpan.FromSeconds(15) };
+        share.StartLan();
+        await using var host = await OnlineHostAsync(_hostDevice, share);
+        host.Approve = offer => Task.FromResult(settings.AcceptsUnattended(offer, _hostDevice.TaltaVoId));
         var token = AppSettings.ViewerAuthToken("right");
+        // As the session tab switches: the direct client takes the relayed one's place and relay session.
+        async Task MoveToLanAsync(ViewerClient direct)
+        {
+            await using var relayed = new ViewerClient(clipboardEnabled: false);
+            var offer = Next(relayed, SessionMessage.DirectOffer);
+            await ViewAsync(relayed, "123456789", token);
+            var ticket = await offer;
+            await direct.ConnectDirectAsync("127.0.0.1", ticket.Port!.Value, default, ticket.Text);
+            direct.TakeRelaySession(relayed);
+        }
 
         await using var first = new ViewerClient(clipboardEnabled: false);
         await using var second = new ViewerClient(clipboardEnabled: false);
@@ -271,14 +297,14 @@ public sealed class RelayTests : IDisposable
         var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         first.SessionMessageReceived += m => { if (m.T is SessionMessage.TimeLeft or SessionMessage.TimeUp) lock (said) said.Add(m.T + m.Index); };
         first.Disconnected += why => ended.TrySetResult(why);
-        await ViewAsync(first, "123456789", token);
-        await ViewAsync(second, "123456789", token);
+        await MoveToLanAsync(first);
+        await MoveToLanAsync(second);
         await using var third = new ViewerClient(clipboardEnabled: false);
         var refused = await Assert.ThrowsAsync<ConnectRefusedException>(() => ViewAsync(third, "123456789", token));
         Assert.True(refused.IsPlanLimit);
         Assert.Equal((Plans.FreeSessions, false, 2), (refused.Max, refused.Paid, refused.Holders.Count));
 
-        await ended.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(60));
         lock (said) Assert.Equal([SessionMessage.TimeLeft + 5, SessionMessage.TimeLeft + 1, SessionMessage.TimeUp], said);
     }
 }
