@@ -98,6 +98,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
         RelaySessionId = relayed.RelaySessionId;
         _relayKeep = Interlocked.Exchange(ref relayed._relayKeep, null);
     }
+
     public string HostKey { get; private set; } = "";
     public string Encryption { get; private set; } = "";
 

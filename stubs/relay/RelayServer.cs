@@ -203,7 +203,7 @@ public sealed class RelayServer(int port, X509Certificate2? certificate = null)
             case RelayProtocol.Answer:
             {
                 // Only the host the offer went to answers it, once. An accept is marked before the
-                // session leaves pending, so the host's attach that waits on it never sees neither.
+                // session leaves pending, so an attach waiting for it finds the session in one or the other.
                 var sid = m.SessionId ?? "";
                 if (!_pending.TryGetValue(sid, out var p) || p.Host != me) break;
                 if (m.Accept == true) _accepted[sid] = 0;
