@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using TaltaVo.Core.Protocol;
 using TaltaVo.Core.Security;
 using TaltaVo.Services;
@@ -207,19 +206,17 @@ public class HostTests(DataDirFixture data)
     [Fact]
     public async Task DaemonClientGetsStatusFromARunningHostDaemon()
     {
-        File.WriteAllText(HlxPaths.SettingsFile, JsonSerializer.Serialize(new { UseRelay = false, LanPort = 0 }));
-        var id = LocalIdentity.Load().TaltaVoId;
-        using var cts = new CancellationTokenSource();
-        var daemon = HostDaemon.RunAsync(["--host"], cts.Token);
-        await using var client = new DaemonClient();
-        var status = new TaskCompletionSource<DaemonMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.StatusReceived += m => status.TrySetResult(m);
-        await Until(() => File.Exists(Path.Combine(data.Dir, "host.pid")));
-        Assert.True(await client.ConnectAsync(5000));
-        var st = await Within(status.Task);
-        Assert.Equal((id, "Off"), (st.Id, st.Relay));
-        cts.Cancel();
-        Assert.Equal(0, await Within(daemon));
+        var exit = await TestHost.RunAsync(new AppSettings { UseRelay = false, LanPort = 0 }, async id =>
+        {
+            await using var client = new DaemonClient();
+            var status = new TaskCompletionSource<DaemonMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.StatusReceived += m => status.TrySetResult(m);
+            await Until(() => File.Exists(Path.Combine(data.Dir, "host.pid")));
+            Assert.True(await client.ConnectAsync(5000));
+            var st = await Within(status.Task);
+            Assert.Equal((id, "Off"), (st.Id, st.Relay));
+        });
+        Assert.Equal(0, exit);
         Assert.False(File.Exists(Path.Combine(data.Dir, "host.pid")));
     }
 
@@ -248,44 +245,41 @@ public class HostTests(DataDirFixture data)
         // `--host` as HostDaemon runs it, on the LAN only, with the unattended password; its window says no to what it is asked.
         var settings = new AppSettings { UseRelay = false, LanPort = 0 };
         settings.SetUnattendedPassword("secret");
-        settings.Save();
-        var id = LocalIdentity.Load().TaltaVoId;
-        using var cts = new CancellationTokenSource();
-        var daemon = HostDaemon.RunAsync(["--host"], cts.Token);
-        await using var window = new DaemonClient();
-        DaemonMessage? status = null;
-        window.StatusReceived += m => status = m;
-        window.OfferReceived += m => _ = window.AnswerAsync(m.Sid!, false, false);
-        await Until(() => File.Exists(Path.Combine(data.Dir, "host.pid")));
-        Assert.True(await window.ConnectAsync(5000));
-        await Until(() => status is not null);
-        async Task<ViewerClient> ConnectAsync(string password)
+        await TestHost.RunAsync(settings, async id =>
         {
-            var viewer = new ViewerClient(clipboardEnabled: false);
-            await viewer.ConnectDirectAsync("127.0.0.1", status!.LanPort, default, Ticket(password, null, id));
-            return viewer;
-        }
-        var maker = await ConnectAsync("secret");
-        async Task<string> InviteAsync()
-        {
-            var code = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            maker.SessionMessageReceived += m => { if (m.T == SessionMessage.Invite) code.TrySetResult(m.Text!); };
-            maker.SendSession(new SessionMessage { T = SessionMessage.InviteRequest });
-            return await Within(code.Task);
-        }
+            await using var window = new DaemonClient();
+            DaemonMessage? status = null;
+            window.StatusReceived += m => status = m;
+            window.OfferReceived += m => _ = window.AnswerAsync(m.Sid!, false, false);
+            await Until(() => File.Exists(Path.Combine(data.Dir, "host.pid")));
+            Assert.True(await window.ConnectAsync(5000));
+            await Until(() => status is not null);
+            async Task<ViewerClient> ConnectAsync(string password)
+            {
+                var viewer = new ViewerClient(clipboardEnabled: false);
+                await viewer.ConnectDirectAsync("127.0.0.1", status!.LanPort, default, Ticket(password, null, id));
+                return viewer;
+            }
+            var maker = await ConnectAsync("secret");
+            async Task<string> InviteAsync()
+            {
+                var code = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+                maker.SessionMessageReceived += m => { if (m.T == SessionMessage.Invite) code.TrySetResult(m.Text!); };
+                maker.SendSession(new SessionMessage { T = SessionMessage.InviteRequest });
+                return await Within(code.Task);
+            }
 
-        var first = await InviteAsync();
-        await using (var colleague = await ConnectAsync(first)) Assert.True(colleague.IsConnected);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(first));
+            var first = await InviteAsync();
+            await using (var colleague = await ConnectAsync(first)) Assert.True(colleague.IsConnected);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(first));
 
-        // The window's status counts the maker alone, then nobody once its session has ended.
-        var second = await InviteAsync();
-        await Until(() => status?.Viewers == 1);
-        await maker.DisposeAsync();
-        await Until(() => status?.Viewers == 0);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(second));
-        cts.Cancel();
-        await daemon;
+            // The window's status counts the maker alone, then nobody once its session has ended.
+            var second = await InviteAsync();
+            await Until(() => status?.Viewers == 1);
+            await maker.DisposeAsync();
+            await Until(() => status?.Viewers == 0);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(second));
+        });
     }
 
     [Fact]

@@ -6,7 +6,6 @@ using TaltaVo.Core.Protocol;
 using TaltaVo.Core.Security;
 using TaltaVo.Relay;
 using TaltaVo.Services;
-using TaltaVo.Services.Daemon;
 
 namespace TaltaVo.Tests;
 
@@ -219,23 +218,12 @@ public sealed class RelayTests : IDisposable
     static Task SignInAsBobAsync() => AccountSession.RegisterAsync("Bob", "bob@example.test", "bob's password");
 
     /// <summary>Runs <paramref name="body"/> against `--host` as HostDaemon runs it, on this relay only; the body gets its ID.</summary>
-    async Task DaemonHostAsync(Func<string, Task> body)
-    {
-        new AppSettings { RelayHost = "127.0.0.1", RelayPort = _relay.Port, LanListener = false }.Save();
-        var id = LocalIdentity.Load().TaltaVoId;
-        using var cts = new CancellationTokenSource();
-        var daemon = HostDaemon.RunAsync(["--host"], cts.Token);
-        try
+    Task DaemonHostAsync(Func<string, Task> body) =>
+        TestHost.RunAsync(new AppSettings { RelayHost = "127.0.0.1", RelayPort = _relay.Port, LanListener = false }, async id =>
         {
             for (int i = 0; i < 200 && !(await RelayClient.PresenceAsync("127.0.0.1", _relay.Port, [id])).Contains(id); i++) await Task.Delay(50);
             await body(id);
-        }
-        finally
-        {
-            cts.Cancel();
-            await daemon;
-        }
-    }
+        });
 
     [Fact]
     public Task AViewerOnTheHostsAccountIsLetInWithoutAPasswordAndOneOnAnotherIsNot() => AsAnnAsync(() => DaemonHostAsync(async id =>

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using TaltaVo.Services;
+using TaltaVo.Services.Daemon;
 
 namespace TaltaVo.Tests;
 
@@ -15,6 +16,22 @@ public sealed class DataDirFixture : IDisposable
 
 [CollectionDefinition("data dir")]
 public sealed class DataDirCollection : ICollectionFixture<DataDirFixture>;
+
+/// <summary>`--host` as HostDaemon runs it, on <paramref name="settings"/> saved first; the body gets the host's ID, the daemon stops after it.</summary>
+public static class TestHost
+{
+    /// <returns>The daemon's exit code.</returns>
+    public static async Task<int> RunAsync(AppSettings settings, Func<string, Task> body)
+    {
+        settings.Save();
+        var id = LocalIdentity.Load().TaltaVoId;
+        using var cts = new CancellationTokenSource();
+        var daemon = HostDaemon.RunAsync(["--host"], cts.Token);
+        try { await body(id); }
+        finally { cts.Cancel(); }
+        return await daemon.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+}
 
 /// <summary>
 /// Before any test runs, this test process gets a user folder (HlxPaths.UserDir) and a temp folder
