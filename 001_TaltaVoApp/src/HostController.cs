@@ -416,7 +416,7 @@ public sealed class HostController : IAsyncDisposable
         var client = new DaemonClient();
         // If the pipe does not connect within 1 s, this window keeps sharing, and the next tick
         // tries again.
-        if (!await client.ConnectAsync(1000)) return;
+        if (!await client.ConnectAsync(1000)) { await client.DisposeAsync(); return; }
         _daemon = client;
         // This window never listens or talks to the relay while the service lives.
         await _relay.DisposeAsync();
@@ -641,6 +641,7 @@ public sealed class HostController : IAsyncDisposable
         try { Identity = LocalIdentity.Load(); } catch { }
         RelayDefaults.ConfigureTls(Settings);
         (_share, _relay) = Build();
+        ApplyTeamPolicy();
         Log?.Invoke("TaltaVo service stopped: sharing from this window again");
         StartServices();
         Changed?.Invoke();
@@ -851,6 +852,7 @@ public sealed class HostController : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _modeTimer.Stop();
+        _cursorTimer?.Stop();
         if (_daemon is not null) await _daemon.DisposeAsync();
         await _relay.DisposeAsync();
         await _share.DisposeAsync();

@@ -99,6 +99,10 @@ public partial class MainWindow : Window
                 {
                     await Safe.Guard(tab.Session.ShutdownAsync, "window close: session");
                 }
+                if (tab.Files is not null)
+                {
+                    await Safe.Guard(tab.Files.CloseAsync, "window close: files");
+                }
             }
             await Safe.Guard(async () => await Host.DisposeAsync(), "window close: sharing");
         };
@@ -728,6 +732,12 @@ public partial class MainWindow : Window
 
     public void OpenRecording(string path)
     {
+        var open = _tabs.FirstOrDefault(t => t.Key == "rec:" + path);
+        if (open is not null)
+        {
+            SelectTab(open);
+            return;
+        }
         var view = SessionView.ForRecording(this, path);
         var tab = AddTab("rec:" + path, System.IO.Path.GetFileNameWithoutExtension(path), view);
         tab.Session = view;

@@ -151,6 +151,8 @@ public partial class SettingsWindow : Window
         _settings.SetUnattendedPassword(pw);
         NewPasswordBox.Text = "";
         PasswordState.Text = L10n.T("PasswordSet");
+        // A kept two-step secret guards the new password, so its label changes too.
+        RefreshTwoStep();
     }
 
     /// <summary>Make a Clear Password action on the Settings page.</summary>
@@ -443,7 +445,7 @@ public partial class SettingsWindow : Window
             await System.Threading.Tasks.Task.Delay(800);
             RefreshSvcState();
         }
-        finally { SvcRemove.IsEnabled = SvcInstall.IsEnabled = true; }
+        finally { SvcInstall.IsEnabled = true; }
     }
 
     // verb "runas" → UAC prompt. Windows only.

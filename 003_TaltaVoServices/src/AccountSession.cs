@@ -109,14 +109,18 @@ public static class AccountSession
 	// ── persistence ──────────────────────────────────────────────────────────
 
 	private static string File => Path.Combine(HlxPaths.UserDir, "account.json");
-	private static bool _loaded;
+	private static volatile bool _loaded;
+	private static readonly object LoadLock = new();
 
 	private static void EnsureLoaded()
 	{
-		// The flag is set before the read, so a corrupt or unreadable file is tried once and then
-		// left as an empty session for the life of the process.
+		// The flag is set once the read is over, so a caller on another thread waits for it
+		// instead of seeing the empty session; a corrupt or unreadable file is tried once and
+		// then left as an empty session for the life of the process.
 		if (_loaded) return;
-		_loaded = true;
+		lock (LoadLock)
+		{
+		if (_loaded) return;
 		try
 		{
 			// A missing file leaves the empty session in place; a file holding JSON null also ends
@@ -125,6 +129,8 @@ public static class AccountSession
 				_s = JsonSerializer.Deserialize<Stored>(System.IO.File.ReadAllText(File), Json) ?? new();
 		}
 		catch { _s = new(); }
+		_loaded = true;
+		}
 	}
 
 	/// <summary>
@@ -421,6 +427,8 @@ public static class AccountSession
 		else if (r?.Ok == true && !string.IsNullOrEmpty(r.AccessToken))
 		{
 			_s.AccessToken = r.AccessToken!;
+			// The rotated refresh token replaces the spent one.
+			if (!string.IsNullOrEmpty(r.RefreshToken)) _s.RefreshToken = r.RefreshToken;
 			if (r.Account is not null)
 			{
 				// Only a plan or team change raises Changed; other account fields are updated
@@ -501,6 +509,7 @@ public static class AccountSession
 				// with 100 at 95; plans of 3 or fewer never warn.
 				if (a.MaxDevices > 3 && a.Devices >= a.MaxDevices - Math.Max(1, a.MaxDevices / 20))
 					Notices.Post(NoticeText.DevicesNearLimit(a), after: TimeSpan.FromDays(7));
+				else Notices.Resolve("device-near-limit");
 			}
 			_lastListed = a.Listed;
 

@@ -3,8 +3,8 @@ using TaltaVo.Capture;
 
 namespace TaltaVo.Services;
 
-/// Hardware H.264/H.265 decode on Apple OSes. Output is the biplanar full-range
-/// pixel format.
+/// Hardware H.264/H.265 decode on Apple OSes. Output is the biplanar video-range
+/// pixel format, the range the painters convert from.
 public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDeferredPaint
 {
     const string CF = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";
@@ -12,7 +12,7 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
     const string VT = "/System/Library/Frameworks/VideoToolbox.framework/VideoToolbox";
     const string CV = "/System/Library/Frameworks/CoreVideo.framework/CoreVideo";
 
-    /// kCVPixelFormatType_420YpCbCr8BiPlanarFullRange.
+    /// kCVPixelFormatType_420YpCbCr8BiPlanarVideoRange.
     const uint Format420v = 0x34323076;
 
     const byte CodecH264 = 1, CodecH265 = 2;

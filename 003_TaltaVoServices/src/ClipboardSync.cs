@@ -96,10 +96,12 @@ public sealed class ClipboardSync : IDisposable
         // Length counts UTF-16 chars, so 2 bytes each; a 2,097,152-char string is exactly MaxBytes
         // and passes, one more char is dropped.
         if (string.IsNullOrEmpty(text) || text.Length * 2 > MaxBytes) return; // rough UTF-16 size; spare the hot path a UTF-8 encode
-        // Text equal to what we last applied from the peer or last sent is never raised again, so
-        // a peer's value does not bounce back.
+        // Text equal to what we last applied from the peer or last sent is not raised again, so
+        // a peer's value does not bounce back. Each side's value holds only until the other side
+        // changes the clipboard.
         if (text == _lastApplied || text == _lastSent) return;
         _lastSent = text;
+        _lastApplied = null;
         LocalChanged?.Invoke(text);
     }
 
@@ -112,6 +114,7 @@ public sealed class ClipboardSync : IDisposable
             // Set before the write so a poll firing between SetText and the sequence update
             // already treats the new text as the peer's.
             _lastApplied = text; // visible to the poller's Offer BEFORE we write — covers the immediate change
+            _lastSent = null;
             if (OperatingSystem.IsWindows())
             {
                 if (Win32Clipboard.SetText(text))

@@ -89,10 +89,10 @@ public sealed class TransferItem
     public double Progress => Size > 0 ? Math.Clamp((double)Transferred / Size, 0, 1) : 1;
     /// <summary>
     /// No estimate below 1 byte per second or once everything is sent; for example 6,000,000 bytes
-    /// left at 50,000 B/s gives "2:00".
+    /// left at 50,000 B/s gives "2:00", and an hour or more shows its hours, as "1:40:00".
     /// </summary>
-    public string Eta => BytesPerSecond > 1 && Size > Transferred
-        ? TimeSpan.FromSeconds((Size - Transferred) / BytesPerSecond).ToString(@"m\:ss") : "";
+    public string Eta => BytesPerSecond > 1 && Size > Transferred && TimeSpan.FromSeconds((Size - Transferred) / BytesPerSecond) is var left
+        ? (left.TotalHours >= 1 ? $"{(int)left.TotalHours}:{left:mm\\:ss}" : left.ToString(@"m\:ss")) : "";
 
     // — wire state —
     internal SemaphoreSlim Window = new(4, 4);

@@ -82,7 +82,7 @@ internal sealed class LinkEstimator
             MinRttMs = MinRttMs < 0 ? rttMs : Math.Min(MinRttMs, rttMs);
             // Letting the minimum creep 2% toward higher samples lets it recover if the path's
             // base delay grows.
-            if (rttMs > MinRttMs) MinRttMs = (int)(MinRttMs * 0.98 + rttMs * 0.02);
+            if (rttMs > MinRttMs) MinRttMs = (int)Math.Ceiling(MinRttMs * 0.98 + rttMs * 0.02);
             _rttAvg = Ewma(_rttAvg, rttMs, 0.35);
         }
         _sentAvg = Ewma(_sentAvg, sentBps, 0.4);

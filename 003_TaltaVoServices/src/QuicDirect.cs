@@ -174,10 +174,11 @@ public static class QuicDirect
             catch (Exception ex) when (ex is QuicException or SocketException)
             {
                 // Refusals while the host is not yet listening show up as these exceptions and are
-                // retried every 300 ms.
+                // retried every 300 ms. A timeout in the pause is not thrown here, where no catch
+                // above sees it: the next attempt's cancellation becomes the TimeoutException.
                 last = ex;
                 if (conn is not null) await conn.DisposeAsync().ConfigureAwait(false);
-                await Task.Delay(300, cts.Token).ConfigureAwait(false);
+                await Task.Delay(300, cts.Token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
             catch
             {

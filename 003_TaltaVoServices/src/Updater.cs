@@ -91,8 +91,9 @@ public static class Updater
                 var got = Convert.ToHexString(await SHA256.HashDataAsync(fs, ct).ConfigureAwait(false));
                 if (!got.Equals(u.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
-                    // A file that fails the check is removed so nothing later can pick it up and
-                    // run it.
+                    // A file that fails the check is closed and removed so nothing later can pick
+                    // it up and run it.
+                    await fs.DisposeAsync().ConfigureAwait(false);
                     TryDelete(file);
                     return "Refused: the download is damaged (checksum mismatch).";
                 }

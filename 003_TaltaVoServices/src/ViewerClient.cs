@@ -827,7 +827,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 _videoError = ex.Message;
                 // A non-empty _videoError stops further attempts to create a decoder until a hello
                 // or a codec switch clears it.
-                Disconnected?.Invoke("video decoder unavailable: " + ex.Message);
+                Log?.Invoke("video decoder unavailable: " + ex.Message);
             }
         }
         if (_video is null)

@@ -82,11 +82,10 @@ public sealed class AccountServer(string dataDir)
 
         app.MapPost("/api/v1/auth/refresh", (RefreshBody b) => Locked(s =>
         {
-            // The refresh token is not rotated: the client keeps the one it got at sign-in.
-            if (!s.Sessions.TryGetValue(b.RefreshToken ?? "", out var uid) || s.Users.FirstOrDefault(u => u.Id == uid) is not { } user)
+            // The refresh token is rotated: the spent one is refused from now on.
+            if (!s.Sessions.Remove(b.RefreshToken ?? "", out var uid) || s.Users.FirstOrDefault(u => u.Id == uid) is not { } user)
                 return Fail(401, "Signed out.");
-            Seen(s, user, b.DeviceInfo);
-            return Results.Json(new { ok = true, accessToken = Token(s, user, b.DeviceInfo), account = Account(s, user, b.DeviceInfo) });
+            return SignedIn(s, user, b.DeviceInfo);
         }));
 
         app.MapPost("/api/v1/auth/logout", (LogoutBody b) => Locked(s =>

@@ -51,6 +51,14 @@ public sealed class AccountTests : IDisposable
         Assert.Equal("ann@example.test", AccountSession.Account!.Email);
         Assert.NotNull(await AccountSession.AccessTokenAsync());
 
+        // Each refresh spends the refresh token and hands back the next one.
+        for (var i = 0; i < 2; i++)
+        {
+            AccountSession.ForgetAccessToken();
+            Assert.NotNull(await AccountSession.AccessTokenAsync());
+        }
+        Assert.True(AccountSession.SignedIn);
+
         await AccountSession.SignOutAsync();
         Assert.False(AccountSession.SignedIn);
         Assert.Null(await AccountSession.AccessTokenAsync());

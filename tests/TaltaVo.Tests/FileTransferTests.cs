@@ -79,6 +79,8 @@ public sealed class FileTransferTests : IDisposable
         await _a.SendFileAsync(src, "in");
         var sent = await Until(_a, t => t.State == TransferState.Done);
         Assert.Equal(700_000, sent.Transferred);
+        // The time left keeps its hours.
+        Assert.Equal("1:40:00", new TransferItem { Size = 6_000_000, BytesPerSecond = 1000 }.Eta);
         var landed = Path.Combine(DirB, "in", "big.bin");
         Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(landed));
 

@@ -87,6 +87,25 @@ public class FoundationTests(DataDirFixture data)
     }
 
     [Fact]
+    public async Task ClipboardTextIsSentAgainOnceThePeerChangedTheClipboardInBetween()
+    {
+        var board = ClipboardSync.Backend ??= new StandInClipboard();
+        using var sync = new ClipboardSync(true);
+        using var sent = new System.Collections.Concurrent.BlockingCollection<string>();
+        sync.LocalChanged += sent.Add;
+        async Task<string?> Copy(string text)
+        {
+            await board.SetTextAsync(text);
+            return sent.TryTake(out var got, TimeSpan.FromSeconds(10)) ? got : null;
+        }
+        string a = "a " + Guid.NewGuid(), b = "b " + Guid.NewGuid();
+        Assert.Equal(a, await Copy(a));
+        sync.ApplyRemote(b);
+        Assert.Equal(a, await Copy(a));
+        Assert.Equal(b, await Copy(b));
+    }
+
+    [Fact]
     public async Task SafeLogsAFailureByLabelAndDoesNotThrow()
     {
         Safe.Invoke(() => throw new InvalidOperationException("boom-invoke"), "test invoke");

@@ -64,9 +64,9 @@ public partial class FilesView : UserControl
         ToolTip.SetTip(cancel, L10n.T("Cancel"));
         cancel.Click += (_, _) =>
         {
-            // The same button cancels a live transfer but only drops the card of a finished one; a
-            // cancelled transfer keeps its card until it is removed.
-            if (t.State == TransferState.Queued || t.State == TransferState.Running)
+            // The same button cancels a live or paused transfer but only drops the card of a
+            // finished one; a cancelled transfer keeps its card until it is removed.
+            if (t.State == TransferState.Queued || t.State == TransferState.Running || t.State == TransferState.Paused)
                 _client?.Files.Cancel(t.Id);
             else { Queue.Children.Remove(_cards[t.Id]); _cards.Remove(t.Id); QueueEmpty.IsVisible = _cards.Count == 0; }
         };

@@ -83,16 +83,15 @@ public partial class HomeView : UserControl
         // Order is set to the current count before adding, so the added entry sorts last.
         l.Order = S.Locations.Count;
         S.Locations.Add(l);
-        // A failed save is ignored; the in-memory list is still changed and the views
-        // refreshed.
-        try { S.Save(); } catch { }
+        // A failed save is logged; the in-memory list is still changed and the views refreshed.
+        try { S.Save(); } catch (Exception e) { AddLog("Could not save settings: " + e.Message); }
         RefreshGroups(); RefreshLocations();
     }
 
     private Task RemoveAsync(SavedLocation l)
     {
         S.Locations.Remove(l);
-        try { S.Save(); } catch { }
+        try { S.Save(); } catch (Exception e) { AddLog("Could not save settings: " + e.Message); }
         RefreshGroups(); RefreshLocations();
         return Task.CompletedTask;
     }

@@ -272,8 +272,8 @@ public partial class HomeView : UserControl
             MacBannerAction();
             // Record and Control open a system prompt. The first call checks again right away, and
             // the delayed second call runs the action for whatever issue then remains, which may
-            // be the next issue in the chain or None.
-            if (issue is MacIssue.Record or MacIssue.Control) { await Task.Delay(400); MacBannerAction(); }
+            // be the next issue in the chain or None; a restart is left for the user to ask for.
+            if (issue is MacIssue.Record or MacIssue.Control) { await Task.Delay(400); if (_macIssue != MacIssue.RecordRestart) MacBannerAction(); }
             return;
         }
         ServiceBannerButton.IsEnabled = false;

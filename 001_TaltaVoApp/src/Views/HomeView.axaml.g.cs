@@ -70,9 +70,10 @@ namespace TaltaVo.App.Views
             var root = new Panel();
             view.Content = root;
 
+            using var background = AssetLoader.Open(new Uri("avares://TaltaVo/Assets/background.jpg"));
             root.Children.Add(new Image
             {
-                Source = new Bitmap(AssetLoader.Open(new Uri("avares://TaltaVo/Assets/background.jpg"))),
+                Source = new Bitmap(background),
                 Stretch = Stretch.UniformToFill,
                 Opacity = 0.3,
                 HorizontalAlignment = HorizontalAlignment.Center,

@@ -32,9 +32,11 @@ public partial class HomeView : UserControl
             .Concat(AccountSession.Devices.SelectMany(d => d.Tags ?? []))
             .Where(g => !string.IsNullOrWhiteSpace(g))
             .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(g => g, StringComparer.OrdinalIgnoreCase).ToList();
-        // If the selected group no longer exists (its last location was removed or its tag
-        // dropped), fall back to "All" so the grid doesn't come up empty with no button lit.
-        if (!string.IsNullOrEmpty(_group) && !cats.Contains(_group, StringComparer.OrdinalIgnoreCase)) _group = "";
+        // If the selected group no longer exists (its last location was removed, its tag
+        // dropped or the account's devices gone), fall back to "All" so the grid doesn't come up
+        // empty with no button lit.
+        if (!string.IsNullOrEmpty(_group) && !(_group == AccountGroup && AccountSession.Devices.Count > 0)
+            && !cats.Contains(_group, StringComparer.OrdinalIgnoreCase)) _group = "";
         AddGroupButton("", $"{L10n.T("All")} · {AllLocations().Count}");
         if (AccountSession.Devices.Count > 0)
             AddGroupButton(AccountGroup, $"{L10n.T("MyDevices")} · {AccountSession.Devices.Count}");
@@ -203,6 +205,14 @@ public partial class HomeView : UserControl
         // Every menu action runs through Safe.Invoke tagged with its header, so one failing action
         // can't take down the view and the log shows which one it was.
         m.Click += (_, _) => Safe.Invoke(action, "menu: " + header);
+        return m;
+    }
+
+    /// <summary>An async menu action is awaited under Safe.Guard, so a failure after its first await is logged too.</summary>
+    private static MenuItem MenuItem(string header, Func<Task> action)
+    {
+        var m = new MenuItem { Header = header };
+        m.Click += async (_, _) => await Safe.Guard(action, "menu: " + header);
         return m;
     }
 

@@ -520,13 +520,13 @@ public partial class SessionView : UserControl
 				_client.SendInput(ref message);
 			}
 		}
-		else if (!_keysDown.Remove(vk) && _typeChars && IsCharacterKey(vk))
-		{
-			e.Handled = true;
-		}
 		else if (vk == 86 && _swallowVUp)
 		{
 			_swallowVUp = false;
+			e.Handled = true;
+		}
+		else if (!_keysDown.Remove(vk) && _typeChars && IsCharacterKey(vk))
+		{
 			e.Handled = true;
 		}
 		else

@@ -450,6 +450,7 @@ public partial class SessionView : UserControl
                     RemoteCursor.Source = bmp;
                     RemoteCursor.Width = cm.Width;
                     RemoteCursor.Height = cm.Height;
+                    _remoteCursor?.Dispose();
                     _remoteCursor = new Cursor(bmp, new PixelPoint((int)cm.HotspotX, (int)cm.HotspotY));
                 }
             }
