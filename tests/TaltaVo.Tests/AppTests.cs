@@ -248,39 +248,26 @@ public class AppTests
     }
 
     [AvaloniaFact]
-    public async Task My_devices_shows_only_the_computers_on_the_account()
+    public Task My_devices_shows_only_the_computers_on_the_account() => TestAccount.AsAnnAsync(null, async () =>
     {
-        var dir = Path.Combine(Path.GetTempPath(), "taltavo-acct-" + Guid.NewGuid().ToString("N"));
-        var server = new TaltaVo.AccountStub.AccountServer(dir);
-        server.Start(AccountServerPort.Port);
-        try
+        // Ann signs in on a second computer too.
+        using var http = new HttpClient();
+        (await http.PostAsync($"http://127.0.0.1:{AccountServerPort.Port}/api/v1/auth/login", System.Net.Http.Json.JsonContent.Create(new
         {
-            Assert.True((await Task.Run(() => AccountSession.RegisterAsync("Ann", "ann@example.test", "correct horse"))).Ok);
-            // Ann signs in on a second computer too.
-            using var http = new HttpClient();
-            (await http.PostAsync($"http://127.0.0.1:{AccountServerPort.Port}/api/v1/auth/login", System.Net.Http.Json.JsonContent.Create(new
-            {
-                email = "ann@example.test", password = "correct horse", deviceInfo = new { taltaVoId = "444555666", deviceId = Guid.NewGuid(), deviceName = "Ann laptop" },
-            }))).EnsureSuccessStatusCode();
-            await Task.Run(() => AccountSession.RefreshDevicesAsync());
-            var w = Open();
-            var home = Parts(w).Home;
-            w.Settings.Locations.Add(new SavedLocation { Id = "111222333", Name = "Not on the account" });
-            home.RefreshAll();
-            string[] Shown() => Find<WrapPanel>(home, "Tiles").GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
-            Assert.Contains("Not on the account", Shown());
-            Find<StackPanel>(home, "GroupBar").Children.OfType<Button>().Single(b => ((string)b.Content!).StartsWith(L10n.T("MyDevices")))
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            Assert.Contains("Ann laptop", Shown());
-            Assert.DoesNotContain("Not on the account", Shown());
-        }
-        finally
-        {
-            await Task.Run(AccountSession.SignOutAsync);
-            await Task.Run(server.Stop);
-            try { Directory.Delete(dir, true); } catch { }
-        }
-    }
+            email = "ann@example.test", password = "ann's password", deviceInfo = new { taltaVoId = "444555666", deviceId = Guid.NewGuid(), deviceName = "Ann laptop" },
+        }))).EnsureSuccessStatusCode();
+        await AccountSession.RefreshDevicesAsync();
+        var w = Open();
+        var home = Parts(w).Home;
+        w.Settings.Locations.Add(new SavedLocation { Id = "111222333", Name = "Not on the account" });
+        home.RefreshAll();
+        string[] Shown() => Find<WrapPanel>(home, "Tiles").GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
+        Assert.Contains("Not on the account", Shown());
+        Find<StackPanel>(home, "GroupBar").Children.OfType<Button>().Single(b => ((string)b.Content!).StartsWith(L10n.T("MyDevices")))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains("Ann laptop", Shown());
+        Assert.DoesNotContain("Not on the account", Shown());
+    });
 
     [AvaloniaFact]
     public void The_home_log_says_at_start_that_being_controlled_is_not_available_here()

@@ -196,25 +196,6 @@ public sealed class RelayTests : IDisposable
         Assert.Equal(2, share.Stats.Viewers);
     }
 
-    /// <summary>Runs <paramref name="body"/> with the account stand-in (signing with the relay's secret) and Ann signed in.</summary>
-    static async Task AsAnnAsync(Func<Task> body)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "taltavo-acct-" + Guid.NewGuid().ToString("N"));
-        var accounts = new AccountServer(dir) { Secret = Secret };
-        accounts.Start(AccountServerPort.Port);
-        try
-        {
-            Assert.True((await AccountSession.RegisterAsync("Ann", "ann@example.test", "ann's password")).Ok);
-            await body();
-        }
-        finally
-        {
-            await AccountSession.SignOutAsync();
-            accounts.Stop();
-            try { Directory.Delete(dir, true); } catch { }
-        }
-    }
-
     static Task SignInAsBobAsync() => AccountSession.RegisterAsync("Bob", "bob@example.test", "bob's password");
 
     /// <summary>Runs <paramref name="body"/> against `--host` as HostDaemon runs it, on this relay only; the body gets its ID.</summary>
@@ -226,7 +207,7 @@ public sealed class RelayTests : IDisposable
         });
 
     [Fact]
-    public Task AViewerOnTheHostsAccountIsLetInWithoutAPasswordAndOneOnAnotherIsNot() => AsAnnAsync(() => DaemonHostAsync(async id =>
+    public Task AViewerOnTheHostsAccountIsLetInWithoutAPasswordAndOneOnAnotherIsNot() => TestAccount.AsAnnAsync(Secret, () => DaemonHostAsync(async id =>
     {
         await using (var viewer = new ViewerClient(clipboardEnabled: false))
         {
@@ -239,7 +220,7 @@ public sealed class RelayTests : IDisposable
     }));
 
     [Fact]
-    public Task AWakeForAnOfflineDeviceGoesOutThroughAnotherOnlineHostOfTheAccountOnly() => AsAnnAsync(async () =>
+    public Task AWakeForAnOfflineDeviceGoesOutThroughAnotherOnlineHostOfTheAccountOnly() => TestAccount.AsAnnAsync(Secret, async () =>
     {
         using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         WakeOnLan.Target = (IPEndPoint)listener.Client.LocalEndPoint!;

@@ -33,6 +33,29 @@ public static class TestHost
     }
 }
 
+/// <summary>The account stand-in, signing with <paramref name="secret"/>, runs <paramref name="body"/> with Ann signed in; then Ann signs out and it stops.</summary>
+public static class TestAccount
+{
+    public static async Task AsAnnAsync(string? secret, Func<Task> body)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "taltavo-acct-" + Guid.NewGuid().ToString("N"));
+        var accounts = new AccountStub.AccountServer(dir) { Secret = secret };
+        accounts.Start(AccountServerPort.Port);
+        try
+        {
+            Assert.True((await AccountSession.RegisterAsync("Ann", "ann@example.test", "ann's password")).Ok);
+            await body();
+        }
+        finally
+        {
+            await AccountSession.SignOutAsync();
+            // Stopping waits on the server, which a window test's UI thread must not do.
+            await Task.Run(accounts.Stop);
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+}
+
 /// <summary>
 /// Before any test runs, this test process gets a user folder (HlxPaths.UserDir) and a temp folder
 /// of its own, so it never shares identity, settings or a host's "TaltaVo.Host" pipe with the user

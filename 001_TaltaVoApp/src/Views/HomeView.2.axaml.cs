@@ -55,7 +55,7 @@ public partial class HomeView : UserControl
         l.Name = edited.Name; l.Group = edited.Group; l.Notes = edited.Notes;
         if (edited.AuthToken != "\u0001keep") l.AuthToken = edited.AuthToken; // null == clear it
         if (edited.Id != l.Id) l.Id = edited.Id;
-        try { S.Save(); } catch (Exception e) { AddLog("Could not save settings: " + e.Message); }
+        try { S.Save(); } catch (Exception ex) { AddLog("Could not save: " + ex.Message); }
         RefreshGroups();
         RefreshLocations();
     }

@@ -84,14 +84,14 @@ public partial class HomeView : UserControl
         l.Order = S.Locations.Count;
         S.Locations.Add(l);
         // A failed save is logged; the in-memory list is still changed and the views refreshed.
-        try { S.Save(); } catch (Exception e) { AddLog("Could not save settings: " + e.Message); }
+        try { S.Save(); } catch (Exception ex) { AddLog("Could not save: " + ex.Message); }
         RefreshGroups(); RefreshLocations();
     }
 
     private Task RemoveAsync(SavedLocation l)
     {
         S.Locations.Remove(l);
-        try { S.Save(); } catch (Exception e) { AddLog("Could not save settings: " + e.Message); }
+        try { S.Save(); } catch (Exception ex) { AddLog("Could not save: " + ex.Message); }
         RefreshGroups(); RefreshLocations();
         return Task.CompletedTask;
     }
