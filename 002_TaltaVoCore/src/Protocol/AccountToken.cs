@@ -47,7 +47,7 @@ public static class AccountToken
         }
         var payload = JsonSerializer.SerializeToUtf8Bytes(claims, Json);
         var mac = HMACSHA256.HashData(key, payload);
-        return B64(payload) + "." + B64(mac);
+        return ToBase64Url(payload) + "." + ToBase64Url(mac);
     }
 
     /// <summary>The claims, or null for a forged, edited or expired token.</summary>
@@ -66,8 +66,8 @@ public static class AccountToken
         }
         try
         {
-            var payload = Unb64(token.AsSpan(0, dot));
-            var mac = Unb64(token.AsSpan(dot + 1));
+            var payload = FromBase64Url(token.AsSpan(0, dot));
+            var mac = FromBase64Url(token.AsSpan(dot + 1));
             var expected = HMACSHA256.HashData(key, payload);
             // The signature is checked in constant time and before the JSON is parsed, so payload
             // content is never read unless the key signed it.
@@ -105,7 +105,7 @@ public static class AccountToken
         }
         try
         {
-            return JsonSerializer.Deserialize<AccountClaims>(Unb64(token.AsSpan(0, dot)), Json);
+            return JsonSerializer.Deserialize<AccountClaims>(FromBase64Url(token.AsSpan(0, dot)), Json);
         }
         catch
         {
@@ -142,9 +142,9 @@ public static class AccountToken
     /// <summary>
     /// Base64url without padding keeps the token safe to put in URLs and headers unchanged.
     /// </summary>
-    private static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string ToBase64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    private static byte[] Unb64(ReadOnlySpan<char> s)
+    private static byte[] FromBase64Url(ReadOnlySpan<char> s)
     {
         var padded = s.ToString().Replace('-', '+').Replace('_', '/');
         // A length of 1 modulo 4 is never valid Base64, so it is left alone and FromBase64String

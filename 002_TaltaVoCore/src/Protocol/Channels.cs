@@ -177,10 +177,10 @@ public sealed record DirEntry(string Name, bool IsDir, long Size, DateTime Modif
 /// <summary>The binary encoding of the file channels' messages.</summary>
 public sealed class FileWire
 {
-    private readonly ArrayBufferWriter _w;
+    private readonly ByteWriter _w;
 
-    public FileWire() => _w = new ArrayBufferWriter(256);
-    private FileWire(int capacity) => _w = new ArrayBufferWriter(capacity);
+    public FileWire() => _w = new ByteWriter(256);
+    private FileWire(int capacity) => _w = new ByteWriter(capacity);
 
     /// <summary>Start a message.</summary>
     public static FileWire Begin(FileOp op)
@@ -256,12 +256,12 @@ public sealed class FileWire
         public bool HasMore => _p < _m.Length;
     }
 
-    private sealed class ArrayBufferWriter
+    private sealed class ByteWriter
     {
         private byte[] _buf;
         private int _len;
 
-        public ArrayBufferWriter(int capacity = 256)
+        public ByteWriter(int capacity = 256)
         {
             // The buffer starts at no fewer than 16 bytes, whatever capacity is asked for.
             _buf = new byte[Math.Max(16, capacity)];

@@ -39,18 +39,18 @@ public sealed class FrameDecoder : IDisposable
         var header = FrameHeader.Read(payload);
         // The frame header takes the first 7 bytes; each tile is a 16-byte header followed by
         // CompressedLength bytes of compressed data.
-        var cursor = 7;
+        var cursor = FrameHeader.Size;
         minX = minY = int.MaxValue;
         maxX = maxY = -1;
 
         for (var i = 0; i < header.TileCount; i++)
         {
             var tileHeader = TileHeader.Read(payload[cursor..]);
-            cursor += 16;
-            var wire = payload.Slice(cursor, (int)tileHeader.CompressedLength);
+            cursor += TileHeader.Size;
+            var compressed = payload.Slice(cursor, (int)tileHeader.CompressedLength);
             cursor += (int)tileHeader.CompressedLength;
 
-            var rawLength = _codec.Decode(wire, _tileRaw);
+            var rawLength = _codec.Decode(compressed, _tileRaw);
             // The decoded length must equal the declared length, so a corrupt tile stops the frame
             // instead of painting partial data.
             if (rawLength != tileHeader.RawBytes)
@@ -64,12 +64,10 @@ public sealed class FrameDecoder : IDisposable
             var tileTop = (long)tileHeader.TileY * TileSize;
             // Every tile must lie fully on the screen and must decode to at least width × height ×
             // 4 bytes, so Paste and Xor cannot write outside Frame.
-            if ((long)tileHeader.TileX < 0 || (long)tileHeader.TileY < 0
-                || (long)tileHeader.Width < 0 || (long)tileHeader.Height < 0
-                || (long)tileHeader.Width > TileSize || (long)tileHeader.Height > TileSize
-                || tileLeft + (long)tileHeader.Width > Width
-                || tileTop + (long)tileHeader.Height > Height
-                || (long)tileHeader.Width * (long)tileHeader.Height * 4 > rawLength)
+            if (tileHeader.Width > TileSize || tileHeader.Height > TileSize
+                || tileLeft + tileHeader.Width > Width
+                || tileTop + tileHeader.Height > Height
+                || (long)tileHeader.Width * tileHeader.Height * 4 > rawLength)
             {
                 throw new InvalidDataException("Tile outside the screen.");
             }

@@ -38,7 +38,7 @@ public sealed class FrameEncoder : IDisposable
     (byte[] Bytes, int Len)[] _parts = Array.Empty<(byte[] Bytes, int Len)>();
     byte[] _out = new byte[4 * 1024 * 1024];
 
-    public FrameEncoder(int width, int height, int tileSize = 64, int zstdLevel = 1)
+    public FrameEncoder(int width, int height, int tileSize = TileGrid.DefaultTileSize, int zstdLevel = 1)
     {
         _grid = new TileGrid(width, height, tileSize);
         _stride = width * 4;
@@ -62,11 +62,11 @@ public sealed class FrameEncoder : IDisposable
         return EncodeTiles(bgra, stride, _dirty, keyframe);
     }
 
-    // Step 1+2: sequential send-diff. Call on the capture thread, per frame. Cheap: memcmp per tile.
+    // Sequential diff against the previous frame; call on the capture thread, once per frame.
     public bool Diff(ReadOnlySpan<byte> bgra, int stride, List<int> dirty) =>
         _grid.Diff(bgra, stride, dirty);
 
-    // Step 3: compress the given tiles in parallel and pack them into the frame.
+    // Compress the given tiles in parallel and pack them into the frame.
     // Returns a span over a buffer reused on the next call.
     //
     // noDelta marks tiles that must go out without the xor encoding.
@@ -74,16 +74,15 @@ public sealed class FrameEncoder : IDisposable
         ReadOnlySpan<byte> bgra, int stride, IReadOnlyList<int> tiles, bool keyframe,
         Func<int, bool>? noDelta = null)
     {
-        int c = tiles.Count;
+        int count = tiles.Count;
         // An empty change set produces no frame at all: the data is empty and Keyframe is false
         // even if a keyframe was asked for.
-        if (c == 0) return (ReadOnlyMemory<byte>.Empty, 0, false, 0);
+        if (count == 0) return (ReadOnlyMemory<byte>.Empty, 0, false, 0);
         // Both encodes run per tile because the best encoding isn't the same for every
         // tile - motion gets little off xor, while a static UI gets far better off it,
         // and the one that's smaller wins.
-        if (_parts.Length < c) _parts = new (byte[], int)[Math.Max(c, _parts.Length * 2)];
+        if (_parts.Length < count) _parts = new (byte[], int)[Math.Max(count, _parts.Length * 2)];
         var parts = _parts;
-        var dirty = tiles;
         var grid = _grid;
         var lastStride = _stride;
         unsafe
@@ -93,54 +92,54 @@ public sealed class FrameEncoder : IDisposable
             fixed (byte* l = _lastSent)
             {
                 var src = s; var last = l;
-                Parallel.For(0, c, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount },
+                Parallel.For(0, count, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount },
                 i =>
                 {
                     var w = _worker.Value!;
-                    var tr = grid.GetRect(dirty[i]);
+                    var tr = grid.GetRect(tiles[i]);
                     int rawLen = TileGrid.CopyTile(src, stride, in tr, w.Raw);
                     // rawTotal is shared across the parallel iterations, hence the atomic add.
                     Interlocked.Add(ref rawTotal, rawLen);
-                    int sz = w.Codec.Encode(w.Raw.AsSpan(0, rawLen), w.C1); byte[] best = w.C1; bool x = false;
+                    int sz = w.Codec.Encode(w.Raw.AsSpan(0, rawLen), w.Packed); byte[] best = w.Packed; bool useXor = false;
                     // A keyframe never uses xor, so the viewer can decode it without any earlier
                     // state.
-                    if (!keyframe && (noDelta == null || !noDelta(dirty[i])))
+                    if (!keyframe && (noDelta == null || !noDelta(tiles[i])))
                     {
                         // This reads _lastSent for this tile's rect only, and only this iteration
                         // writes that rect, so there is no race with other tiles.
                         TileGrid.CopyTile(last, lastStride, in tr, w.Xor);
                         TileGrid.Xor(w.Raw.AsSpan(0, rawLen), w.Xor.AsSpan(0, rawLen));
-                        int sz2 = w.Codec.Encode(w.Xor.AsSpan(0, rawLen), w.C2);
-                        if (sz2 < sz) { sz = sz2; best = w.C2; x = true; }
+                        int sz2 = w.Codec.Encode(w.Xor.AsSpan(0, rawLen), w.PackedXor);
+                        if (sz2 < sz) { sz = sz2; best = w.PackedXor; useXor = true; }
                     }
                     // Rent is exact-need: the body goes straight through to _out, then
                     // back to the pool
-                    var o = ArrayPool<byte>.Shared.Rent(16 + sz);
+                    var o = ArrayPool<byte>.Shared.Rent(TileHeader.Size + sz);
                     // The top bit of the raw-length field marks an xor body, so raw lengths must
                     // stay below 2^31. Tile coordinates and sizes are cut to 16 bits.
                     new TileHeader((ushort)tr.TileX, (ushort)tr.TileY, (ushort)tr.Width,
-                                   (ushort)tr.Height, (uint)rawLen | (x ? 0x80000000u : 0), (uint)sz).Write(o);
-                    best.AsSpan(0, sz).CopyTo(o.AsSpan(16));
-                    parts[i] = (o, 16 + sz);
+                                   (ushort)tr.Height, (uint)rawLen | (useXor ? TileHeader.DeltaFlag : 0), (uint)sz).Write(o);
+                    best.AsSpan(0, sz).CopyTo(o.AsSpan(TileHeader.Size));
+                    parts[i] = (o, TileHeader.Size + sz);
                     // Remember what was sent, so the next xor diffs against it.
                     TileGrid.PasteTile(w.Raw.AsSpan(0, rawLen), in tr, last, lastStride);
                 });
                 long total = 0;
-                for (int k = 0; k < c; k++) total += parts[k].Len;
+                for (int k = 0; k < count; k++) total += parts[k].Len;
                 // The frame body follows a 7-byte frame header, which is written into the first 7
                 // bytes of _out once the body is in place.
-                EnsureCapacity((int)total + 7);
-                int pos = 7;
+                EnsureCapacity((int)total + FrameHeader.Size);
+                int pos = FrameHeader.Size;
                 // Parts are copied in index order, so tiles appear in the frame in the same order
                 // as the tiles list, whatever order the parallel loop finished in. Each rented
                 // array goes back to the pool here, and its slot is cleared so it can't be
                 // returned twice.
-                for (int k = 0; k < c; k++) { var p = parts[k]; p.Bytes.AsSpan(0, p.Len).CopyTo(_out.AsSpan(pos)); pos += p.Len; ArrayPool<byte>.Shared.Return(p.Bytes); parts[k] = default; }
+                for (int k = 0; k < count; k++) { var p = parts[k]; p.Bytes.AsSpan(0, p.Len).CopyTo(_out.AsSpan(pos)); pos += p.Len; ArrayPool<byte>.Shared.Return(p.Bytes); parts[k] = default; }
                 // The id is only advanced for a frame that is actually packed. An empty tile list
                 // returns before this and leaves LastFrameId unchanged.
                 var id = ++_frameId;
-                new FrameHeader(id, keyframe, (ushort)c).Write(_out);
-                return (_out.AsMemory(0, (int)total + 7), c, keyframe, rawTotal);
+                new FrameHeader(id, keyframe, (ushort)count).Write(_out);
+                return (_out.AsMemory(0, (int)total + FrameHeader.Size), count, keyframe, rawTotal);
             }
         }
     }
@@ -168,7 +167,7 @@ public sealed class FrameEncoder : IDisposable
     sealed class Worker : IDisposable
     {
         public readonly TileCodec Codec;
-        public readonly byte[] Raw, Xor, C1, C2;
+        public readonly byte[] Raw, Xor, Packed, PackedXor;
         public Worker(int tileBytes, int level)
         {
             Codec = new TileCodec(level);
@@ -177,7 +176,7 @@ public sealed class FrameEncoder : IDisposable
             // Sized to the codec's worst case, so either encoding can go straight in and the
             // caller keeps the better of the two without copying.
             int cap = Codec.MaxCompressedLength(tileBytes);
-            C1 = new byte[cap]; C2 = new byte[cap];
+            Packed = new byte[cap]; PackedXor = new byte[cap];
         }
         public void Dispose() => Codec.Dispose();
     }

@@ -70,18 +70,14 @@ public record struct InputMessage(InputKind Kind, MouseButtonId Button, bool Pre
     /// </summary>
     public static InputMessage Ping(int token, int receivedBytesPerSecond = 0, int rttMs = -1, int decodeMs = 0, int decodeQueue = 0)
     {
-        unchecked
-        {
-            int bytesPerSecond = receivedBytesPerSecond;
-            // RTT is clamped so it fits the short WheelV field, and -1 is still allowed to mean no
-            // measurement. Values above 32767 saturate rather than wrap.
-            int rtt = Math.Clamp(rttMs, -1, short.MaxValue);
-            int decode = Math.Clamp(decodeMs, 0, short.MaxValue);
-            // The queue length travels in the 16-bit Unicode field, so it saturates at 65535.
-            ushort queue = (ushort)Math.Clamp(decodeQueue, 0, ushort.MaxValue);
-            return new(InputKind.Command, MouseButtonId.None, true, token, bytesPerSecond,
-                (short)rtt, (short)decode, (ushort)InputCommand.Ping, queue);
-        }
+        // RTT is clamped so it fits the short WheelV field, and -1 is still allowed to mean no
+        // measurement. Values above 32767 saturate rather than wrap.
+        int rtt = Math.Clamp(rttMs, -1, short.MaxValue);
+        int decode = Math.Clamp(decodeMs, 0, short.MaxValue);
+        // The queue length travels in the 16-bit Unicode field, so it saturates at 65535.
+        ushort queue = (ushort)Math.Clamp(decodeQueue, 0, ushort.MaxValue);
+        return new(InputKind.Command, MouseButtonId.None, true, token, receivedBytesPerSecond,
+            (short)rtt, (short)decode, (ushort)InputCommand.Ping, queue);
     }
 }
 

@@ -1,7 +1,5 @@
 using System.Buffers;
-using System.IO.Hashing;
 using System.Buffers.Binary;
-using System.Runtime.CompilerServices;
 
 namespace TaltaVo.Core.Protocol;
 
@@ -68,9 +66,7 @@ public sealed class MessageStream : IDisposable
         if (bufferedReads) _in = new byte[64 * 1024];
     }
 
-    // One write for the whole message. A separate header write meant two writes (and a
-    // small-then-payload segment pair) per message; coalescing keeps small messages in a
-    // single segment.
+    // Header and payload go out in one write, so a small message fits in a single segment.
     public async ValueTask SendAsync(byte type, ReadOnlyMemory<byte> payload, CancellationToken ct)
     {
         int total = HeaderSize + payload.Length;

@@ -1,7 +1,3 @@
-using System.Buffers;
-using System.IO.Hashing;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

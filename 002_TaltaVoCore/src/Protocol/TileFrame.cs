@@ -15,7 +15,7 @@ public readonly record struct TileHeader(ushort TileX, ushort TileY, ushort Widt
     public bool IsDelta => (RawLength & DeltaFlag) != 0;
 
     /// <summary>The payload's decompressed length, with the <see cref="DeltaFlag"/> bit masked off.</summary>
-    public int RawBytes => (int)(RawLength & 0x7FFF_FFFF);
+    public int RawBytes => (int)(RawLength & ~DeltaFlag);
 
     public void Write(Span<byte> dest)
     {

@@ -7,7 +7,7 @@ namespace TaltaVo.Core.Security;
 /// RFC 6238 time-based codes: SHA-1, 30 second step, six digits, Base32 secrets without
 /// padding - the same parameters every authenticator app and <c>otpauth://</c> link uses.
 /// </summary>
-public static partial class Totp
+public static class Totp
 {
     private const string Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
 
@@ -25,10 +25,10 @@ public static partial class Totp
     }
 
     /// <summary>The code a correct authenticator app shows at <paramref name="at"/> (defaults to now).</summary>
-    public static string Code(string base32Secret, DateTimeOffset? at = null, int digits = 6, int step = 30)
+    public static string Code(string base32Secret, DateTimeOffset? at = null, int digits = 6, int period = 30)
     {
         var key = Base32Decode(base32Secret);
-        return CodeForStep(key, StepOf(at ?? DateTimeOffset.UtcNow, step), digits);
+        return CodeForStep(key, StepOf(at ?? DateTimeOffset.UtcNow, period), digits);
     }
 
     /// <summary>True if <paramref name="code"/> matches now, with one step of tolerance either side of clock drift.</summary>
@@ -40,7 +40,7 @@ public static partial class Totp
     /// already accepted. A TOTP code is valid for ~ninety seconds; without this check the same
     /// captured code signs in again.
     /// </summary>
-    public static long? MatchStep(string base32Secret, string code, int window = 1, DateTimeOffset? at = null, int digits = 6, int step = 30)
+    public static long? MatchStep(string base32Secret, string code, int window = 1, DateTimeOffset? at = null, int digits = 6, int period = 30)
     {
         if (string.IsNullOrWhiteSpace(base32Secret) || code is null)
         {
@@ -49,8 +49,8 @@ public static partial class Totp
 
         // Spaces and dashes are dropped so a code typed as "123 456" or "123-456" still counts,
         // while the digit count is still checked on the cleaned string.
-        var c = new string(code.Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
-        if (c.Length != digits || !c.All(char.IsAsciiDigit))
+        var cleaned = new string(code.Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
+        if (cleaned.Length != digits || !cleaned.All(char.IsAsciiDigit))
         {
             return null;
         }
@@ -67,8 +67,8 @@ public static partial class Totp
             return null;
         }
 
-        var center = StepOf(at ?? DateTimeOffset.UtcNow, step);
-        var probe = Encoding.ASCII.GetBytes(c);
+        var center = StepOf(at ?? DateTimeOffset.UtcNow, period);
+        var probe = Encoding.ASCII.GetBytes(cleaned);
         long? found = null;
         // With window 1 the steps center-1, center and center+1 are tried, so a code is accepted
         // for about ninety seconds around its own step.
@@ -95,8 +95,8 @@ public static partial class Totp
     {
         // Issuer and account are percent-escaped separately, so a colon inside either one cannot
         // be read as the label separator.
-        var label = Uri_(issuer) + ":" + Uri_(account);
-        return $"otpauth://totp/{label}?secret={base32Secret}&issuer={Uri_(issuer)}&algorithm=SHA1&digits=6&period=30";
+        var label = Escape(issuer) + ":" + Escape(account);
+        return $"otpauth://totp/{label}?secret={base32Secret}&issuer={Escape(issuer)}&algorithm=SHA1&digits=6&period=30";
     }
 
     /// <summary>
@@ -107,21 +107,21 @@ public static partial class Totp
     {
         Span<byte> counter = stackalloc byte[8];
         System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(counter, step);
-        Span<byte> mac = stackalloc byte[20];
+        Span<byte> mac = stackalloc byte[HMACSHA1.HashSizeInBytes];
         HMACSHA1.HashData(key, counter, mac);
-        int offset = mac[19] & 0x0F;
+        int offset = mac[^1] & 0x0F;
         int binary = ((mac[offset] & 0x7F) << 24) | (mac[offset + 1] << 16) | (mac[offset + 2] << 8) | mac[offset + 3];
         long modulo = (long)Math.Pow(10, digits);
         return (binary % modulo).ToString().PadLeft(digits, '0');
     }
 
-    private static string Uri_(string s) => System.Uri.EscapeDataString(s ?? "");
+    private static string Escape(string s) => System.Uri.EscapeDataString(s ?? "");
 
     /// <summary>
     /// Integer division floors toward zero for times after 1970; for example 1,000,000,059 seconds
     /// with a 30 second step gives step 33,333,335.
     /// </summary>
-    private static long StepOf(DateTimeOffset at, int step) => at.ToUnixTimeSeconds() / step;
+    private static long StepOf(DateTimeOffset at, int period) => at.ToUnixTimeSeconds() / period;
 
     // ---- Base32 (RFC 4648, unpadded) -------------------------------------------
 

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.IO.Hashing;
-using System.Runtime.CompilerServices;
 
 namespace TaltaVo.Core.Tiles;
 
@@ -92,12 +91,12 @@ public sealed unsafe class TileGrid
         // This serial pass keeps the dirty list in ascending tile order.
         for (var i = 0; i < TileCount; i++)
         {
-            var h = _scratch[i];
+            var hash = _scratch[i];
             // A forced full pass still stores every hash, so the next call has a baseline to
             // compare against.
-            if (forceFull || h != _hashes[i])
+            if (forceFull || hash != _hashes[i])
             {
-                _hashes[i] = h;
+                _hashes[i] = hash;
                 dirty.Add(i);
             }
         }
