@@ -1,245 +1,372 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
-using Avalonia;
+using System.Collections.ObjectModel;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
+using Avalonia.Input;
+using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform;
+using Avalonia.Threading;
 using TaltaVo.App.Localization;
 using TaltaVo.Services;
+using Shape = Avalonia.Controls.Shapes.Shape;
+using ASettings = TaltaVo.Services.AppSettings;
 
 namespace TaltaVo.App.Views;
 
-/// <summary>
-/// Landing page: a group bar (all, your account devices, then your locations grouped), a search box,
-/// and a tile grid of locations with a per-tile screenshot preview, online/offline, Connect / Send
-/// files / Chat / Wake.
-/// </summary>
+/// <summary>Home page: this device's ID and the connect-by-ID panel.</summary>
 public partial class HomeView : UserControl
 {
+    /// <summary>Snapshots of last-known thumbnails, one PNG per device id.</summary>
+    public static string ThumbDir => System.IO.Path.Combine(HlxPaths.UserDir, "thumbs");
+    public static string ThumbPath(string id) => System.IO.Path.Combine(ThumbDir, id + ".png");
+
+    private MainWindow _shell = null!;
+    private readonly ObservableCollection<string> _log = [];
+    private Avalonia.Threading.DispatcherTimer? _presenceTimer;
     /// <summary>
-    /// Rebuilds the whole bar on every change, so the "on" state of each button is always
-    /// recomputed from _group; a group's click calls this again rather than toggling classes
-    /// itself.
+    /// A guard against overlapping presence refreshes between the timer tick and the initial fire.
     /// </summary>
-    private void RefreshGroups()
+    private bool _presenceBusy;
+    private string _group = "";
+    private HashSet<string> _online = new();
+    /// <summary>
+    /// The leading control character keeps this key distinct from any group name a user could type.
+    /// </summary>
+    private const string AccountGroup = "\x01account";
+
+    public HomeView()
     {
-        GroupBar.Children.Clear();
-        // A location's group is its own (`group`) or one of its shared team tags — both count as baskets.
-        var cats = S.Locations.Select(l => l.Group)
-            .Concat(AccountSession.Devices.SelectMany(d => d.Tags ?? []))
-            .Where(g => !string.IsNullOrWhiteSpace(g))
-            .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(g => g, StringComparer.OrdinalIgnoreCase).ToList();
-        // If the selected group no longer exists (its last location was removed, its tag
-        // dropped or the account's devices gone), fall back to "All" so the grid doesn't come up
-        // empty with no button lit.
-        if (!string.IsNullOrEmpty(_group) && !(_group == AccountGroup && AccountSession.Devices.Count > 0)
-            && !cats.Contains(_group, StringComparer.OrdinalIgnoreCase)) _group = "";
-        AddGroupButton("", $"{L10n.T("All")} · {AllLocations().Count}");
-        if (AccountSession.Devices.Count > 0)
-            AddGroupButton(AccountGroup, $"{L10n.T("MyDevices")} · {AccountSession.Devices.Count}");
-        foreach (var c in cats) AddGroupButton(c, c);
+        InitializeComponent();
+        LogList.ItemsSource = _log;
     }
 
-    private void AddGroupButton(string key, string label)
+    private AppSettings S => _shell.Settings;
+
+    public void Attach(MainWindow shell)
     {
-        var b = new Button { Content = label, Classes = { "seg" } };
-        b.Classes.Set("on", string.Equals(key, _group, StringComparison.OrdinalIgnoreCase));
-        // Each click rebuilds both the bar and the grid; the button raising the event is discarded
-        // by the rebuild, which is why the handler captures only the key.
-        b.Click += (_, _) => { _group = key; RefreshGroups(); RefreshLocations(); };
-        GroupBar.Children.Add(b);
+        _shell = shell;
+        LogPanel.IsVisible = S.ShowLog;
+        VersionText.Text = "TaltaVo " + AppVersion.Short;
+        RefreshAll();
+        // presence: who's online, refreshed now and every 12 s
+        _presenceTimer = new Avalonia.Threading.DispatcherTimer(TimeSpan.FromSeconds(12), DispatcherPriority.Background, async (_, _) => await Safe.Guard(RefreshPresenceAsync, "presence timer"));
+        _presenceTimer.Start();
+        Safe.Fire(RefreshPresenceAsync(), "presence refresh");
+        // signing in/out refills the account block without a restart
+        AccountSession.Changed += () => Dispatcher.UIThread.Post(() => Safe.Invoke(() => { RefreshGroups(); RefreshLocations(); }, "account changed"));
+        // the account roster goes stale quietly; poll it while signed in and the window is visible
+        new Avalonia.Threading.DispatcherTimer(TimeSpan.FromSeconds(60), DispatcherPriority.Background,
+            (_, _) => Safe.Invoke(() => { if (AccountSession.SignedIn && _shell.IsVisible) Safe.Fire(AccountSession.RefreshDevicesAsync(), "account devices refresh"); }, "account timer")).Start();
+        if (AccountSession.SignedIn) Safe.Fire(AccountSession.RefreshDevicesAsync(), "account devices refresh");
     }
 
-    private void Search_TextChanged(object? sender, TextChangedEventArgs e) => RefreshLocations();
-
-    public void RefreshLocations()
+    /// <summary>Saved locations plus the account's devices that have no saved entry;
+    /// an entry is never duplicated.</summary>
+    private List<SavedLocation> AllLocations()
     {
-        Tiles.Children.Clear();
-        var q = (SearchBox.Text ?? "").Trim();
-        IEnumerable<SavedLocation> all = AllLocations();
-        // The account filter is compared with ==, so AccountGroup must be a key that no real group
-        // name can equal; otherwise a group with that name would be read as "My devices".
-        if (_group == AccountGroup) all = all.Where(l => IsAccountDevice(l.Id));   // My devices only
-        else if (_group.Length > 0) all = all.Where(l => string.Equals(l.Group, _group, StringComparison.OrdinalIgnoreCase) || HasTeamTag(l.Id, _group));
-        // Search matches name, group or any team tag case-insensitively, but the ID match strips
-        // spaces from the query and is case-sensitive, so a typed "123 456 789" still finds the ID
-        // "123456789".
-        if (q.Length > 0) all = all.Where(l => l.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
-            || l.Id.Contains(q.Replace(" ", "")) || l.Group.Contains(q, StringComparison.OrdinalIgnoreCase)
-            || (AccountSession.Device(l.Id)?.Tags ?? []).Any(t => t.Contains(q, StringComparison.OrdinalIgnoreCase)));
+        var all = S.Locations.ToList();
+        foreach (var d in AccountSession.Devices)
+            if (all.All(l => l.Id != d.Id)) all.Add(new SavedLocation { Id = d.Id, Name = d.Name, Macs = d.Macs.ToList(), Order = 10000 });
+        return all;
+    }
+    private static bool IsAccountDevice(string id) => AccountSession.Device(id) is not null;
+    /// <summary>
+    /// This relies on reference containment, so a synthesized account entry from AllLocations never
+    /// counts as saved, even if its values match.
+    /// </summary>
+    private bool IsSaved(SavedLocation l) => S.Locations.Contains(l);
 
-        // Online tiles sort first, then by the saved Order, then by name; the add tile is always
-        // appended last, after every filtered tile.
-        foreach (var l in all.OrderByDescending(l => IsOnline(l.Id)).ThenBy(l => l.Order).ThenBy(l => l.Name))
-            Tiles.Children.Add(BuildTile(l));
-        Tiles.Children.Add(BuildAddTile());
+    public void RefreshAll()
+    {
+        var id = _shell.Host.Identity;
+        IdText.Text = LocalIdentity.Formatted(id.TaltaVoId);
+        ProfileButton.Content = L10n.T("Settings");
+        Flag(PermAsk, S.AskBeforeControl);
+        Flag(PermInput, S.AllowInput);
+        Flag(PermClip, S.AllowClipboard);
+        Flag(PermFiles, S.AllowFileTransfer);
         RefreshRecents();
+        RefreshGroups();
+        RefreshLocations();
     }
 
-    private static bool HasTeamTag(string id, string tag) => (AccountSession.Device(id)?.Tags ?? []).Contains(tag, StringComparer.OrdinalIgnoreCase);
+    private static void Flag(TextBlock t, bool on) { t.Text = on ? "ON" : "OFF"; t.Foreground = on ? Green : Dim; }
 
+    public void RefreshStatus(HostStatus s)
+    {
+        var viewing = s.Viewers > 0;
+        var id = _shell.Host.Identity;
+        // Active viewers take precedence over relay state in both the dot and the text, so the dot
+        // shows amber while sharing even when the relay is offline.
+        MeDot.Fill = viewing ? Amber : s.Relay == RelayState.Online ? Green : s.Relay == RelayState.Unreachable ? Red : Dim;
+        MeStatus.Text = viewing ? $"{L10n.T("Sharing")} · {s.Viewers} {L10n.T(s.Viewers == 1 ? "Viewer" : "Viewers")}"
+                                : s.Relay == RelayState.Online ? L10n.T("OnlineReachable") : s.Relay == RelayState.Connecting ? L10n.T("Connecting") : s.Relay == RelayState.Unreachable ? L10n.T("Offline") : L10n.T("SharingOff");
+        MeSub.Text = id.DeviceName + " · " + AppVersion.Os.Replace("Microsoft ", "") + (s.ServiceMode ? " · " + L10n.T("ServiceRunningAsSystem") : "") + (S.HasUnattendedPassword ? " · " + L10n.T("UnattendedOn") : "");
+        // Bps is bytes per second, multiplied by 8 and divided by 1e6 to get megabits. For
+        // example, 2,500,000 B/s is shown as 20.0 Mb/s. A negative RttMs means no measurement, so
+        // the rtt part is left out.
+        SharingText.Text = viewing ? $"{s.Fps} fps · {(s.VideoFps > 0 ? "video · " : "")}{s.Bps * 8 / 1e6:0.0} Mb/s · capture {s.CaptureMs} ms · encode {s.EncodeMs} ms" + (s.RttMs >= 0 ? $" · rtt {s.RttMs} ms" : "") : "";
+        RelayLine.Text = s.Relay == RelayState.Online ? $"{L10n.T("Relay")} {_shell.Host.RelayName} · {s.DevicesOnline} {L10n.T("DevicesOnline")}" : "";
+        RefreshServiceBanner();
+    }
+
+    // ---------------------------------------------------------- macOS
+
+    private MacIssue _macIssue;
+    private bool _macAskedRecord;
+    private long _bannerSince;
     /// <summary>
-    /// A location counts as online if either the local presence set or the account's device list
-    /// says so; a device that isn't on the account relies on _online alone.
+    /// Starting 10 s in the past makes the first RefreshMacBanner check immediately, since now
+    /// minus this value is already at least 3000.
     /// </summary>
-    private bool IsOnline(string id) => _online.Contains(id) || (AccountSession.Device(id)?.Online ?? false);
+    private long _macCheckedAt = -10_000;
 
-    private Control BuildTile(SavedLocation l)
+    /// <summary>One place decides what, if anything, is wrong on this Mac, in the order the user
+    /// can act on them. Re-checked every 3 s, which is how the banner disappears once the
+    /// permission is granted.</summary>
+    private void RefreshMacBanner()
     {
-        var online = IsOnline(l.Id);
-        var onAccount = IsAccountDevice(l.Id);
-        var saved = IsSaved(l);   // false = seen in Recent only, shown on the fly — not part of any basket yet
-        var card = new Border { Classes = { "tile" }, Margin = new Thickness(0, 0, 14, 14) };
-        var stack = new Grid { RowDefinitions = new RowDefinitions("84,Auto") };
-        // Shot area (dark band)
-        var shot = new Border { Background = new SolidColorBrush(Color.Parse("#0A1324")), ClipToBounds = true };
-        var img = new Image { Stretch = Stretch.UniformToFill, Opacity = online ? 1 : 0.35 };
-        // A missing, locked or corrupt thumbnail leaves Source null, which makes the "no preview"
-        // label show below instead of failing the tile.
-        try { if (File.Exists(ThumbPath(l.Id))) img.Source = new Avalonia.Media.Imaging.Bitmap(ThumbPath(l.Id)); } catch { }
-        var shotGrid = new Grid { Children = { img } };
-        if (img.Source == null) shotGrid.Children.Add(new TextBlock { Text = L10n.T("NoPreviewYet"), Foreground = Dim, FontSize = 11, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
-        shotGrid.Children.Add(new Border { Background = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative), GradientStops = { new GradientStop(Color.Parse("#000E1626"), 0.5), new GradientStop(Color.Parse("#F20E1626"), 1) } } });
-        if (onAccount)   // a device that's yours — show a clear tag on its preview so it's obvious at a glance
-            shotGrid.Children.Add(new Border
+        if (!OperatingSystem.IsMacOS()) return;
+        var now = Environment.TickCount64;
+        if (now - _macCheckedAt >= 3000)
+        {
+            _macCheckedAt = now;
+            // The order here decides which single issue is shown. A translocated bundle is handled
+            // first, then screen recording, then accessibility, then the launch agent. Once
+            // recording has been requested, a missing permission asks for a restart instead of a
+            // second prompt.
+            _macIssue = MacAppBundle.IsTranslocated ? MacIssue.Translocated
+                : !Services.Mac.MacPermissions.CanRecord ? (_macAskedRecord ? MacIssue.RecordRestart : MacIssue.Record)
+                : !Services.Mac.MacPermissions.CanControl ? MacIssue.Control
+                : !MacLaunchAgent.Installed ? MacIssue.NoAgent
+                : MacIssue.None;
+        }
+        ServiceBanner.IsVisible = _macIssue != MacIssue.None;
+        if (!ServiceBanner.IsVisible) return;
+        ServiceBannerText.Text = L10n.T(_macIssue switch
+        {
+            MacIssue.Translocated => "MacBannerMove",
+            MacIssue.Record => "MacBannerRecord",
+            MacIssue.RecordRestart => "MacBannerRecordRestart",
+            MacIssue.NoAgent => "MacBannerAgent",
+            _ => "MacBannerControl",
+        });
+        ServiceBannerButton.Content = L10n.T(_macIssue switch
+        {
+            MacIssue.Translocated => "MacMoveBtn",
+            MacIssue.Record => "MacRecordBtn",
+            MacIssue.RecordRestart => "MacRestartBtn",
+            MacIssue.NoAgent => "MacAgentBtn",
+            _ => "MacControlBtn",
+        });
+        ServiceBannerButton.IsVisible = true;
+    }
+
+    private void MacBannerAction()
+    {
+        if (!OperatingSystem.IsMacOS()) return;
+        switch (_macIssue)
+        {
+            case MacIssue.Translocated:
             {
-                Background = new SolidColorBrush(Color.Parse("#CC0F2142")), CornerRadius = new CornerRadius(6),
-                BorderBrush = new SolidColorBrush(Color.Parse("#593FD4FF")), BorderThickness = new Thickness(1),
-                Padding = new Thickness(7, 3), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom, Margin = new Thickness(10),
-                Child = new TextBlock { Text = L10n.T("MyDeviceBadge"), FontSize = 10, FontWeight = FontWeight.Bold, LetterSpacing = 0.6, Foreground = new SolidColorBrush(Color.Parse("#7FE3FF")) }
-            });
-        if (!string.IsNullOrWhiteSpace(l.Group))
-            shotGrid.Children.Add(new Border
-            {
-                Background = new SolidColorBrush(Color.Parse("#B304060B")), CornerRadius = new CornerRadius(6), Padding = new Thickness(7, 3),
-                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top, Margin = new Thickness(10),
-                Child = new TextBlock { Text = l.Group.ToUpperInvariant(), FontSize = 10, FontWeight = FontWeight.Bold, LetterSpacing = 1, Foreground = Mute }
-            });
-        // Buttons appear on hover over the WHOLE tile (not just here under the chips) — see the handlers below.
-        var canWake = !online && l.Macs.Count > 0;   // offline but has a MAC → waking it puts it back online
-        // Files and chat are hidden while offline, leaving only this button, which then wakes
-        // instead of connecting.
-        var connectBtn = new Button { Content = online ? L10n.T("ConnectBtn") : (canWake ? L10n.T("WakeUp") : L10n.T("Wake")), Classes = { "tilebtn" } };
-        if (online || canWake) connectBtn.Classes.Add("primary");
-        if (canWake) ToolTip.SetTip(connectBtn, L10n.T("WakeUpHint"));
-        // online is captured when the tile is built; a change in state takes effect only after the
-        // grid is rebuilt.
-        connectBtn.Click += async (_, _) => { if (online) await Connect(l); else await WakeAsync(l); };
-        var filesBtn = new Button { Content = L10n.T("TransferBtn"), Classes = { "tilebtn", "primary" }, IsVisible = online };
-        ToolTip.SetTip(filesBtn, L10n.T("FilesOnlyHint"));
-        filesBtn.Click += (_, _) => OpenFiles(l);
-        var hoverButtons = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top, Margin = new Thickness(10), IsVisible = false };
-        var chatBtn = new Button { Content = L10n.T("ChatBtn"), Classes = { "tilebtn", "primary" }, IsVisible = online };
-        ToolTip.SetTip(chatBtn, L10n.T("ChatOnlyHint"));
-        chatBtn.Click += (_, _) => OpenChat(l);
-        hoverButtons.Children.Add(chatBtn);
-        hoverButtons.Children.Add(filesBtn);
-        hoverButtons.Children.Add(connectBtn);
-        shotGrid.Children.Add(hoverButtons);
-        shot.Child = shotGrid;
-        stack.Children.Add(shot);
-        // Bottom meta: title + ID + status — on a plain dark-navy strip, no gradient.
-        var metaCol = new Avalonia.Controls.ColumnDefinitions("*,Auto");
-        var meta = new Grid { ColumnDefinitions = metaCol, RowDefinitions = new RowDefinitions("Auto,Auto"), Margin = new Thickness(12, 9, 12, 10) };
-        var titleTb   = new TextBlock { Text = l.Name, FontWeight = FontWeight.SemiBold, FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis };
-        var idTb      = new TextBlock { Text = LocalIdentity.Formatted(l.Id), FontFamily = (FontFamily)this.FindResource("MonoFont")!, FontSize = 12, Foreground = Mute, LetterSpacing = 1 };
-        Grid.SetRow(idTb, 1);   // ID sits under the title
-        var status = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-        Grid.SetColumn(status, 1); Grid.SetRowSpan(status, 2);   // spans both rows, vertically centered
-        status.Children.Add(new TextBlock { Text = online ? L10n.T("OnlineLower") : (l.LastConnected is { } lc ? $"{L10n.T("OfflineLower")} · {lc:MMM d}" : L10n.T("OfflineLower")), Foreground = Dim, FontSize = 11, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
-        status.Children.Add(new Avalonia.Controls.Shapes.Ellipse { Width = 8, Height = 8, Fill = online ? Green : Dim, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
-        meta.Children.Add(titleTb);
-        meta.Children.Add(idTb);
-        meta.Children.Add(status);
-        Grid.SetRow(meta, 1);
-        stack.Children.Add(meta);
-        card.Child = stack;
-        // Hover the whole tile (the card itself) → show its three action buttons; leave the tile → hide them.
-        // (Per-TILE, not shared — each tile owns its own hoverButtons, whose click handlers were wired per location above.)
-        card.PointerEntered   += (_, _) => hoverButtons.IsVisible = true;
-        card.PointerExited    += (_, _) => hoverButtons.IsVisible = false;
-        // Double-click anywhere on the tile connects to it (same as the Connect button).
-        card.DoubleTapped += async (_, _) => await Connect(l);
-        var menu = new MenuFlyout { Placement = PlacementMode.Pointer };   // right-click opens here, not on whichever side has room
-        menu.Items.Add(MenuItem(L10n.T("ConnectBtn"), async () => await Connect(l)));
-        menu.Items.Add(MenuItem(L10n.T("TransferFiles"), () => OpenFiles(l)));
-        menu.Items.Add(MenuItem(L10n.T("ChatOnly"), () => OpenChat(l)));
-        // The menu offers Wake by MAC alone, even on an online tile, unlike the tile button, which
-        // wakes only when offline.
-        if (l.Macs.Count > 0) menu.Items.Add(MenuItem(L10n.T("WakeUp"), async () => await WakeAsync(l)));
-        // Unsaved tiles (seen in Recent only) get "Save" instead of Edit and have no Remove, since
-        // there is no stored entry to change or delete.
-        if (saved) menu.Items.Add(MenuItem(L10n.T("Edit"), async () => await EditAsync(l)));
-        else menu.Items.Add(MenuItem(L10n.T("SaveToList"), () => SaveFoundOnline(l)));
-        // If there is no top level or clipboard the copy is silently skipped; the ID is copied in
-        // its formatted, spaced form.
-        menu.Items.Add(MenuItem(L10n.T("CopyId"), async () => { var top = (Avalonia.Application.Current as App)?.TopLevel; var cb = top?.Clipboard; if (cb != null) await cb.SetTextAsync(LocalIdentity.Formatted(l.Id)) ; }));
-        if (saved) { menu.Items.Add(new Separator()); menu.Items.Add(MenuItem(L10n.T("Remove"), async () => await RemoveAsync(l))); }
-        card.ContextFlyout = menu;
-        return card;
+                var err = MacAppBundle.MoveToApplications();
+                if (err is not null) { ServiceBannerText.Text = L10n.T("MacMoveFailed") + " " + err; return; }
+                // The app quits without scheduling a relaunch, unlike RecordRestart.
+                QuitForRestart(); // the moved copy is the one to run; this translocated one is left behind
+                return;
+            }
+            case MacIssue.Record:
+                Services.Mac.MacPermissions.AskScreenRecording();
+                _macAskedRecord = true;
+                break;
+            case MacIssue.RecordRestart:
+                MacAppBundle.RelaunchAfterExit();
+                QuitForRestart();
+                return;
+            case MacIssue.Control:
+                Services.Mac.MacPermissions.AskAccessibility();
+                break;
+            case MacIssue.NoAgent:
+                var err2 = MacLaunchAgent.Install();
+                if (err2 is not null) { ServiceBannerText.Text = err2; return; }
+                break;
+        }
+        // Resetting the check time forces the re-check below to run now, instead of waiting out
+        // the 3 s throttle.
+        _macCheckedAt = -10_000;
+        RefreshMacBanner();
     }
 
-    /// <summary>Sends the wake packet(s) for a location's MACs on the local network and, for a device on
-    /// your account, also asks the relay to wake it.</summary>
-    private async Task WakeAsync(SavedLocation l)
+    private void QuitForRestart()
     {
-        // The local wake packets are always sent first; sent is the count that went out, and 0
-        // means none did, e.g. because the list held no usable MAC.
-        var sent = await WakeOnLan.SendAsync(l.Macs);
-        var name = l.Name.Length > 0 ? l.Name : LocalIdentity.Formatted(l.Id);
-        bool remote = IsAccountDevice(l.Id);
-        // Only account devices are tried through the relay; for others remote stays false and the
-        // message depends only on the local send.
-        if (remote) remote = await AccountSession.WakeViaRelayAsync(S.EffectiveRelayHost, S.EffectiveRelayPort, l.Id, l.Macs);
-        // A relay success reports the remote message even when no local packet was sent; "failed"
-        // appears only when both routes gave nothing.
-        AddLog(remote ? string.Format(L10n.T("WakeSentRemote"), name) : (sent > 0 ? string.Format(L10n.T("WakeSent"), name) : L10n.T("WakeFailed")));
+        _shell.ExitApplication();
+        (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown(0);
     }
 
-    private static MenuItem MenuItem(string header, Action action)
+    private void RefreshServiceBanner()
     {
-        var m = new MenuItem { Header = header };
-        // Every menu action runs through Safe.Invoke tagged with its header, so one failing action
-        // can't take down the view and the log shows which one it was.
-        m.Click += (_, _) => Safe.Invoke(action, "menu: " + header);
-        return m;
+        RefreshServiceBannerCore();
+        TellBanner();
     }
 
-    /// <summary>An async menu action is awaited under Safe.Guard, so a failure after its first await is logged too.</summary>
-    private static MenuItem MenuItem(string header, Func<Task> action)
+    private void RefreshServiceBannerCore()
     {
-        var m = new MenuItem { Header = header };
-        m.Click += async (_, _) => await Safe.Guard(action, "menu: " + header);
-        return m;
+        if (OperatingSystem.IsMacOS()) { RefreshMacBanner(); return; }
+        var m = _shell.Host.ServiceState;
+        // The banner stays hidden only while the service is Ok. Every other health state shows
+        // it.
+        ServiceBanner.IsVisible = m != HostController.ServiceHealth.Ok;
+        if (!ServiceBanner.IsVisible) return;
+        ServiceBannerText.Text = L10n.T(m == HostController.ServiceHealth.NotInstalled ? "ServiceBannerMissing" : m == HostController.ServiceHealth.Starting ? "ServiceBannerStarting" : "ServiceBannerStopped");
+        ServiceBannerButton.Content = L10n.T(m == HostController.ServiceHealth.NotInstalled ? "ServiceInstall" : "StartServiceBtn");
+        // While the service is starting there is nothing to click, so only the text is shown.
+        ServiceBannerButton.IsVisible = m != HostController.ServiceHealth.Starting;
     }
 
-    private Control BuildAddTile()
+    /// <summary>The service banner's cause, surfaced as a notice once it has been showing a while.</summary>
+    private string _bannerSaid = "", _bannerSeen = "";
+    private void TellBanner()
     {
-        var card = new Border { Classes = { "tile", "add" }, Margin = new Thickness(0, 0, 14, 14), Height = 142 };
-        var tb = new StackPanel { Spacing = 6, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            Children = { new TextBlock { Text = "+", FontSize = 28, Foreground = new SolidColorBrush(Color.Parse("#4D9DFF")), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center },
-                new TextBlock { Text = L10n.T("AddLocationTitle"), Foreground = Dim, FontWeight = FontWeight.SemiBold, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center },
-                new TextBlock { Text = L10n.T("AddLocationSub"), Foreground = Dim, FontSize = 11, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center } } };
-        card.Child = tb;
-        // The add tile reacts to any pointer press, not just a left click, and passes a null
-        // sender to the shared add handler.
-        card.PointerPressed += (_, _) => Add_Click(null, new RoutedEventArgs());
-        return card;
+        // Only banners the user can act on count. The "Starting" state hides the button, so it
+        // never becomes a notice.
+        var text = ServiceBanner.IsVisible && ServiceBannerButton.IsVisible ? ServiceBannerText.Text ?? "" : "";
+        var now = Environment.TickCount64;
+        // Every change of text restarts the timer, so both the 10 s delay before posting and the
+        // 60 s delay before resolving are measured from the last change.
+        if (text != _bannerSeen) { _bannerSeen = text; _bannerSince = now; }
+        if (text.Length == 0)
+        {   // clearing after a long while takes the notice with it; a brief flap doesn't
+            if (_bannerSaid.Length > 0 && now - _bannerSince > 60_000) { _bannerSaid = ""; Notices.Resolve("host-banner"); }
+            return;
+        }
+        // A notice is posted once per distinct text, and only after that text has stayed unchanged
+        // for 10 s. A banner that clears within 10 s therefore never raises a notice.
+        if (text == _bannerSaid || now - _bannerSince < 10_000) return;
+        _bannerSaid = text;
+        Notices.Post(new Notice
+        {
+            Key = "host-banner", Kind = NoticeKind.Attention,
+            Title = L10n.Lang == "fr" ? "Cet ordinateur ne peut pas être entièrement contrôlé" : "This computer can't be fully reached",
+            Body = text,
+            Actions = [ new NoticeAction((ServiceBannerButton.Content)?.ToString() ?? "OK", null, "fix-sharing") ],
+        }, TimeSpan.FromDays(1));
     }
-
     /// <summary>
-    /// An empty auth token is passed on as null, so the shell treats "no saved token" the same way
-    /// in chat, file and session opens.
+    /// This lets the "fix-sharing" notice action run the same path as the banner button.
     /// </summary>
-    private void OpenChat(SavedLocation l) => _shell.OpenChat(l.Id, l.AuthToken.Length > 0 ? l.AuthToken : null, l.Name);
+    public void FixSharing() => ServiceBanner_Click(null, new Avalonia.Interactivity.RoutedEventArgs());
 
-    private void OpenFiles(SavedLocation l) => _shell.OpenFiles(l.Id, l.AuthToken.Length > 0 ? l.AuthToken : null, l.Name);
-
-    private async Task Connect(SavedLocation l)
+    private async void ServiceBanner_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        await _shell.OpenSessionAsync(l.Id, l.AuthToken.Length > 0 ? l.AuthToken : null, l.Name);
+        await Safe.Guard(ServiceBannerActionAsync, "service banner");
+    }
+
+    private async Task ServiceBannerActionAsync()
+    {
+        // macOS: no system service — the app does the work itself: a translocated bundle is moved
+        // to Applications and relaunched, otherwise the missing permission is asked for.
+        if (OperatingSystem.IsMacOS())
+        {
+            // On macOS the handler returns here, so the service-button disable/refresh below never
+            // applies there.
+            var issue = _macIssue;
+            MacBannerAction();
+            // Record and Control open a system prompt. The first call checks again right away, and
+            // the delayed second call runs the action for whatever issue then remains, which may
+            // be the next issue in the chain or None; a restart is left for the user to ask for.
+            if (issue is MacIssue.Record or MacIssue.Control) { await Task.Delay(400); if (_macIssue != MacIssue.RecordRestart) MacBannerAction(); }
+            return;
+        }
+        ServiceBannerButton.IsEnabled = false;
+        try
+        {
+            var health = _shell.Host.ServiceState;
+            if (health == HostController.ServiceHealth.NotInstalled)
+            {   // no service at all: this is the case the prompt exists for (the service is a UAC operation)
+                await _shell.HostInstallServiceAsync();
+                return;
+            }
+            await _shell.HostStartServiceAsync();
+            // the driver got removed by the uninstall flow but the service reinstalled, or vice
+            // versa: the button is the one place these two halves get brought back together
+            await Task.Delay(1200);
+            // The wait gives the service time to come up. The separate desktop is installed only if
+            // the service is then reported Ok.
+            if (_shell.Host.ServiceState == HostController.ServiceHealth.Ok
+                && !SeparateDesktop.Installed && SeparateDesktop.IsSupported)
+                await _shell.HostInstallSeparateDesktopAsync();
+        }
+        finally
+        {
+            // Re-enabled and refreshed in finally so a failed start or install still leaves the
+            // banner usable and showing the current state.
+            ServiceBannerButton.IsEnabled = true;
+            RefreshServiceBanner();
+        }
+    }
+
+    private void IdBox_TextChanged(object? sender, TextChangedEventArgs e)
+    {
+        string Raw(string s) => new(s.Where(char.IsDigit).Take(17).ToArray());
+        var raw = Raw(IdBox.Text ?? "");
+        // The ID box holds at most 17 digits: the first 9 are the partner ID and any remaining 8
+        // are the invite code. For example, "123456789abcd12345678" reduces to the 9 digits
+        // "123456789" and the token "12345678", which are shown as "123 456 789 · 1234 5678".
+        var digits = raw.Length > 9 ? raw.Substring(0, 9) : raw;
+        var token = raw.Length > 9 ? raw[9..] : "";
+        var fancy = digits.Length > 6 ? $"{digits.Substring(0, 3)} {digits.Substring(3, 3)} {digits[6..]}"
+                  : digits.Length > 3 ? digits.Substring(0, 3) + " " + digits[3..]
+                  : digits;
+        if (token.Length > 0) fancy += " · " + (token.Length > 4 ? token.Substring(0, 4) + " " + token[4..] : token); // 9 digits then the invite code
+        // Rewriting Text raises TextChanged again. The second pass produces the same string, so
+        // the comparison stops the loop. The caret is moved to the end because replacing the text
+        // would otherwise leave it at the wrong position.
+        if (fancy != IdBox.Text) { IdBox.Text = fancy; IdBox.CaretIndex = fancy.Length; }
+        IdBox.FontSize = token.Length > 0 ? 17 : 24; // the whole sequence has to fit the field
+        var match = S.Locations.FirstOrDefault(l => l.Id == digits);
+        // A complete 8-digit invite code takes precedence. Otherwise, a full 9-digit ID shows the
+        // saved name first, then online status, and finally the plain Enter prompt.
+        ConnectHintText.Text = token.Length == 8 ? L10n.T("InviteReady") : digits.Length == 9 ? (match is { } mm ? mm.Name : _online.Contains(digits) ? L10n.T("OnlineReady") : L10n.T("PressEnter")) : L10n.T("EnterIdToConnect");
+    }
+
+    private void IdBox_KeyDown(object? sender, KeyEventArgs e) { if (e.Key == Key.Enter) ConnectButton_Click(sender, e); }
+
+    private void Files_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        string raw = new string((IdBox.Text ?? "").Where(char.IsDigit).ToArray());
+        // Only an exact 9-digit ID, or 9 digits plus an 8-digit invite code (17 in total), is
+        // accepted. Any other length stops here before an ID is sliced out of it.
+        if (raw.Length != 9 && raw.Length != 17) { AddLog(L10n.T("IdNeeds9")); return; }
+        var id = raw[..9];
+        var match = S.Locations.FirstOrDefault(l => l.Id == id);
+        // A typed invite code takes priority over the token saved for this location. An empty
+        // saved token counts as none, so null is passed instead.
+        var token = raw.Length == 17 ? ASettings.ViewerAuthToken(raw[9..])
+            : match?.AuthToken is { Length: > 0 } saved ? saved
+            : null;
+        _shell.OpenFiles(id, token, match?.Name);
+    }
+
+    private void RefreshRecents()
+    {
+        RecentPanel.Children.Clear();
+        // At most six recent IDs are shown. Each chip connects directly with its ID, whether or
+        // not the ID has a saved location.
+        foreach (var id in S.RecentIds.Take(6))
+        {
+            var loc = S.Locations.FirstOrDefault(l => l.Id == id);
+            var chip = new Button { Classes = { "chip" }, Margin = new Avalonia.Thickness(0, 0, 8, 8) };
+            var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            content.Children.Add(new Avalonia.Controls.Shapes.Ellipse { Width = 6, Height = 6, Fill = _online.Contains(id) ? Green : Dim, VerticalAlignment = VerticalAlignment.Center });
+            content.Children.Add(new TextBlock { Text = LocalIdentity.Formatted(id), FontFamily = (FontFamily)this.FindResource("MonoFont")!, FontSize = 12 });
+            if (loc is not null)
+                content.Children.Add(new TextBlock { Text = loc.Name, Foreground = Mute, FontSize = 12 });
+            chip.Content = content;
+            var capturedId = id; var capturedLoc = loc;
+            chip.Click += (_, _) => _shell.Connect(capturedId);
+            RecentPanel.Children.Add(chip);
+        }
+        // An empty history shows a placeholder instead of an empty panel.
+        if (RecentPanel.Children.Count == 0)
+            RecentPanel.Children.Add(new TextBlock { Text = L10n.T("NoRecent"), Foreground = Dim, FontSize = 12 });
     }
 }
