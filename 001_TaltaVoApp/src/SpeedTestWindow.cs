@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Microsoft.Win32;
 using TaltaVo.App.Localization;
 
 namespace TaltaVo.App;
@@ -159,7 +158,7 @@ public sealed class SpeedTestWindow : Window
 
     private static double Avg(List<int> l) => l.Count == 0 ? 0 : l.Average();
 
-    private static double Pct(List<double> l, double p)
+    private static double Percentile(List<double> l, double p)
     {
         if (l.Count == 0) return 0;
         var s = l.OrderBy(x => x).ToList();
@@ -179,10 +178,10 @@ public sealed class SpeedTestWindow : Window
         // Bytes per second × 8 / 1e6 gives Mb/s: 2,500,000 B/s → 20.0 Mb/s.
         double fps = Avg(_fps), vfps = Avg(_videoFps), mbps = _bytes.Count == 0 ? 0 : _bytes.Average() * 8 / 1e6;
         double rtt = Avg(_rtt), decode = Avg(_decode), capture = Avg(_hostCapture), encode = Avg(_hostEncode);
-        double gap50 = Pct(active, .5), gap95 = Pct(active, .95);
+        double gap50 = Percentile(active, .5), gap95 = Percentile(active, .95);
         // Counted over active gaps only, so pauses of a second or more never count as hitches.
         int hitches = active.Count(g => g > 100);
-        string st(string s) => s.Length > 0 ? s : "—";
+        string OrDash(string s) => s.Length > 0 ? s : "—";
 
         // "Delay" is what a finger adds from this PC's screen to that one's,
         // split along the pipeline: network (half the round trip each way),
@@ -199,7 +198,7 @@ public sealed class SpeedTestWindow : Window
         sb.AppendLine($"TaltaVo {TaltaVo.Services.AppVersion.Short} · {F("speed test", "test de vitesse")} · {DateTime.Now:yyyy-MM-dd HH:mm}");
         sb.AppendLine($"{F("PC", "PC")}: {_pcName} · {F("route", "chemin")}: {(_client.Route.Length > 0 ? _client.Route : "?")}");
         // The ?. leaves the size blank when there is no decoder yet, which gives "×" on its own.
-        sb.AppendLine($"{F("Video", "Vidéo")}: {st(_client.Stats.VideoInfo)} · {F("screen", "écran")} {_client.Decoder?.Width}×{_client.Decoder?.Height}");
+        sb.AppendLine($"{F("Video", "Vidéo")}: {OrDash(_client.Stats.VideoInfo)} · {F("screen", "écran")} {_client.Decoder?.Width}×{_client.Decoder?.Height}");
         sb.AppendLine();
         sb.AppendLine($"{F("Result", "Résultat")}                 {verdict}");
         sb.AppendLine($"{F("Delay (screen to screen)", "Délai (écran à écran)")}  ≈ {delay:0} ms");
@@ -244,47 +243,5 @@ public sealed class SpeedTestWindow : Window
             "Terminé. Refaites-le avec une autre application sur le même PC pour comparer.");
         _start.Content = F("Run again", "Recommencer");
         try { TaltaVo.Services.FileLog.Write("Speed test:\n" + _text); } catch { }
-    }
-}
-
-public static class StartupRegistration
-{
-    private const string KeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string Name = "TaltaVo";
-    // Predecessor's name: left behind, the old entry keeps booting the old
-    // build.
-    private const string LegacyName = "JalreLin";
-
-    public static void Apply(bool enabled)
-    {
-        if (OperatingSystem.IsMacOS())
-        {
-            try
-            {
-                if (enabled && !MacLaunchAgent.Installed) MacLaunchAgent.Install();
-                else if (!enabled && MacLaunchAgent.Installed) MacLaunchAgent.Remove();
-            }
-            catch { }
-            return;
-        }
-        if (!OperatingSystem.IsWindows()) return;
-        try
-        {
-            // Per-user Run key: no admin rights are needed, and it affects only the current user's
-            // logon.
-            using var key = Registry.CurrentUser.OpenSubKey(KeyPath, writable: true);
-            // A missing Run key is left alone: nothing is created, so enabling does nothing then.
-            if (key is null) return;
-            string? exe = Environment.ProcessPath;
-            // The legacy entry is removed whether startup is being enabled or disabled, so the old
-            // build never boots alongside the new one.
-            key.DeleteValue(LegacyName, throwOnMissingValue: false);
-            if (enabled && !string.IsNullOrEmpty(exe))
-                // --tray: hidden to tray, never a window at logon.
-                key.SetValue(Name, "\"" + exe + "\" --tray");
-            else
-                key.DeleteValue(Name, throwOnMissingValue: false);
-        }
-        catch { }
     }
 }
