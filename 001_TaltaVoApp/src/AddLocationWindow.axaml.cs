@@ -17,7 +17,7 @@ public partial class AddLocationWindow : Window
     /// character keeps it distinct from any real token. The caller must recognise it and keep the
     /// stored token.
     /// </summary>
-    private const string AuthKeepExisting = "\u0001keep";
+    internal const string AuthKeepExisting = "\u0001keep";
 
     private readonly SavedLocation? _editing;
 

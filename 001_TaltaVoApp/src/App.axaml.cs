@@ -54,7 +54,7 @@ public partial class App : Application
         };
 
         // Quick Support: one window, no tray, and the app goes away with it.
-        if (QuickSupport.IsActive && ApplicationLifetime is IClassicDesktopStyleApplicationLifetime qdesktop)
+        if (QuickSupport.IsActive && ApplicationLifetime is IClassicDesktopStyleApplicationLifetime supportDesktop)
         {
             // Hide any tray icon: the helper's end is just this window.
             foreach (var icon in TrayIcon.GetIcons(this) ?? new TrayIcons())
@@ -62,13 +62,13 @@ public partial class App : Application
 
             // Unlike the normal mode, closing the single support window ends the process, since
             // there is no tray to return from.
-            qdesktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
+            supportDesktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
             var window = new QuickSupportWindow(_settings);
             // Windows is left to its own clipboard backend; elsewhere clipboard sync goes through
             // Avalonia and needs a live window for its clipboard.
             if (!OperatingSystem.IsWindows())
                 ClipboardSync.Backend = new AvaloniaClipboard(() => window);
-            qdesktop.MainWindow = window;
+            supportDesktop.MainWindow = window;
             window.Show();
             base.OnFrameworkInitializationCompleted();
             return;

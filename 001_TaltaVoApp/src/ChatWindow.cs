@@ -9,7 +9,7 @@ using TaltaVo.App.Localization;
 
 namespace TaltaVo.App;
 
-/// <summary>Простой чат этого сеанса. Кнопка «Разговор» включает и выключает обратную связь голосом; она появляется по вызову EnableTalkBack.</summary>
+/// <summary>This session's plain chat. The Talk button turns voice talk-back on and off; it appears when EnableTalkBack is called.</summary>
 public partial class ChatWindow : Window
 {
     private readonly Action<string> _send;
@@ -25,10 +25,10 @@ public partial class ChatWindow : Window
         Opened += (_, _) => Input.Focus();
         if (keepOnClose)
             Closing += (_, e) => { if (!e.IsProgrammatic) { e.Cancel = true; Hide(); } };
-        // Кнопка talk-back появляется по вызову EnableTalkBack (локализуется на месте).
+        // The talk-back button appears when EnableTalkBack is called (localized there).
     }
 
-    /// <summary>Показать кнопку «Разговор» с обработчиком.</summary>
+    /// <summary>Shows the Talk button with its handler.</summary>
     public void EnableTalkBack(Func<bool, System.Threading.Tasks.Task<bool>> talkBack)
     {
         _talkBack = talkBack;
@@ -44,15 +44,15 @@ public partial class ChatWindow : Window
             // stale _talking value.
             TalkButton.IsEnabled = false;
             var starting = !_talking;
-            var v = await _talkBack(starting);
+            var talking = await _talkBack(starting);
             TalkButton.IsEnabled = true;
             // A failed start leaves _talking false and the button text unchanged, so the next
             // click tries to start again.
-            if (starting && !v) { AddNote(L10n.T("MicUnavailable")); return; }
-            _talking = v;
-            TalkButton.Content = L10n.T(v ? "TalkBackOn" : "TalkBack");
-            TalkButton.Classes.Set("primary", v);
-            AddNote(L10n.T(v ? "TalkStarted" : "TalkStopped"));
+            if (starting && !talking) { AddNote(L10n.T("MicUnavailable")); return; }
+            _talking = talking;
+            TalkButton.Content = L10n.T(talking ? "TalkBackOn" : "TalkBack");
+            TalkButton.Classes.Set("primary", talking);
+            AddNote(L10n.T(talking ? "TalkStarted" : "TalkStopped"));
         }
         catch (Exception ex)
         {
@@ -64,7 +64,7 @@ public partial class ChatWindow : Window
         }
     }
 
-    /// <summary>Служебная пометка в ленте этого окна (не как входящее сообщение).</summary>
+    /// <summary>A service note in this window's stream (not shown as an incoming message).</summary>
     public void AddNote(string text)
     {
         Messages.Children.Add(new TextBlock
@@ -75,7 +75,7 @@ public partial class ChatWindow : Window
         });
     }
 
-    /// <summary>Входящее сообщение. Если окно скрыто или свёрнуто — показать и вывести наверх: сообщение из чата не должно пропасть.</summary>
+    /// <summary>An incoming message. If the window is hidden or minimized it is shown and brought to the front: a chat message must not go unseen.</summary>
     public void AddIncoming(string who, string text)
     {
         Add(text, false, who);

@@ -28,7 +28,7 @@ public sealed class HostController : IAsyncDisposable
         Starting
     }
 
-    /// <summary>Test-only switch: sharing runs from this window alone, without the service.</summary>
+    /// <summary>Sharing runs from this window alone, without the service (QuickSupport).</summary>
     public static bool Standalone { get; set; }
     public AppSettings Settings { get; private set; }
     public LocalIdentity Identity { get; private set; } = LocalIdentity.Load();
@@ -430,7 +430,7 @@ public sealed class HostController : IAsyncDisposable
         (_share, _relay) = Build();
         client.StatusReceived += st => Post(() =>
         {
-            _ds = st;
+            _daemonStatus = st;
             // The service generates its own ID on first run: adopt it here (tray + Sharing header show the number).
             if (st.Id is not null && st.Id != Identity.TaltaVoId) Identity.TaltaVoId = st.Id;
             // The service's device name is shown here too.
@@ -633,7 +633,7 @@ public sealed class HostController : IAsyncDisposable
         // _daemon is cleared first so ServiceMode turns false, and a second Disconnected event
         // returns at the guard above.
         _daemon = null;
-        _ds = null;
+        _daemonStatus = null;
         await old.DisposeAsync();
         // Back to this window's own folder, keeping the viewer-side settings.
         HlxPaths.DataDir = HlxPaths.UserDir;
@@ -793,12 +793,12 @@ public sealed class HostController : IAsyncDisposable
         {
             if (ServiceMode)
             {
-                var d = _ds;
+                var status = _daemonStatus;
                 // Any relay text the service sends other than these three shows as Off.
-                var rel = d?.Relay switch { "Online" => RelayState.Online, "Connecting" => RelayState.Connecting,
+                var relay = status?.Relay switch { "Online" => RelayState.Online, "Connecting" => RelayState.Connecting,
                     "Unreachable" => RelayState.Unreachable, _ => RelayState.Off };
-                return new HostStatus(true, rel, d?.Devices ?? 0, d?.Viewers ?? 0,
-                    d?.Fps ?? 0, d?.VideoFps ?? 0, d?.LinkKbps ?? 0, d?.CaptureMs ?? 0, d?.EncodeMs ?? 0, d?.Bps ?? 0, d?.Tiles ?? 0, -1);
+                return new HostStatus(true, relay, status?.Devices ?? 0, status?.Viewers ?? 0,
+                    status?.Fps ?? 0, status?.VideoFps ?? 0, status?.LinkKbps ?? 0, status?.CaptureMs ?? 0, status?.EncodeMs ?? 0, status?.Bps ?? 0, status?.Tiles ?? 0, -1);
             }
             var st = _share.Stats;
             return new HostStatus(false, _relay.State, _relay.DevicesOnline, st.Viewers, st.Fps, st.VideoFps,
@@ -860,11 +860,11 @@ public sealed class HostController : IAsyncDisposable
 
     // --- Service mode (the engine of the TaltaVo Windows service) -------
     DaemonClient? _daemon;
-    DaemonMessage? _ds;                    // last status message from the daemon
+    DaemonMessage? _daemonStatus;                    // last status message from the daemon
     readonly DispatcherTimer _modeTimer;   // checks the service every 3 s (UI thread)
     /// <summary>Is this window currently driving the service's sharing over the daemon pipe?</summary>
     public bool ServiceMode => _daemon is not null;
-    public bool ServiceStatusKnown => _ds is not null;
+    public bool ServiceStatusKnown => _daemonStatus is not null;
 
     /// <summary>The version the service reports it runs.</summary>
     public string? ServiceVersion { get; private set; }

@@ -82,8 +82,8 @@ public partial class MainWindow : Window
         // (ExitApplication, an update restart) or a shutdown closes it.
         Closing += (_, e) =>
         {
-            var userAction = _reallyClose || e.CloseReason is WindowCloseReason.ApplicationShutdown or WindowCloseReason.OSShutdown;
-            if (Settings.MinimizeToTray && !userAction)
+            var realClose = _reallyClose || e.CloseReason is WindowCloseReason.ApplicationShutdown or WindowCloseReason.OSShutdown;
+            if (Settings.MinimizeToTray && !realClose)
             {
                 e.Cancel = true;
                 Hide();
@@ -118,13 +118,13 @@ public partial class MainWindow : Window
         switch (a.Command)
         {
             case "account":
-                Safe.Fire(OpenSettingsAsync(4), "notice: account");
+                Safe.Fire(OpenSettingsAsync(SettingsWindow.AccountPage), "notice: account");
                 break;
             case "update":
                 Safe.Fire(InstallUpdateNowAsync(), "notice: install update");
                 break;
             case "settings:security":
-                Safe.Fire(OpenSettingsAsync(1), "notice: security");
+                Safe.Fire(OpenSettingsAsync(SettingsWindow.SecurityPage), "notice: security");
                 break;
             case "log":
                 SelectTab(_tabs[0]);

@@ -51,7 +51,7 @@ public sealed class QuickSupportWindow : Window
     private string _brand = "TaltaVo";
     private bool _reportStarted;
     private bool _notified;
-    private string? _note;
+    private string? _lastHostLogLine;
 
     public QuickSupportWindow(AppSettings settings)
     {
@@ -78,7 +78,7 @@ public sealed class QuickSupportWindow : Window
         _host.ChatReceived += OnChat;
         // While the relay is off, the host's last line (e.g. sharing not available on this
         // platform) shows in place of "Getting ready…".
-        _host.Log += line => _note = line;
+        _host.Log += line => _lastHostLogLine = line;
         // Only the start of talking is announced; a false value is ignored so the chat does not
         // pop up when the viewer stops.
         _host.VoiceChanged += (who, on) => Safe.Invoke(() =>
@@ -362,9 +362,9 @@ public sealed class QuickSupportWindow : Window
                 _dot.Fill = Amber;
                 _status.Text = L10n.T("QsOffline");
                 break;
-            case RelayState.Off when _note is not null:
+            case RelayState.Off when _lastHostLogLine is not null:
                 _dot.Fill = Amber;
-                _status.Text = _note;
+                _status.Text = _lastHostLogLine;
                 break;
             default:
                 _dot.Fill = Amber;

@@ -72,11 +72,11 @@ public sealed class SessionNotesWindow : Window
         };
 
         // Enter triggers Save and Escape triggers Skip, because of IsDefault and IsCancel.
-        var send = new Button { Content = L10n.T("Save"), Classes = { "primary" }, IsDefault = true };
+        var save = new Button { Content = L10n.T("Save"), Classes = { "primary" }, IsDefault = true };
         var skip = new Button { Content = L10n.T("SessionNotesSkip"), IsCancel = true };
         // Save runs through the guard so an exception in the handler is reported rather than
         // escaping the async void lambda.
-        send.Click += async (_, _) => await Safe.Guard(SaveAsync, "session notes: save");
+        save.Click += async (_, _) => await Safe.Guard(SaveAsync, "session notes: save");
         skip.Click += (_, _) => { Remember(); Close(); };
 
         Content = new StackPanel
@@ -92,7 +92,7 @@ public sealed class SessionNotesWindow : Window
                 {
                     Orientation = Orientation.Horizontal, Spacing = 8,
                     HorizontalAlignment = HorizontalAlignment.Right,
-                    Children = { skip, send },
+                    Children = { skip, save },
                 },
             },
         };

@@ -72,5 +72,5 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// NotInstalled also covers "could not tell", because every failure path maps to it.
     /// </summary>
-    private enum ServiceStatus { NotInstalled, Stopped, Running }
+    private enum RelayServiceStatus { NotInstalled, Stopped, Running }
 }

@@ -13,12 +13,12 @@ using TaltaVo.App.Localization;
 namespace TaltaVo.App;
 
 /// <summary>
-/// Settings : Général · Sécurité · Réseau · Affichage · À propos. Login, permissions, qualité, mode réseau,
-/// serveur de relais personnel, langue.
+/// Settings: General · Security · Network · Display · About. Sign-in, permissions, quality, network mode,
+/// personal relay server, language.
 /// </summary>
 public partial class SettingsWindow : Window
 {
-    /// <summary>Make a Compte action on the Account page.</summary>
+    /// <summary>Switches the Account page between signing in and creating an account.</summary>
     private void AccCreate_Click(object? sender, RoutedEventArgs e)
     {
         // Each click flips between sign-in and account creation, so the two button captions below
@@ -32,18 +32,18 @@ public partial class SettingsWindow : Window
         ShowAccountError(null);
     }
 
-    /// <summary>Make a Forgot action on the Account page.</summary>
+    /// <summary>Opens the forgotten-password page.</summary>
     private void AccForgot_Click(object? sender, RoutedEventArgs e) => OpenUrl("https://taltavo.com/forgot");
 
-    /// <summary>Make a Dashboard action on the Account page.</summary>
+    /// <summary>Opens the account dashboard.</summary>
     private void AccDashboard_Click(object? sender, RoutedEventArgs e) => OpenUrl("https://taltavo.com/app");
 
-    /// <summary>Make an Upgrade action on the Account page.</summary>
+    /// <summary>Opens pricing on the free plan, billing otherwise.</summary>
     private void AccUpgrade_Click(object? sender, RoutedEventArgs e) =>
         OpenUrl(AccountSession.Account?.Plan is "personal" or null
             ? "https://taltavo.com/pricing" : "https://taltavo.com/app/billing");
 
-    /// <summary>Make an Account sign out action on the Account page.</summary>
+    /// <summary>Signs this device out of the account.</summary>
     private async void AccSignOut_Click(object? sender, RoutedEventArgs e)
     {
         await TaltaVo.Services.Safe.Guard(async () =>
@@ -69,7 +69,7 @@ public partial class SettingsWindow : Window
         catch { /* no browser handler */ }
     }
 
-    /// <summary>Make a Check updates action on the Settings page: an update found is downloaded
+    /// <summary>Checks for an update: one that is found is downloaded
     /// and installed on Windows and macOS.</summary>
     private async void CheckUpdates_Click(object? sender, RoutedEventArgs e)
     {
@@ -96,7 +96,7 @@ public partial class SettingsWindow : Window
         finally { if (button is not null) button.IsEnabled = true; }
     }
 
-    /// <summary>Apply the Start Page control state.</summary>
+    /// <summary>Selects the page the window opens on.</summary>
     public int StartPage
     {
         set
@@ -108,7 +108,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    /// <summary>Make a Nav Selection Changed action on the Settings page.</summary>
+    /// <summary>Shows the page picked in the navigation list.</summary>
     private void Nav_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         // Selection can change while the page fields are still null, as during loading, so nothing
@@ -129,10 +129,10 @@ public partial class SettingsWindow : Window
         PageScroller.Offset = default;
     }
 
-    /// <summary>Make a Use Hw action on the Settings page.</summary>
+    /// <summary>H.265 can only be chosen with hardware encoding on.</summary>
     private void UseHw_Click(object? sender, RoutedEventArgs e) => UseH265Box.IsEnabled = UseHwBox.IsChecked == true;
 
-    /// <summary>Make a Change Id action on the Settings page.</summary>
+    /// <summary>Gives this device a new ID.</summary>
     private void ChangeId_Click(object? sender, RoutedEventArgs e)
     {
         _identity.RegenerateId();
@@ -142,7 +142,7 @@ public partial class SettingsWindow : Window
         _idChanged = true;
     }
 
-    /// <summary>Make a Set Password action on the Settings page.</summary>
+    /// <summary>Sets the unattended-access password.</summary>
     private void SetPassword_Click(object? sender, RoutedEventArgs e)
     {
         var pw = NewPasswordBox.Text ?? "";
@@ -155,7 +155,7 @@ public partial class SettingsWindow : Window
         RefreshTwoStep();
     }
 
-    /// <summary>Make a Clear Password action on the Settings page.</summary>
+    /// <summary>Removes the unattended-access password.</summary>
     private void ClearPassword_Click(object? sender, RoutedEventArgs e)
     {
         _settings.SetUnattendedPassword(null);
@@ -176,7 +176,7 @@ public partial class SettingsWindow : Window
         TwoStepSetup.Content = L10n.T(on ? "TwoStepReset" : "TwoStepSetup");
     }
 
-    /// <summary>Make a Two Step Setup action on the Settings page.</summary>
+    /// <summary>Starts two-step enrolment with a new secret.</summary>
     private void TwoStepSetup_Click(object? sender, RoutedEventArgs e)
     {
         // Enrolment needs a password first; two-step is only offered on top of one.
@@ -202,7 +202,7 @@ public partial class SettingsWindow : Window
         TwoStepCodeBox.Focus();
     }
 
-    /// <summary>Make a Two Step Confirm action on the Settings page.</summary>
+    /// <summary>Turns two-step on once a code from the new secret verifies.</summary>
     private void TwoStepConfirm_Click(object? sender, RoutedEventArgs e)
     {
         if (_pendingTotp == null) return;
@@ -223,7 +223,7 @@ public partial class SettingsWindow : Window
         RefreshTwoStep();
     }
 
-    /// <summary>Make a Two Step Off action on the Settings page.</summary>
+    /// <summary>Turns two-step off.</summary>
     private void TwoStepOff_Click(object? sender, RoutedEventArgs e)
     {
         // An empty secret is what RefreshTwoStep reads as two-step being off.
@@ -234,7 +234,7 @@ public partial class SettingsWindow : Window
         RefreshTwoStep();
     }
 
-    /// <summary>Remove the Trusted from this point.</summary>
+    /// <summary>Removes the clicked device from the trusted list.</summary>
     private void RemoveTrusted_Click(object? sender, RoutedEventArgs e)
     {
         // The list entry shows the id with spaces; the stored sets hold it without them, hence the
@@ -261,7 +261,7 @@ public partial class SettingsWindow : Window
         ForgetFpButton.IsVisible = !pinned && fp.Length > 0;
     }
 
-    /// <summary>Remove the Fp from this point.</summary>
+    /// <summary>Forgets the pinned relay fingerprint.</summary>
     private void ForgetFp_Click(object? sender, RoutedEventArgs e)
     {
         // Only this machine's trust is cleared — the relay is never touched.
@@ -283,38 +283,38 @@ public partial class SettingsWindow : Window
         return "";
     }
 
-    private static ServiceStatus ServiceState()
+    private static RelayServiceStatus RelayServiceState()
     {
         // Off Windows this check always reports NotInstalled.
-        if (!OperatingSystem.IsWindows()) return ServiceStatus.NotInstalled;
+        if (!OperatingSystem.IsWindows()) return RelayServiceStatus.NotInstalled;
         try
         {
             using var p = Process.Start(new ProcessStartInfo("sc.exe", "query TaltaVoRelay")
             { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
             var outText = p!.StandardOutput.ReadToEnd();
-            if (outText.Contains("RUNNING")) return ServiceStatus.Running;
+            if (outText.Contains("RUNNING")) return RelayServiceStatus.Running;
             // Any pending state counts as Stopped; output with no known state, or a failed query,
             // falls through to NotInstalled.
-            if (outText.Contains("STOPPED") || outText.Contains("PENDING")) return ServiceStatus.Stopped;
+            if (outText.Contains("STOPPED") || outText.Contains("PENDING")) return RelayServiceStatus.Stopped;
         }
         catch { }
-        return ServiceStatus.NotInstalled;
+        return RelayServiceStatus.NotInstalled;
     }
 
-    private void RefreshServiceState()
+    private void RefreshRelayServiceState()
     {
-        var st = ServiceState();
+        var st = RelayServiceState();
         ServiceStateText.Text = L10n.T(st switch
         {
-            ServiceStatus.Running => "ServiceRunning",
-            ServiceStatus.Stopped => "ServiceStopped",
+            RelayServiceStatus.Running => "ServiceRunning",
+            RelayServiceStatus.Stopped => "ServiceStopped",
             _ => "ServiceMissing"
         });
         ServiceStateText.Foreground = new SolidColorBrush(
-            Color.Parse(st == ServiceStatus.Running ? "#2EE59D" : st == ServiceStatus.Stopped ? "#FFB224" : "#FF5F7A"));
+            Color.Parse(st == RelayServiceStatus.Running ? "#2EE59D" : st == RelayServiceStatus.Stopped ? "#FFB224" : "#FF5F7A"));
     }
 
-    /// <summary>Make an Install Service action on the Settings page.</summary>
+    /// <summary>Installs the relay service.</summary>
     private void InstallService_Click(object? sender, RoutedEventArgs e)
     {
         if (_relayExe.Length == 0)
@@ -332,24 +332,24 @@ public partial class SettingsWindow : Window
             RunElevated("sc.exe", $"create TaltaVoRelay binPath= \"\\\"{_relayExe}\\\"\" start= auto DisplayName= \"TaltaVo Relay\"");
             RunElevated("sc.exe", "start TaltaVoRelay");
         }
-        RefreshServiceState();
+        RefreshRelayServiceState();
     }
 
-    /// <summary>Make a Start Service action on the Settings page.</summary>
+    /// <summary>Starts the relay service.</summary>
     private void StartService_Click(object? sender, RoutedEventArgs e)
     {
         RunElevated("sc.exe", "start TaltaVoRelay");
-        RefreshServiceState();
+        RefreshRelayServiceState();
     }
 
-    /// <summary>Make a Stop Service action on the Settings page.</summary>
+    /// <summary>Stops the relay service.</summary>
     private void StopService_Click(object? sender, RoutedEventArgs e)
     {
         RunElevated("sc.exe", "stop TaltaVoRelay");
-        RefreshServiceState();
+        RefreshRelayServiceState();
     }
 
-    private void RefreshSvcState()
+    private void RefreshHostServiceState()
     {
         if (OperatingSystem.IsMacOS())
         {
@@ -390,7 +390,7 @@ public partial class SettingsWindow : Window
         SvcRemove.IsEnabled = installed;
     }
 
-    /// <summary>Make a Service Install action on the Settings page.</summary>
+    /// <summary>Installs the host service.</summary>
     private async void SvcInstall_Click(object? sender, RoutedEventArgs e)
     {
         try
@@ -402,7 +402,7 @@ public partial class SettingsWindow : Window
                 // No UAC: a per-user LaunchAgent runs at login without elevation.
                 var err = await System.Threading.Tasks.Task.Run(MacLaunchAgent.Install);
                 if (err is not null) SvcStatus.Text = L10n.T("MacAgentFailed") + " " + err;
-                else { _settings.StartWithWindows = true; StartWithWindows.IsChecked = true; try { _settings.Save(); } catch { } RefreshSvcState(); }
+                else { _settings.StartWithWindows = true; StartWithWindows.IsChecked = true; try { _settings.Save(); } catch { } RefreshHostServiceState(); }
                 return;
             }
             // The bare file name is a fallback for when the process path cannot be determined.
@@ -418,12 +418,12 @@ public partial class SettingsWindow : Window
                 if (Host != null && (Host.ServiceOk || Host.ServiceStatus.Length > 0)) break;
             }
             // Runs whether or not the wait ended early.
-            RefreshSvcState();
+            RefreshHostServiceState();
         }
         finally { SvcInstall.IsEnabled = true; }
     }
 
-    /// <summary>Make a Service Remove action on the Settings page.</summary>
+    /// <summary>Removes the host service.</summary>
     private async void SvcRemove_Click(object? sender, RoutedEventArgs e)
     {
         try
@@ -436,14 +436,14 @@ public partial class SettingsWindow : Window
                 // Removal mirrors install: the setting goes off even if the agent removal reported
                 // nothing.
                 _settings.StartWithWindows = false; StartWithWindows.IsChecked = false; try { _settings.Save(); } catch { }
-                RefreshSvcState();
+                RefreshHostServiceState();
                 return;
             }
             var exe = Environment.ProcessPath ?? "TaltaVo.exe";
             await System.Threading.Tasks.Task.Run(() => RunElevated(exe, "--uninstall", wait: true));
             // Give SCM a beat to flip to deleted, then recheck.
             await System.Threading.Tasks.Task.Delay(800);
-            RefreshSvcState();
+            RefreshHostServiceState();
         }
         finally { SvcInstall.IsEnabled = true; }
     }
@@ -473,7 +473,7 @@ public partial class SettingsWindow : Window
         catch { }
     }
 
-    /// <summary>Make a Save action on the Settings page.</summary>
+    /// <summary>Saves the settings and closes the window.</summary>
     private void Save_Click(object? sender, RoutedEventArgs e)
     {
         // Identity.
@@ -537,6 +537,6 @@ public partial class SettingsWindow : Window
         Close();
     }
 
-    /// <summary>Make a Cancel action on the Settings page.</summary>
+    /// <summary>Closes the window without saving.</summary>
     private void Cancel_Click(object? sender, RoutedEventArgs e) => Close();
 }

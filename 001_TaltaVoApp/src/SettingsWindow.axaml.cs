@@ -29,7 +29,7 @@ public partial class SettingsWindow : Window
         get => _host;
         // Every assignment refreshes the service state, including assigning null, and Safe.Invoke
         // keeps an exception there out of the setter.
-        set { _host = value; Safe.Invoke(RefreshSvcState, "settings: service version"); }
+        set { _host = value; Safe.Invoke(RefreshHostServiceState, "settings: service version"); }
     }
     private HostController? _host;
 
@@ -87,12 +87,12 @@ public partial class SettingsWindow : Window
         // Show the relay server panel only when a relay executable is bundled
         // or the service reports a state.
         _relayExe = FindRelayExe();
-        // ServiceState() is compared with its default value, so any reported state other than the
+        // RelayServiceState() is compared with its default value, so any reported state other than the
         // default keeps the panel visible even when no relay executable was found.
-        var showServer = _relayExe.Length > 0 || ServiceState() != default;
+        var showServer = _relayExe.Length > 0 || RelayServiceState() != default;
         ServerPanel.IsVisible = showServer;
-        RefreshSvcState();
-        if (showServer) RefreshServiceState();
+        RefreshHostServiceState();
+        if (showServer) RefreshRelayServiceState();
         RefreshFingerprint();
         Safe.Run(ProbeRelayAsync, "settings: relay probe");
 

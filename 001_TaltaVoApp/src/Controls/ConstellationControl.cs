@@ -70,16 +70,16 @@ public sealed class ConstellationControl : Control
     double size = Math.Min(Bounds.Width, Bounds.Height);
     if (size <= 0)
       return;
-    var a = new Projection
+    var projection = new Projection
     {
       ry = IsActive ? (DateTime.UtcNow - _start).TotalSeconds * 0.4 : 0,
       tilt = 0.35, cx = Bounds.Width / 2, cy = Bounds.Height / 2, r = size * 0.42,
     };
-    context.DrawEllipse(null, new Pen(new SolidColorBrush(Ring), 1), new Point(a.cx, a.cy), a.r, a.r);
+    context.DrawEllipse(null, new Pen(new SolidColorBrush(Ring), 1), new Point(projection.cx, projection.cy), projection.r, projection.r);
     var near = Warning ? Amber : Cyan;
     foreach (var p in _points)
     {
-      var (x, y, z) = Project(p, ref a);
+      var (x, y, z) = Project(p, ref projection);
       // Depth runs 0 (far) to 1 (near).
       double depth = (1 - z) / 2, dot = 0.8 + 1.6 * depth;
       context.DrawEllipse(new SolidColorBrush(depth > 0.5 ? near : Blue, 0.25 + 0.75 * depth), null, new Point(x, y), dot, dot);
@@ -90,7 +90,7 @@ public sealed class ConstellationControl : Control
   private struct Projection
   {
     public double ry, tilt, cx, r, cy;
-  };
+  }
 
   /// <summary>
   /// Rotates a unit-sphere point by ry about the vertical axis, then by tilt about the horizontal

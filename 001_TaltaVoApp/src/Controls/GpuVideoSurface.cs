@@ -69,11 +69,11 @@ public sealed class GpuVideoSurface : Control
   private static SKRuntimeEffect? _effect;
   private static bool _effectTried;
 
-  private sealed class Op : ICustomDrawOperation
+  private sealed class VideoDrawOperation : ICustomDrawOperation
   {
     private readonly GpuVideoSurface _owner;
     public Rect Bounds { get; }
-    public Op(GpuVideoSurface owner, Rect bounds)
+    public VideoDrawOperation(GpuVideoSurface owner, Rect bounds)
     {
       _owner = owner;
       Bounds = bounds;
@@ -98,7 +98,7 @@ public sealed class GpuVideoSurface : Control
       return;
     // Bounds are local, from the origin, because the custom operation draws in the control's own
     // coordinates.
-    context.Custom(new Op(this, new Rect(Bounds.Size)));
+    context.Custom(new VideoDrawOperation(this, new Rect(Bounds.Size)));
   }
 
   /// <summary>

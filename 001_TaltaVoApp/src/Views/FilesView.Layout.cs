@@ -687,8 +687,8 @@ public partial class FilesView : UserControl
     }
 
     /// <summary>
-    /// Header labels are fixed English text, not localized. The first grid column (26 pixels) is
-    /// left empty to line up with a row's icon; sizes are right-aligned.
+    /// The header labels get their localized text later, from Pane.RenderHeaders. The first grid
+    /// column (26 pixels) is left empty to line up with a row's icon; sizes are right-aligned.
     /// </summary>
     private static Border ColumnHeaders(TextBlock name, TextBlock date, TextBlock size, EventHandler<RoutedEventArgs> sortClick)
     {

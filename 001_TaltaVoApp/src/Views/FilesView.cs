@@ -24,7 +24,7 @@ public partial class FilesView : UserControl
 
     public FilesView() => InitializeComponent();
 
-    // --- VISOR / SERVICIO: transferencias sobre la conexión del visor ---
+    // --- Viewer / service: transfers over the viewer's connection ---
 
     private ViewerClient Client => _client
         ?? throw new InvalidOperationException(T("Connecting"));
@@ -57,7 +57,7 @@ public partial class FilesView : UserControl
         if (old is not null)
         {
             try { await old.DisposeAsync(); }
-            catch { /* ya estaba caída */ }
+            catch { /* it was already down */ }
         }
         try
         {
@@ -100,12 +100,12 @@ public partial class FilesView : UserControl
         if (c is not null)
         {
             try { await c.DisposeAsync(); }
-            catch { /* daba igual */ }
+            catch { /* it made no difference */ }
         }
     }
 
-    /// <summary>Envía rutas (ficheros o carpetas enteras) al escritorio remoto; las carpetas
-    /// entran conservando sus subcarpetas.</summary>
+    /// <summary>Sends paths (files or whole folders) to the remote desktop; folders keep their
+    /// subfolders.</summary>
     public async Task SendPathsAsync(IEnumerable<string> paths)
     {
         var client = await EnsureAsync();
@@ -157,7 +157,7 @@ public partial class FilesView : UserControl
             RemoteHName, RemoteHDate, RemoteHSize);
 
         LocalSub.Text = Environment.MachineName;
-        // Cabeceras por idioma.
+        // Headers in the current language.
         LocalHName.Text = RemoteHName.Text = T("ColName");
         LocalHDate.Text = RemoteHDate.Text = T("ColModified");
         LocalHSize.Text = RemoteHSize.Text = T("ColSize");
@@ -173,12 +173,12 @@ public partial class FilesView : UserControl
         RebuildQueue();
     }
 
-    // --- Selección: Ctrl+Clic alterna una fila; Shift+Clic selecciona por rango. ---
+    // --- Selection: Ctrl+click toggles a row; Shift+click selects a range. ---
 
     private int _localAnchor = -1, _remoteAnchor = -1;
 
-    /// <summary>Shift+Clic sustituye la selección por el rango desde el ancla; Ctrl+Clic
-    /// alterna la fila. El resto lo gestiona la selección nativa.</summary>
+    /// <summary>Shift+click replaces the selection with the range from the anchor; Ctrl+click
+    /// toggles the row. The native selection handles the rest.</summary>
     private static void ListPressed(ListBox list, ref int anchor, PointerPressedEventArgs e)
     {
         if (!e.GetCurrentPoint(list).Properties.IsLeftButtonPressed) return;
@@ -194,7 +194,7 @@ public partial class FilesView : UserControl
         // through to a plain or Ctrl click, and that click sets a fresh anchor.
         if (shift && anchor >= 0 && anchor < items.Count)
         {
-            // REEMPLAZA la selección con el rango (lo que espera el usuario con shift).
+            // REPLACES the selection with the range (what the user expects from Shift).
             list.SelectedItems.Clear();
             // The range is inclusive on both ends whichever way it runs. Anchor 5 with a click on
             // 2 selects rows 2 through 5.
@@ -213,11 +213,11 @@ public partial class FilesView : UserControl
         else
         {
             // e.Handled is left unset here so the native single-click selection still happens.
-            anchor = i;   // el nativo gestiona la selección; solo fijamos el ancla
+            anchor = i;   // the native selection handles it; only the anchor is set
         }
     }
 
-    /// <summary>Ctrl+A: seleccionar todo.</summary>
+    /// <summary>Ctrl+A: select all.</summary>
     private static void ListKey(ListBox list, KeyEventArgs e)
     {
         if (e.Key == Key.A && e.KeyModifiers.HasFlag(KeyModifiers.Control))
@@ -227,7 +227,7 @@ public partial class FilesView : UserControl
         }
     }
 
-    // ---------------------- Panel genérico (local / remoto) ----------------------
+    // ---------------------- Either pane (local / remote) ----------------------
 
     private async Task<(bool ok, string error, string path, List<DirEntry> entries)> ListAsync(bool remote, string dir)
     {
@@ -260,7 +260,7 @@ public partial class FilesView : UserControl
         catch (Exception ex) { return (false, ex.Message); }
     }
 
-    // ---------------------- Pane izquierdo: local ----------------------
+    // ---------------------- Left pane: local ----------------------
 
     private static string ParentDir(string dir)
     {
@@ -302,7 +302,7 @@ public partial class FilesView : UserControl
         else Safe.Fire(SendAsync([r]), "files: send");
     }
 
-    // ---------------------- Pane derecho: remoto ----------------------
+    // ---------------------- Right pane: remote ----------------------
 
     private void RemoteBack_Click(object s, RoutedEventArgs e) => _remote.Back();
     private void RemoteUp_Click(object s, RoutedEventArgs e) => _remote.Up();
@@ -320,8 +320,8 @@ public partial class FilesView : UserControl
         if (s is Button b && b.Tag is string c) _remote.Sort(c);
     }
     private void RemoteCrumbs_Pressed(object s, PointerPressedEventArgs e) { if (!OnCrumb(e)) _remote.EditPath(editing: true); }
-    /// <summary>True si el clic cayó sobre un crumb (los botones gestionan la navegación y
-    /// el evento NO se marca handled: sin esto el clic editaría la ruta).</summary>
+    /// <summary>True if the click landed on a crumb (the buttons handle the navigation and the
+    /// event is NOT marked handled: without this the click would edit the path).</summary>
     private static bool OnCrumb(PointerPressedEventArgs e)
         => (e.Source as Visual)?.FindAncestorOfType<Button>(true) is not null;
     private void RemotePath_KeyDown(object s, KeyEventArgs e)
@@ -340,7 +340,7 @@ public partial class FilesView : UserControl
         else Safe.Fire(ReceiveAsync([r]), "files: receive");
     }
 
-    // ---------------------- Transferencias ----------------------
+    // ---------------------- Transfers ----------------------
 
     private void Send_Click(object sender, RoutedEventArgs e) => Safe.Fire(SendAsync(_local.Selected), "files: send button");
     private void Receive_Click(object sender, RoutedEventArgs e) => Safe.Fire(ReceiveAsync(_remote.Selected), "files: receive button");
@@ -369,8 +369,8 @@ public partial class FilesView : UserControl
             }
         }
 
-        // Carpeta: se recorre y cada archivo va a su subcarpeta remota. Un error corta
-        // esa carpeta, no las demás.
+        // A folder is walked and each file goes to its remote subfolder. An error stops
+        // that folder, not the others.
         foreach (var folder in rows.Where(r => r.IsDir && !r.IsDrive))
         {
             try
@@ -430,7 +430,7 @@ public partial class FilesView : UserControl
     /// </summary>
     private async Task PullFolderAsync(string remoteDir, string localDir, int depth)
     {
-        if (depth > 32) return;   // evita bucles por symlink
+        if (depth > 32) return;   // avoids symlink loops
         var (ok, error, _, entries) = await Client.Files.ListRemoteAsync(remoteDir);
         if (!ok) { QueueSummary.Text = error; return; }
         Directory.CreateDirectory(localDir);
@@ -442,7 +442,7 @@ public partial class FilesView : UserControl
             await PullFolderAsync(Path.Combine(remoteDir, e.Name), Path.Combine(localDir, e.Name), depth + 1);
     }
 
-    /// <summary>Nombre de un solo segmento: sin separadores, sin raíz y distinto de "." y "..".</summary>
+    /// <summary>A single-segment name: no separators, no root, and not "." or "..".</summary>
     private static bool IsPlainName(string name)
         => name.Length > 0 && name != "." && name != ".."
            && name.IndexOfAny(['\\', '/']) < 0 && !Path.IsPathRooted(name)

@@ -53,7 +53,7 @@ public partial class HomeView : UserControl
         var edited = await new AddLocationWindow(l, groups).ShowDialog<SavedLocation?>(_shell);
         if (edited is null) return;
         l.Name = edited.Name; l.Group = edited.Group; l.Notes = edited.Notes;
-        if (edited.AuthToken != "\u0001keep") l.AuthToken = edited.AuthToken; // null == clear it
+        if (edited.AuthToken != AddLocationWindow.AuthKeepExisting) l.AuthToken = edited.AuthToken; // null == clear it
         if (edited.Id != l.Id) l.Id = edited.Id;
         try { S.Save(); } catch (Exception ex) { AddLog("Could not save: " + ex.Message); }
         RefreshGroups();
@@ -96,7 +96,7 @@ public partial class HomeView : UserControl
     }, "copy id button");
 
     private async void Password_Click(object? sender, RoutedEventArgs e) =>
-        await Safe.Guard(() => _shell.OpenSettingsAsync(1), "password button");
+        await Safe.Guard(() => _shell.OpenSettingsAsync(SettingsWindow.SecurityPage), "password button");
 
     private async void Settings_Click(object? sender, RoutedEventArgs e) =>
         await Safe.Guard(() => _shell.OpenSettingsAsync(), "settings button");

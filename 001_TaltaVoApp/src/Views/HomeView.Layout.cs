@@ -90,9 +90,9 @@ namespace TaltaVo.App.Views
                     EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative),
                     GradientStops =
                     {
-                        new GradientStop(Color.FromUInt32(1493435915u), 0),
-                        new GradientStop(Color.FromUInt32(2567177739u), 0.45),
-                        new GradientStop(Color.FromUInt32(4060349963u), 1)
+                        new GradientStop(Color.FromUInt32(0x5904060Bu), 0),
+                        new GradientStop(Color.FromUInt32(0x9904060Bu), 0.45),
+                        new GradientStop(Color.FromUInt32(0xF204060Bu), 1)
                     }
                 }
             });
@@ -123,7 +123,7 @@ namespace TaltaVo.App.Views
             var lineBrush = FindStaticResource(view, "LineBrush");
 
             view.Styles.Add(CreateStyle(x => x.OfType<Border>().Class("card"),
-                (Border.BackgroundProperty, new ImmutableSolidColorBrush(3641447460u)),
+                (Border.BackgroundProperty, new ImmutableSolidColorBrush(0xD90C1424u)),
                 (Border.BorderBrushProperty, lineBrush),
                 (Border.BorderThicknessProperty, new Thickness(1)),
                 (Border.CornerRadiusProperty, new CornerRadius(16)),
@@ -137,7 +137,7 @@ namespace TaltaVo.App.Views
                 (TextBlock.ForegroundProperty, FindStaticResource(view, "FgBrush"))));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Border>().Class("perm"),
-                (Border.BackgroundProperty, new ImmutableSolidColorBrush(4278651926u)),
+                (Border.BackgroundProperty, new ImmutableSolidColorBrush(0xFF070C16u)),
                 (Border.BorderBrushProperty, lineBrush),
                 (Border.BorderThicknessProperty, new Thickness(1)),
                 (Border.CornerRadiusProperty, new CornerRadius(10)),
@@ -147,7 +147,7 @@ namespace TaltaVo.App.Views
                 (TextBlock.FontSizeProperty, 11.5d)));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Button>().Class("seg"),
-                (TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)),
+                (TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
                 (TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                 (TemplatedControl.PaddingProperty, new Thickness(12, 6, 12, 6)),
                 (TemplatedControl.CornerRadiusProperty, new CornerRadius(7)),
@@ -155,11 +155,11 @@ namespace TaltaVo.App.Views
                 (TemplatedControl.ForegroundProperty, FindStaticResource(view, "MuteBrush"))));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Button>().Class("seg").Class("on"),
-                (TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(4279508787u)),
+                (TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0xFF141F33u)),
                 (TemplatedControl.ForegroundProperty, FindStaticResource(view, "FgBrush"))));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Border>().Class("tile"),
-                (Border.BackgroundProperty, new ImmutableSolidColorBrush(3859682854u)),
+                (Border.BackgroundProperty, new ImmutableSolidColorBrush(0xE60E1626u)),
                 (Border.BorderBrushProperty, lineBrush),
                 (Border.BorderThicknessProperty, new Thickness(1)),
                 (Border.CornerRadiusProperty, new CornerRadius(14)),
@@ -169,11 +169,11 @@ namespace TaltaVo.App.Views
                 (InputElement.CursorProperty, new Cursor(StandardCursorType.Hand))));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Border>().Class("tile").Class(":pointerover"),
-                (Border.BorderBrushProperty, new ImmutableSolidColorBrush(4281223787u))));
+                (Border.BorderBrushProperty, new ImmutableSolidColorBrush(0xFF2E4A6Bu))));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Border>().Class("tile").Class("add"),
-                (Border.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)),
-                (Border.BorderBrushProperty, new ImmutableSolidColorBrush(4281223787u))));
+                (Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
+                (Border.BorderBrushProperty, new ImmutableSolidColorBrush(0xFF2E4A6Bu))));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Button>().Class("tilebtn"),
                 (TemplatedControl.PaddingProperty, new Thickness(10, 5, 10, 5)),
@@ -181,7 +181,7 @@ namespace TaltaVo.App.Views
                 (TemplatedControl.CornerRadiusProperty, new CornerRadius(8))));
 
             view.Styles.Add(CreateStyle(x => x.OfType<Button>().Class("chip"),
-                (TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(4279508787u)),
+                (TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0xFF141F33u)),
                 (TemplatedControl.BorderBrushProperty, lineBrush),
                 (TemplatedControl.PaddingProperty, new Thickness(10, 6, 10, 6)),
                 (TemplatedControl.FontSizeProperty, 12d),
@@ -201,8 +201,8 @@ namespace TaltaVo.App.Views
                     RadiusY = RelativeScalar.Parse("75%"),
                     GradientStops =
                     {
-                        new GradientStop(Color.FromUInt32(707759103u), 0),
-                        new GradientStop(Color.FromUInt32(3641447460u), 1)
+                        new GradientStop(Color.FromUInt32(0x2A2F8BFFu), 0),
+                        new GradientStop(Color.FromUInt32(0xD90C1424u), 1)
                     }
                 }
             };
@@ -221,7 +221,7 @@ namespace TaltaVo.App.Views
 
             var statusPill = new Border
             {
-                Background = new ImmutableSolidColorBrush(4279508787u),
+                Background = new ImmutableSolidColorBrush(0xFF141F33u),
                 CornerRadius = new CornerRadius(999),
                 Padding = new Thickness(10, 4, 10, 4)
             };
@@ -255,8 +255,8 @@ namespace TaltaVo.App.Views
             var serviceBanner = Named(new Border
             {
                 IsVisible = false,
-                Background = new ImmutableSolidColorBrush(4280950283u),
-                BorderBrush = new ImmutableSolidColorBrush(1728033316u),
+                Background = new ImmutableSolidColorBrush(0xFF2A1E0Bu),
+                BorderBrush = new ImmutableSolidColorBrush(0x66FFB224u),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(12, 9, 12, 9)
@@ -270,7 +270,7 @@ namespace TaltaVo.App.Views
             {
                 Width = 9,
                 Height = 9,
-                Fill = new ImmutableSolidColorBrush(4294947364u),
+                Fill = new ImmutableSolidColorBrush(0xFFFFB224u),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 0)
             });
@@ -279,7 +279,7 @@ namespace TaltaVo.App.Views
             {
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 12.5,
-                Foreground = new ImmutableSolidColorBrush(4294959792u),
+                Foreground = new ImmutableSolidColorBrush(0xFFFFE2B0u),
                 VerticalAlignment = VerticalAlignment.Center
             }, "ServiceBannerText", nameScope);
             Grid.SetColumn(bannerText, 1);
@@ -363,7 +363,7 @@ namespace TaltaVo.App.Views
 
             var hintPill = new Border
             {
-                Background = new ImmutableSolidColorBrush(4279508787u),
+                Background = new ImmutableSolidColorBrush(0xFF141F33u),
                 CornerRadius = new CornerRadius(999),
                 Padding = new Thickness(10, 4, 10, 4)
             };
@@ -382,8 +382,8 @@ namespace TaltaVo.App.Views
 
             var inputBorder = new Border
             {
-                Background = new ImmutableSolidColorBrush(4278585874u),
-                BorderBrush = new ImmutableSolidColorBrush(4281223787u),
+                Background = new ImmutableSolidColorBrush(0xFF060A12u),
+                BorderBrush = new ImmutableSolidColorBrush(0xFF2E4A6Bu),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(14),
                 Padding = new Thickness(6)
@@ -395,7 +395,7 @@ namespace TaltaVo.App.Views
 
             var idBox = Named(new TextBox
             {
-                Background = new ImmutableSolidColorBrush(16777215u),
+                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
                 BorderThickness = new Thickness(0),
                 FontSize = 24,
                 LetterSpacing = 4,
@@ -465,7 +465,7 @@ namespace TaltaVo.App.Views
 
             var groupBorder = new Border
             {
-                Background = new ImmutableSolidColorBrush(4278915616u),
+                Background = new ImmutableSolidColorBrush(0xFF0B1220u),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(3)
@@ -517,7 +517,7 @@ namespace TaltaVo.App.Views
             var logPanel = Named(new Border
             {
                 IsVisible = false,
-                Background = new ImmutableSolidColorBrush(4278651668u),
+                Background = new ImmutableSolidColorBrush(0xFF070B14u),
                 BorderThickness = new Thickness(1, 1, 1, 0),
                 CornerRadius = new CornerRadius(10, 10, 0, 0),
                 Padding = new Thickness(12, 8, 12, 8),
@@ -562,7 +562,7 @@ namespace TaltaVo.App.Views
             {
                 FontSize = 11.5,
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = new ImmutableSolidColorBrush(4281263517u)
+                Foreground = new ImmutableSolidColorBrush(0xFF2EE59Du)
             };
             Grid.SetColumn(encrypted, 6);
             encrypted.Classes.Add("mute");

@@ -93,7 +93,7 @@ public partial class HomeView : UserControl
         var onAccount = IsAccountDevice(l.Id);
         var saved = IsSaved(l);   // false = seen in Recent only, shown on the fly — not part of any basket yet
         var card = new Border { Classes = { "tile" }, Margin = new Thickness(0, 0, 14, 14) };
-        var stack = new Grid { RowDefinitions = new RowDefinitions("84,Auto") };
+        var layout = new Grid { RowDefinitions = new RowDefinitions("84,Auto") };
         // Shot area (dark band)
         var shot = new Border { Background = new SolidColorBrush(Color.Parse("#0A1324")), ClipToBounds = true };
         var img = new Image { Stretch = Stretch.UniformToFill, Opacity = online ? 1 : 0.35 };
@@ -140,7 +140,7 @@ public partial class HomeView : UserControl
         hoverButtons.Children.Add(connectBtn);
         shotGrid.Children.Add(hoverButtons);
         shot.Child = shotGrid;
-        stack.Children.Add(shot);
+        layout.Children.Add(shot);
         // Bottom meta: title + ID + status — on a plain dark-navy strip, no gradient.
         var metaCol = new Avalonia.Controls.ColumnDefinitions("*,Auto");
         var meta = new Grid { ColumnDefinitions = metaCol, RowDefinitions = new RowDefinitions("Auto,Auto"), Margin = new Thickness(12, 9, 12, 10) };
@@ -155,8 +155,8 @@ public partial class HomeView : UserControl
         meta.Children.Add(idTb);
         meta.Children.Add(status);
         Grid.SetRow(meta, 1);
-        stack.Children.Add(meta);
-        card.Child = stack;
+        layout.Children.Add(meta);
+        card.Child = layout;
         // Hover the whole tile (the card itself) → show its three action buttons; leave the tile → hide them.
         // (Per-TILE, not shared — each tile owns its own hoverButtons, whose click handlers were wired per location above.)
         card.PointerEntered   += (_, _) => hoverButtons.IsVisible = true;
@@ -219,11 +219,11 @@ public partial class HomeView : UserControl
     private Control BuildAddTile()
     {
         var card = new Border { Classes = { "tile", "add" }, Margin = new Thickness(0, 0, 14, 14), Height = 142 };
-        var tb = new StackPanel { Spacing = 6, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+        var content = new StackPanel { Spacing = 6, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             Children = { new TextBlock { Text = "+", FontSize = 28, Foreground = new SolidColorBrush(Color.Parse("#4D9DFF")), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center },
                 new TextBlock { Text = L10n.T("AddLocationTitle"), Foreground = Dim, FontWeight = FontWeight.SemiBold, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center },
                 new TextBlock { Text = L10n.T("AddLocationSub"), Foreground = Dim, FontSize = 11, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center } } };
-        card.Child = tb;
+        card.Child = content;
         // The add tile reacts to any pointer press, not just a left click, and passes a null
         // sender to the shared add handler.
         card.PointerPressed += (_, _) => Add_Click(null, new RoutedEventArgs());

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using TaltaVo.App.Localization;
 using TaltaVo.Services;
 using Shape = Avalonia.Controls.Shapes.Shape;
-using ASettings = TaltaVo.Services.AppSettings;
 
 namespace TaltaVo.App.Views;
 
@@ -211,15 +210,15 @@ public partial class HomeView : UserControl
     private void RefreshServiceBannerCore()
     {
         if (OperatingSystem.IsMacOS()) { RefreshMacBanner(); return; }
-        var m = _shell.Host.ServiceState;
+        var health = _shell.Host.ServiceState;
         // The banner stays hidden only while the service is Ok. Every other health state shows
         // it.
-        ServiceBanner.IsVisible = m != HostController.ServiceHealth.Ok;
+        ServiceBanner.IsVisible = health != HostController.ServiceHealth.Ok;
         if (!ServiceBanner.IsVisible) return;
-        ServiceBannerText.Text = L10n.T(m == HostController.ServiceHealth.NotInstalled ? "ServiceBannerMissing" : m == HostController.ServiceHealth.Starting ? "ServiceBannerStarting" : "ServiceBannerStopped");
-        ServiceBannerButton.Content = L10n.T(m == HostController.ServiceHealth.NotInstalled ? "ServiceInstall" : "StartServiceBtn");
+        ServiceBannerText.Text = L10n.T(health == HostController.ServiceHealth.NotInstalled ? "ServiceBannerMissing" : health == HostController.ServiceHealth.Starting ? "ServiceBannerStarting" : "ServiceBannerStopped");
+        ServiceBannerButton.Content = L10n.T(health == HostController.ServiceHealth.NotInstalled ? "ServiceInstall" : "StartServiceBtn");
         // While the service is starting there is nothing to click, so only the text is shown.
-        ServiceBannerButton.IsVisible = m != HostController.ServiceHealth.Starting;
+        ServiceBannerButton.IsVisible = health != HostController.ServiceHealth.Starting;
     }
 
     /// <summary>The service banner's cause, surfaced as a notice once it has been showing a while.</summary>
@@ -313,19 +312,19 @@ public partial class HomeView : UserControl
         // "123456789" and the token "12345678", which are shown as "123 456 789 · 1234 5678".
         var digits = raw.Length > 9 ? raw.Substring(0, 9) : raw;
         var token = raw.Length > 9 ? raw[9..] : "";
-        var fancy = digits.Length > 6 ? $"{digits.Substring(0, 3)} {digits.Substring(3, 3)} {digits[6..]}"
+        var formatted = digits.Length > 6 ? $"{digits.Substring(0, 3)} {digits.Substring(3, 3)} {digits[6..]}"
                   : digits.Length > 3 ? digits.Substring(0, 3) + " " + digits[3..]
                   : digits;
-        if (token.Length > 0) fancy += " · " + (token.Length > 4 ? token.Substring(0, 4) + " " + token[4..] : token); // 9 digits then the invite code
+        if (token.Length > 0) formatted += " · " + (token.Length > 4 ? token.Substring(0, 4) + " " + token[4..] : token); // 9 digits then the invite code
         // Rewriting Text raises TextChanged again. The second pass produces the same string, so
         // the comparison stops the loop. The caret is moved to the end because replacing the text
         // would otherwise leave it at the wrong position.
-        if (fancy != IdBox.Text) { IdBox.Text = fancy; IdBox.CaretIndex = fancy.Length; }
+        if (formatted != IdBox.Text) { IdBox.Text = formatted; IdBox.CaretIndex = formatted.Length; }
         IdBox.FontSize = token.Length > 0 ? 17 : 24; // the whole sequence has to fit the field
         var match = S.Locations.FirstOrDefault(l => l.Id == digits);
         // A complete 8-digit invite code takes precedence. Otherwise, a full 9-digit ID shows the
         // saved name first, then online status, and finally the plain Enter prompt.
-        ConnectHintText.Text = token.Length == 8 ? L10n.T("InviteReady") : digits.Length == 9 ? (match is { } mm ? mm.Name : _online.Contains(digits) ? L10n.T("OnlineReady") : L10n.T("PressEnter")) : L10n.T("EnterIdToConnect");
+        ConnectHintText.Text = token.Length == 8 ? L10n.T("InviteReady") : digits.Length == 9 ? (match is { } saved ? saved.Name : _online.Contains(digits) ? L10n.T("OnlineReady") : L10n.T("PressEnter")) : L10n.T("EnterIdToConnect");
     }
 
     private void IdBox_KeyDown(object? sender, KeyEventArgs e) { if (e.Key == Key.Enter) ConnectButton_Click(sender, e); }
@@ -340,7 +339,7 @@ public partial class HomeView : UserControl
         var match = S.Locations.FirstOrDefault(l => l.Id == id);
         // A typed invite code takes priority over the token saved for this location. An empty
         // saved token counts as none, so null is passed instead.
-        var token = raw.Length == 17 ? ASettings.ViewerAuthToken(raw[9..])
+        var token = raw.Length == 17 ? AppSettings.ViewerAuthToken(raw[9..])
             : match?.AuthToken is { Length: > 0 } saved ? saved
             : null;
         _shell.OpenFiles(id, token, match?.Name);
@@ -361,8 +360,7 @@ public partial class HomeView : UserControl
             if (loc is not null)
                 content.Children.Add(new TextBlock { Text = loc.Name, Foreground = Mute, FontSize = 12 });
             chip.Content = content;
-            var capturedId = id; var capturedLoc = loc;
-            chip.Click += (_, _) => _shell.Connect(capturedId);
+            chip.Click += (_, _) => _shell.Connect(id);
             RecentPanel.Children.Add(chip);
         }
         // An empty history shows a placeholder instead of an empty panel.

@@ -280,9 +280,9 @@ public partial class SessionView : UserControl
         if (TeamButton.Flyout is MenuFlyout tm) tm.Opening += TeamMenu_Opening;
         if (ToolsButton.Flyout is Flyout tlm) tlm.Opening += ToolsFlyout_Opening;
         // The session's own file browser, over a second connection of its own.
-        Files = new FilesView();
-        Files.Attach(ConnectFilesAsync, () => _name, CloseFiles);
-        Files.TransferFinished += t => Safe.Invoke(() =>
+        _files = new FilesView();
+        _files.Attach(ConnectFilesAsync, () => _name, CloseFiles);
+        _files.TransferFinished += t => Safe.Invoke(() =>
         {
             AddSystemLine((t.State == TransferState.Done ? L10n.T("SendFile") : L10n.T("FileTransfer")) + $" · {t.Name} · {Human(t.Size)}");
         }, "files: transfer finished");

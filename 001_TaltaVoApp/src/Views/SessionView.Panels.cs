@@ -423,8 +423,7 @@ public partial class SessionView : UserControl
     /// <summary>A message that lives in the conversation stream but is not from anyone — sits in the middle instead of in a bubble.</summary>
     private void AddSystemLine(string text)
     {
-        var children = ChatMessages.Children;
-        children.Add(new TextBlock { Text = text, FontSize = 11, Foreground = new SolidColorBrush(Color.Parse("#5E7290")), HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap });
+        ChatMessages.Children.Add(new TextBlock { Text = text, FontSize = 11, Foreground = new SolidColorBrush(Color.Parse("#5E7290")), HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap });
         ChatScroll.ScrollToEnd();
     }
 
@@ -481,12 +480,12 @@ public partial class SessionView : UserControl
             {
                 Title = $"{L10n.T("FileTransfer")} — {_name}", Width = 1500, Height = 840, MinWidth = 980, MinHeight = 520,
                 Icon = _shell.Icon, WindowStartupLocation = WindowStartupLocation.CenterScreen,
-                Content = Files,
+                Content = _files,
             };
             _filesWindow.Closing += OnFilesWindowClosing;
         }
         FilesButton.Classes.Set("on", true);
-        Files.Refresh();
+        _files.Refresh();
         if (!_filesWindow.IsVisible) _filesWindow.Show(); else _filesWindow.Activate();
     }
 

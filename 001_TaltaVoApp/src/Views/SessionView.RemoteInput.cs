@@ -168,7 +168,7 @@ public partial class SessionView : UserControl
 			}
 			// maxY < 0 means no rows were reported. A size mismatch means the bitmap has not yet
 			// been replaced for a new resolution, and copying would go past its rows.
-			if (maxY < 0 || ((Bitmap)_bitmap).PixelSize.Width != _decoder.Width || ((Bitmap)_bitmap).PixelSize.Height != _decoder.Height)
+			if (maxY < 0 || _bitmap.PixelSize.Width != _decoder.Width || _bitmap.PixelSize.Height != _decoder.Height)
 			{
 				return;
 			}
@@ -188,7 +188,7 @@ public partial class SessionView : UserControl
 							// The offsets are widened to long so i * stride cannot overflow on
 							// tall frames. Each row copies stride bytes into a RowBytes-sized row;
 							// for 1920 px BGRA that is 7680 bytes.
-							Buffer.MemoryCopy(source + (long)i * (long)stride, target + (long)i * (long)framebuffer.RowBytes, framebuffer.RowBytes, stride);
+							Buffer.MemoryCopy(source + (long)i * stride, target + (long)i * framebuffer.RowBytes, framebuffer.RowBytes, stride);
 						}
 					}
 				}
@@ -211,7 +211,7 @@ public partial class SessionView : UserControl
 		ViewerStats stats = _client.Stats;
 		FpsText.Text = $"{stats.Fps} fps";
 		// Bytes per second to megabits: 2,500,000 B/s * 8 / 1e6 gives "20.0 Mb/s".
-		RateText.Text = $"{(double)stats.BytesPerSecond * 8.0 / 1000000.0:0.0} Mb/s";
+		RateText.Text = $"{stats.BytesPerSecond * 8.0 / 1e6:0.0} Mb/s";
 		// A negative RTT means no measurement yet.
 		LatencyText.Text = ((stats.RttMs < 0) ? "— ms" : $"{stats.RttMs} ms · host {stats.HostCaptureMs + stats.HostEncodeMs} ms · decode {stats.DecodeMs} ms");
 		CodecText.Text = ((stats.VideoFps > 0) ? "H.264 → lossless" : "lossless ✓");
@@ -227,8 +227,7 @@ public partial class SessionView : UserControl
 			return false;
 		}
 		Point position = e.GetPosition(RemoteImage);
-		(double, double, double, double) tuple = ViewTransform(RemoteImage.Bounds);
-		var (scaleX, scaleY, offsetX, offsetY) = tuple;
+		var (scaleX, scaleY, offsetX, offsetY) = ViewTransform(RemoteImage.Bounds);
 		// Undoes the letterbox scale and offset. The result is clamped to the frame so edge clicks
 		// map to the last pixel, not outside it.
 		position = new Point((position.X - offsetX) / scaleX, (position.Y - offsetY) / scaleY);
@@ -258,7 +257,7 @@ public partial class SessionView : UserControl
 		_lastY = y;
 		// Moves are limited to one per 8 ms. Extra moves inside the window collapse into one timer
 		// send of the latest position, so the final position is never lost.
-		if (Environment.TickCount64 - _lastMoveTicks >= 8)
+		if (Environment.TickCount64 - _lastMoveTicks >= MoveIntervalMs)
 		{
 			_lastMoveTicks = Environment.TickCount64;
 			InputMessage message = InputMessage.Move(x, y);
@@ -268,7 +267,7 @@ public partial class SessionView : UserControl
 		if (!_moveScheduled)
 		{
 			_moveScheduled = true;
-			DispatcherTimer.RunOnce(SendMove, TimeSpan.FromMilliseconds(8 - (Environment.TickCount64 - _lastMoveTicks)), DispatcherPriority.Input);
+			DispatcherTimer.RunOnce(SendMove, TimeSpan.FromMilliseconds(MoveIntervalMs - (Environment.TickCount64 - _lastMoveTicks)), DispatcherPriority.Input);
 		}
 	}
 
@@ -483,9 +482,7 @@ public partial class SessionView : UserControl
 				// A character key is left for OnTextInput, which resets this count. If more than 6
 				// arrive with no text following, character typing is turned off and the key is
 				// sent as a plain key instead.
-				int count = _charKeysWithoutText + 1;
-				_charKeysWithoutText = count;
-				if (count <= 6)
+				if (++_charKeysWithoutText <= 6)
 				{
 					return;
 				}
@@ -552,8 +549,7 @@ public partial class SessionView : UserControl
 		if (_typeChars && !string.IsNullOrEmpty(e.Text))
 		{
 			_charKeysWithoutText = 0;
-			string text = e.Text;
-			foreach (char c in text)
+			foreach (char c in e.Text)
 			{
 				// Control characters and DEL are dropped. Keys like Enter reach the remote as key
 				// events instead.
@@ -615,7 +611,7 @@ public partial class SessionView : UserControl
 			string file = Path.Combine(dir, $"TaltaVo {_name} {DateTime.Now:yyyy-MM-dd HH.mm.ss}.png");
 			await Task.Run(delegate
 			{
-				((Bitmap)_bitmap).Save(file);
+				_bitmap.Save(file);
 			});
 			ShowBanner(L10n.T("Saved") + " " + file, "#8DE8BE");
 		}
@@ -670,8 +666,7 @@ public partial class SessionView : UserControl
 		// swatches are not yet added.
 		if (DrawPalette.Children.Count < 6)
 		{
-			string[] penColors = PenColors;
-			foreach (string text in penColors)
+			foreach (string color in PenColors)
 			{
 				Button button = new Button
 				{
@@ -679,10 +674,10 @@ public partial class SessionView : UserControl
 					Height = 20.0,
 					Padding = new Thickness(0.0),
 					CornerRadius = new CornerRadius(10.0),
-					Background = Br(text),
+					Background = Br(color),
 					BorderBrush = Brushes.White,
-					BorderThickness = new Thickness((text == _penColor) ? 2 : 0),
-					Tag = text,
+					BorderThickness = new Thickness((color == _penColor) ? 2 : 0),
+					Tag = color,
 					VerticalAlignment = VerticalAlignment.Center
 				};
 				button.Click += delegate(object? s, RoutedEventArgs _)
@@ -694,7 +689,7 @@ public partial class SessionView : UserControl
 					}
 				};
 				// Swatches go after the first two fixed children, in PenColors order.
-				DrawPalette.Children.Insert(2 + Array.IndexOf(PenColors, text), button);
+				DrawPalette.Children.Insert(2 + Array.IndexOf(PenColors, color), button);
 			}
 		}
 		DrawLayer.IsVisible = true;
@@ -736,7 +731,7 @@ public partial class SessionView : UserControl
 		// A new stroke id, so the remote can tell strokes apart. Points left from the last stroke
 		// are cleared.
 		_strokeId++;
-		_pending.Clear();
+		_strokePoints.Clear();
 		_localStroke = new Avalonia.Controls.Shapes.Polyline
 		{
 			Stroke = Br(_penColor),
@@ -756,7 +751,7 @@ public partial class SessionView : UserControl
 		{
 			AddDrawPoint(e);
 			// Points are flushed every 40 ms, or at 120 values (60 points), whichever comes first.
-			if (Environment.TickCount64 - _lastDrawSend >= 40 || _pending.Count >= 120)
+			if (Environment.TickCount64 - _lastDrawSend >= 40 || _strokePoints.Count >= 120)
 			{
 				FlushDraw(keepLast: true);
 			}
@@ -786,8 +781,8 @@ public partial class SessionView : UserControl
 		{
 			// Remote coordinates are queued for sending; the local line uses layer coordinates.
 			Point remotePoint = ToRemotePoint(e);
-			_pending.Add((int)remotePoint.X);
-			_pending.Add((int)remotePoint.Y);
+			_strokePoints.Add((int)remotePoint.X);
+			_strokePoints.Add((int)remotePoint.Y);
 			_localStroke.Points.Add(e.GetPosition(DrawLayer));
 		}
 	}

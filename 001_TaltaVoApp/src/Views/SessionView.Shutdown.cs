@@ -35,10 +35,10 @@ public partial class SessionView : UserControl
         switch (kind)
         {
             case "strong":
-                var sg = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative) };
-                sg.GradientStops.Add(new GradientStop(Color.Parse("#471E7BFF"), 0));
-                sg.GradientStops.Add(new GradientStop(Color.Parse("#143FD4FF"), 1));
-                bg = sg; border = Br("#4D3FD4FF"); defaultFg = Br("#7FE3FF");
+                var strongBackground = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative) };
+                strongBackground.GradientStops.Add(new GradientStop(Color.Parse("#471E7BFF"), 0));
+                strongBackground.GradientStops.Add(new GradientStop(Color.Parse("#143FD4FF"), 1));
+                bg = strongBackground; border = Br("#4D3FD4FF"); defaultFg = Br("#7FE3FF");
                 break;
             case "red":
                 bg = Br("#1AFF5F7A"); border = Br("#4DFF5F7A"); defaultFg = Br("#FF7A92");
@@ -199,7 +199,7 @@ public partial class SessionView : UserControl
             try { _client.BlockRemoteInput(false); } catch { }
         }
 
-        await Files.CloseAsync();
+        await _files.CloseAsync();
         if (_pasteClient != null)
         {
             try { await _pasteClient.DisposeAsync(); } catch { }

@@ -61,13 +61,13 @@ public partial class SessionView : UserControl
 
     private void UpdateTeamUi()
     {
-        var live = _members.Count;
-        TeamBadge.IsVisible = live > 1;
-        TeamBadgeText.Text = live.ToString();
-        TeamButton.Classes.Set("on", live > 1);
+        var memberCount = _members.Count;
+        TeamBadge.IsVisible = memberCount > 1;
+        TeamBadgeText.Text = memberCount.ToString();
+        TeamButton.Classes.Set("on", memberCount > 1);
         // The "watching" pill only applies once the roster is known, someone else is present and
         // we do not hold control.
-        var watching = _teamKnown && live > 1 && !HasBaton;
+        var watching = _teamKnown && memberCount > 1 && !HasBaton;
         // The pending ask card takes the same spot, so the pill stays hidden while it is shown.
         ControlPill.IsVisible = watching && !AskCard.IsVisible;
         if (watching)
@@ -260,7 +260,7 @@ public partial class SessionView : UserControl
         // A missing or negative position, or a pointer on a display other than the one we show,
         // removes that colleague's cursor.
         if (m.X is not int x || m.Y is not int y || x < 0 ||
-            (m.Current is int cdp && cdp != _client.CurrentDisplay))
+            (m.Current is int pointerDisplay && pointerDisplay != _client.CurrentDisplay))
         {
             RemovePointer(pid);   // hidden
             return;
@@ -287,31 +287,31 @@ public partial class SessionView : UserControl
             p = (root, x, y, 0);
         }
         // Each update stores the latest position and timestamp; the timestamp drives expiry.
-        _pointers[pid] = (p.el, x, y, Environment.TickCount64);
-        PlacePointer(p.el, x, y);
+        _pointers[pid] = (p.Marker, x, y, Environment.TickCount64);
+        PlacePointer(p.Marker, x, y);
     }
 
     // Image-plane (source) coordinates -> layer pixels using the current zoom/pan.
     private void PlacePointer(Control el, int x, int y)
     {
         var b = RemoteImage.Bounds;
-        var (sc, scY, ox, oy) = ViewTransform(b);
+        var (scaleX, scaleY, offsetX, offsetY) = ViewTransform(b);
         // Horizontal and vertical scale are applied separately, so a non-uniform fit still lines
         // the cursor up.
-        Canvas.SetLeft(el, b.X + ox + x * sc);
-        Canvas.SetTop(el, b.Y + oy + y * scY);
+        Canvas.SetLeft(el, b.X + offsetX + x * scaleX);
+        Canvas.SetTop(el, b.Y + offsetY + y * scaleY);
         el.IsVisible = true;
     }
 
     // Re-anchor all cursors after zoom / display change / pan.
     private void RepositionPointers()
     {
-        foreach (var p in _pointers.Values) PlacePointer(p.el, p.X, p.Y);
+        foreach (var p in _pointers.Values) PlacePointer(p.Marker, p.X, p.Y);
     }
 
     private void RemovePointer(int pid)
     {
-        if (_pointers.Remove(pid, out var p)) CursorLayer.Children.Remove(p.el);
+        if (_pointers.Remove(pid, out var p)) CursorLayer.Children.Remove(p.Marker);
     }
 
     private void ExpirePointers()

@@ -31,19 +31,19 @@ public partial class SessionView : UserControl
     // stays pending, so the next frame continues from exactly that position.
     private void FlushDraw(bool keepLast)
     {
-        if (_pending.Count < 2) return;  // not even one point → nothing to send
+        if (_strokePoints.Count < 2) return;  // not even one point → nothing to send
         // A lone point is sent twice as a zero-length segment, so a tap still shows as a dot:
         // pending [10,20] goes out as [10,20,10,20].
-        var send = _pending.Count == 2
-            ? new List<int> { _pending[0], _pending[1], _pending[0], _pending[1] }  // single point → zero-length segment
-            : new List<int>(_pending);
+        var send = _strokePoints.Count == 2
+            ? new List<int> { _strokePoints[0], _strokePoints[1], _strokePoints[0], _strokePoints[1] }  // single point → zero-length segment
+            : new List<int>(_strokePoints);
         _client.Draw(_strokeId, _penColor, 4, send);
         _lastDrawSend = Environment.TickCount64;
         // Read the last point before clearing, because the carried position comes from the frame
         // just sent.
-        var ex = _pending[^2]; var ey = _pending[^1];
-        _pending.Clear();
-        if (keepLast) { _pending.Add(ex); _pending.Add(ey); }  // carry the position
+        var lastX = _strokePoints[^2]; var lastY = _strokePoints[^1];
+        _strokePoints.Clear();
+        if (keepLast) { _strokePoints.Add(lastX); _strokePoints.Add(lastY); }  // carry the position
     }
 
 
@@ -193,7 +193,7 @@ public partial class SessionView : UserControl
         var handOver = MakeTile("IconHandOverTile", L10n.T("TileHandOver"), () => { }, "dim", enabled: on);
         cols.Children.Add(handOver);
         if (MenuSound.IsVisible)
-        { bool sd = _client.SoundOn; Add(sd ? "IconSound" : "IconMute", L10n.T(sd ? "TileSoundOn" : "TileSoundOff"), () => Sound_Click(this, none), "dim", enabled: on, tint: sd ? Br("#3FD4FF") : null); }
+        { bool soundOn = _client.SoundOn; Add(soundOn ? "IconSound" : "IconMute", L10n.T(soundOn ? "TileSoundOn" : "TileSoundOff"), () => Sound_Click(this, none), "dim", enabled: on, tint: soundOn ? Br("#3FD4FF") : null); }
         // Unlike the Scale menu, this tile leaves _stretch as it was.
         Add("IconZoom", _fit ? L10n.T("TileOneToOne") : L10n.T("TileFit"), () => { _fit = !_fit; _settings.ViewScale = _fit ? "fit" : "1:1"; SavePrefs(); ApplyViewMode(); }, "dim", enabled: true);
 

@@ -27,7 +27,7 @@ namespace TaltaVo.App.Views;
 public partial class SessionView : UserControl
 {
     private readonly MainWindow _shell;
-    private readonly FilesView Files;
+    private readonly FilesView _files;
     private Window? _filesWindow;
 
     // How to reconnect this session from scratch if it drops unexpectedly.
@@ -138,7 +138,7 @@ public partial class SessionView : UserControl
     private int _strokeId;
     private Avalonia.Controls.Shapes.Polyline? _localStroke;
 
-    private readonly List<int> _pending = new();
+    private readonly List<int> _strokePoints = new();
     private long _lastDrawSend;
 
     private bool _hostService;
@@ -184,7 +184,7 @@ public partial class SessionView : UserControl
 
     // Remote pointers shown on the local overlay, keyed by pointer id: the
     // dot, the last position in remote coordinates, and the time of its last report.
-    private readonly Dictionary<int, (Control el, int X, int Y, long Last)> _pointers = new();
+    private readonly Dictionary<int, (Control Marker, int X, int Y, long Last)> _pointers = new();
     private long _lastPtrSentMs;
     private long _lastNoControlHintMs;
     private bool _ptrShown;

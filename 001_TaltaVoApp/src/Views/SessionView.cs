@@ -48,8 +48,8 @@ public partial class SessionView : UserControl
             if (_closed) return;
             if (restart)
             {
-                var e = DateTime.UtcNow - t0;
-                ShowBanner($"{L10n.T("WaitingForRestart")} {e:m\\:ss}{(lastError.Length > 0 ? " · " + lastError : "")}", "#FFB224", null);
+                var elapsed = DateTime.UtcNow - t0;
+                ShowBanner($"{L10n.T("WaitingForRestart")} {elapsed:m\\:ss}{(lastError.Length > 0 ? " · " + lastError : "")}", "#FFB224", null);
             }
             else ShowBanner(L10n.T("Reconnecting"), "#FFB224", null);
             // The old client is disposed before it is replaced, so a failed dispose is only
@@ -440,7 +440,7 @@ public partial class SessionView : UserControl
                 fixed (byte* p = shape)
                 {
                     var bmp = new Bitmap(PixelFormat.Bgra8888, AlphaFormat.Unpremul, (nint)p,
-                        new PixelSize((int)cm.Width, (int)cm.Height), new Avalonia.Vector(96, 96), (int)cm.Width * 4);
+                        new PixelSize(cm.Width, cm.Height), new Avalonia.Vector(96, 96), cm.Width * 4);
                     // The old bitmap is disposed only after the new one is built, so a failed
                     // decode keeps the last shape.
                     _cursorBitmap?.Dispose();
@@ -451,7 +451,7 @@ public partial class SessionView : UserControl
                     RemoteCursor.Width = cm.Width;
                     RemoteCursor.Height = cm.Height;
                     _remoteCursor?.Dispose();
-                    _remoteCursor = new Cursor(bmp, new PixelPoint((int)cm.HotspotX, (int)cm.HotspotY));
+                    _remoteCursor = new Cursor(bmp, new PixelPoint(cm.HotspotX, cm.HotspotY));
                 }
             }
             catch { }
@@ -512,7 +512,7 @@ public partial class SessionView : UserControl
             return (s, s, (b.Width - _decoder.Width * s) / 2, (b.Height - _decoder.Height * s) / 2);
         }
         // Also used in fit mode before the widget has a size or a decoder exists.
-        double inv = 1.0 / ((TopLevel)_shell).RenderScaling;   // DIPs per framebuffer pixel
+        double inv = 1.0 / _shell.RenderScaling;   // DIPs per framebuffer pixel
         return (inv, inv, 0, 0);                               // image at native pixels
     }
 
@@ -536,10 +536,10 @@ public partial class SessionView : UserControl
         }
         else
         {
-            double inv = ((TopLevel)_shell).RenderScaling;   // device pixels per DIP
+            double scaling = _shell.RenderScaling;   // device pixels per DIP
             // At 150% scaling a 1920 px frame gets 1280 DIPs, one video pixel per device pixel.
-            RemoteImage.Width = _decoder.Width / inv;        // explicit width = natural pixel width
-            RemoteImage.Height = _decoder.Height / inv;
+            RemoteImage.Width = _decoder.Width / scaling;        // explicit width = natural pixel width
+            RemoteImage.Height = _decoder.Height / scaling;
             RemoteImage.Stretch = Stretch.Fill;
             RemoteImage.HorizontalAlignment = HorizontalAlignment.Left;
             RemoteImage.VerticalAlignment = VerticalAlignment.Top;

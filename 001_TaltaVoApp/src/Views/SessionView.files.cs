@@ -35,7 +35,7 @@ public partial class SessionView
         var paths = items.Select(f => f.TryGetLocalPath()).Where(p => p != null && (File.Exists(p) || Directory.Exists(p))).Cast<string>().ToList();
         // Nothing usable means no send and the Files panel stays closed.
         if (paths.Count == 0) return;
-        try { await Files.SendPathsAsync(paths); }
+        try { await _files.SendPathsAsync(paths); }
         catch (Exception ex) { ShowBanner(L10n.T("FileTransfer") + ": " + ex.Message, "#FF8A9A"); return; }
         OpenFiles();
     }, "drop files on screen");
