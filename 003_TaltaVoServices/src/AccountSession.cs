@@ -99,16 +99,16 @@ public static class AccountSession
 	/// An empty stored server means the built-in default address; sign-out keeps the stored server,
 	/// so a custom one survives.
 	/// </summary>
-	public static string Server          { get { EnsureLoaded(); return _s.Server.Length > 0 ? _s.Server : "https://linkservice.example"; } }
-	public static bool   SignedIn        { get { EnsureLoaded(); return _s.RefreshToken.Length > 0; } }
-	public static AccountInfo? Account   { get { EnsureLoaded(); return _s.RefreshToken.Length > 0 ? _s.Account : null; } }
+	public static string Server          { get { EnsureLoaded(); return _stored.Server.Length > 0 ? _stored.Server : "https://linkservice.example"; } }
+	public static bool   SignedIn        { get { EnsureLoaded(); return _stored.RefreshToken.Length > 0; } }
+	public static AccountInfo? Account   { get { EnsureLoaded(); return _stored.RefreshToken.Length > 0 ? _stored.Account : null; } }
 	public static IReadOnlyList<AccountDevice> Devices {
-		get { EnsureLoaded(); return _s.RefreshToken.Length > 0 ? _s.Devices : Array.Empty<AccountDevice>(); }
+		get { EnsureLoaded(); return _stored.RefreshToken.Length > 0 ? _stored.Devices : Array.Empty<AccountDevice>(); }
 	}
 
 	// ── persistence ──────────────────────────────────────────────────────────
 
-	private static string File => Path.Combine(HlxPaths.UserDir, "account.json");
+	private static string AccountFile => Path.Combine(HlxPaths.UserDir, "account.json");
 	private static volatile bool _loaded;
 	private static readonly object LoadLock = new();
 
@@ -125,10 +125,10 @@ public static class AccountSession
 		{
 			// A missing file leaves the empty session in place; a file holding JSON null also ends
 			// up as an empty session.
-			if (System.IO.File.Exists(File))
-				_s = JsonSerializer.Deserialize<Stored>(System.IO.File.ReadAllText(File), Json) ?? new();
+			if (File.Exists(AccountFile))
+				_stored = JsonSerializer.Deserialize<Stored>(File.ReadAllText(AccountFile), Json) ?? new();
 		}
-		catch { _s = new(); }
+		catch { _stored = new(); }
 		_loaded = true;
 		}
 	}
@@ -141,12 +141,12 @@ public static class AccountSession
 	{
 		try
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+			Directory.CreateDirectory(Path.GetDirectoryName(AccountFile)!);
 			// Writing to a side file and then moving it over the real one means a crash mid-write
 			// leaves the old account.json whole rather than a truncated one.
-			var tmp = File + ".tmp";
-			System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(_s, Json));
-			System.IO.File.Move(tmp, File, overwrite: true);
+			var tmp = AccountFile + ".tmp";
+			File.WriteAllText(tmp, JsonSerializer.Serialize(_stored, Json));
+			File.Move(tmp, AccountFile, overwrite: true);
 		}
 		catch { }
 	}
@@ -186,7 +186,7 @@ public static class AccountSession
 		var host = ""; try { host = SessionCrypto.HostFingerprint(); } catch { host = fp; }
 		// Null means "unknown", and Json drops null members, so the field is left out of the
 		// request rather than sent as false.
-		bool? ua = null; try { ua = _settings?.Invoke().HasUnattendedPassword; } catch { }
+		bool? unattended = null; try { unattended = _settings?.Invoke().HasUnattendedPassword; } catch { }
 		object? inventory = null;
 		// The six-hour clock only moves on a successful collect, so a failed collect is retried on
 		// the next call.
@@ -204,7 +204,7 @@ public static class AccountSession
 			deviceKey      = fp,
 			hostKey       = host,
 			macs          = string.Join(",", WakeOnLan.LocalMacs()),
-			unattended    = ua,
+			unattended    = unattended,
 			inventory,
 		};
 	}
@@ -251,7 +251,7 @@ public static class AccountSession
 	/// the latest state after the lock instead.
 	/// </summary>
 	private static readonly SemaphoreSlim Gate = new(1, 1);
-	private static Stored _s = new();
+	private static Stored _stored = new();
 
 	/// <summary>POST to the server, hand back (status, reply). Not serialized — callers lock where needed. Null reply with status 0 = unreachable.</summary>
 	private static async Task<(int status, AuthReply? reply)> PostAuthAsync(string path, object body, CancellationToken ct)
@@ -311,7 +311,7 @@ public static class AccountSession
 
 		await Gate.WaitAsync(ct).ConfigureAwait(false);
 		// A new sign-in clears the device list; the fire-and-forget refresh below fills it again.
-		try { _s.RefreshToken = r.RefreshToken!; _s.AccessToken = r.AccessToken ?? ""; _s.Account = r.Account; _s.Devices = new(); Save(); }
+		try { _stored.RefreshToken = r.RefreshToken!; _stored.AccessToken = r.AccessToken ?? ""; _stored.Account = r.Account; _stored.Devices = new(); Save(); }
 		finally { Gate.Release(); }
 		// Changed and the notices run after the lock is released, so handlers can read the session
 		// without waiting on Gate.
@@ -339,8 +339,8 @@ public static class AccountSession
 		{
 			// The old refresh token is captured before the state is wiped, so the logout call can
 			// still name it.
-			old = _s.RefreshToken;
-			_s = new Stored { Server = _s.Server };
+			old = _stored.RefreshToken;
+			_stored = new Stored { Server = _stored.Server };
 			Save();
 		}
 		finally { Gate.Release(); }
@@ -378,7 +378,7 @@ public static class AccountSession
 		// This blocks the calling thread for as long as a refresh holds Gate, which can be the
 		// whole network round trip.
 		Gate.Wait();
-		try { _s.AccessToken = ""; Save(); } finally { Gate.Release(); }
+		try { _stored.AccessToken = ""; Save(); } finally { Gate.Release(); }
 	}
 
 	/// <summary>The cached access token while it is still good; otherwise a new one obtained with the
@@ -388,11 +388,11 @@ public static class AccountSession
 	{
 		EnsureLoaded();
 		// No refresh token means signed out; there is nothing to renew, so nothing is sent.
-		if (_s.RefreshToken.Length == 0) return null;
+		if (_stored.RefreshToken.Length == 0) return null;
 
 		// No lock on this fast path: the refresh path below re-reads under the lock anyway.
-		var now = AccountToken.Peek(_s.AccessToken);
-		if (StillGood(now)) return _s.AccessToken;
+		var cached = AccountToken.Peek(_stored.AccessToken);
+		if (StillGood(cached)) return _stored.AccessToken;
 
 		// These flags carry the outcome past the lock, so events and notices fire only after Gate
 		// is released.
@@ -406,18 +406,18 @@ public static class AccountSession
 		// Two callers that both saw a stale token must not both spend the rotating
 		// refresh token — the second loses and would otherwise sign the device out.
 		// Re-check under the lock and ride the first one's refresh.
-		now = AccountToken.Peek(_s.AccessToken);
+		cached = AccountToken.Peek(_stored.AccessToken);
 		// An early return still passes through the finally, so Gate is released.
-		if (StillGood(now)) return _s.AccessToken;
+		if (StillGood(cached)) return _stored.AccessToken;
 
 		var id = _identity?.Invoke() ?? LocalIdentity.Load();
 		var (status, r) = await PostAuthAsync("/api/v1/auth/refresh",
-			new { refreshToken = _s.RefreshToken, deviceId = id.DeviceId, deviceInfo = DeviceInfo() }, ct).ConfigureAwait(false);
+			new { refreshToken = _stored.RefreshToken, deviceId = id.DeviceId, deviceInfo = DeviceInfo() }, ct).ConfigureAwait(false);
 
 		// Refused outright — this install must NOT keep riding the cached token.
 		if (status == 401)
 		{
-			_s = new Stored { Server = _s.Server };
+			_stored = new Stored { Server = _stored.Server };
 			Save();
 			changed = true; signedOut = true;
 			// Clearing _lastListed makes the next sign-in treat the listing state as unknown.
@@ -426,29 +426,29 @@ public static class AccountSession
 		}
 		else if (r?.Ok == true && !string.IsNullOrEmpty(r.AccessToken))
 		{
-			_s.AccessToken = r.AccessToken!;
+			_stored.AccessToken = r.AccessToken!;
 			// The rotated refresh token replaces the spent one.
-			if (!string.IsNullOrEmpty(r.RefreshToken)) _s.RefreshToken = r.RefreshToken;
+			if (!string.IsNullOrEmpty(r.RefreshToken)) _stored.RefreshToken = r.RefreshToken;
 			if (r.Account is not null)
 			{
 				// Only a plan or team change raises Changed; other account fields are updated
 				// without one.
-				changed = _s.Account?.Plan != r.Account.Plan || _s.Account?.Team != r.Account.Team;
-				if (_s.Account is { } before) {
+				changed = _stored.Account?.Plan != r.Account.Plan || _stored.Account?.Team != r.Account.Team;
+				if (_stored.Account is { } before) {
 					// The old plan is kept only when the plan itself changed, so a team rename
 					// alone posts no plan-change notice.
-					if (_s.Account.Plan != r.Account.Plan) { oldPlan = _s.Account.Plan; oldLabel = _s.Account.PlanLabel; }
+					if (_stored.Account.Plan != r.Account.Plan) { oldPlan = _stored.Account.Plan; oldLabel = _stored.Account.PlanLabel; }
 				}
-				_s.Account = r.Account;
+				_stored.Account = r.Account;
 				fresh = r.Account;
 			}
 			Save();
-			token = _s.AccessToken;
+			token = _stored.AccessToken;
 		}
 		else
 		{
 			// Unreachable / server error: a token we can still spend beats refusing.
-			token = now is { Expired: false } ? _s.AccessToken : null;
+			token = cached is { Expired: false } ? _stored.AccessToken : null;
 			// This is set only when no token could be handed back; a still-spendable cached token
 			// counts as reachable.
 			unreachable = token is null;
@@ -546,7 +546,7 @@ public static class AccountSession
 			await Gate.WaitAsync(ct).ConfigureAwait(false);
 			// The list is written only after the server answered; a failed fetch keeps the
 			// previous list.
-			try { _s.Devices = list; Save(); } finally { Gate.Release(); }
+			try { _stored.Devices = list; Save(); } finally { Gate.Release(); }
 			Changed?.Invoke();
 			return list;
 		}
@@ -563,7 +563,6 @@ public static class AccountSession
 				using var req = new HttpRequestMessage(HttpMethod.Post, Server + "/api/v1/devices/self") { Content = JsonContent.Create(DeviceInfo(), options: Json) };
 				req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 				using var res = await Http.SendAsync(req, ct).ConfigureAwait(false);
-				_ = res;
 			}
 		catch { }
 	}

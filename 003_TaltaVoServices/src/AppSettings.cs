@@ -14,15 +14,15 @@ public sealed class AppSettings
 
     public bool UseRelay { get; set; } = true;
     public string RelayHost { get; set; } = "";
-    public int RelayPort { get; set; } = 48811;
+    public int RelayPort { get; set; } = RelayDefaults.Port;
     /// <summary>Empty = the stock network's address. A retired entry is ignored.</summary>
     public string EffectiveRelayHost =>
         !string.IsNullOrWhiteSpace(RelayHost) && !RelayDefaults.IsRetired(RelayHost)
-            ? RelayHost.Trim() : "203.0.113.10";
+            ? RelayHost.Trim() : RelayDefaults.Host;
     /// <summary>
     /// A zero or negative port means the default port.
     /// </summary>
-    public int EffectiveRelayPort => RelayPort > 0 ? RelayPort : 48811;
+    public int EffectiveRelayPort => RelayPort > 0 ? RelayPort : RelayDefaults.Port;
     public string RelayFingerprint { get; set; } = "";
     public string RelayLastGood { get; set; } = "";
 
@@ -163,8 +163,8 @@ public sealed class AppSettings
     public bool RecordOutgoing { get; set; }
     public string RecordingDir { get; set; } = "";
 
-    // A videos folder not made yet still names its path; without DoNotVerify it came back "",
-    // and recordings went to a folder under the working directory.
+    // DoNotVerify gives the videos folder's path even before the folder exists, so recordings
+    // never fall back to a folder under the working directory.
     public string EffectiveRecordingDir =>
         !string.IsNullOrWhiteSpace(RecordingDir) ? RecordingDir
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "TaltaVo");
@@ -187,15 +187,15 @@ public sealed class AppSettings
 
     public bool PhoneSharingOnStart { get; set; }
 
-    static string File => HlxPaths.SettingsFile;
+    static string SettingsPath => HlxPaths.SettingsFile;
 
     public static AppSettings Load()
     {
         try
         {
-            if (System.IO.File.Exists(File))
+            if (File.Exists(SettingsPath))
             {
-                var s = JsonSerializer.Deserialize<AppSettings>(System.IO.File.ReadAllText(File)) ?? new();
+                var s = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new();
                 // Migrated files are written back at once; a failed write still returns the
                 // migrated settings.
                 if (s.Migrate()) { try { s.Save(); } catch { } }
@@ -248,8 +248,8 @@ public sealed class AppSettings
     {
         SettingsVersion = CurrentVersion;
         // Creates the folder on first save; errors propagate to the caller, unlike in Load.
-        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(File)!);
-        System.IO.File.WriteAllText(File, JsonSerializer.Serialize(this,
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(this,
             new JsonSerializerOptions { WriteIndented = true }));
     }
 }

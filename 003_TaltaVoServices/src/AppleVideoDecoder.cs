@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using TaltaVo.Capture;
+using TaltaVo.Core.Protocol;
 
 namespace TaltaVo.Services;
 
@@ -15,12 +16,10 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
     /// kCVPixelFormatType_420YpCbCr8BiPlanarVideoRange.
     const uint Format420v = 0x34323076;
 
-    const byte CodecH264 = 1, CodecH265 = 2;
-
     readonly int _w, _h;
     nint _format, _session;
     readonly bool _hevc;
-    System.Runtime.InteropServices.GCHandle _self;
+    GCHandle _self;
 
     // Back-channel for the callback: where to paint, straight into the view's
     // frame buffer. Kept per decode and cleared after.
@@ -108,14 +107,14 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
         }
     }
 
-    public AppleVideoDecoder(int width, int height, byte codec = CodecH264)
+    public AppleVideoDecoder(int width, int height, byte codec = VideoHeader.CodecH264)
     {
         if (!Available) throw new PlatformNotSupportedException("VideoToolbox is only on Apple systems.");
-        if (codec == CodecH265 && !SupportsH265)
+        if (codec == VideoHeader.CodecH265 && !SupportsH265)
             throw new PlatformNotSupportedException("no H.265 decoder on this device");
         _w = width; _h = height;
-        _hevc = codec == CodecH265;
-        _self = System.Runtime.InteropServices.GCHandle.Alloc(this);
+        _hevc = codec == VideoHeader.CodecH265;
+        _self = GCHandle.Alloc(this);
     }
 
     public unsafe bool Decode(ReadOnlySpan<byte> accessUnit, ReadOnlySpan<byte> tileMask, int tile,
@@ -176,9 +175,9 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
         {
             fixed (byte* p = avcc) Check(CMBlockBufferReplaceDataBytes(p, block, 0, (nuint)total), "block copy");
 
-            nuint adsz = (nuint)total;
+            nuint sampleSize = (nuint)total;
             // One sample of total bytes with no timing entries, described by the current format.
-            Check(CMSampleBufferCreateReady(0, block, _format, 1, 0, 0, 1, &adsz, out nint sample), "sample buffer");
+            Check(CMSampleBufferCreateReady(0, block, _format, 1, 0, 0, 1, &sampleSize, out nint sample), "sample buffer");
             try
             {
                 // The callback paints with these values. They are set before the decode call
@@ -207,14 +206,14 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
         try
         {
             // The constant is a CFStringRef global; dereference it.
-            var cvh = System.Runtime.InteropServices.NativeLibrary.Load(CV);
-            var cf = System.Runtime.InteropServices.NativeLibrary.Load(CF);
+            var coreVideo = NativeLibrary.Load(CV);
+            var cf = NativeLibrary.Load(CF);
             // The export is the address of the global, so one read yields the CFStringRef key
             // itself.
-            nint key = Marshal.ReadIntPtr(System.Runtime.InteropServices.NativeLibrary.GetExport(
-                cvh, "kCVPixelBufferPixelFormatTypeKey"));
-            nint keyCb = System.Runtime.InteropServices.NativeLibrary.GetExport(cf, "kCFTypeDictionaryKeyCallBacks");
-            nint valCb = System.Runtime.InteropServices.NativeLibrary.GetExport(cf, "kCFTypeDictionaryValueCallBacks");
+            nint key = Marshal.ReadIntPtr(NativeLibrary.GetExport(
+                coreVideo, "kCVPixelBufferPixelFormatTypeKey"));
+            nint keyCb = NativeLibrary.GetExport(cf, "kCFTypeDictionaryKeyCallBacks");
+            nint valCb = NativeLibrary.GetExport(cf, "kCFTypeDictionaryValueCallBacks");
 
             int f = (int)Format420v;
             nint num = CFNumberCreate(0, 3 /* kCFNumberSInt32Type */, &f);
@@ -242,7 +241,7 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
         {
             // refCon is the GCHandle allocated in the constructor. It stays valid until Dispose
             // frees it.
-            var self = System.Runtime.InteropServices.GCHandle.FromIntPtr(refCon).Target as AppleVideoDecoder;
+            var self = GCHandle.FromIntPtr(refCon).Target as AppleVideoDecoder;
             self?.OnPicture(imageBuffer);
         }
         catch { /* never let an exception cross the native boundary */ }
@@ -296,8 +295,8 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
         if (next.Width != w || next.Height != h)
         {
             next.Width = w; next.Height = h; next.Interleaved = true;
-            next.YStride = (int)w; next.Y = new byte[w * h];
-            next.UStride = (int)w; next.U = new byte[w * (h / 2)];
+            next.YStride = w; next.Y = new byte[w * h];
+            next.UStride = w; next.U = new byte[w * (h / 2)];
             next.VStride = 0; next.V = [];
         }
 
@@ -305,9 +304,9 @@ public sealed partial class AppleVideoDecoder : IVideoDecoder, IYuvSource, IDefe
         fixed (byte* dv = next.U)
         {
             for (int r = 0; r < h; r++)
-                Buffer.MemoryCopy(yP + (long)r * yRow, dy + (long)r * w, (long)w, (long)w);
+                Buffer.MemoryCopy(yP + (long)r * yRow, dy + (long)r * w, w, w);
             for (int r = 0; r < h / 2; r++)
-                Buffer.MemoryCopy(uvP + (long)r * uvRow, dv + (long)r * w, (long)w, (long)w);
+                Buffer.MemoryCopy(uvP + (long)r * uvRow, dv + (long)r * w, w, w);
         }
 
         // The swap and sequence bump happen under Gate so readers of Latest holding the lock never

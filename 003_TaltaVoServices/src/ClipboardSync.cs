@@ -4,8 +4,9 @@ using TaltaVo.Capture.Windows;
 
 /// <summary>
 /// Polls the OS clipboard (event-free — see <see cref="Win32Clipboard"/>) and emits changed text. The caller
-/// (Session) gates delivery by the clipboard scope + connection state; this class only detects authorship
-/// (local change vs a value it just applied from the peer) and the size cap, so nothing loops and nothing big travels.
+/// (ViewerClient or ShareService) gates delivery by the clipboard scope + connection state; this class only
+/// detects authorship (local change vs a value it just applied from the peer) and the size cap, so nothing loops
+/// and nothing big travels.
 /// </summary>
 public sealed class ClipboardSync : IDisposable
 {
@@ -14,7 +15,7 @@ public sealed class ClipboardSync : IDisposable
     /// </summary>
     public const int MaxBytes = 4 * 1024 * 1024;
 
-    /// <summary>The non-Windows clipboard bridge, injected by the client (WPF). Null on the headless host / a pure
+    /// <summary>The non-Windows clipboard bridge, injected by the client (Avalonia). Null on the headless host / a pure
     /// machine-to-machine context where no local OS clipboard is reachable.</summary>
     public static IClipboardBackend? Backend { get; set; }
 

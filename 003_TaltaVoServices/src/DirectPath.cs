@@ -6,7 +6,7 @@ namespace TaltaVo.Services;
 /// <summary>
 /// The direct leg, once the punch has found a peer. Direct QUIC is used where both ends
 /// have agreed to it and the machine supports it. Otherwise, or when QUIC does not come
-/// through, HLIV runs as the reliable UDP stream over the hole.
+/// through, the session's message stream runs as the reliable UDP stream over the hole.
 /// </summary>
 public static class DirectPath
 {

@@ -16,13 +16,13 @@ public sealed class LocalIdentity
     public string DeviceName { get; set; } = Environment.MachineName;
     public Guid DeviceId { get; set; }
 
-    static string File => Path.Combine(HlxPaths.DataDir, "identity.json");
+    static string IdentityFile => Path.Combine(HlxPaths.DataDir, "identity.json");
 
     /// <summary>The kept identity; the first call on a device makes one and saves it.</summary>
     public static LocalIdentity Load()
     {
         LocalIdentity? id = null;
-        try { if (System.IO.File.Exists(File)) id = JsonSerializer.Deserialize<LocalIdentity>(System.IO.File.ReadAllText(File)); }
+        try { if (File.Exists(IdentityFile)) id = JsonSerializer.Deserialize<LocalIdentity>(File.ReadAllText(IdentityFile)); }
         catch { }
         id ??= new LocalIdentity();
         bool changed = false;
@@ -36,9 +36,9 @@ public sealed class LocalIdentity
     public void Save()
     {
         Directory.CreateDirectory(HlxPaths.DataDir);
-        var tmp = File + ".tmp";
-        System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
-        System.IO.File.Move(tmp, File, overwrite: true);
+        var tmp = IdentityFile + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(tmp, IdentityFile, overwrite: true);
     }
 
     /// <summary>A new ID for this device; the old one stops reaching it.</summary>

@@ -9,8 +9,9 @@ using System.Runtime.Versioning;
 namespace TaltaVo.Services;
 
 /// <summary>
-/// HLIV carried over a direct QUIC connection on the punched port. The host listens, the
-/// viewer connects, and a single bidirectional stream carries the session.
+/// The session's message stream carried over a direct QUIC connection on the punched port.
+/// The host listens, the viewer connects, and a single bidirectional stream carries the
+/// session.
 /// </summary>
 public static class QuicDirect
 {

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using TaltaVo.Capture;
 using TaltaVo.Capture.Windows;
 using TaltaVo.Core.Protocol;
+using TaltaVo.Core.Tiles;
 using TaltaVo.Services.Audio;
 using TaltaVo.Services.Daemon;
 using TaltaVo.Services.Mac;
@@ -51,7 +52,7 @@ public sealed class ShareService : IAsyncDisposable
     string? _supportCode;
     int _nextPid, _controllerPid;
     VoiceSender? _sound, _talkBack;
-    FileSystemWatcher? _print;
+    FileSystemWatcher? _printWatcher;
 
     static readonly string[] Colors = ["#2F8BFF", "#2EE59D", "#FFB224", "#FF5F7A", "#B57BFF", "#22D3EE"];
 
@@ -160,8 +161,8 @@ public sealed class ShareService : IAsyncDisposable
         try
         {
             Directory.CreateDirectory(RemotePrint.OutputDir);
-            _print = new FileSystemWatcher(RemotePrint.OutputDir) { EnableRaisingEvents = true };
-            _print.Created += (_, e) => Safe.Fire(SendPrintedAsync(e.FullPath), "remote print");
+            _printWatcher = new FileSystemWatcher(RemotePrint.OutputDir) { EnableRaisingEvents = true };
+            _printWatcher.Created += (_, e) => Safe.Fire(SendPrintedAsync(e.FullPath), "remote print");
             Say("remote print: printed files go to the viewer");
         }
         catch (Exception e) { Say("remote print unavailable: " + e.Message); }
@@ -260,7 +261,7 @@ public sealed class ShareService : IAsyncDisposable
                 && !string.Equals(expected, viewerKey, StringComparison.OrdinalIgnoreCase))
             {
                 Say($"{offer.FromName}: refused, its device key is not the one expected");
-                await stream.SendAsync(11, new SessionMessage { T = SessionMessage.Denied, Text = SessionMessage.DeviceKeyMismatch }.Encode(), ct).ConfigureAwait(false);
+                await stream.SendAsync(Channels.TypeSession, new SessionMessage { T = SessionMessage.Denied, Text = SessionMessage.DeviceKeyMismatch }.Encode(), ct).ConfigureAwait(false);
                 return;
             }
             if (viewerKey.Length > 0 && _learnKeys.TryRemove(offer.FromId, out _))
@@ -277,7 +278,7 @@ public sealed class ShareService : IAsyncDisposable
         using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
         wait.CancelAfter(TimeSpan.FromSeconds(15));
         var (type, payload) = await stream.ReceiveAsync(wait.Token).ConfigureAwait(false);
-        var ticket = type == 12 ? System.Text.Encoding.ASCII.GetString(payload.Span) : "";
+        var ticket = type == Channels.TypeTicket ? System.Text.Encoding.ASCII.GetString(payload.Span) : "";
         // A relayed session's place is taken once: the first of its direct tickets used ends the other.
         if (_directTickets.TryRemove(ticket, out var approved) && Interlocked.Exchange(ref approved.From.DirectTaken, 1) == 0) return approved;
         var parts = ticket.Split(':');
@@ -295,7 +296,7 @@ public sealed class ShareService : IAsyncDisposable
             _ => "The remote PC refused the session.",
         };
         Say($"LAN viewer {offer?.FromName ?? "without a ticket"} refused");
-        await stream.SendAsync(11, new SessionMessage { T = SessionMessage.Denied, Text = why }.Encode(), ct).ConfigureAwait(false);
+        await stream.SendAsync(Channels.TypeSession, new SessionMessage { T = SessionMessage.Denied, Text = why }.Encode(), ct).ConfigureAwait(false);
         return (null, null);
     }
 
@@ -318,7 +319,7 @@ public sealed class ShareService : IAsyncDisposable
             Link = new LinkEstimator(_fps, direct: via != "relay"),
             QualityOverride = Quality is >= 0 and <= 2 ? Quality : -1,
         };
-        var files = ctx.Files = new FileTransferEngine((p, _) => { ctx.Outbox.EnqueueBulk(9, p); return ValueTask.CompletedTask; },
+        var files = ctx.Files = new FileTransferEngine((p, _) => { ctx.Outbox.EnqueueBulk(Channels.TypeFile, p); return ValueTask.CompletedTask; },
             DownloadDir.Length > 0 ? DownloadDir : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "TaltaVo"));
         files.Changed += t => TransferChanged?.Invoke(t);
         files.Log += l => Say("files: " + l);
@@ -330,7 +331,7 @@ public sealed class ShareService : IAsyncDisposable
             {
                 Say(moving is null ? $"{ctx.Name} connected ({via})" : $"{ctx.Name} moved to {via}");
                 ctx.Clipboard = new ClipboardSync(AllowClipboard);
-                ctx.Clipboard.LocalChanged += text => { if (AllowClipboard) ctx.Outbox.EnqueueSmall(7, Channels.Text(text)); };
+                ctx.Clipboard.LocalChanged += text => { if (AllowClipboard) ctx.Outbox.EnqueueSmall(Channels.TypeClipboard, Channels.Text(text)); };
                 Interlocked.CompareExchange(ref _controllerPid, ctx.Pid, 0);
                 ctx.Pipe = HostPipeline.Create(ctx.DisplayIndex, Say);
                 if (moving is not null) moving.Moved = true;
@@ -416,13 +417,13 @@ public sealed class ShareService : IAsyncDisposable
 
     long _sentBytes;
 
-    static void Small(SessionContext ctx, SessionMessage m) => ctx.Outbox.EnqueueSmall(11, m.Encode());
+    static void Small(SessionContext ctx, SessionMessage m) => ctx.Outbox.EnqueueSmall(Channels.TypeSession, m.Encode());
 
     void SendHello(SessionContext ctx)
     {
         var pipe = ctx.Pipe!;
         var hello = new byte[HelloMessage.Size];
-        new HelloMessage((ushort)pipe.Width, (ushort)pipe.Height, 64).Write(hello);
+        new HelloMessage((ushort)pipe.Width, (ushort)pipe.Height, TileGrid.DefaultTileSize).Write(hello);
         ctx.Outbox.EnqueueSmall(1, hello);
         Small(ctx, new SessionMessage { T = SessionMessage.Displays, Items = pipe.Displays, Current = ctx.DisplayIndex });
     }
@@ -541,7 +542,7 @@ public sealed class ShareService : IAsyncDisposable
                 }
                 if (encoder is null)
                 {
-                    encoder = new FrameEncoder(pipe.Width, pipe.Height, 64);
+                    encoder = new FrameEncoder(pipe.Width, pipe.Height, TileGrid.DefaultTileSize);
                     bgra = new byte[pipe.Width * pipe.Height * 4];
                 }
                 if (ctx.KeyframeWanted) { ctx.KeyframeWanted = false; encoder.RequestKeyframe(); }
@@ -557,17 +558,17 @@ public sealed class ShareService : IAsyncDisposable
                     if ((OperatingSystem.IsMacOS() || OperatingSystem.IsIOS()) && HostPipeline.UseHardwareEncoder
                         && ctx.WantCodec > 0 && ctx.QualityOverride != 2 && !noVideo)
                     {
-                        var codec = (byte)(ctx.WantCodec == 2 && AllowH265 && !noH265 ? 2 : 1);
+                        var codec = ctx.WantCodec == VideoHeader.CodecH265 && AllowH265 && !noH265 ? VideoHeader.CodecH265 : VideoHeader.CodecH264;
                         if (video is AppleVideoEncoder { } was && was.Codec != codec) { video.Dispose(); video = null; }
                         if (video is null)
                         {
                             ctx.Link!.SetResolution(pipe.Width, pipe.Height);
                             video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec);
                             // H.265 that can't open is tried as H.264 before video is given up.
-                            if (video is null && codec == 2)
+                            if (video is null && codec == VideoHeader.CodecH265)
                             {
                                 noH265 = true;
-                                video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec = 1);
+                                video = AppleVideoEncoder.Create(pipe.Width, pipe.Height, ctx.Link.VideoKbps, Say, codec = VideoHeader.CodecH264);
                             }
                             noVideo = video is null;
                             encoder.RequestKeyframe();
@@ -690,27 +691,27 @@ public sealed class ShareService : IAsyncDisposable
         {
             var (type, payload) = await stream.ReceiveAsync(ct).ConfigureAwait(false);
             // A files-only connection carries files and chat.
-            if (filesOnly && type is not (8 or 9)) continue;
+            if (filesOnly && type is not (Channels.TypeChat or Channels.TypeFile)) continue;
             switch (type)
             {
                 case 3 when payload.Length >= InputMessage.Size:
                     OnInput(ctx, InputMessage.Read(payload.Span));
                     break;
-                case 7:
+                case Channels.TypeClipboard:
                     if (AllowClipboard) ctx.Clipboard?.ApplyRemote(Channels.Text(payload.Span));
                     break;
-                case 8:
+                case Channels.TypeChat:
                     OnChat(ctx, Channels.Text(payload.Span));
                     break;
-                case 9:
+                case Channels.TypeFile:
                     if (AllowFileTransfer && ctx.FilesOk) await ctx.Files!.HandleAsync(payload, ct).ConfigureAwait(false);
                     else if (FileTransferEngine.Refusal(payload, "File transfer is switched off on this computer.") is { } no)
-                        ctx.Outbox.EnqueueBulk(9, no);
+                        ctx.Outbox.EnqueueBulk(Channels.TypeFile, no);
                     break;
-                case 11 when SessionMessage.Decode(payload.Span) is { } m:
+                case Channels.TypeSession when SessionMessage.Decode(payload.Span) is { } m:
                     OnSession(ctx, m);
                     break;
-                case 14:
+                case Channels.TypeVoice:
                     (ctx.VoiceIn ??= AudioReceiver.TryCreate())?.Push(payload.Span);
                     break;
             }
@@ -761,7 +762,7 @@ public sealed class ShareService : IAsyncDisposable
     /// <summary>Chat from the person at this computer to every viewer.</summary>
     public void SendChat(string text)
     {
-        foreach (var c in _sessions.Keys.Where(c => !c.Moved)) c.Outbox.EnqueueSmall(8, Channels.Text(text));
+        foreach (var c in _sessions.Keys.Where(c => !c.Moved)) c.Outbox.EnqueueSmall(Channels.TypeChat, Channels.Text(text));
     }
 
     /// <summary>This computer's microphone to the viewers. True when it is now on.</summary>
@@ -773,7 +774,7 @@ public sealed class ShareService : IAsyncDisposable
             foreach (var c in Viewers()) Small(c, new SessionMessage { T = SessionMessage.Voice, On = false });
             return false;
         }
-        _talkBack ??= VoiceSender.Start(p => { foreach (var c in Viewers()) c.Outbox.EnqueueSmall(14, p); return ValueTask.CompletedTask; });
+        _talkBack ??= VoiceSender.Start(p => { foreach (var c in Viewers()) c.Outbox.EnqueueSmall(Channels.TypeVoice, p); return ValueTask.CompletedTask; });
         if (_talkBack is null) return false;
         foreach (var c in Viewers()) Small(c, new SessionMessage { T = SessionMessage.Voice, On = true });
         return true;
@@ -814,7 +815,7 @@ public sealed class ShareService : IAsyncDisposable
                 ctx.KeyframeWanted = true;
                 break;
             case SessionMessage.Codecs:
-                ctx.WantCodec = m.CodecList?.FirstOrDefault() ?? 1;
+                ctx.WantCodec = m.CodecList?.FirstOrDefault() ?? VideoHeader.CodecH264;
                 ctx.HalfVideo = m.HalfVideo == true;
                 break;
             case SessionMessage.LowBandwidth:
@@ -902,7 +903,7 @@ public sealed class ShareService : IAsyncDisposable
         {
             if (AllowFileTransfer && ctx.FilesOk) await SendToClipAsync(ctx, Win32Clipboard.GetFiles(), SessionMessage.ClipReady).ConfigureAwait(false);
         }
-        else if (Win32Clipboard.GetText() is { Length: > 0 } text) ctx.Outbox.EnqueueSmall(7, Channels.Text(text));
+        else if (Win32Clipboard.GetText() is { Length: > 0 } text) ctx.Outbox.EnqueueSmall(Channels.TypeClipboard, Channels.Text(text));
     }
 
     void Act(SessionContext ctx, string action, bool on)
@@ -917,7 +918,7 @@ public sealed class ShareService : IAsyncDisposable
         if (!on || !AllowSound) { ctx.AudioSink = null; }
         else
         {
-            ctx.AudioSink = p => ctx.Outbox.EnqueueSmall(13, p);
+            ctx.AudioSink = p => ctx.Outbox.EnqueueSmall(Channels.TypeAudio, p);
             // Only the computer's own sound: without a capture device nothing is sent (null would mean the microphone).
             _sound ??= AudioPlatform.CreateCapture() is { } capture ? VoiceSender.Start(p =>
             {
@@ -941,7 +942,7 @@ public sealed class ShareService : IAsyncDisposable
         foreach (var c in _sessions.Keys) try { c.Cts.Cancel(); } catch { }
         Interlocked.Exchange(ref _sound, null)?.Dispose();
         Interlocked.Exchange(ref _talkBack, null)?.Dispose();
-        _print?.Dispose();
+        _printWatcher?.Dispose();
         await Task.Delay(50).ConfigureAwait(false);
         _cts.Dispose();
     }

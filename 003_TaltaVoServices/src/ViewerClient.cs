@@ -114,7 +114,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
         FilesOnly = filesOnly;
         // A files-only session never syncs the clipboard.
         if (filesOnly) clipboardEnabled = false;
-        Files = new FileTransferEngine(SendRawAsync(9),
+        Files = new FileTransferEngine(SendRawAsync(Channels.TypeFile),
             downloadDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Downloads", "TaltaVo"))
         {
@@ -125,7 +125,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
         Files.Changed += t => TransferChanged?.Invoke(t);
         Files.Log += l => Log?.Invoke("files: " + l);
         Clipboard = new ClipboardSync(clipboardEnabled && !playback);
-        Clipboard.LocalChanged += text => SendAsync(7, Channels.Text(text));
+        Clipboard.LocalChanged += text => SendAsync(Channels.TypeClipboard, Channels.Text(text));
     }
 
     private Func<byte[], CancellationToken, ValueTask> SendRawAsync(byte type) =>
@@ -246,7 +246,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
         {
             try
             {
-                await stream.SendAsync(12, Encoding.ASCII.GetBytes(ticket), secureCts.Token)
+                await stream.SendAsync(Channels.TypeTicket, Encoding.ASCII.GetBytes(ticket), secureCts.Token)
                     .ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -277,11 +277,11 @@ public sealed partial class ViewerClient : IAsyncDisposable
         // The first message must be the hello, or a "denied" session message, which is turned into
         // the matching exception.
         var (type, payload) = await stream.ReceiveAsync(ct).ConfigureAwait(false);
-        if (type == 11 &&
-            SessionMessage.Decode(payload.Span) is { T: "denied" } denied)
+        if (type == Channels.TypeSession &&
+            SessionMessage.Decode(payload.Span) is { T: SessionMessage.Denied } denied)
         {
             stream.Dispose();
-            if (denied.Text == "devicekey")
+            if (denied.Text == SessionMessage.DeviceKeyMismatch)
                 throw new DeviceKeyRefusedException();
             throw new InvalidOperationException(denied.Text ?? "The remote PC refused the session.");
         }
@@ -440,7 +440,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
     public void SendInput(in InputMessage input)
     {
         if (_stream is null || _cts.IsCancellationRequested) return;
-        var buf = new byte[20]; input.Write(buf);
+        var buf = new byte[InputMessage.Size]; input.Write(buf);
         // Fire and forget: input must never block the UI thread.
         _ = SendAsync(3, buf);
     }
@@ -466,10 +466,10 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 if (Interlocked.CompareExchange(ref _sound, device, null) is not null)
                     device.Dispose();
             }
-            SendSession(new SessionMessage { T = "audio", On = true });
+            SendSession(new SessionMessage { T = SessionMessage.Audio, On = true });
             return true;
         }
-        SendSession(new SessionMessage { T = "audio", On = false });
+        SendSession(new SessionMessage { T = SessionMessage.Audio, On = false });
         // The off message goes out before the receiver is dropped, so packets still in flight find
         // no receiver and are ignored.
         Interlocked.Exchange(ref _sound, null)?.Dispose();
@@ -491,15 +491,15 @@ public sealed partial class ViewerClient : IAsyncDisposable
         if (on)
         {
             if (_talk is not null) return true;
-            var v = VoiceSender.Start(p => SendAsync(14, p));
+            var v = VoiceSender.Start(p => SendAsync(Channels.TypeVoice, p));
             if (v is null) return false;
             if (Interlocked.CompareExchange(ref _talk, v, null) is not null)
                 v.Dispose();
-            SendSession(new SessionMessage { T = "voice", On = true });
+            SendSession(new SessionMessage { T = SessionMessage.Voice, On = true });
             return true;
         }
         Interlocked.Exchange(ref _talk, null)?.Dispose();
-        SendSession(new SessionMessage { T = "voice", On = false });
+        SendSession(new SessionMessage { T = SessionMessage.Voice, On = false });
         return true;
     }
 
@@ -515,16 +515,16 @@ public sealed partial class ViewerClient : IAsyncDisposable
         _voiceIn?.Push(payload);
     }
 
-    public void SendChat(string text) => SendAsync(8, Channels.Text(text));
+    public void SendChat(string text) => SendAsync(Channels.TypeChat, Channels.Text(text));
 
-    public void SendSession(SessionMessage m) => SendAsync(11, m.Encode());
+    public void SendSession(SessionMessage m) => SendAsync(Channels.TypeSession, m.Encode());
 
     /// <summary>Ask to control the monitor at this index. The host answers with the new hello.</summary>
-    public void SwitchDisplay(int index) => SendSession(new SessionMessage { T = "switchDisplay", Index = index });
+    public void SwitchDisplay(int index) => SendSession(new SessionMessage { T = SessionMessage.SwitchDisplay, Index = index });
 
     /// <summary>Ask for streaming quality. Always lossless (2) when this viewer cannot show the
     /// video track.</summary>
-    public void SetQuality(int mode) => SendSession(new SessionMessage { T = "quality", Index = VideoOk ? mode : 2 });
+    public void SetQuality(int mode) => SendSession(new SessionMessage { T = SessionMessage.Quality, Index = VideoOk ? mode : 2 });
 
     /// <summary>Whether a video decoder is available on this platform (see the factory below).</summary>
     public static bool CanDecodeVideo => OperatingSystem.IsWindows() || VideoDecoderFactory is not null
@@ -563,14 +563,14 @@ public sealed partial class ViewerClient : IAsyncDisposable
     }
 
     public void Draw(int id, string color, int width, List<int> points) =>
-        SendSession(new SessionMessage { T = "draw", Index = id, Text = color, Current = width, Points = points });
-    public void ClearDrawing() => SendSession(new SessionMessage { T = "drawClear" });
-    public void SetPrivacy(bool on) => SendSession(new SessionMessage { T = "privacy", On = on });
-    public void BlockRemoteInput(bool on) => SendSession(new SessionMessage { T = "blockInput", On = on });
-    public void RestartRemote() => SendSession(new SessionMessage { T = "restart" });
-    public void TerminalOpen() => SendSession(new SessionMessage { T = "termOpen" });
-    public void TerminalWrite(string text) => SendSession(new SessionMessage { T = "termIn", Text = text });
-    public void TerminalClose() => SendSession(new SessionMessage { T = "termClose" });
+        SendSession(new SessionMessage { T = SessionMessage.Draw, Index = id, Text = color, Current = width, Points = points });
+    public void ClearDrawing() => SendSession(new SessionMessage { T = SessionMessage.DrawClear });
+    public void SetPrivacy(bool on) => SendSession(new SessionMessage { T = SessionMessage.Privacy, On = on });
+    public void BlockRemoteInput(bool on) => SendSession(new SessionMessage { T = SessionMessage.BlockInput, On = on });
+    public void RestartRemote() => SendSession(new SessionMessage { T = SessionMessage.Restart });
+    public void TerminalOpen() => SendSession(new SessionMessage { T = SessionMessage.TerminalOpen });
+    public void TerminalWrite(string text) => SendSession(new SessionMessage { T = SessionMessage.TerminalIn, Text = text });
+    public void TerminalClose() => SendSession(new SessionMessage { T = SessionMessage.TerminalClose });
 
     private async ValueTask SendAsync(byte type, byte[] buf)
     {
@@ -629,20 +629,20 @@ public sealed partial class ViewerClient : IAsyncDisposable
     {
         switch (type)
         {
-            case 11 when SessionMessage.Decode(payload.Span) is { } msg:
-                if (msg.T == "caps")
+            case Channels.TypeSession when SessionMessage.Decode(payload.Span) is { } msg:
+                if (msg.T == SessionMessage.Capabilities)
                 {
                     Capabilities = msg;
                     if (!string.IsNullOrEmpty(msg.HostName)) HostName = msg.HostName;
                 }
-                if (msg.T == "voice")
+                if (msg.T == SessionMessage.Voice)
                 {
                     RemoteTalking?.Invoke(msg.On == true);
                     // Close our receiving side too once the host stops talking.
                     if (msg.On != true)
                         Interlocked.Exchange(ref _voiceIn, null)?.Dispose();
                 }
-                else if (msg.T == "displays")
+                else if (msg.T == SessionMessage.Displays)
                 {
                     Displays = msg.Items ?? new();
                     CurrentDisplay = msg.Current ?? 0;
@@ -657,7 +657,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
                     Interlocked.Add(ref _bytes, payload.Length + 5);
                 DecodeOne(type, payload);
                 break;
-            case 4 when payload.Length >= 12:
+            case 4 when payload.Length >= StatsMessage.Size:
                 var stats = StatsMessage.Read(payload.Span);
                 // The ping token is the sender's Environment.TickCount. Subtracting it with int
                 // arithmetic handles wraparound, and Max(0, …) clamps a negative result.
@@ -667,23 +667,23 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 Stats.HostFps = stats.HostFps;
                 Stats.HostInFlight = stats.InFlight;
                 break;
-            case 5 when payload.Length >= 21:
+            case 5 when payload.Length >= CursorMessage.HeaderSize:
             {
                 var cursor = CursorMessage.Read(payload.Span, out var shape);
                 CursorUpdated?.Invoke(cursor, shape.IsEmpty ? null : shape.ToArray());
                 break;
             }
-            case 7:
+            case Channels.TypeClipboard:
                 var text = Channels.Text(payload.Span);
                 Clipboard.ApplyRemote(text);
                 ClipboardReceived?.Invoke(text);
                 break;
-            case 8:
+            case Channels.TypeChat:
                 ChatReceived?.Invoke(Channels.Text(payload.Span));
                 break;
-            case 13: _sound?.Push(payload.Span); break;
-            case 14: OnVoicePacket(payload.Span); break;
-            case 9:
+            case Channels.TypeAudio: _sound?.Push(payload.Span); break;
+            case Channels.TypeVoice: OnVoicePacket(payload.Span); break;
+            case Channels.TypeFile:
                 await Files.HandleAsync(payload, ct).ConfigureAwait(false);
                 break;
         }
@@ -752,8 +752,8 @@ public sealed partial class ViewerClient : IAsyncDisposable
         // bitstream.
         var span = payload.Span;
         var header = VideoHeader.Read(span);
-        var mask = span.Slice(8, (int)header.MaskBytes);
-        var data = span.Slice(8 + (int)header.MaskBytes);
+        var mask = span.Slice(VideoHeader.Size, (int)header.MaskBytes);
+        var data = span.Slice(VideoHeader.Size + (int)header.MaskBytes);
         var frame = Decoder!;
         if (!VideoOk)
         {
@@ -762,12 +762,12 @@ public sealed partial class ViewerClient : IAsyncDisposable
             return header.FrameId;
         }
         // 2 = H.265, 1 = H.264
-        var wantCodec = header.CodecId == 2 ? (byte)2 : (byte)1;
+        var wantCodec = header.CodecId == VideoHeader.CodecH265 ? VideoHeader.CodecH265 : VideoHeader.CodecH264;
         // Decode exactly what was sent, or count the frame as dropped.
         var wantHalf = header.Half && CanShowHalfVideo
                        && frame.Width % 2 == 0 && frame.Height % 2 == 0 && frame.TileSize % 2 == 0;
         if (header.Half && !wantHalf) return header.FrameId;
-        if (wantCodec == 2 && _h265Broken) return header.FrameId;
+        if (wantCodec == VideoHeader.CodecH265 && _h265Broken) return header.FrameId;
         if (_video is not null && (_videoCodec != wantCodec || _videoHalf != wantHalf))
         {
             // The host switched codec or tile size. The outgoing decoder must finish the
@@ -809,7 +809,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 Log?.Invoke($"video decoder: {_video.Info} · {width}×{height}" +
                             (wantHalf ? $" (smart resolution, screen {frame.Width}×{frame.Height})" : ""));
             }
-            catch (Exception ex) when (wantCodec == 2)
+            catch (Exception ex) when (wantCodec == VideoHeader.CodecH265)
             {
                 H265Failed(ex.Message);
                 return header.FrameId;
@@ -839,11 +839,11 @@ public sealed partial class ViewerClient : IAsyncDisposable
         bool got;
         try
         {
-            var cpu = _video as IYuvSource;
+            var yuv = _video as IYuvSource;
             // A CPU-painting decoder may still hold the previous picture. It is flushed into the
             // full frame first, and if that happens the whole screen is reported as changed.
-            fullSizePending = cpu is not null && cpu.CpuPaint && CatchUpVideo();
-            var cpuPaint = _video is IYuvSource source && !source.CpuPaint;
+            fullSizePending = yuv is not null && yuv.CpuPaint && CatchUpVideo();
+            var gpuDraws = _video is IYuvSource source && !source.CpuPaint;
             if (_videoHalf && _halfFrame is not null && _halfAll is not null)
             {
                 // The row stride is half the screen width times 4 bytes. The all-ones mask makes
@@ -852,7 +852,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 var halfPending = _video is IDeferredPaint halfDeferred && halfDeferred.PaintPending;
                 // The tiles are recorded so that CatchUpVideo can later copy only these into the
                 // frame when the paint was deferred.
-                if (cpuPaint || halfPending) RememberDeferred(mask);
+                if (gpuDraws || halfPending) RememberDeferred(mask);
                 if (got && !halfPending)
                 {
                     // The quarter picture must become whole before the upscale reads it.
@@ -869,10 +869,10 @@ public sealed partial class ViewerClient : IAsyncDisposable
             {
                 got = _video.Decode(data, mask, frame.TileSize, frame.Frame, frame.Stride);
                 var fullPending = _video is IDeferredPaint fullDeferred && fullDeferred.PaintPending;
-                if (cpuPaint || fullPending) RememberDeferred(mask);
+                if (gpuDraws || fullPending) RememberDeferred(mask);
             }
         }
-        catch (Exception ex) when (wantCodec == 2)
+        catch (Exception ex) when (wantCodec == VideoHeader.CodecH265)
         {
             H265Failed(ex.Message);
             return header.FrameId;
@@ -903,7 +903,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 Log?.Invoke($"video: {_videoUnpainted} frames decoded without a picture (key={header.Keyframe}, {data.Length} B) — host stream not decodable here");
             // After 30 frames with no picture, H.265 is marked broken and H.264 is advertised for
             // the rest of the session.
-            if (wantCodec == 2 && _videoUnpainted >= 30)
+            if (wantCodec == VideoHeader.CodecH265 && _videoUnpainted >= 30)
             {
                 // An H.265 decoder that paints nothing: fall back to H.264.
                 _videoUnpainted = 0;
@@ -954,14 +954,14 @@ public sealed partial class ViewerClient : IAsyncDisposable
         {
             // An empty span stands for the whole picture. That covers the case where a frame with
             // an empty mask was deferred, or where no mask was recorded.
-            var half = _deferAll || _deferMask is null ? ReadOnlySpan<byte>.Empty : _deferMask;
+            var deferredMask = _deferAll || _deferMask is null ? ReadOnlySpan<byte>.Empty : _deferMask;
             if (_videoHalf && _halfFrame is not null)
             {
                 deferred.Materialize(_halfFrame, frame.Width / 2 * 4);
-                HalfVideo.Upscale(_halfFrame, frame.Width / 2, frame.Height / 2, half,
+                HalfVideo.Upscale(_halfFrame, frame.Width / 2, frame.Height / 2, deferredMask,
                                   frame.TileSize, frame.Frame, frame.Stride, frame.Width, frame.Height);
             }
-            else if (half.IsEmpty)
+            else if (deferredMask.IsEmpty)
             {
                 deferred.Materialize(frame.Frame, frame.Stride);
             }
@@ -971,7 +971,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
                 if (_catchFrame is null || _catchFrame.Length != frame.Frame.Length)
                     _catchFrame = new byte[frame.Frame.Length];
                 deferred.Materialize(_catchFrame, frame.Stride);
-                HalfVideo.CopyTiles(_catchFrame, frame.Frame, frame.Stride, half,
+                HalfVideo.CopyTiles(_catchFrame, frame.Frame, frame.Stride, deferredMask,
                                     frame.TileSize, frame.Width, frame.Height);
             }
         }
@@ -1007,9 +1007,9 @@ public sealed partial class ViewerClient : IAsyncDisposable
         var list = new List<int>();
         // H.265 goes first, and only when this device decodes it and it hasn't failed here. H.264
         // is always listed as the fallback.
-        if (PreferH265 && !_h265Broken && CanDecodeH265) list.Add(2);
-        list.Add(1);
-        SendSession(new SessionMessage { T = "codecs", CodecList = list,
+        if (PreferH265 && !_h265Broken && CanDecodeH265) list.Add(VideoHeader.CodecH265);
+        list.Add(VideoHeader.CodecH264);
+        SendSession(new SessionMessage { T = SessionMessage.Codecs, CodecList = list,
                                          HalfVideo = PreferSmartResolution && CanShowHalfVideo ? true : (bool?)null });
     }
 
@@ -1025,7 +1025,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
         // Replays never send requests, and the request is made at most once per session.
         if (_losslessAsked || _playback) return;
         _losslessAsked = true;
-        SendSession(new SessionMessage { T = "quality", Index = 2 });
+        SendSession(new SessionMessage { T = SessionMessage.Quality, Index = 2 });
         // And the full picture now.
         SendInput(InputMessage.Command(InputCommand.ForceKeyframe));
         Log?.Invoke("no video decoder on this device: lossless picture requested");
@@ -1145,7 +1145,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
             {
                 if (frame is not null && width > 0 && height > 0)
                 {
-                    var hello = new byte[10];
+                    var hello = new byte[HelloMessage.Size];
                     new HelloMessage((ushort)width, (ushort)height, (ushort)tile).Write(hello);
                     // The synthetic hello and snapshot use offset 0, so playback starts with a
                     // full picture.
@@ -1192,7 +1192,7 @@ public sealed partial class ViewerClient : IAsyncDisposable
     private static byte[] SnapshotFrame(byte[] frame, int width, int height, int tile, int stride)
     {
         using var encoder = new FrameEncoder(width, height, tile);
-        var packet = encoder.Encode(frame, stride).Item1;
+        var packet = encoder.Encode(frame, stride).Data;
         return packet.ToArray();
     }
 

@@ -55,18 +55,18 @@ public static class WebSessionCrypto
 
 		var lenBuf = new byte[2];
 		await ReadExactAsync(transport, lenBuf, ct).ConfigureAwait(false);
-		var vlen = BinaryPrimitives.ReadUInt16LittleEndian(lenBuf);
+		var sigLength = BinaryPrimitives.ReadUInt16LittleEndian(lenBuf);
 		// Bounds the allocation before reading; a P-256 P1363 signature is exactly 64 bytes, and
 		// VerifyHash decides the rest.
-		if (vlen < 32 || vlen > 256) throw new IOException("Bad browser signature.");
-		var vsig = new byte[vlen];
-		await ReadExactAsync(transport, vsig, ct).ConfigureAwait(false);
-		using (var vid = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = ToEcPoint(browserId) }))
+		if (sigLength < 32 || sigLength > 256) throw new IOException("Bad browser signature.");
+		var browserSig = new byte[sigLength];
+		await ReadExactAsync(transport, browserSig, ct).ConfigureAwait(false);
+		using (var browserIdKey = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = ToEcPoint(browserId) }))
 		{
 			// Covers the whole server hello including sig, so the browser's proof is tied to this
 			// host's reply. No keys exist until it passes.
-			var vt = SHA256.HashData(Concat("ZLW1-viewer"u8.ToArray(), hello, serverHello));
-			if (!vid.VerifyHash(vt, vsig, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+			var browserTranscript = SHA256.HashData(Concat("ZLW1-viewer"u8.ToArray(), hello, serverHello));
+			if (!browserIdKey.VerifyHash(browserTranscript, browserSig, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
 				throw new IOException("The browser could not prove its key.");
 		}
 		using var clientKey = ECDiffieHellman.Create(new ECParameters
@@ -74,9 +74,9 @@ public static class WebSessionCrypto
 		var shared = ecdh.DeriveRawSecretAgreement(clientKey.PublicKey);
 		// Goes in HKDF's salt position; the direction labels are the info, so each direction has
 		// its own key and both can start at sequence 0.
-		var info = SHA256.HashData(Concat(hello, serverHello));
-		var readKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, info, "zlw1 c2s"u8.ToArray());
-		var writeKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, info, "zlw1 s2c"u8.ToArray());
+		var salt = SHA256.HashData(Concat(hello, serverHello));
+		var readKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, salt, "zlw1 c2s"u8.ToArray());
+		var writeKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, salt, "zlw1 s2c"u8.ToArray());
 		CryptographicOperations.ZeroMemory(shared);
 		return (new WebSecureStream(transport, readKey, writeKey),
 			SessionCrypto.Fingerprint(cert),

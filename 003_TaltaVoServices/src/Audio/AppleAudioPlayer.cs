@@ -7,7 +7,7 @@ namespace TaltaVo.Services.Audio;
 public sealed class AppleAudioPlayer : IAudioPlayer, IDisposable
 {
     private const string AT = "/System/Library/Frameworks/AudioToolbox.framework/AudioToolbox";
-    private const int BufferBytes = 960 * 2 * 2;          // 20 ms of 48 kHz 16-bit stereo
+    private const int BufferBytes = AudioPlatform.FrameSamples * AudioPlatform.Channels * sizeof(short);   // 20 ms of 48 kHz 16-bit stereo
 
     [StructLayout(LayoutKind.Sequential)]
     private struct StreamDescription
@@ -52,7 +52,7 @@ public sealed class AppleAudioPlayer : IAudioPlayer, IDisposable
         var format = new StreamDescription
         {
             SampleRate = AudioPlatform.Rate, FormatId = 0x6C70636D /* 'lpcm' */, FormatFlags = 0xC /* signed, packed */,
-            BytesPerPacket = 4, FramesPerPacket = 1, BytesPerFrame = 4, ChannelsPerFrame = 2, BitsPerChannel = 16,
+            BytesPerPacket = 4, FramesPerPacket = 1, BytesPerFrame = 4, ChannelsPerFrame = AudioPlatform.Channels, BitsPerChannel = 16,
         };
         nint queue;
         if (AudioQueueNewOutput(&format, &OnBufferDone, GCHandle.ToIntPtr(_self), 0, 0, 0, &queue) != 0)

@@ -14,7 +14,7 @@ public static class HalfVideo
         int tx = (w + tile - 1) / tile, count = tx * ((h + tile - 1) / tile);
         for (int i = 0; i < count; i++)
         {
-            if (!On(mask, i)) continue;
+            if (!Selects(mask, i)) continue;
             int x0 = i % tx * tile, y0 = i / tx * tile;
             int x1 = Math.Min(w, x0 + tile), y1 = Math.Min(h, y0 + tile);
             for (int y = y0; y < y1; y++)
@@ -32,7 +32,7 @@ public static class HalfVideo
         int tx = (w + tile - 1) / tile, count = tx * ((h + tile - 1) / tile);
         for (int i = 0; i < count; i++)
         {
-            if (!On(mask, i)) continue;
+            if (!Selects(mask, i)) continue;
             int x0 = i % tx * tile, y0 = i / tx * tile;
             int bytes = (Math.Min(w, x0 + tile) - x0) * 4;
             for (int y = y0; y < Math.Min(h, y0 + tile); y++)
@@ -41,6 +41,6 @@ public static class HalfVideo
     }
 
     /// <summary>Whether the mask selects tile i; bits past the mask's end select nothing.</summary>
-    internal static bool On(ReadOnlySpan<byte> mask, int i) =>
+    internal static bool Selects(ReadOnlySpan<byte> mask, int i) =>
         mask.IsEmpty || ((i >> 3) < mask.Length && (mask[i >> 3] & (1 << (i & 7))) != 0);
 }

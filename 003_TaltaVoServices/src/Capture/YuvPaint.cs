@@ -25,7 +25,7 @@ public static unsafe class YuvPaint
             int tx = (frameW + tile - 1) / tile, count = tx * ((frameH + tile - 1) / tile);
             for (int i = 0; i < count; i++)
             {
-                if (!HalfVideo.On(mask, i)) continue;
+                if (!HalfVideo.Selects(mask, i)) continue;
                 int tx0 = i % tx * tile, ty0 = i / tx * tile;
                 Rect(yP, yStride, yStep, uP, uStride, uStep, vP, vStride, vStep,
                      Math.Max(x, tx0), Math.Max(y, ty0), Math.Min(x1, tx0 + tile), Math.Min(y1, ty0 + tile), f, stride);

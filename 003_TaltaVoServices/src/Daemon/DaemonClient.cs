@@ -52,12 +52,12 @@ public sealed class DaemonClient : IAsyncDisposable
     {
         try
         {
-            if (!Directory.EnumerateFiles(@"\\.\pipe\").Any(p => p.EndsWith(@"\TaltaVo.Host",
+            if (!Directory.EnumerateFiles(@"\\.\pipe\").Any(p => p.EndsWith(@"\" + HostDaemon.PipeName,
                 StringComparison.OrdinalIgnoreCase)))
                 return false;
             // Connecting for real confirms that a server instance is actually accepting, not
             // merely that the name exists.
-            using var probe = new NamedPipeClientStream(".", "TaltaVo.Host", PipeDirection.InOut,
+            using var probe = new NamedPipeClientStream(".", HostDaemon.PipeName, PipeDirection.InOut,
                 PipeOptions.Asynchronous);
             // Throws TimeoutException after timeoutMs; the catch below turns that into false.
             probe.Connect(timeoutMs);
@@ -74,7 +74,7 @@ public sealed class DaemonClient : IAsyncDisposable
     {
         try
         {
-            var p = new NamedPipeClientStream(".", "TaltaVo.Host", PipeDirection.InOut,
+            var p = new NamedPipeClientStream(".", HostDaemon.PipeName, PipeDirection.InOut,
                 PipeOptions.Asynchronous);
             // Honours both the timeout and disposal, so a DisposeAsync during connect aborts the
             // wait.

@@ -349,7 +349,7 @@ public static class ServiceInstaller
             var dataError = HlxPaths.RetryMachineMigration();
             if (dataError.Length > 0) FileLog.Write("data folder: " + dataError);
 
-            if (!string.Equals(Path.GetFullPath(sourceExe), Path.GetFullPath(installed), StringComparison.OrdinalIgnoreCase))
+            if (different)
             {
                 for (int attempt = 1; ; attempt++)
                 {
@@ -385,11 +385,11 @@ public static class ServiceInstaller
 
             Sc("delete hlxd");       // clean slate (upgrade or fresh install)
             Thread.Sleep(500);
-            var rc = Sc($"create hlxd binPath= \"\\\"{installed}\\\" --service\" start= auto obj= LocalSystem DisplayName= \"TaltaVo Remote Access (hlxd)\"");
-            if (rc != 0) return rc;
+            var createResult = Sc($"create hlxd binPath= \"\\\"{installed}\\\" --service\" start= auto obj= LocalSystem DisplayName= \"TaltaVo Remote Access (hlxd)\"");
+            if (createResult != 0) return createResult;
             Sc("description hlxd \"Keeps this PC reachable with TaltaVo before login, through UAC prompts and on the lock screen.\"");
             Sc("failure hlxd reset= 86400 actions= restart/3000/restart/5000/restart/10000");
-            var rc2 = Sc("start hlxd");
+            var startResult = Sc("start hlxd");
             // Nothing runs out of the old folder any more: remove its executable, and the
             // folder itself if that leaves it empty.
             try
@@ -399,7 +399,7 @@ public static class ServiceInstaller
                     Directory.Delete(@"C:\Program Files\HyperLinx");
             }
             catch (Exception e) { FileLog.Write("old install folder not removed: " + e.Message); }
-            return rc2;
+            return startResult;
         }
         catch (Exception e) { FileLog.Write("install failed: " + e); return 1; }
     }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using TaltaVo.Core.Protocol;
 
 namespace TaltaVo.Services.Mac;
 
@@ -76,21 +77,21 @@ sealed partial class AppleVideoEncoder : IDisposable
     bool _outKey;
 
     public string Info => _hevc ? "VideoToolbox H.265 Main (hardware)" : "VideoToolbox H.264 " + Profile + " (hardware)";
-    public byte Codec => _hevc ? (byte)2 /* H.265 */ : (byte)1 /* H.264 */;
+    public byte Codec => _hevc ? VideoHeader.CodecH265 : VideoHeader.CodecH264;
     public string Profile { get; private set; } = "High";
     readonly bool _hevc;
     AppleVideoEncoder(int w, int h, bool hevc) { _w = w; _h = h; _hevc = hevc; }
 
     public static AppleVideoEncoder Create(int w, int h, int kbps, Action<string> log,
-        byte codec = 1 /* H.264 */)
+        byte codec = VideoHeader.CodecH264)
     {
-        var e = new AppleVideoEncoder(w, h, codec == 2 /* H.265 */);
+        var e = new AppleVideoEncoder(w, h, codec == VideoHeader.CodecH265);
         try { e.Open(kbps); log?.Invoke($"video: {e.Info} · {w}×{h} · {kbps} kbps"); return e; }
         catch (Exception x)
         {
             // A failed open returns null rather than throwing, so the caller can fall back to
             // H.264 or to lossless.
-            log?.Invoke(codec == 2 ? "H.265 unavailable here, staying on H.264: " + x.Message : "video unavailable, lossless only: " + x.Message);
+            log?.Invoke(codec == VideoHeader.CodecH265 ? "H.265 unavailable here, staying on H.264: " + x.Message : "video unavailable, lossless only: " + x.Message);
             // Disposing here releases whatever Open had created before it failed.
             e.Dispose();
             return null;
@@ -279,20 +280,20 @@ sealed partial class AppleVideoEncoder : IDisposable
         // length size came from the format description. The output is Annex B —
         // a 4-byte start code per NAL — so the whole access unit is rewritten
         // here, once, on the way out.
-        int i2 = 0;
-        while (i2 + nalLen <= data.Length)
+        int pos = 0;
+        while (pos + nalLen <= data.Length)
         {
             int n = 0;
             // The length prefix is big-endian: with a 4-byte prefix, 00 00 01 2C means a 300-byte
             // NAL.
-            for (int k = 0; k < nalLen; k++) n = (n << 8) | data[i2 + k];
-            i2 += nalLen;
+            for (int k = 0; k < nalLen; k++) n = (n << 8) | data[pos + k];
+            pos += nalLen;
             // A zero length or one running past the end stops parsing; the NALs already copied are
             // still returned.
-            if (n <= 0 || i2 + n > data.Length) break;
+            if (n <= 0 || pos + n > data.Length) break;
             ms.Write(StartCode);
-            ms.Write(data, i2, n);
-            i2 += n;
+            ms.Write(data, pos, n);
+            pos += n;
         }
 
         _out = ms.ToArray();

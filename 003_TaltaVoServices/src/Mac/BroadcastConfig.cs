@@ -65,11 +65,10 @@ public sealed class BroadcastStatus
     {
         try
         {
-            var s = JsonSerializer.Deserialize<BroadcastStatus>(
-                File.ReadAllText(BroadcastConfig.StatusFile(groupDir)));
             // A missing or half-written file gives null, so the caller has to check before using
             // Live.
-            return s;
+            return JsonSerializer.Deserialize<BroadcastStatus>(
+                File.ReadAllText(BroadcastConfig.StatusFile(groupDir)));
         }
         catch { return null; }
     }

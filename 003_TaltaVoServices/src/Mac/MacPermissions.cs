@@ -152,10 +152,10 @@ public static class MacPermissions
         }
 
         var cg = NativeLibrary.Load("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics");
-        var kTitle = Oc("kCGWindowName", cg);
-        var kPid = Oc("kCGWindowOwnerPID", cg);
-        var kOwner = Oc("kCGWindowOwnerName", cg);
-        var kLayer = Oc("kCGWindowLayer", cg);
+        var kTitle = ReadCFStringConstant("kCGWindowName", cg);
+        var kPid = ReadCFStringConstant("kCGWindowOwnerPID", cg);
+        var kOwner = ReadCFStringConstant("kCGWindowOwnerName", cg);
+        var kLayer = ReadCFStringConstant("kCGWindowLayer", cg);
         // The list comes from a Copy function, so it is owned here and released in finally.
         var list = MacNative.CGWindowListCopyWindowInfo(kCGWindowListOptionOnScreenOnly | kCGWindowListExcludeDesktopElements, 0);
         if (list == IntPtr.Zero)
@@ -225,7 +225,7 @@ public static class MacPermissions
         catch { return false; }
     }
 
-    private static IntPtr Oc(string name, IntPtr cg)
+    private static IntPtr ReadCFStringConstant(string name, IntPtr cg)
     {
         var p = NativeLibrary.GetExport(cg, name);
         // The export is the address of the variable, so the constant's value has to be read
