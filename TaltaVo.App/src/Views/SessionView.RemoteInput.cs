@@ -221,7 +221,7 @@ public partial class SessionView : UserControl
 
 	private bool ToRemote(PointerEventArgs e, out int x, out int y)
 	{
-		x = (y = 0);
+		x = y = 0;
 		if (_decoder is null)
 		{
 			return false;
@@ -683,7 +683,7 @@ public partial class SessionView : UserControl
 				button.Click += delegate(object? s, RoutedEventArgs _)
 				{
 					_penColor = (string)((Control)s!).Tag!;
-					foreach (Button item in DrawPalette.Children.OfType<Button>().Where((Button x) => x.Tag is string))
+					foreach (Button item in DrawPalette.Children.OfType<Button>().Where(x => x.Tag is string))
 					{
 						item.BorderThickness = new Thickness(((string)item.Tag! == _penColor) ? 2 : 0);
 					}
