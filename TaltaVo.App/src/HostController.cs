@@ -860,7 +860,7 @@ public sealed class HostController : IAsyncDisposable
 
     // --- Service mode (the engine of the TaltaVo Windows service) -------
     DaemonClient? _daemon;
-    DaemonMessage? _daemonStatus;                    // last status message from the daemon
+    DaemonMessage? _daemonStatus;  // last status message from the daemon
     readonly DispatcherTimer _modeTimer;   // checks the service every 3 s (UI thread)
     /// <summary>Is this window currently driving the service's sharing over the daemon pipe?</summary>
     public bool ServiceMode => _daemon is not null;
